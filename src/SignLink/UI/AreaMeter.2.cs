@@ -1,0 +1,60 @@
+using System;
+using CynoVex.Kit;
+using SignLink.Pictures;
+using SignLink.Signs;
+using UnityEngine;
+
+namespace SignLink.UI
+{
+internal static class AreaMeter
+{
+	public static void Draw(Session s, long newBytes, bool underButton = false)
+	{
+		if (!s.HasTarget) return;
+		var shared = SignText.Shared();
+		if (underButton) Widgets.Space(8f);
+
+		var here = s.AreaNow;
+		// A negative newBytes means no new bytes to weigh, so the area counts as it stands now.
+		var others = newBytes >= 0 ? s.AreaOthers + newBytes : here;
+		var total = Math.Max(here, others);
+		// Over 600 KB warns harder when shared; under it, unshared areas only inform, and shared
+		// ones turn amber past 450 KB.
+		var color = total > 614400L ? (shared ? Meter.Over : Meter.Near)
+			: !shared ? Meter.Info
+			: total > 460800L ? Meter.Near : Meter.Good;
+
+		var use = SaveCost.Label(others) + " / " + SaveCost.Label(614400L) + (shared ? "" : " on a server");
+		var therePitch = others != here ? " · already " + SaveCost.Label(here) : "";
+		var signs = $" · {s.AreaCount} SignLink sign{(s.AreaCount == 1 ? "" : "s")}";
+		// Label lines go from longest to shortest, presumably so the bar can use one that fits.
+		Meter.Bar("Area", Math.Min(here, others), total, 614400L, color, new[]
+		{
+			use + $" within {100} m" + therePitch + signs,
+			use + therePitch + signs,
+			use + therePitch,
+			use,
+		});
+		if (!underButton) Widgets.Space(10f);
+	}
+
+	public static void Gifs(long adding)
+	{
+		var pool = SignLink.Animation.ScreenPlayer.Budget;
+		var here = pool - Plugin.Screens.Room;
+		var used = here + Math.Max(0, adding);
+		// Amber past three quarters of the pool, e.g. past 48 MB of a 64 MB pool.
+		var color = used > pool ? Meter.Over : used > pool * 3 / 4 ? Meter.Near : Meter.Good;
+
+		// Shifting by 20 gives whole megabytes, rounded down.
+		var text = $"{used >> 20} / {pool >> 20} MB";
+		var add = used != here ? $" · already {(here) >> 20} MB" : "";
+		Meter.Bar("GIFs", here, used, pool, color, new[]
+		{
+			text + " of moving GIF frames here" + add,
+			text + add,
+			text,
+		});
+	}
+}
+}
