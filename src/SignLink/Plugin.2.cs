@@ -18,7 +18,7 @@ internal static class MainThread
 
     // where a job's exception goes: the plugin's log when the plugin is loaded (Plugin.Awake sets it),
     // the console otherwise
-    public static Action<Exception> Report = e => Console.Error.WriteLine(e);
+    public static Action<Exception> Report = e => System.Console.Error.WriteLine(e);
 
     public static void Drain()
     {

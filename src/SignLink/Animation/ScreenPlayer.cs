@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
-using SignLink.Log;
-using SignLink.Net;
 using SignLink.Pictures;
 using SignLink.Signs;
 using UnityEngine;

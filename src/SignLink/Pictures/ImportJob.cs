@@ -190,7 +190,7 @@ namespace SignLink.Pictures
                 string look, message;
                 {
                     var fit = o.FitFor(pic.Plan);
-                    look = fit.Describe(o.Glow ? GlowMode.Base : GlowMode.None);
+                    look = fit.Describe(o.Glow ? GlowMode.Glowing : GlowMode.AsMade);
                     message = SignRecipe.Clean(pic.Name) + " is on the sign" + look + (placed.Count > 1 ? $" over {placed.Count} signs" : "")
                         + $" ({SaveCost.Label(pic.SaveBytes)} in the world save; encoded in {pic.Ms / 1000.0:0.0} s, placed in {clock.Elapsed.TotalSeconds:0.0} s)" + pic.Note + ".";
                 }

@@ -6,7 +6,6 @@ namespace SignLink.Pictures
 {
     // The sign's own glow: wrapping the text in the game's Norse typeface. It travels as part of the
     // text.
-    internal enum GlowMode { Off, Glow, Lit }
 
     internal static class SignGlow
     {
@@ -14,8 +13,8 @@ namespace SignLink.Pictures
 
         public static IList<string> Apply(IList<string> texts, GlowMode mode)
         {
-            // Off hands back the caller's own list unchanged; every other mode builds a new array.
-            if (mode == GlowMode.Off) return texts;
+            // AsMade hands back the caller's own list unchanged; every other mode builds a new array.
+            if (mode == GlowMode.AsMade) return texts;
             var list = new string[texts.Count];
             for (int i = 0; i < list.Length; i++) list[i] = Apply(texts[i], mode);
             return list;
@@ -24,7 +23,7 @@ namespace SignLink.Pictures
         // "One font, whole text": an existing glow scope is swapped rather than doubled
         public static string Apply(string text, GlowMode mode)
         {
-            if (mode == GlowMode.Off || string.IsNullOrEmpty(text)) return text;
+            if (mode == GlowMode.AsMade || string.IsNullOrEmpty(text)) return text;
             string bare = Strip(text);
             // Lit strips the glow scope and adds nothing back, while Glow puts one opening tag in
             // front; it is never closed, so it runs to the end of the text.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using SignLink.Patches;
-using SignLink.Text;
 using UnityEngine;
 
 namespace SignLink.Signs

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text;
 using TMPro;
 using UnityEngine;
-using ZNet = global::ZNet;
 
 namespace SignLink.Signs
 {

@@ -293,7 +293,7 @@ namespace SignLink.UI
           var made = SignFit.Refit(target, poseTo, GlowMode.AsMade, out Fit setTo);
           // A regular sign needs no source; any other kind gets its plan written back, because the
           // refit makes a new object.
-          if (made.Count > 0 && heldRecipe.Kind != SignRecipe.SignKind.Regular)
+          if (made.Count > 0 && heldRecipe.Kind != SignRecipe.Kinds.None)
             // The block keeps its plan as its source.
             SignMarks.SetSource(made[0], heldRecipe.ToString());
           s.Chosen.Fit = refit ? before.WithPose(setTo) : setTo;

@@ -239,7 +239,7 @@ namespace SignLink.UI
 
             Widgets.Header("GIFs");
             PauseAll(PluginConfig.PlayGifs, "GIFs", "frozen");
-            AreaMeter.Gifs();
+            AreaMeter.Gifs(0);
             var gifs = Plugin.Screens.Describe(now);
             if (gifs.Count == 0 && idleGifs.Count == 0) Widgets.EmptyList("None nearby");
             foreach (var row in gifs)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using CynoVex.Kit;
 using UnityEngine;
-using SignLink.Editor;
 using SignLink.Pictures;
 
 namespace SignLink.UI

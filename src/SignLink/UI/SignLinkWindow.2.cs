@@ -298,7 +298,7 @@ namespace SignLink.UI {
             string pending = s.Chosen.Recipe + "|" + s.Chosen.Fit.Describe(s.Chosen.Light);
             var holds = PoseProblem(s);
             if (!s.HasTarget) Grey("Select a sign first", null);
-            else if (v == Verb.Unchanged) Grey("As it is",
+            else if (v == Verb.None) Grey("As it is",
                 s.Chosen.Recipe.Kind == SignRecipe.Kinds.None ? null : problem);
             else if (v == Verb.Apply || v == Verb.Refit) {
                 // Apply and Refit skip the weight check, but still wait for the session's reason,

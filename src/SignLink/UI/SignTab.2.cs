@@ -259,7 +259,7 @@ namespace SignLink.UI
                 clip.Name = SignMarks.Name(root);
                 if (SignFit.Stored(root))
                 {
-                    float c0x, c0y; bool c0Known;
+                    double c0x, c0y; bool c0Known;
                     clip.Fit = SignFit.Read(root, out c0x, out c0y, out c0Known);
                     clip.HasFit = true;
                     clip.C0x = c0x; clip.C0y = c0y; clip.C0Known = c0Known;

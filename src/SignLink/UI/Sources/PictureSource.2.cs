@@ -421,9 +421,9 @@ namespace SignLink.UI.Sources
                 if (next != browsing) w.Later(() => browsing = next);
                 if (browsing)
                 {
-                    if (Widgets.Button("Reload", style: Theme.Button, opts: Widgets.W(80))) w.Later(Reload);
+                    if (Widgets.Button("Reload", style: Theme.Button, options: Widgets.W(80))) w.Later(Reload);
                     if (Widgets.Button("Open folder", style: Theme.Button,
-                            opts: Widgets.W(110))) PictureImporter.OpenFolder(inFolder);
+                            options: Widgets.W(110))) PictureImporter.OpenFolder(inFolder);
                 }
             }
             if (fromSign && !browsing)
@@ -530,7 +530,7 @@ namespace SignLink.UI.Sources
                     long target = MaxTarget(s);
                     GUI.enabled = ready && known && target > 0;
                     if (Widgets.Button("Max (multiplayer): " + SaveCost.Label(target),
-                        style: Theme.SmallButton, opts: Widgets.W(half)))
+                        style: Theme.SmallButton, options: Widgets.W(half)))
                         w.Later(() =>
                         {
                             maxTarget = target;
@@ -544,7 +544,7 @@ namespace SignLink.UI.Sources
                     if (Widgets.Button(!known || most >= header.W
                             ? string.Format("Native: {0} px", most)
                             : string.Format("Most: {0} px", most),
-                        style: Theme.SmallButton, opts: Widgets.W(half)))
+                        style: Theme.SmallButton, options: Widgets.W(half)))
                         w.Later(() =>
                         {
                             o.Detail = most;
@@ -558,7 +558,7 @@ namespace SignLink.UI.Sources
                 snapDetail ??= v => known ? o.Achievable(Mathf.RoundToInt(v), header.W, header.H) : v;
                 GUI.enabled = ready && known;
                 resized = Widgets.Number("pic.detail", "Resolution", mine,
-                    8, Mathf.Max(8, most), 4, "px wide", "0", snapTo: snapDetail);
+                    8, Mathf.Max(8, most), 4, "px wide", "0", snap: snapDetail);
                 GUI.enabled = ready;
                 if (maxNothing && known && plan.W == maxNothingW)
                     Widgets.Hint(string.Format("Max: {0} px", plan.W));
@@ -1289,7 +1289,7 @@ namespace SignLink.UI.Sources
                 float high = !fine && known && plan.W > 0 && plan.H > 0
                     ? (float)plan.H / plan.W : aspect;
                 float newWide = Widgets.Number("pic.width", "Width (free)", wide,
-                    lo, hi, 0.05f, "m", "0.##", snapTo: fine ? null : snapWidth);
+                    lo, hi, 0.05f, "m", "0.##", snap: fine ? null : snapWidth);
                 int dir = Widgets.Slid;
                 if (Widgets.Notched != 0 && fine)
                 {
@@ -1301,7 +1301,7 @@ namespace SignLink.UI.Sources
                 }
                 float height = known ? plan.HeightM : o.WidthM * aspect;
                 float newHigh = Widgets.Number("pic.height", "Height (same shape)", height,
-                    lo * high, hi * high, 0.05f, "m", "0.##", snapTo: fine ? null : snapHeight);
+                    lo * high, hi * high, 0.05f, "m", "0.##", snap: fine ? null : snapHeight);
                 int updown = Widgets.Slid;
                 if (Widgets.Notched != 0 && fine)
                 {

@@ -166,14 +166,14 @@ namespace SignLink.UI.Sources
             GUI.enabled = ready;
             templates.Draw(w, room);
 
-            // -1 shows no light option picked while empty; 0 is lit and 1 unlit, matching the
+            // -1 shows no light option picked while empty; 0 is glowing and 1 lit by the scene, matching the
             // order of the light choice row.
             int glowWant = shown.Length == 0 ? -1 : (SignGlow.IsGlowing(shown) ? 0 : 1);
             GUI.enabled = ready && shown.Length > 0;
             int glow = Widgets.Choice("Light", glowWant, LightRow.PictureNames, 320f);
             if (glow >= 0 && glow != glowWant)
             {
-                GlowMode to = glow == 0 ? GlowMode.Lit : GlowMode.Unlit;
+                GlowMode to = glow == 0 ? GlowMode.Glowing : GlowMode.Lit;
                 // Text changes are deferred through Later so they are not made in the middle of
                 // the GUI pass.
                 w.Later(() => SetText(SignGlow.Apply(text, to)));
@@ -354,7 +354,7 @@ namespace SignLink.UI.Sources
             // measured instead, and only in Get.
             if (shown == null || shown.text != previewOnSign)
             {
-                Sign look = s.Verb == Verb.Get ? (s.Stack.Count > 0 ? s.Stack[0] : s.Target) : null;
+                Sign look = s.Verb == Verb.None ? (s.Stack.Count > 0 ? s.Stack[0] : s.Target) : null;
                 shown = look && look.m_textWidget && look.m_textWidget.isActiveAndEnabled ? look.m_textWidget : null;
             }
             Vector2 first, last;
