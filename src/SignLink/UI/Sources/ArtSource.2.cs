@@ -966,7 +966,7 @@ namespace SignLink.UI.Sources
                 bool keepClock = (p.Kind == Preset.Kinds.Anim && !still) || retained;
                 // A frame rate of 0 puts the piece without motion; a moving or kept piece gets at
                 // least 0.1 fps so its clock never runs at zero.
-                List<Sign> signs = SignFit.Put(target, put, cx, cy, at, fit, p.Name, keepClock ? System.Math.Max(0.1f, content.Fps) : 0f);
+                List<Sign> signs = SignFit.Put(target, put, cx, cy, at, fit, p.Name, keepClock ? System.Math.Max(0.1f, content.Fps) : 0f, true);
                 SignMarks.SetSource(signs[0], SignRecipe.ForPiece(kind, light, p.Path, still).ToString());
                 if (retained)
                 {

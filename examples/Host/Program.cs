@@ -1,0 +1,88 @@
+// The host's part and no more: a small world (the local player and three signs), the plug-in loaded as the
+// mod loader loads it, frames, and typed lines on standard input (see the README for the words).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+Game.StartWorld();
+Player player = Player.CreateLocal(Vector3.zero);
+for (int i = 0; i < 3; i++)
+    ZNetScene.instance.SpawnSign(new Vector3(i * 2 - 2, 1.5f, 3), Quaternion.Euler(0, 180, 0), "Sign " + (i + 1));
+
+// As the loader does: the [BepInPlugin] class of the plug-in's assembly, added to a GameObject (Awake runs).
+Type pluginType = Assembly.Load("SignLink").GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
+new GameObject("BepInEx_Manager").AddComponent(pluginType);
+Frames(1);
+
+Terminal console = Console.instance;
+int heard = console.m_chatBuffer.Count;
+string line;
+while ((line = System.Console.ReadLine()) != null)
+{
+    string[] w = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+    if (w.Length == 0) continue;
+    string rest = line.Trim().Length > w[0].Length ? line.Trim().Substring(w[0].Length + 1) : "";
+    switch (w[0])
+    {
+        case "quit": return;
+        case "frames": Frames(int.Parse(w[1])); break;
+        case "screen": System.Console.Write(GuiDriver.Print()); break;
+        case "click": if (int.TryParse(rest, out int n) ? GuiDriver.Press(n) : GuiDriver.Press(rest)) Frames(2); else Say("no such control"); break;
+        case "type": if (GuiDriver.Type(int.Parse(w[1]), w.Length > 2 ? w[2] : "")) Frames(2); else Say("no such field"); break;
+        case "slide": if (GuiDriver.Slide(int.Parse(w[1]), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture))) Frames(2); else Say("no such slider"); break;
+        case "key": Keys(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
+        case "look": player.LookAt(Signs()[int.Parse(w[1]) - 1].transform.position); Frames(1); break;
+        case "signs":
+            int id = 0;
+            foreach (Sign s in Signs())
+                Say($"{++id} {s.transform.position} {s.transform.rotation.eulerAngles} {s.GetText().Length} {Head(s.GetText())}");
+            break;
+        case "clip": if (rest.Length > 0) GUIUtility.systemCopyBuffer = rest; else Say(GUIUtility.systemCopyBuffer); break;
+        default:
+            if (!line.TrimStart().StartsWith("/")) { Say("unknown: " + w[0]); break; }
+            console.TryRunCommand(line);
+            Frames(1);
+            break;
+    }
+    while (heard < console.m_chatBuffer.Count) Say(console.m_chatBuffer[heard++]);
+}
+
+// One frame a step: time, Update, LateUpdate, then the OnGUI passes of every live script.
+static void Frames(int count)
+{
+    for (int i = 0; i < count; i++)
+    {
+        Time.Advance(1f / 30f);
+        MonoBehaviour.Broadcast("Update");
+        MonoBehaviour.Broadcast("LateUpdate");
+        var onGui = new List<Action>();
+        foreach (MonoBehaviour m in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            MethodInfo f = m.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (f != null && m.isActiveAndEnabled) onGui.Add(() => f.Invoke(m, null));
+        }
+        GuiDriver.Run(onGui.ToArray());
+        foreach (Exception e in GuiDriver.Errors) Say("OnGUI: " + (e.InnerException ?? e).Message);
+        Input.EndFrame();
+    }
+}
+
+// Keys pressed together for one frame, e.g. LeftShift+UpArrow: the game sees them through Input, the window as an event.
+static void Keys(KeyCode[] keys)
+{
+    foreach (KeyCode k in keys) Input.Press(k);
+    KeyCode main = keys[^1];
+    GuiDriver.Key(main, keys.Any(k => k is KeyCode.LeftShift or KeyCode.RightShift), keys.Any(k => k is KeyCode.LeftControl or KeyCode.RightControl));
+    Frames(1);
+    Frames(1);
+}
+
+static List<Sign> Signs() => Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).OrderBy(s => s.GetInstanceID()).ToList();
+
+static string Head(string text) => text.Length > 60 ? text.Substring(0, 60).Replace("\n", "\\n") + "..." : text.Replace("\n", "\\n");
+
+static void Say(string text) => System.Console.WriteLine(text);

@@ -1,0 +1,100 @@
+// Stand-in for UnityEngine's Application, Screen, Time and QualitySettings: values the host sets and drives.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine;
+
+public static class Application
+{
+    static string dataPath;
+
+    // Host side: every URL the code asked to open, oldest first; nothing is opened.
+    public static readonly List<string> OpenedUrls = new();
+
+    // A folder under the working folder unless the host sets another.
+    public static string persistentDataPath
+    {
+        get => dataPath ??= Path.Combine(Directory.GetCurrentDirectory(), "GameData");
+        set => dataPath = value;
+    }
+
+    public static bool isFocused { get; set; } = true;
+    public static bool isPlaying => true;
+    public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
+
+    public static event Action quitting;
+
+    public static void OpenURL(string url) => OpenedUrls.Add(url);
+
+    // Host side: the game shuts down; listeners hear it once.
+    public static void Quit()
+    {
+        Action a = quitting;
+        quitting = null;
+        a?.Invoke();
+    }
+}
+
+public enum RuntimePlatform
+{
+    WindowsPlayer = 2,
+    LinuxPlayer = 13,
+}
+
+public static class Screen
+{
+    public static int width { get; private set; } = 1920;
+    public static int height { get; private set; } = 1080;
+    public static float dpi { get; set; } = 96f;
+    public static bool fullScreen { get; set; }
+
+    // As Unity's; the host uses it to size the screen.
+    public static void SetResolution(int w, int h, bool fullscreen)
+    {
+        width = w;
+        height = h;
+        fullScreen = fullscreen;
+    }
+}
+
+public static class Time
+{
+    public static float unscaledTime { get; private set; }
+    public static float unscaledDeltaTime { get; private set; }
+    public static float time { get; private set; }
+    public static float deltaTime { get; private set; }
+    public static float timeScale { get; set; } = 1f;
+    public static int frameCount { get; private set; }
+    public static float realtimeSinceStartup => unscaledTime;
+
+    // Host side: one frame of the given length has passed.
+    public static void Advance(float seconds)
+    {
+        unscaledDeltaTime = seconds;
+        unscaledTime += seconds;
+        deltaTime = seconds * timeScale;
+        time += deltaTime;
+        frameCount++;
+    }
+}
+
+public enum ColorSpace
+{
+    Uninitialized = -1,
+    Gamma = 0,
+    Linear = 1,
+}
+
+public static class QualitySettings
+{
+    // Host-settable: which space the game renders in.
+    public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear;
+}
+
+public enum CursorLockMode
+{
+    None,
+    Locked,
+    Confined,
+}

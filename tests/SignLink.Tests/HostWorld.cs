@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// The stand-ins hold one world and one screen, so tests that use them run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SignLink.Tests;
+
+// The host's part, as examples/Host does it: a fresh world in a folder of its own (the player at the origin
+// and three signs 3 m ahead), the plug-in loaded as the loader loads it, and frames.
+internal sealed class HostWorld : IDisposable
+{
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "signlink-test-" + Guid.NewGuid().ToString("N"));
+    public readonly Player Player;
+    public readonly List<Sign> Signs = new List<Sign>();
+    private readonly GameObject manager;
+
+    // before: what the folder holds before the plug-in starts (an old config, old pictures, ...)
+    public HostWorld(Action<string> before = null)
+    {
+        Directory.CreateDirectory(Folder);
+        Paths.BepInExRootPath = Path.Combine(Folder, "BepInEx");
+        Application.persistentDataPath = Path.Combine(Folder, "GameData");
+        Input.Reset();
+        GuiDriver.Reset();
+        before?.Invoke(Folder);
+        Game.StartWorld();
+        Player = Player.CreateLocal(Vector3.zero);
+        for (int i = 0; i < 3; i++)
+            Signs.Add(ZNetScene.instance.SpawnSign(new Vector3(i * 2 - 2, 1.5f, 3), Quaternion.Euler(0, 180, 0), "Sign " + (i + 1)));
+        Type plugin = typeof(Plugin).Assembly.GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
+        manager = new GameObject("BepInEx_Manager");
+        manager.AddComponent(plugin);
+        Frames(1);
+    }
+
+    public void Frames(int count)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            Time.Advance(1f / 30f);
+            MonoBehaviour.Broadcast("Update");
+            MonoBehaviour.Broadcast("LateUpdate");
+            var onGui = new List<Action>();
+            foreach (MonoBehaviour m in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+            {
+                MethodInfo f = m.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (f != null && m.isActiveAndEnabled) onGui.Add(() => f.Invoke(m, null));
+            }
+            GuiDriver.Run(onGui.ToArray());
+            Assert.Empty(GuiDriver.Errors);
+            Input.EndFrame();
+        }
+    }
+
+    // A line typed into the game's console; what it printed.
+    public List<string> Console(string line)
+    {
+        int heard = global::Console.instance.m_chatBuffer.Count;
+        global::Console.instance.TryRunCommand(line);
+        Frames(1);
+        return global::Console.instance.m_chatBuffer.Skip(heard).ToList();
+    }
+
+    // Presses the control whose text is given (or the n-th), then lets the frames run.
+    public void Click(string text)
+    {
+        Assert.True(GuiDriver.Press(text), "no control " + text + " on the screen:\n" + GuiDriver.Print());
+        Frames(3);
+    }
+
+    public void Dispose()
+    {
+        Object.Destroy(manager);
+        Game.EndWorld();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
