@@ -51,23 +51,13 @@ while ((line = System.Console.ReadLine()) != null)
     while (heard < console.m_chatBuffer.Count) Say(console.m_chatBuffer[heard++]);
 }
 
-// One frame a step: time, Update, LateUpdate, then the OnGUI passes of every live script.
+// One frame a step, as the engine runs it; what the window's code threw is shown.
 static void Frames(int count)
 {
     for (int i = 0; i < count; i++)
     {
-        Time.Advance(1f / 30f);
-        MonoBehaviour.Broadcast("Update");
-        MonoBehaviour.Broadcast("LateUpdate");
-        var onGui = new List<Action>();
-        foreach (MonoBehaviour m in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
-        {
-            MethodInfo f = m.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (f != null && m.isActiveAndEnabled) onGui.Add(() => f.Invoke(m, null));
-        }
-        GuiDriver.Run(onGui.ToArray());
+        PlayerLoop.Frame();
         foreach (Exception e in GuiDriver.Errors) Say("OnGUI: " + (e.InnerException ?? e).Message);
-        Input.EndFrame();
     }
 }
 

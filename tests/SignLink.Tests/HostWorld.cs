@@ -45,18 +45,8 @@ internal sealed class HostWorld : IDisposable
     {
         for (int i = 0; i < count; i++)
         {
-            Time.Advance(1f / 30f);
-            MonoBehaviour.Broadcast("Update");
-            MonoBehaviour.Broadcast("LateUpdate");
-            var onGui = new List<Action>();
-            foreach (MonoBehaviour m in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
-            {
-                MethodInfo f = m.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (f != null && m.isActiveAndEnabled) onGui.Add(() => f.Invoke(m, null));
-            }
-            GuiDriver.Run(onGui.ToArray());
+            PlayerLoop.Frame();
             Assert.Empty(GuiDriver.Errors);
-            Input.EndFrame();
         }
     }
 

@@ -1,0 +1,25 @@
+// Stand-in for the engine's player loop: one frame is time moving on, Update, LateUpdate, then the OnGUI passes
+// of every live script (the host calls it; Unity runs it by itself).
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine;
+
+public static class PlayerLoop
+{
+    public static void Frame(float seconds = 1f / 30f)
+    {
+        Time.Advance(seconds);
+        MonoBehaviour.Broadcast("Update");
+        MonoBehaviour.Broadcast("LateUpdate");
+        var onGui = new List<Action>();
+        foreach (MonoBehaviour m in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            MethodInfo f = m.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (f != null && m.isActiveAndEnabled) onGui.Add(() => f.Invoke(m, null));
+        }
+        GuiDriver.Run(onGui.ToArray());
+        Input.EndFrame();
+    }
+}
