@@ -1,0 +1,397 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using SignLink.Pictures;
+using SignLink.Presets;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace SignLink.Tests;
+
+// Jobs 9-12: the Content tab's three sources (Art, Picture, Text), driven as a player drives the window.
+public class ContentTests
+{
+    // The window opened on sign 2 (PageUp, look at it, E), with the Content page of this source shown.
+    private static void Open(HostWorld world, string source, int sign = 1)
+    {
+        Key(world, KeyCode.PageUp);
+        world.Player.LookAt(world.Signs[sign].transform.position);
+        world.Frames(1);
+        Key(world, KeyCode.E);
+        world.Click(source);
+    }
+
+    private static void Key(HostWorld world, KeyCode key)
+    {
+        Input.Press(key);
+        GuiDriver.Key(key);
+        world.Frames(2);
+    }
+
+    // Frames run until an enabled control answers (the window's own work runs on worker threads).
+    private static int Wait(HostWorld world, Func<GuiDriver.Control, bool> want, string what)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < 30)
+        {
+            for (int i = 0; i < GuiDriver.Controls.Count; i++)
+                if (GuiDriver.Controls[i].Enabled && want(GuiDriver.Controls[i])) return i + 1;
+            world.Frames(1);
+        }
+        Assert.Fail("no " + what + " on the screen:\n" + GuiDriver.Print());
+        return 0;
+    }
+
+    private static void Press(HostWorld world, Func<GuiDriver.Control, bool> want, string what)
+    {
+        Assert.True(GuiDriver.Press(Wait(world, want, what)));
+        world.Frames(3);
+    }
+
+    private static void Press(HostWorld world, string text) => Press(world, c => c.Text == text, text);
+
+    // From the Content page on: Next, then the verb button on Place, until the sign's text changes.
+    private static string Put(HostWorld world, Sign sign)
+    {
+        string before = sign.GetText();
+        Press(world, "Next ▸");
+        Press(world, c => c.Kind == GuiDriver.Kind.Button && c.Text.StartsWith("Update"), "the verb button");
+        var clock = Stopwatch.StartNew();
+        while (sign.GetText() == before && clock.Elapsed.TotalSeconds < 30) world.Frames(1);
+        return sign.GetText();
+    }
+
+    // A picture file picked on the Picture page (its row shows once its header is read).
+    private static void Pick(HostWorld world, string file, bool open = true)
+    {
+        if (open) Open(world, "Picture");
+        Press(world, c => c.Kind == GuiDriver.Kind.Toggle && c.Text.StartsWith(file + "   "), file);
+    }
+
+    // A restart over the same world and folder: the plug-in goes and comes back; the caller destroys the new one.
+    private static GameObject Restart(HostWorld world)
+    {
+        Object.Destroy(Object.FindObjectsByType<Plugin>(FindObjectsSortMode.None).Single().gameObject);
+        world.Frames(1);
+        var again = new GameObject("BepInEx_Manager");
+        again.AddComponent<Plugin>();
+        return again;
+    }
+
+    // Frames run until the screen on this sign plays (or 30 s pass).
+    private static bool Plays(HostWorld world, Sign sign)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!Plugin.Screens.Plays(sign) && clock.Elapsed.TotalSeconds < 30) world.Frames(10);
+        return Plugin.Screens.Plays(sign);
+    }
+
+    private static string Images(string folder)
+    {
+        string images = Path.Combine(folder, "GameData", "SignLink", "images");
+        Directory.CreateDirectory(images);
+        return images;
+    }
+
+    // An RGBA PNG (no filter, one zlib stream).
+    private static byte[] Png(int w, int h, Func<int, int, uint> rgba)
+    {
+        var raw = new MemoryStream();
+        using (var z = new ZLibStream(raw, CompressionLevel.Fastest, true))
+            for (int y = 0; y < h; y++)
+            {
+                z.WriteByte(0);
+                for (int x = 0; x < w; x++)
+                {
+                    uint p = rgba(x, y);
+                    z.Write(new[] { (byte)(p >> 24), (byte)(p >> 16), (byte)(p >> 8), (byte)p });
+                }
+            }
+        var o = new MemoryStream();
+        o.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+        void Chunk(string type, byte[] data)
+        {
+            byte[] t = Encoding.ASCII.GetBytes(type);
+            o.Write(Be(data.Length));
+            o.Write(t);
+            o.Write(data);
+            o.Write(Be((int)Crc(t.Concat(data).ToArray())));
+        }
+        Chunk("IHDR", Be(w).Concat(Be(h)).Concat(new byte[] { 8, 6, 0, 0, 0 }).ToArray());
+        Chunk("IDAT", raw.ToArray());
+        Chunk("IEND", Array.Empty<byte>());
+        return o.ToArray();
+    }
+
+    private static byte[] Be(int v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+
+    private static uint Crc(byte[] data)
+    {
+        uint c = 0xFFFFFFFF;
+        foreach (byte b in data)
+        {
+            c ^= b;
+            for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+        }
+        return ~c;
+    }
+
+    // A GIF89a of 4 colours (red, green, blue, yellow), each frame its indices top row first, 10 cs apart;
+    // the LZW stays at 3-bit codes by a clear code before every second literal.
+    private static byte[] Gif(int w, int h, params byte[][] frames)
+    {
+        var o = new List<byte>(Encoding.ASCII.GetBytes("GIF89a"));
+        void U16(int v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }
+        U16(w); U16(h);
+        o.AddRange(new byte[] { 0x81, 0, 0, 255, 0, 0, 0, 255, 0, 0, 0, 255, 255, 255, 0 });
+        foreach (byte[] px in frames)
+        {
+            o.AddRange(new byte[] { 0x21, 0xF9, 4, 0, 10, 0, 0, 0, 0x2C });
+            U16(0); U16(0); U16(w); U16(h);
+            o.Add(0);
+            var codes = new List<int>();
+            for (int i = 0; i < px.Length; i++)
+            {
+                if (i % 2 == 0) codes.Add(4);
+                codes.Add(px[i]);
+            }
+            codes.Add(5);
+            var data = new List<byte>();
+            int acc = 0, bits = 0;
+            foreach (int c in codes)
+            {
+                acc |= c << bits;
+                for (bits += 3; bits >= 8; bits -= 8, acc >>= 8) data.Add((byte)acc);
+            }
+            if (bits > 0) data.Add((byte)acc);
+            o.Add(2);
+            for (int i = 0; i < data.Count; i += 255)
+            {
+                o.Add((byte)Math.Min(255, data.Count - i));
+                o.AddRange(data.GetRange(i, Math.Min(255, data.Count - i)));
+            }
+            o.Add(0);
+        }
+        o.Add(0x3B);
+        return o.ToArray();
+    }
+
+    private static int Count(string text, string part)
+    {
+        int n = 0;
+        for (int i = text.IndexOf(part, StringComparison.Ordinal); i >= 0; i = text.IndexOf(part, i + part.Length, StringComparison.Ordinal)) n++;
+        return n;
+    }
+
+    // Job 10: an 8x8 PNG (left half red, bottom right blue, top right see-through) becomes glyphs in its colours.
+    [Fact]
+    public void PngBecomesGlyphsInItsColours()
+    {
+        using var world = new HostWorld(folder => File.WriteAllBytes(Path.Combine(Images(folder), "small.png"),
+            Png(8, 8, (x, y) => x < 4 ? 0xFF0000FFu : y >= 4 ? 0x0000FFFFu : 0x00FF0000u)));
+        Pick(world, "small.png");
+        Wait(world, c => c.Text == "Next ▸", "Next");
+        string text = Put(world, world.Signs[1]);
+        Assert.Contains("<#f00>", text);
+        Assert.Contains("<#00f>", text);
+        Assert.DoesNotContain("<#0f0>", text);
+        Assert.Equal(48, Count(text, "■"));
+        Assert.StartsWith("pic|", SignLink.Signs.SignMarks.Source(world.Signs[1]));
+    }
+
+    // Job 10: a picture of more pixels than one sign takes is split over a stack of signs.
+    [Fact]
+    public void LargePictureIsSplitOverAStack()
+    {
+        using var world = new HostWorld(folder => File.WriteAllBytes(Path.Combine(Images(folder), "large.png"),
+            Png(240, 240, (x, y) => (uint)(x << 24 | y << 16 | 0x80FF))));
+        Pick(world, "large.png");
+        Press(world, "Native: 240 px");
+        Wait(world, c => c.Text == "2, stacked", "a stack of 2");
+        // the grid the page plans, e.g. "213 x 213, from 240 x 240 (1.1 to one)"
+        string[] grid = GuiDriver.Controls[Wait(world, c => c.Text.Contains(", from 240 x 240"), "the grid") - 1].Text.Split(' ');
+        Put(world, world.Signs[1]);
+        List<Sign> pictures = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None)
+            .Where(s => s.GetText().Contains("■")).ToList();
+        Assert.Equal(2, pictures.Count);
+        Assert.Equal(int.Parse(grid[0]) * int.Parse(grid[2].TrimEnd(',')), pictures.Sum(s => Count(s.GetText(), "■")));
+        Assert.Contains(world.Signs[1], pictures);
+    }
+
+    // Job 11: a GIF put with Moving ticked plays as a screen over the sign, and plays again after a restart.
+    [Fact]
+    public void MovingGifPlaysAsAScreenAndIsRestored()
+    {
+        byte[][] frames = Enumerable.Range(0, 4).Select(f => Enumerable.Range(0, 64).Select(i => (byte)((i % 8 / 2 + f) % 4)).ToArray()).ToArray();
+        using var world = new HostWorld(folder => File.WriteAllBytes(Path.Combine(Images(folder), "moving.gif"), Gif(8, 8, frames)));
+        Pick(world, "moving.gif");
+        Wait(world, c => c.Text == "Next ▸", "Next");
+        int moving = Wait(world, c => c.Text == "Moving", "Moving");
+        if (GuiDriver.Controls[moving - 2].Value == 0) Press(world, "Moving");
+        Wait(world, c => c.Text == "4 frames, all of them move.", "the frame count");
+        Sign sign = world.Signs[1];
+        Put(world, sign);
+        Assert.True(Plugin.Screens.Plays(sign));
+        Assert.False(sign.m_textWidget.enabled);
+        var screen = (Texture2D)sign.m_textWidget.GetComponentInChildren<UnityEngine.UI.RawImage>().texture;
+        byte[] shown = screen.GetRawTextureData();
+        world.Frames(5);
+        Assert.NotEqual(shown, screen.GetRawTextureData());
+
+        GameObject again = Restart(world);
+        try
+        {
+            Assert.True(Plays(world, sign));
+        }
+        finally
+        {
+            Object.Destroy(again);
+        }
+    }
+
+    // Job 12: each template inserted into the text (the QR's modules as glyphs), undo and redo, glowing, put.
+    [Fact]
+    public void TemplatesAreInsertedUndoneRedoneAndPut()
+    {
+        using var world = new HostWorld();
+        Open(world, "Text");
+        foreach (string template in new[] { "Block", "Label", "Symbol", "Pattern", "QR" })
+        {
+            Press(world, c => c.Kind == GuiDriver.Kind.Toggle && c.Text == template, template);
+            if (template == "QR")
+            {
+                int label = Wait(world, c => c.Text == "Link or text", "the link field");
+                Assert.True(GuiDriver.Type(label + 1, "https://example.org"));
+                world.Frames(3);
+            }
+            Press(world, "Insert");
+        }
+        int area = Wait(world, c => c.Kind == GuiDriver.Kind.Area, "the text");
+        string all = GuiDriver.Controls[area - 1].Text;
+        int dark = Snippets.Qr(QrCode.Encode("https://example.org", QrCode.Ecc.M).Modules, 1, 0, 0xFFFFFF).Count - 1;
+        Assert.Equal(dark, Count(all, "<#000>■"));
+        Assert.Equal(16, Count(all, "█"));
+        Assert.Contains("Skål", all);
+        Assert.Contains("★", all);
+
+        Press(world, "Undo");
+        Assert.DoesNotContain("<#000>", GuiDriver.Controls[area - 1].Text);
+        Press(world, "Redo");
+        Assert.Equal(all, GuiDriver.Controls[area - 1].Text);
+        Press(world, "Glowing");
+        string put = Put(world, world.Signs[1]);
+        Assert.True(SignGlow.IsGlowing(put));
+        Assert.Equal(dark, Count(put, "<#000>■"));
+        Assert.StartsWith("text", SignLink.Signs.SignMarks.Source(world.Signs[1]));
+    }
+
+    // The settings that change the glyphs: with PNG transparency off (Settings) the see-through pixels are
+    // drawn too, and a picture lit by the scene has no glow.
+    [Fact]
+    public void TransparencyOffAndLitPictureDrawEveryPixelUnlit()
+    {
+        using var world = new HostWorld(folder => File.WriteAllBytes(Path.Combine(Images(folder), "small.png"),
+            Png(8, 8, (x, y) => x < 4 ? 0xFF0000FFu : 0x00FF0000u)));
+        Open(world, "Picture");
+        world.Click("Settings");
+        Press(world, "PNG transparency");
+        world.Click("2 Content");
+        Pick(world, "small.png", false);
+        Press(world, "Lit by the scene");
+        Wait(world, c => c.Text == "Next ▸", "Next");
+        string text = Put(world, world.Signs[1]);
+        Assert.False(PluginConfig.PngTransparency.Value);
+        Assert.Equal(64, Count(text, "■"));
+        Assert.False(SignGlow.IsGlowing(text));
+        var recipe = SignLink.Signs.SignRecipe.Parse(SignLink.Signs.SignMarks.Source(world.Signs[1]));
+        Assert.False(recipe.Transparent || recipe.Glow);
+    }
+
+    // Files that cannot go on a sign say why on the page, and Next stays off: one that does not decode, one
+    // with nothing drawn.
+    [Fact]
+    public void UnusablePicturesSayWhy()
+    {
+        byte[] png = Png(4, 4, (x, y) => 0u);
+        using var world = new HostWorld(folder =>
+        {
+            File.WriteAllBytes(Path.Combine(Images(folder), "broken.png"), png.Take(40).ToArray());
+            File.WriteAllBytes(Path.Combine(Images(folder), "clear.png"), png);
+        });
+        Pick(world, "broken.png");
+        Wait(world, c => c.Text == "cannot read: not a PNG, JPG or GIF picture", "the read error");
+        Assert.False(GuiDriver.Controls.Single(c => c.Text == "Next ▸").Enabled);
+        world.Click("Browse pictures");
+        Pick(world, "clear.png", false);
+        Wait(world, c => c.Text == "the picture is fully transparent: nothing to put on a sign", "the empty picture");
+        Assert.False(GuiDriver.Controls.Single(c => c.Text == "Next ▸").Enabled);
+        Assert.Equal("Sign 2", world.Signs[1].GetText());
+    }
+
+    // A GIF put with Moving unticked stays a still; a moving one whose file is gone stays a still after a
+    // restart, and plays once the file is back (looked for again every minute).
+    [Fact]
+    public void GifStaysStillWithoutMovingOrItsFile()
+    {
+        byte[][] frames = { Enumerable.Repeat((byte)0, 64).ToArray(), Enumerable.Repeat((byte)2, 64).ToArray() };
+        string gif = null;
+        using var world = new HostWorld(folder => File.WriteAllBytes(gif = Path.Combine(Images(folder), "two.gif"), Gif(8, 8, frames)));
+        Pick(world, "two.gif");
+        Press(world, "Moving");
+        Wait(world, c => c.Text == "Next ▸", "Next");
+        Put(world, world.Signs[1]);
+        Assert.False(Plugin.Screens.Plays(world.Signs[1]));
+        Assert.False(PluginConfig.MovingGifs.Value);
+
+        PluginConfig.MovingGifs.Value = true;
+        Open(world, "Picture", 2);
+        Pick(world, "two.gif", false);
+        Wait(world, c => c.Text == "2 frames, all of them move.", "the frame count");
+        Put(world, world.Signs[2]);
+        Assert.True(Plugin.Screens.Plays(world.Signs[2]));
+        byte[] kept = File.ReadAllBytes(gif);
+        File.Delete(gif);
+        GameObject again = Restart(world);
+        try
+        {
+            world.Frames(30 * 10);
+            Assert.False(Plugin.Screens.Plays(world.Signs[2]));
+            File.WriteAllBytes(gif, kept);
+            world.Frames(30 * 60);
+            Assert.True(Plays(world, world.Signs[2]));
+            Assert.False(Plugin.Screens.Plays(world.Signs[1]));
+        }
+        finally
+        {
+            Object.Destroy(again);
+        }
+    }
+
+    // Job 9: a one-sign piece of the art library put with each light: as made, glowing, lit by the scene.
+    [Fact]
+    public void ArtPieceIsPutWithEachLight()
+    {
+        using var world = new HostWorld();
+        Preset piece = ArtLibrary.Items.First(p => p.Kind == Preset.Kinds.Text);
+        string made = piece.ReadText();
+        string[] lights = { "As made", "Glowing", "Lit by the scene" };
+        for (int i = 0; i < 3; i++)
+        {
+            Open(world, "Art", i);
+            if (!GuiDriver.Controls.Any(c => c.Text.StartsWith(piece.Name + "   (")))
+                Press(world, c => c.Kind == GuiDriver.Kind.Button && c.Text.Contains(" " + piece.Category + " "), piece.Category);
+            Press(world, c => c.Kind == GuiDriver.Kind.Toggle && c.Text.StartsWith(piece.Name + "   ("), piece.Name);
+            Press(world, lights[i]);
+            string put = Put(world, world.Signs[i]);
+            if (i == 0) Assert.Equal(made, put);
+            Assert.Equal(Count(made, "■"), Count(put, "■"));
+            Assert.Equal(i == 1 || i == 0 && SignGlow.IsGlowing(made), SignGlow.IsGlowing(put));
+            Assert.Equal("art|" + (GlowMode)i + "|" + piece.Path, SignLink.Signs.SignMarks.Source(world.Signs[i]));
+        }
+    }
+}
