@@ -34,6 +34,10 @@ while ((line = System.Console.ReadLine()) != null)
         case "click": if (int.TryParse(rest, out int n) ? GuiDriver.Press(n) : GuiDriver.Press(rest)) Frames(2); else Say("no such control"); break;
         case "type": if (GuiDriver.Type(int.Parse(w[1]), w.Length > 2 ? w[2] : "")) Frames(2); else Say("no such field"); break;
         case "slide": if (GuiDriver.Slide(int.Parse(w[1]), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture))) Frames(2); else Say("no such slider"); break;
+        case "drag":
+            float[] at = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Drag(new Vector2(at[0], at[1]), new Vector2(at[2], at[3]));
+            break;
         case "key": Keys(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
         case "look": player.LookAt(Signs()[int.Parse(w[1]) - 1].transform.position); Frames(1); break;
         case "signs":
@@ -69,6 +73,21 @@ static void Keys(KeyCode[] keys)
     GuiDriver.Key(main, keys.Any(k => k is KeyCode.LeftShift or KeyCode.RightShift), keys.Any(k => k is KeyCode.LeftControl or KeyCode.RightControl));
     Frames(1);
     Frames(1);
+}
+
+// The left button pressed at one point of the screen (pixels from the top left), moved and let go at another.
+static void Drag(Vector2 from, Vector2 to)
+{
+    Input.SetMouse(new Vector2(from.x, Screen.height - from.y));
+    Input.Hold(KeyCode.Mouse0);
+    GuiDriver.MouseDown(from);
+    Frames(1);
+    Input.SetMouse(new Vector2(to.x, Screen.height - to.y));
+    GuiDriver.MouseDrag(to);
+    GuiDriver.MouseUp(to);
+    Frames(2);
+    Input.Release(KeyCode.Mouse0);
+    Frames(2);
 }
 
 static List<Sign> Signs() => Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).OrderBy(s => s.GetInstanceID()).ToList();

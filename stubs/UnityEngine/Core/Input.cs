@@ -7,7 +7,10 @@ public static class Input
 {
     static readonly HashSet<KeyCode> held = new(), down = new(), up = new(), tapped = new();
 
-    public static Vector3 mousePosition { get; private set; }
+    static Vector3? mouse;
+
+    // Until the host moves it, the pointer sits where the game's locked cursor left it: the centre of the screen.
+    public static Vector3 mousePosition => mouse ?? new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
     public static Vector2 mouseScrollDelta { get; private set; }
     public static bool anyKey => held.Count > 0;
     public static bool anyKeyDown => down.Count > 0;
@@ -38,7 +41,7 @@ public static class Input
     }
 
     // Host side: the pointer in screen pixels, origin at the bottom left as in Unity.
-    public static void SetMouse(Vector2 position) => mousePosition = new Vector3(position.x, position.y, 0f);
+    public static void SetMouse(Vector2 position) => mouse = new Vector3(position.x, position.y, 0f);
 
     // Host side: one frame of wheel movement (y > 0 scrolls up).
     public static void Scroll(Vector2 delta) => mouseScrollDelta = delta;
@@ -61,6 +64,7 @@ public static class Input
         up.Clear();
         tapped.Clear();
         mouseScrollDelta = Vector2.zero;
+        mouse = null;
     }
 }
 

@@ -36,6 +36,7 @@ public static class GuiDriver
                 Kind.Toggle or Kind.Toolbar => kind + " [" + (Value != 0f ? "x" : " ") + "] " + text,
                 Kind.Field or Kind.Area => kind + "  \"" + text + "\"",
                 Kind.Slider => kind + " " + Num(Value) + " [" + Num(Min) + ".." + Num(Max) + "]",
+                Kind.Window => kind + " at " + Num(Rect.x) + "," + Num(Rect.y) + " size " + Num(Rect.width) + "x" + Num(Rect.height) + "  " + text,
                 _ => kind + "  " + text,
             };
             return line.TrimEnd() + (Enabled ? "" : "  (disabled)") + (Focused ? "  (focused)" : "");
