@@ -343,12 +343,12 @@ namespace SignLink.UI.Sources
         }
 
         /// <summary>
-        /// Measures the drawn text's ink box, once for each previewed text, for the
+        /// Measures the drawn text's ink box, once for each previewed text and sign, for the
         /// size controls to fit against.
         /// </summary>
         private void Measure(Session s)
         {
-            if (previewOnSign == null || ReferenceEquals(measuredText, previewOnSign)) { return; }
+            if (previewOnSign == null || (ReferenceEquals(measuredText, previewOnSign) && ReferenceEquals(measuredFor, s.Target))) { return; }
             TMP_Text shown = Plugin.Preview.First;
             // When the preview widget does not show this text, the chosen sign's own widget is
             // measured instead, and only in Get.
