@@ -31,12 +31,16 @@ while ((line = System.Console.ReadLine()) != null)
         case "quit": return;
         case "frames": Frames(int.Parse(w[1])); break;
         case "screen": System.Console.Write(GuiDriver.Print()); break;
-        case "click": if (int.TryParse(rest, out int n) ? GuiDriver.Press(n) : GuiDriver.Press(rest)) Frames(2); else Say("no such control"); break;
-        case "type": if (GuiDriver.Type(int.Parse(w[1]), w.Length > 2 ? w[2] : "")) Frames(2); else Say("no such field"); break;
-        case "slide": if (GuiDriver.Slide(int.Parse(w[1]), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture))) Frames(2); else Say("no such slider"); break;
+        case "click": if (int.TryParse(rest, out int n) ? GuiDriver.Press(n) : GuiDriver.Press(rest)) Frames(2); else Say("no such control in view"); break;
+        case "type": if (GuiDriver.Type(int.Parse(w[1]), w.Length > 2 ? w[2] : "")) Frames(2); else Say("no such field in view"); break;
+        case "slide": if (GuiDriver.Slide(int.Parse(w[1]), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture))) Frames(2); else Say("no such slider in view"); break;
         case "drag":
             float[] at = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             Drag(new Vector2(at[0], at[1]), new Vector2(at[2], at[3]));
+            break;
+        case "wheel":
+            float[] wh = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Wheel(new Vector2(wh[0], wh[1]), wh[2]);
             break;
         case "key": Keys(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
         case "look": player.LookAt(Signs()[int.Parse(w[1]) - 1].transform.position); Frames(1); break;
@@ -87,6 +91,16 @@ static void Drag(Vector2 from, Vector2 to)
     GuiDriver.MouseUp(to);
     Frames(2);
     Input.Release(KeyCode.Mouse0);
+    Frames(2);
+}
+
+// The pointer at one screen point (pixels from the top left) and the wheel turned by steps (positive = down):
+// the window sees a ScrollWheel event, the game Input.mouseScrollDelta (positive = up, as Unity's) for a frame.
+static void Wheel(Vector2 at, float steps)
+{
+    Input.SetMouse(new Vector2(at.x, Screen.height - at.y));
+    Input.Scroll(new Vector2(0f, -steps));
+    GuiDriver.Scroll(at, new Vector2(0f, steps));
     Frames(2);
 }
 

@@ -46,6 +46,13 @@ public class PlaceTests
         world.Frames(3);
     }
 
+    // The wheel turned over the middle of the window by steps (positive = down).
+    static void Wheel(HostWorld world, float steps)
+    {
+        GuiDriver.Scroll(GuiDriver.Controls[0].Rect.center, new Vector2(0f, steps));
+        world.Frames(2);
+    }
+
     static bool Enabled(string text) => GuiDriver.Controls.Last(c => c.Text == text).Enabled;
 
     // Frames, with time for the work off the main thread, until it holds.
@@ -461,7 +468,7 @@ public class PlaceTests
         world.Click("Fine Width steps: exact sizes, your Resolution kept");
         Slide(world, "Pause beyond", 30f);
         world.Click("512 MB");
-        // last: the larger text pushes the lower rows out of the window's view (the driver presses what is out of view too)
+        // last: the larger text pushes the lower rows out of the window's view
         world.Click("1.3x");
         world.Frames(20);
         string saved = Config(world);
@@ -475,6 +482,8 @@ public class PlaceTests
         Assert.Equal(0f, PluginConfig.MenuWidth.Value);
         Assert.False(Enabled("Default size"));
 
+        // a player scrolls down to them with the wheel over the window
+        Wheel(world, 30);
         world.Click("Reset to defaults");
         world.Click("Sure? Click again");
         Assert.Contains("Done: 8 settings back to the default.", Screen);

@@ -25,6 +25,9 @@ public static class GuiDriver
         public Rect Rect { get; internal set; }
         public string Name { get; internal set; } = "";
         public int Id { get; internal set; }
+        // The part of Rect inside every window and scroll view around it: what a player can see and click.
+        internal Rect Seen;
+        public bool InView => Seen.width > 0f && Seen.height > 0f;
         public bool Focused => Id != 0 && Id == GUIUtility.keyboardControl;
 
         public override string ToString()
@@ -39,7 +42,7 @@ public static class GuiDriver
                 Kind.Window => kind + " at " + Num(Rect.x) + "," + Num(Rect.y) + " size " + Num(Rect.width) + "x" + Num(Rect.height) + "  " + text,
                 _ => kind + "  " + text,
             };
-            return line.TrimEnd() + (Enabled ? "" : "  (disabled)") + (Focused ? "  (focused)" : "");
+            return line.TrimEnd() + (Enabled ? "" : "  (disabled)") + (Focused ? "  (focused)" : "") + (InView ? "" : "  (out of view)");
         }
 
         static string Num(float f) => f.ToString("0.###", CultureInfo.InvariantCulture);
@@ -130,16 +133,17 @@ public static class GuiDriver
         return sb.ToString();
     }
 
-    // Click control n (numbered as printed): a press and a release on it in the next frame.
+    // Click control n (numbered as printed): a press and a release on the part of it in view, in the next frame.
+    // A control scrolled out of view cannot be clicked.
     public static bool Press(int n)
     {
         Control c = At(n);
-        if (c == null)
+        if (c == null || !c.InView)
         {
             return false;
         }
-        Aimed(EventType.MouseDown, n, c.Rect.center);
-        Aimed(EventType.MouseUp, n, c.Rect.center);
+        Aimed(EventType.MouseDown, n, c.Seen.center);
+        Aimed(EventType.MouseUp, n, c.Seen.center);
         return true;
     }
 
@@ -166,12 +170,11 @@ public static class GuiDriver
     public static bool Type(int n, string text)
     {
         Control c = At(n);
-        if (c == null || c.Kind is not (Kind.Field or Kind.Area))
+        if (c == null || c.Kind is not (Kind.Field or Kind.Area) || !Press(n))
         {
             return false;
         }
-        Press(n);
-        Aimed(EventType.KeyDown, n, c.Rect.center).typed = text ?? "";
+        Aimed(EventType.KeyDown, n, c.Seen.center).typed = text ?? "";
         return true;
     }
 
@@ -184,7 +187,11 @@ public static class GuiDriver
             return false;
         }
         float t = c.Max == c.Min ? 0f : Mathf.Clamp01((value - c.Min) / (c.Max - c.Min));
-        var at = new Vector2(c.Rect.x + Mathf.Min(t * c.Rect.width, Mathf.Max(0f, c.Rect.width - 0.01f)), c.Rect.center.y);
+        var at = new Vector2(c.Rect.x + Mathf.Min(t * c.Rect.width, Mathf.Max(0f, c.Rect.width - 0.01f)), c.Seen.center.y);
+        if (!c.Seen.Contains(at))
+        {
+            return false;
+        }
         Aimed(EventType.MouseDown, n, at).slideTo = value;
         Aimed(EventType.MouseUp, n, at);
         return true;
@@ -328,10 +335,11 @@ public static class GuiDriver
         {
             return 0;
         }
+        var at = new Rect(local.position + Offset, local.size);
         pass.Add(new Control
         {
             Kind = kind, Id = id, Text = text ?? "", Value = value, Min = min, Max = max, Enabled = GUI.enabled,
-            Rect = new Rect(local.position + Offset, local.size), Name = id == 0 ? "" : NameOf(id),
+            Rect = at, Seen = clips.Count == 0 ? at : Cut(at, ClipArea), Name = id == 0 ? "" : NameOf(id),
         });
         return pass.Count;
     }
@@ -354,15 +362,18 @@ public static class GuiDriver
         int depth = clips.Count;
         Vector2 at = local.position + Offset;
         Rect area = new Rect(at, local.size);
-        if (depth > 0)
-        {
-            // Only the part inside every enclosing window and scroll view can be hit.
-            Rect outer = clips[depth - 1].Area;
-            float x0 = Mathf.Max(area.xMin, outer.xMin), y0 = Mathf.Max(area.yMin, outer.yMin);
-            area = new Rect(x0, y0, Mathf.Max(0f, Mathf.Min(area.xMax, outer.xMax) - x0), Mathf.Max(0f, Mathf.Min(area.yMax, outer.yMax) - y0));
-        }
-        clips.Add((at - scroll, area));
+        // Only the part inside every enclosing window and scroll view can be hit.
+        clips.Add((at - scroll, depth > 0 ? Cut(area, ClipArea) : area));
         return depth;
+    }
+
+    // The screen area the current window or scroll view shows (the whole screen outside them).
+    internal static Rect ClipArea => clips.Count == 0 ? new Rect(0f, 0f, Screen.width, Screen.height) : clips[clips.Count - 1].Area;
+
+    static Rect Cut(Rect a, Rect b)
+    {
+        float x0 = Mathf.Max(a.xMin, b.xMin), y0 = Mathf.Max(a.yMin, b.yMin);
+        return new Rect(x0, y0, Mathf.Max(0f, Mathf.Min(a.xMax, b.xMax) - x0), Mathf.Max(0f, Mathf.Min(a.yMax, b.yMax) - y0));
     }
 
     internal static void PopClip() => RestoreClip(clips.Count - 1);

@@ -64,7 +64,8 @@ internal static class GuiLayout
                         StretchW = false;
                         break;
                     case GUILayoutOption.Kind.MinWidth:
-                        MinW = o.value;
+                        // A group is never narrower than its content needs (a leaf may be).
+                        MinW = this is Group ? Mathf.Max(MinW, o.value) : o.value;
                         MaxW = Mathf.Max(MaxW, o.value);
                         break;
                     case GUILayoutOption.Kind.ExpandWidth:
@@ -90,7 +91,7 @@ internal static class GuiLayout
                         StretchH = false;
                         break;
                     case GUILayoutOption.Kind.MinHeight:
-                        MinH = o.value;
+                        MinH = this is Group ? Mathf.Max(MinH, o.value) : o.value;
                         MaxH = Mathf.Max(MaxH, o.value);
                         break;
                     case GUILayoutOption.Kind.ExpandHeight:
@@ -133,6 +134,9 @@ internal static class GuiLayout
         public readonly bool Scroll;
         public readonly List<Entry> Kids = new();
         public int Next;
+        // A scroll view's control id and the position it was drawn at in this pass.
+        public int Id;
+        public Vector2 Position;
         float contentHeight;
 
         public Group(bool horizontal, bool scroll, GUIStyle style, GUILayoutOption[] options) : base(style, options)
@@ -216,6 +220,10 @@ internal static class GuiLayout
             }
             FixHeight();
         }
+
+        // Where a wheel turn moves a scroll view: Unity's 20 px a step, within the content's extent.
+        public Vector2 Wheeled(Vector2 delta) =>
+            new Vector2(Position.x, Mathf.Clamp(Position.y + delta.y * 20f, 0f, Mathf.Max(0f, contentHeight - Rect.height)));
 
         public override void SetY(float y, float height)
         {
@@ -387,9 +395,18 @@ internal static class GuiLayout
 
     internal static void Begin(bool horizontal, GUIStyle style, GUILayoutOption[] options) => Open(horizontal, false, style, options);
 
+    // As Unity's: a wheel turn that the view's controls left unused moves it at EndScrollView, and the next
+    // BeginScrollView of the frame gives the new position.
     internal static Vector2 BeginScroll(Vector2 position, GUIStyle style, GUILayoutOption[] options)
     {
+        int id = GUIUtility.GetControlID(FocusType.Passive);
+        if (GuiDriver.States.Remove(id, out object moved) && moved is Vector2 to)
+        {
+            position = to;
+        }
         Group g = Open(false, true, style, options);
+        g.Id = id;
+        g.Position = position;
         GuiDriver.PushClip(building ? Dummy : g.Rect, position);
         return position;
     }
@@ -403,6 +420,12 @@ internal static class GuiLayout
         Group g = current;
         if (g.Scroll)
         {
+            Event e = Event.current;
+            if (!building && e.type == EventType.ScrollWheel && GuiDriver.ClipArea.Contains(e.screenMouse))
+            {
+                GuiDriver.States[g.Id] = g.Wheeled(e.delta);
+                e.Use();
+            }
             GuiDriver.PopClip();
         }
         current = stack.Pop();
