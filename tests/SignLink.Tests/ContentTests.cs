@@ -66,11 +66,12 @@ public class ContentTests
         return sign.GetText();
     }
 
-    // A picture file picked on the Picture page (its row shows once its header is read).
+    // A picture file picked on the Picture page, once its row shows the size its header gave: a GIF's row
+    // reads "two.gif   moving" before that, and a press on it is lost when the header job renames the row.
     private static void Pick(HostWorld world, string file, bool open = true)
     {
         if (open) Open(world, "Picture");
-        Press(world, c => c.Kind == GuiDriver.Kind.Toggle && c.Text.StartsWith(file + "   "), file);
+        Press(world, c => c.Kind == GuiDriver.Kind.Toggle && c.Text.StartsWith(file + "   ") && c.Text.Contains(" x "), file);
     }
 
     // A restart over the same world and folder: the plug-in goes and comes back; the caller destroys the new one.
@@ -236,9 +237,15 @@ public class ContentTests
         Wait(world, c => c.Text == "4 frames, all of them move.", "the frame count");
         Sign sign = world.Signs[1];
         Put(world, sign);
+        // A put that waited for its import (the count not done at the press) lands before the window has read
+        // the sign back, and the window's veil keeps the new screen hidden until it has.
+        var clock = Stopwatch.StartNew();
+        UnityEngine.UI.RawImage image;
+        while ((image = sign.m_textWidget.GetComponentInChildren<UnityEngine.UI.RawImage>()) == null && clock.Elapsed.TotalSeconds < 30) world.Frames(1);
         Assert.True(Plugin.Screens.Plays(sign));
         Assert.False(sign.m_textWidget.enabled);
-        var screen = (Texture2D)sign.m_textWidget.GetComponentInChildren<UnityEngine.UI.RawImage>().texture;
+        Assert.NotNull(image);
+        var screen = (Texture2D)image.texture;
         byte[] shown = screen.GetRawTextureData();
         world.Frames(5);
         Assert.NotEqual(shown, screen.GetRawTextureData());

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using SignLink.Pictures;
 using SignLink.Signs;
@@ -193,7 +194,9 @@ public class WindowTests
     {
         using var world = new HostWorld();
         OpenOn(world, Stacked(world));
-        world.Frames(20);
+        // the view and the glyph count are read off the main thread: wait for that answer, not for frames
+        var clock = Stopwatch.StartNew();
+        while (!Window.Session.GlyphsKnown && clock.Elapsed.TotalSeconds < 30) world.Frames(1);
         string screen = Shown;
         Assert.Contains("■A / ■B / ■C", screen);
         Assert.Contains("a picture or glyph art", screen);
