@@ -19,18 +19,11 @@ public class ContentTests
     // The window opened on sign 2 (PageUp, look at it, E), with the Content page of this source shown.
     private static void Open(HostWorld world, string source, int sign = 1)
     {
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         world.Player.LookAt(world.Signs[sign].transform.position);
         world.Frames(1);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.E);
         world.Click(source);
-    }
-
-    private static void Key(HostWorld world, KeyCode key)
-    {
-        Input.Press(key);
-        GuiDriver.Key(key);
-        world.Frames(2);
     }
 
     // Frames run until an enabled control answers (the window's own work runs on worker threads).
@@ -142,45 +135,9 @@ public class ContentTests
         return ~c;
     }
 
-    // A GIF89a of 4 colours (red, green, blue, yellow), each frame its indices top row first, 10 cs apart;
-    // the LZW stays at 3-bit codes by a clear code before every second literal.
-    private static byte[] Gif(int w, int h, params byte[][] frames)
-    {
-        var o = new List<byte>(Encoding.ASCII.GetBytes("GIF89a"));
-        void U16(int v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }
-        U16(w); U16(h);
-        o.AddRange(new byte[] { 0x81, 0, 0, 255, 0, 0, 0, 255, 0, 0, 0, 255, 255, 255, 0 });
-        foreach (byte[] px in frames)
-        {
-            o.AddRange(new byte[] { 0x21, 0xF9, 4, 0, 10, 0, 0, 0, 0x2C });
-            U16(0); U16(0); U16(w); U16(h);
-            o.Add(0);
-            var codes = new List<int>();
-            for (int i = 0; i < px.Length; i++)
-            {
-                if (i % 2 == 0) codes.Add(4);
-                codes.Add(px[i]);
-            }
-            codes.Add(5);
-            var data = new List<byte>();
-            int acc = 0, bits = 0;
-            foreach (int c in codes)
-            {
-                acc |= c << bits;
-                for (bits += 3; bits >= 8; bits -= 8, acc >>= 8) data.Add((byte)acc);
-            }
-            if (bits > 0) data.Add((byte)acc);
-            o.Add(2);
-            for (int i = 0; i < data.Count; i += 255)
-            {
-                o.Add((byte)Math.Min(255, data.Count - i));
-                o.AddRange(data.GetRange(i, Math.Min(255, data.Count - i)));
-            }
-            o.Add(0);
-        }
-        o.Add(0x3B);
-        return o.ToArray();
-    }
+    // An 8 x 8 GIF, each frame its colour indices top row first, 10 cs apart.
+    private static byte[] Gif(byte[][] frames) =>
+        GifDecoderTests.Gif(8, 8, frames.Select(px => new GifDecoderTests.F { W = 8, H = 8, DelayCs = 10, Px = px }).ToArray());
 
     private static int Count(string text, string part)
     {
@@ -229,7 +186,7 @@ public class ContentTests
     public void MovingGifPlaysAsAScreenAndIsRestored()
     {
         byte[][] frames = Enumerable.Range(0, 4).Select(f => Enumerable.Range(0, 64).Select(i => (byte)((i % 8 / 2 + f) % 4)).ToArray()).ToArray();
-        using var world = new HostWorld(folder => File.WriteAllBytes(Path.Combine(Images(folder), "moving.gif"), Gif(8, 8, frames)));
+        using var world = new HostWorld(folder => File.WriteAllBytes(Path.Combine(Images(folder), "moving.gif"), Gif(frames)));
         Pick(world, "moving.gif");
         Wait(world, c => c.Text == "Next ▸", "Next");
         int moving = Wait(world, c => c.Text == "Moving", "Moving");
@@ -347,7 +304,7 @@ public class ContentTests
     {
         byte[][] frames = { Enumerable.Repeat((byte)0, 64).ToArray(), Enumerable.Repeat((byte)2, 64).ToArray() };
         string gif = null;
-        using var world = new HostWorld(folder => File.WriteAllBytes(gif = Path.Combine(Images(folder), "two.gif"), Gif(8, 8, frames)));
+        using var world = new HostWorld(folder => File.WriteAllBytes(gif = Path.Combine(Images(folder), "two.gif"), Gif(frames)));
         Pick(world, "two.gif");
         Press(world, "Moving");
         Wait(world, c => c.Text == "Next ▸", "Next");

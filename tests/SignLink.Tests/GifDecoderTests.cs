@@ -15,7 +15,7 @@ public class GifDecoderTests
     private const int Red = 0xFF0000, Green = 0x00FF00, Blue = 0x0000FF, White = 0xFFFFFF;
 
     // One image for the test encoder: colour indices top row first (in file order when interlaced).
-    private sealed class F
+    internal sealed class F
     {
         public int X, Y, W = 1, H = 1, DelayCs = -1, Trans = -1, Dispose;
         public bool Interlaced;
@@ -24,7 +24,7 @@ public class GifDecoderTests
 
     // A minimal GIF89a writer: 4-entry colour tables, a control extension when DelayCs >= 0, and
     // uncompressed LZW (9-bit literals, a clear code every 254 so the code size never grows).
-    private static byte[] Gif(int w, int h, params F[] frames)
+    internal static byte[] Gif(int w, int h, params F[] frames)
     {
         var o = new List<byte>(Encoding.ASCII.GetBytes("GIF89a"));
         void U16(int v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }

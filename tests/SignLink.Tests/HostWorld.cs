@@ -50,6 +50,28 @@ internal sealed class HostWorld : IDisposable
         }
     }
 
+    // Keys pressed together for a frame, as the host's `key` word does: the game sees them through Input, the
+    // window as an event.
+    public void Key(params KeyCode[] keys)
+    {
+        foreach (KeyCode k in keys) Input.Press(k);
+        GuiDriver.Key(keys[^1], keys.Contains(KeyCode.LeftShift) || keys.Contains(KeyCode.RightShift),
+            keys.Contains(KeyCode.LeftControl) || keys.Contains(KeyCode.RightControl));
+        Frames(2);
+    }
+
+    // Frames, with time for the plug-in's work off the main thread, until it holds.
+    public void Until(Func<bool> done, string what)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < 30)
+        {
+            Frames(1);
+            System.Threading.Thread.Sleep(10);
+        }
+        Assert.True(done(), what + ":\n" + GuiDriver.Print());
+    }
+
     // A line typed into the game's console; what it printed.
     public List<string> Console(string line)
     {

@@ -19,13 +19,6 @@ public class PlaceTests
     static SignLinkWindow Window => SignLinkWindow.Instance;
     static Session Session => Window.Session;
 
-    static void Key(HostWorld world, params KeyCode[] keys)
-    {
-        foreach (KeyCode k in keys) Input.Press(k);
-        GuiDriver.Key(keys[^1], keys.Contains(KeyCode.LeftShift));
-        world.Frames(2);
-    }
-
     static string Screen => GuiDriver.Print();
 
     static int Find(Func<GuiDriver.Control, bool> what) => GuiDriver.Controls.ToList().FindIndex(c => what(c)) + 1;
@@ -55,23 +48,12 @@ public class PlaceTests
 
     static bool Enabled(string text) => GuiDriver.Controls.Last(c => c.Text == text).Enabled;
 
-    // Frames, with time for the work off the main thread, until it holds.
-    static void Until(HostWorld world, Func<bool> done, string what)
-    {
-        for (int i = 0; i < 1000 && !done(); i++)
-        {
-            world.Frames(1);
-            Thread.Sleep(10);
-        }
-        Assert.True(done(), what + ":\n" + Screen);
-    }
-
     // The window opened on sign 2 (looked at, E), on the Content tab's source of this title.
     static void OpenContent(HostWorld world, string source)
     {
         world.Player.LookAt(world.Signs[1].transform.position);
-        Key(world, KeyCode.PageUp);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.PageUp);
+        world.Key(KeyCode.E);
         world.Click("2 Content");
         world.Click(source);
     }
@@ -80,11 +62,11 @@ public class PlaceTests
     // opens again on the sign (the Place tab, a SignLink sign).
     static Sign Put(HostWorld world)
     {
-        Until(world, () => Screen.Contains("button  Next ▸\n"), "ready to go on");
+        world.Until(() => Screen.Contains("button  Next ▸\n"), "ready to go on");
         world.Click("Next ▸");
         world.Click("Update content");
-        Until(world, () => !SignLinkWindow.IsOpen, "the put closes the window");
-        Key(world, KeyCode.PageUp);
+        world.Until(() => !SignLinkWindow.IsOpen, "the put closes the window");
+        world.Key(KeyCode.PageUp);
         world.Frames(3);
         Assert.Contains("toggle [x] 3 Place", Screen);
         return Window.Target;
@@ -104,7 +86,7 @@ public class PlaceTests
     // A picture of the list, once its size is read.
     static void PickPicture(HostWorld world, string row)
     {
-        Until(world, () => Screen.Contains("toggle [ ] " + row + "\n"), "the picture listed");
+        world.Until(() => Screen.Contains("toggle [ ] " + row + "\n"), "the picture listed");
         world.Click(row);
     }
 
@@ -163,7 +145,7 @@ public class PlaceTests
         Assert.Equal(0f, (sign.transform.rotation * Vector3.forward).y, 3);
 
         world.Click("Update sign");
-        Until(world, () => !SignLinkWindow.IsOpen, "the pose closes the window");
+        world.Until(() => !SignLinkWindow.IsOpen, "the pose closes the window");
         Assert.False(sign);
         Sign posed = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).Single(s => s.GetText().Contains("Hello"));
         Assert.Equal(1f, (Zdo(posed).GetRotation() * Vector3.forward).y, 3);
@@ -171,8 +153,8 @@ public class PlaceTests
         Assert.Equal(Zdo(posed).GetPosition(), posed.transform.position);
         Assert.DoesNotContain(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "SignLinkBoardDouble");
         // opened again, the text is measured on the sign that now holds it: its size shows in metres
-        Key(world, KeyCode.PageUp);
-        Until(world, () => Find(c => c.Text == "Width") > 0, "the size row in metres");
+        world.Key(KeyCode.PageUp);
+        world.Until(() => Find(c => c.Text == "Width") > 0, "the size row in metres");
     }
 
     // Job 14, the support check: a sign held from below by the ground may not lie face up above it. (Sign 3: a pose
@@ -185,8 +167,8 @@ public class PlaceTests
         ground.transform.position = new Vector3(2f, 1f, 3f);
         ground.AddComponent<BoxCollider>().size = new Vector3(2f, 0.4f, 2f);
         world.Player.LookAt(world.Signs[2].transform.position);
-        Key(world, KeyCode.PageUp);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.PageUp);
+        world.Key(KeyCode.E);
         world.Click("3 Place");
         world.Click("Face up");
         Assert.Contains("The sign cannot take this pose: nothing holds it there.", Screen);
@@ -200,8 +182,8 @@ public class PlaceTests
     static Sign OpenPlace(HostWorld world, int index)
     {
         world.Player.LookAt(world.Signs[index].transform.position);
-        Key(world, KeyCode.PageUp);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.PageUp);
+        world.Key(KeyCode.E);
         world.Click("3 Place");
         return world.Signs[index];
     }
@@ -218,8 +200,8 @@ public class PlaceTests
         using var world = new HostWorld();
         Sign sign = OpenPlace(world, 1);
         Vector3 built = sign.transform.position;
-        Key(world, KeyCode.RightArrow);
-        Key(world, KeyCode.LeftShift, KeyCode.UpArrow);
+        world.Key(KeyCode.RightArrow);
+        world.Key(KeyCode.LeftShift, KeyCode.UpArrow);
         world.Click("◄");
         Near(built + new Vector3(0f, 0f, 0.05f), sign.transform.position);
         Near(built, Zdo(sign).GetPosition());
@@ -238,7 +220,7 @@ public class PlaceTests
         world.Frames(2);
         Assert.True(moved.GetComponent<WearNTear>().m_wearUpdates > worn);
 
-        Key(world, KeyCode.DownArrow);
+        world.Key(KeyCode.DownArrow);
         world.Click("Undo steps");
         Near(built + new Vector3(0f, 0f, 0.05f), moved.transform.position);
         ClickLast(world, "Reset to default");
@@ -254,15 +236,15 @@ public class PlaceTests
         using var world = new HostWorld();
         OpenPlace(world, 1);
         world.Click("1 m");
-        Key(world, KeyCode.LeftArrow);
+        world.Key(KeyCode.LeftArrow);
         world.Click("Apply sign coord changes");
-        Key(world, KeyCode.RightArrow);
+        world.Key(KeyCode.RightArrow);
         Assert.Contains("No support: nothing holds it there", Screen);
         Assert.False(Enabled("Apply sign coord changes"));
         world.Click("Undo steps");
 
         // 1 m left (applied) and 5 m up would stand 5.1 m from where it was built: the fifth step up is refused
-        for (int i = 0; i < 5; i++) Key(world, KeyCode.UpArrow);
+        for (int i = 0; i < 5; i++) world.Key(KeyCode.UpArrow);
         Assert.Contains("Could not: at most 5 m from where it was built", Screen);
         Assert.Equal(5.5f, Session.Target.transform.position.y, 3);
     }
@@ -283,7 +265,7 @@ public class PlaceTests
         Slide(world, "Right", 1f);
         world.Click("Face up");
         world.Click("Update sign and content");
-        Until(world, () => !SignLinkWindow.IsOpen, "the change closes the window");
+        world.Until(() => !SignLinkWindow.IsOpen, "the change closes the window");
         Sign done = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).Single(s => s.GetText().Contains("Hello"));
         Assert.Equal("<pos=40><size=20>Hello world", done.GetText());
         Assert.Equal(new Vector3(90f, 0f, 0f), Zdo(done).GetVec3(PoseKey, Vector3.zero));
@@ -338,9 +320,9 @@ public class PlaceTests
         Noise(Path.Combine(Images(world), "noise.png"), 512);
         OpenContent(world, "Picture");
         PickPicture(world, "noise.png   512 x 512");
-        Until(world, () => Enabled("Native: 512 px"), "the picture read");
+        world.Until(() => Enabled("Native: 512 px"), "the picture read");
         world.Click("Native: 512 px");
-        Until(world, () => Screen.Contains("button  Next ▸\n") && !Screen.Contains("counting"), "the picture counted");
+        world.Until(() => Screen.Contains("button  Next ▸\n") && !Screen.Contains("counting"), "the picture counted");
         world.Click("Next ▸");
         world.Click("Update content");
         Assert.Contains("This picture (320 x 320 pixels) is very large. Put it on anyway?", Screen);
@@ -350,7 +332,7 @@ public class PlaceTests
 
         world.Click("Update content");
         world.Click("Put it on anyway");
-        Until(world, () => !SignLinkWindow.IsOpen, "the picture put");
+        world.Until(() => !SignLinkWindow.IsOpen, "the picture put");
         Assert.Equal(4, SignFinder.Stack(Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).Single(s => SignMarks.IsSignLinks(SignFinder.Zdo(s)) && SignFinder.Root(s) == s)).Count);
     }
 
@@ -362,12 +344,12 @@ public class PlaceTests
         PutText(world);
         Slide(world, "Right", 1f);
         world.Click("Apply content changes");
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         world.Player.LookAt(world.Signs[0].transform.position);
-        Key(world, KeyCode.PageUp);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.PageUp);
+        world.Key(KeyCode.E);
         world.Player.LookAt(new Vector3(0f, 1.5f, 3f));
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.E);
         Assert.Contains("toggle [x] 3 Place", Screen);
         Assert.Equal("1", GuiDriver.Controls[Find(c => c.Text == "Right")].Text);
         world.Click("2 Content");
@@ -384,11 +366,11 @@ public class PlaceTests
         OpenContent(world, "Picture");
         PickPicture(world, "heart.png   8 x 7");
         Put(world);
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         File.Delete(Path.Combine(Images(world), "heart.png"));
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         world.Click("2 Content");
-        Until(world, () => Screen.Contains("image  8x7"), "the picture read from the sign");
+        world.Until(() => Screen.Contains("image  8x7"), "the picture read from the sign");
         Assert.Contains("No file here: read from the sign", Screen);
         Assert.Contains("heart.png   8 x 7   · on the sign", Screen);
         Assert.Contains("button  Next ▸", Screen);
@@ -404,7 +386,7 @@ public class PlaceTests
         world.Click("▸  Moving   (1)");
         world.Click("Blink   (animation, 1 KB)");
         Sign sign = Put(world);
-        Until(world, () => Plugin.Stored.Drives(sign), "the animation playing");
+        world.Until(() => Plugin.Stored.Drives(sign), "the animation playing");
         world.Click("Playing");
         Assert.Contains("2 frames at 4 fps · Blink, 3 m away", Screen);
 
@@ -417,10 +399,10 @@ public class PlaceTests
 
         world.Click("Moving");
         Assert.True(StoredAnims.Still(Zdo(sign)));
-        Until(world, () => Screen.Contains("not moving · Blink"), "the still row");
+        world.Until(() => Screen.Contains("not moving · Blink"), "the still row");
         world.Click("Moving");
         Assert.False(StoredAnims.Still(Zdo(sign)));
-        Until(world, () => Plugin.Stored.Drives(sign), "the animation playing again");
+        world.Until(() => Plugin.Stored.Drives(sign), "the animation playing again");
     }
 
     // Job 18 (and 11's screens): a moving GIF; Pause holds its still picture here, the Moving switch writes the
@@ -433,7 +415,7 @@ public class PlaceTests
         OpenContent(world, "Picture");
         PickPicture(world, "blink.gif   8 x 8   moving");
         Sign sign = Put(world);
-        Until(world, () => Plugin.Screens.Plays(sign), "the GIF playing");
+        world.Until(() => Plugin.Screens.Plays(sign), "the GIF playing");
         world.Click("Playing");
         world.Click("Pause");
         Assert.True(Plugin.Screens.Paused(sign));
@@ -445,7 +427,7 @@ public class PlaceTests
         Assert.False(Plugin.Screens.Plays(sign));
         world.Click("Moving");
         Assert.True(SignRecipe.Parse(SignMarks.Source(sign)).Animate);
-        Until(world, () => Plugin.Screens.Plays(sign), "the GIF playing again");
+        world.Until(() => Plugin.Screens.Plays(sign), "the GIF playing again");
 
         world.Click("Pause all GIFs");
         Assert.False(PluginConfig.PlayGifs.Value);
@@ -459,7 +441,7 @@ public class PlaceTests
     public void SettingsAreSavedAndResetToDefaults()
     {
         using var world = new HostWorld();
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         world.Click("Settings");
         Slide(world, "Opacity", 60f);
         world.Click("Off");
@@ -498,26 +480,26 @@ public class PlaceTests
     public void HotkeyIsCapturedAndUnbound()
     {
         using var world = new HostWorld();
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         world.Click("Settings");
         world.Click("Change key");
-        Key(world, KeyCode.Escape);
+        world.Key(KeyCode.Escape);
         Assert.True(SignLinkWindow.IsOpen);
         Assert.Contains("Toggle = PageUp\n", Config(world));
         world.Click("Change key");
-        Key(world, KeyCode.LeftShift, KeyCode.F5);
+        world.Key(KeyCode.LeftShift, KeyCode.F5);
         Assert.Contains("Toggle = F5 + LeftShift\n", Config(world));
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         Assert.True(SignLinkWindow.IsOpen);
-        Key(world, KeyCode.LeftShift, KeyCode.F5);
+        world.Key(KeyCode.LeftShift, KeyCode.F5);
         Assert.False(SignLinkWindow.IsOpen);
 
-        Key(world, KeyCode.LeftShift, KeyCode.F5);
+        world.Key(KeyCode.LeftShift, KeyCode.F5);
         world.Click("Settings");
         world.Click("No key");
-        Key(world, KeyCode.Escape);
-        Key(world, KeyCode.F5);
-        Key(world, KeyCode.LeftShift, KeyCode.F5);
+        world.Key(KeyCode.Escape);
+        world.Key(KeyCode.F5);
+        world.Key(KeyCode.LeftShift, KeyCode.F5);
         Assert.False(SignLinkWindow.IsOpen);
         world.Console("signlink");
         world.Frames(2);
@@ -533,7 +515,7 @@ public class PlaceTests
         Plugin.Stored.Store(world.Signs[0], frames, 4f);
         Sign sign = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).Single(s => StoredAnims.HasFrames(Zdo(s)));
         Assert.Equal(frames[0], sign.GetText());
-        Until(world, () => Plugin.Stored.Drives(sign), "the frames judged");
+        world.Until(() => Plugin.Stored.Drives(sign), "the frames judged");
         for (int i = 0; i < 12; i++)
         {
             world.Frames(1);

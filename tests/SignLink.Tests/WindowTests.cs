@@ -16,22 +16,14 @@ public class WindowTests
 {
     static SignLinkWindow Window => SignLinkWindow.Instance;
 
-    // Keys pressed together for a frame, as the host's `key` word does.
-    static void Key(HostWorld world, params KeyCode[] keys)
-    {
-        foreach (KeyCode k in keys) Input.Press(k);
-        GuiDriver.Key(keys[^1]);
-        world.Frames(2);
-    }
-
     static string Shown => GuiDriver.Print();
 
     // Opened on the Sign tab with this sign selected, as E on it and the tab's title do.
     static void OpenOn(HostWorld world, Sign sign)
     {
         world.Player.LookAt(sign.transform.position);
-        Key(world, KeyCode.PageUp);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.PageUp);
+        world.Key(KeyCode.E);
         world.Click("1 Sign");
         Assert.Same(sign, Window.Target);
     }
@@ -50,18 +42,18 @@ public class WindowTests
     public void HotkeyOpensAndClosesAndHoldsGameInputBack()
     {
         using var world = new HostWorld();
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         Assert.True(SignLinkWindow.IsOpen);
         Assert.Contains("Pick in view", Shown);
         // the game's keys stay with the window: no inventory, no sign editor
-        Key(world, KeyCode.Tab);
+        world.Key(KeyCode.Tab);
         world.Player.LookAt(world.Signs[0].transform.position);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.E);
         Assert.False(InventoryGui.IsVisible());
         Assert.False(TextInput.instance.m_panel.activeSelf);
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         Assert.False(SignLinkWindow.IsOpen);
-        Key(world, KeyCode.Tab);
+        world.Key(KeyCode.Tab);
         Assert.True(InventoryGui.IsVisible());
     }
 
@@ -70,7 +62,7 @@ public class WindowTests
     {
         using var world = new HostWorld();
         world.Player.LookAt(world.Signs[2].transform.position);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.E);
         Assert.Equal("Open in SignLink", GuiDriver.Controls.Single().Text);
         world.Click("Open in SignLink");
         Assert.True(SignLinkWindow.IsOpen);
@@ -84,7 +76,7 @@ public class WindowTests
         using var world = new HostWorld();
         Sign sign = Stacked(world);
         world.Player.LookAt(sign.transform.position);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.E);
         Assert.True(SignLinkWindow.IsOpen);
         Assert.Same(sign, Window.Target);
         Assert.Contains("Done: opened (3 signs).", Shown);
@@ -94,7 +86,7 @@ public class WindowTests
     public void TitleBarMovesAndCornerSizesTheWindow()
     {
         using var world = new HostWorld();
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         Rect was = GuiDriver.Controls[0].Rect;
         GuiDriver.MouseDown(was.position + new Vector2(300, 10));
         GuiDriver.MouseDrag(was.position + new Vector2(400, 60));
@@ -124,21 +116,21 @@ public class WindowTests
     public void PointingPicksTheSignLookedAt()
     {
         using var world = new HostWorld();
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         world.Click("Pick in view");
-        Key(world, KeyCode.Escape);   // cancels the picking, not the window
+        world.Key(KeyCode.Escape);   // cancels the picking, not the window
         Assert.False(SignLinkWindow.Picking);
         Assert.True(SignLinkWindow.IsOpen);
         world.Click("Pick in view");
         Assert.True(SignLinkWindow.Picking);
         world.Player.LookAt(world.Signs[2].transform.position);
         world.Frames(6);
-        Key(world, KeyCode.Mouse0);
+        world.Key(KeyCode.Mouse0);
         Assert.False(SignLinkWindow.Picking);
         Assert.Same(world.Signs[2], Window.Target);
         // E while open moves the selection to the sign looked at
         world.Player.LookAt(world.Signs[0].transform.position);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.E);
         Assert.Same(world.Signs[0], Window.Target);
         world.Click("1 Sign");
         world.Click("Clear selection");
@@ -155,7 +147,7 @@ public class WindowTests
         SignBuilder.SetContent(far, new[] { "■a", "■b" }, "Far cat");
         world.Frames(2);
         Assert.Equal(5, Loaded);   // the far stack is out of the loaded zones
-        Key(world, KeyCode.PageUp);
+        world.Key(KeyCode.PageUp);
         world.Click("Signs nearby");
         string row = GuiDriver.Controls.First(c => c.Text.StartsWith("\"Sign 3\"")).Text;
         world.Click(row);
@@ -234,7 +226,7 @@ public class WindowTests
         world.Click("Copy");
         Assert.Contains("copied the picture (3 signs)", Shown);
         world.Player.LookAt(world.Signs[2].transform.position);
-        Key(world, KeyCode.E);
+        world.Key(KeyCode.E);
         world.Click("1 Sign");
         world.Click("Paste");
         Assert.Equal("Sign 3", world.Signs[2].GetText());   // armed: the sign holds text
@@ -274,7 +266,7 @@ public class WindowTests
         world.Click("Pick in view");
         world.Player.LookAt(new Vector3(0, 50, 3));
         world.Frames(6);
-        Key(world, KeyCode.Mouse0);
+        world.Key(KeyCode.Mouse0);
         Assert.Contains("Could not: no sign there.", Shown);
         Assert.Same(world.Signs[1], Window.Target);
 
