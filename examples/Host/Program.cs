@@ -18,6 +18,8 @@ Type pluginType = Assembly.Load("SignLink").GetTypes().First(t => t.GetCustomAtt
 new GameObject("BepInEx_Manager").AddComponent(pluginType);
 Frames(1);
 
+// The window's words hold arrows and dots: read and write UTF-8 whatever the locale says.
+System.Console.InputEncoding = System.Console.OutputEncoding = System.Text.Encoding.UTF8;
 Terminal console = Console.instance;
 int heard = console.m_chatBuffer.Count;
 string line;
