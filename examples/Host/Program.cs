@@ -15,7 +15,8 @@ for (int i = 0; i < 3; i++)
 
 // As the loader does: the [BepInPlugin] class of the plug-in's assembly, added to a GameObject (Awake runs).
 Type pluginType = Assembly.Load("SignLink").GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
-new GameObject("BepInEx_Manager").AddComponent(pluginType);
+GameObject manager = new GameObject("BepInEx_Manager");
+manager.AddComponent(pluginType);
 Frames(1);
 
 // The window's words hold arrows and dots: read and write UTF-8 whatever the locale says.
@@ -31,6 +32,12 @@ while ((line = System.Console.ReadLine()) != null)
     switch (w[0])
     {
         case "quit": return;
+        case "restart":   // the plug-in unloaded and loaded again over the same world, as a new game session
+            Object.Destroy(manager);
+            Frames(1);
+            (manager = new GameObject("BepInEx_Manager")).AddComponent(pluginType);
+            Frames(1);
+            break;
         case "frames": Frames(int.Parse(w[1])); break;
         case "screen": System.Console.Write(GuiDriver.Print()); break;
         case "click": if (int.TryParse(rest, out int n) ? GuiDriver.Press(n) : GuiDriver.Press(rest)) Frames(2); else Say("no such control in view"); break;
