@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using SignLink.Animation;
 using SignLink.Signs;
 using SignLink.UI;
