@@ -51,7 +51,28 @@ while ((line = System.Console.ReadLine()) != null)
             float[] wh = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             Wheel(new Vector2(wh[0], wh[1]), wh[2]);
             break;
+        case "hover": Say(player.GetHoverObject()?.GetComponentInParent<Sign>()?.GetHoverText() ?? "(nothing)"); break;
+        case "remove": Signs()[int.Parse(w[1]) - 1].GetComponent<WearNTear>().Remove(); Frames(1); Say("resources dropped so far: " + Piece.s_droppedResources); break;
+        case "wear": WearNTear wear = Signs()[int.Parse(w[1]) - 1].GetComponent<WearNTear>(); Say($"wear updated {wear.m_wearUpdates} times, last at {wear.m_lastWearTime:0.00} s"); break;
+        case "goto":   // the player stands at x y z (the signs' zone stays loaded within 64 m or so)
+            float[] to = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            player.transform.position = new Vector3(to[0], to[1], to[2]);
+            Frames(1);
+            break;
+        case "objects":   // the live objects not a sign's, the player's or the manager's; the plug-in's own under signs; veiled canvases
+            foreach (GameObject g in Resources.FindObjectsOfTypeAll<GameObject>())
+            {
+                bool veiled = g.GetComponent<Canvas>() is { enabled: false };
+                if (g.GetComponentInParent<Player>(true) || g.GetComponentInParent(pluginType, true) || (g.transform.parent
+                    ? !veiled && !(g.name.StartsWith("SignLink") && !g.transform.parent.name.StartsWith("SignLink")) : g.GetComponent<Sign>()))
+                    continue;
+                Transform[] parts = g.GetComponentsInChildren<Transform>(true);
+                Say($"{g.name} {g.transform.position} {g.transform.eulerAngles} {(g.activeInHierarchy ? "on" : "off")}{(veiled ? ", canvas off" : "")}, {parts.Count(t => t != g.transform && t.gameObject.activeInHierarchy)} of {parts.Length - 1} parts on");
+            }
+            break;
         case "key": Keys(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
+        case "hold": Hold(w[1].Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray(), w[2].Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()); break;
+        case "me": Say($"at {player.transform.position} yaw {player.m_lookYaw.eulerAngles.y:0.#} pitch {player.m_lookPitch:0.#} camera {GameCamera.instance.m_distance:0.##} m"); break;
         case "look": player.LookAt(Signs()[int.Parse(w[1]) - 1].transform.position); Frames(1); break;
         case "signs":
             int id = 0;
@@ -85,6 +106,20 @@ static void Keys(KeyCode[] keys)
     KeyCode main = keys[^1];
     GuiDriver.Key(main, keys.Any(k => k is KeyCode.LeftShift or KeyCode.RightShift), keys.Any(k => k is KeyCode.LeftControl or KeyCode.RightControl));
     Frames(1);
+    Frames(1);
+}
+
+// Keys (or mouse buttons) held down for n[0] frames, the pointer gliding meanwhile to n[1], n[2] (pixels from the top left) if given.
+static void Hold(KeyCode[] keys, float[] n)
+{
+    foreach (KeyCode k in keys) Input.Hold(k);
+    Vector2 from = Input.mousePosition;
+    for (int i = 1; i <= n[0]; i++)
+    {
+        if (n.Length > 2) Input.SetMouse(Vector2.Lerp(from, new Vector2(n[1], Screen.height - n[2]), i / n[0]));
+        Frames(1);
+    }
+    foreach (KeyCode k in keys) Input.Release(k);
     Frames(1);
 }
 

@@ -266,27 +266,13 @@ public class ZInput
         { "AutoRun", KeyCode.Q }, { "Crouch", KeyCode.LeftControl }, { "Inventory", KeyCode.Tab },
     };
 
-    static Vector3 s_lastMouse;
-    static Vector2 s_mouseDelta;
-    static int s_deltaFrame = -1;
-
     public static bool ToggleRun { get; set; }
 
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
 
-    // How far the pointer moved this frame, in pixels (the first frame read counts as still).
-    public static Vector2 GetMouseDelta()
-    {
-        if (Time.frameCount != s_deltaFrame)
-        {
-            Vector3 now = Input.mousePosition;
-            s_mouseDelta = s_deltaFrame < 0 ? Vector2.zero : (Vector2)(now - s_lastMouse);
-            s_lastMouse = now;
-            s_deltaFrame = Time.frameCount;
-        }
-        return s_mouseDelta;
-    }
+    // How far the pointer moved this frame, in pixels.
+    public static Vector2 GetMouseDelta() => Input.mousePositionDelta;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;

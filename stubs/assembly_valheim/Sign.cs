@@ -59,6 +59,8 @@ public class Sign : MonoBehaviour, TextReceiver, Interactable
             return;
         m_currentText = text;
         m_textWidget.text = m_isViewable ? text : "[hidden]";
+        // The new text is laid out on the board at once, so a long text costs its refresh.
+        m_textWidget.ForceMeshUpdate();
     }
 
     public string GetText() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_text, m_defaultText) : m_defaultText;

@@ -505,7 +505,8 @@ public class PlaceTests
         Assert.True(SignLinkWindow.IsOpen);
     }
 
-    // Job 20: frames stored on a sign play by the network clock, so every client shows the same frame at once.
+    // Job 20: frames stored on a sign play by the network clock, so every client shows the same frame at once; beyond
+    // the pause distance the sign holds its frame, and paused here (the Playing tab's Pause all) it shows its own text.
     [Fact]
     public void StoredFramesPlayByTheNetworkClock()
     {
@@ -521,6 +522,20 @@ public class PlaceTests
             Assert.Equal(frames[(int)(Math.Floor(ZNet.instance.GetTimeSeconds() * 4) % 3)], sign.m_textWidget.text);
         }
         Assert.Equal(frames[0], sign.GetText());
+
+        void Holds(string text)
+        {
+            for (int i = 0; i < 12; i++)
+            {
+                world.Frames(1);
+                Assert.Equal(text, sign.m_textWidget.text);
+            }
+        }
+        world.Player.transform.position = new Vector3(0, 0, -70);
+        Holds(sign.m_textWidget.text);
+        world.Player.transform.position = Vector3.zero;
+        PluginConfig.PlayAnimations.Value = false;
+        Holds(frames[0]);
     }
 
     // Job 21: a text another player wrote is redrawn at the Refresh pace, not only at the game's own 2 s.

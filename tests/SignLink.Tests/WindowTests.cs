@@ -51,10 +51,56 @@ public class WindowTests
         world.Key(KeyCode.E);
         Assert.False(InventoryGui.IsVisible());
         Assert.False(TextInput.instance.m_panel.activeSelf);
+        // the wheel turned over the window leaves the camera's zoom alone
+        Input.SetMouse(new Vector2(300, 540));
+        Input.Scroll(new Vector2(0, -3));
+        world.Frames(1);
+        Assert.Equal(0f, GameCamera.instance.m_distance);
         world.Key(KeyCode.PageUp);
         Assert.False(SignLinkWindow.IsOpen);
         world.Key(KeyCode.Tab);
         Assert.True(InventoryGui.IsVisible());
+        Input.Scroll(new Vector2(0, -3));
+        world.Frames(1);
+        Assert.Equal(3f, GameCamera.instance.m_distance);
+    }
+
+    [Fact]
+    public void WalkingStillWorksWhileTheWindowIsOpen()
+    {
+        using var world = new HostWorld();
+        world.Key(KeyCode.PageUp);
+        Input.Hold(KeyCode.W);
+        world.Frames(30);
+        Assert.True(TextInput.IsVisible());
+        Assert.Equal(4f, world.Player.transform.position.z, 1);   // 1 s at the walking speed
+    }
+
+    [Fact]
+    public void RightMouseLooksAroundUnlessPressedOverTheWindow()
+    {
+        using var world = new HostWorld();
+        world.Key(KeyCode.PageUp);
+        // Mouse1 pressed at x (540 px up) and held while the pointer moves 200 px right
+        void Turn(float x)
+        {
+            Input.SetMouse(new Vector2(x, 540));
+            world.Frames(1);
+            Input.Hold(KeyCode.Mouse1);
+            for (int i = 1; i <= 10; i++)
+            {
+                Input.SetMouse(new Vector2(x + 20 * i, 540));
+                world.Frames(1);
+            }
+            Assert.Equal(x < 900 ? CursorLockMode.None : CursorLockMode.Locked, ZCursor.LockState);
+            Input.Release(KeyCode.Mouse1);
+            world.Frames(1);
+        }
+        Turn(300);   // over the window
+        Assert.Equal(0f, world.Player.m_lookYaw.eulerAngles.y, 1);
+        Turn(1500);
+        Assert.InRange(world.Player.m_lookYaw.eulerAngles.y, 20f, 40f);
+        Assert.Equal(0f, world.Player.m_lookPitch, 1);
     }
 
     [Fact]

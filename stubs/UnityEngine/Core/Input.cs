@@ -7,11 +7,13 @@ public static class Input
 {
     static readonly HashSet<KeyCode> held = new(), down = new(), up = new(), tapped = new();
 
-    static Vector3? mouse;
+    static Vector3? mouse, lastFrameMouse;
 
     // Until the host moves it, the pointer sits where the game's locked cursor left it: the centre of the screen.
     public static Vector3 mousePosition => mouse ?? new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
     public static Vector2 mouseScrollDelta { get; private set; }
+    // How far the pointer moved since the last frame, whether or not anything read it then.
+    public static Vector3 mousePositionDelta => mousePosition - (lastFrameMouse ?? mousePosition);
     public static bool anyKey => held.Count > 0;
     public static bool anyKeyDown => down.Count > 0;
 
@@ -54,6 +56,7 @@ public static class Input
         foreach (KeyCode k in tapped) Release(k);
         tapped.Clear();
         mouseScrollDelta = Vector2.zero;
+        lastFrameMouse = mousePosition;
     }
 
     // Host side: everything up, as at start.
@@ -64,7 +67,7 @@ public static class Input
         up.Clear();
         tapped.Clear();
         mouseScrollDelta = Vector2.zero;
-        mouse = null;
+        mouse = lastFrameMouse = null;
     }
 }
 
