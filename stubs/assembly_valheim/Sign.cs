@@ -101,8 +101,9 @@ public class Sign : MonoBehaviour, TextReceiver, Interactable
     }
 
     // The wooden sign: a 1 x 0.5 m board (origin at its centre, front along +z) and a world canvas 3 cm in front
-    // of it whose text reads from the front, at 40 text units per metre. The holder is inactive, so the prefab
-    // itself never wakes or counts as live; its clones do.
+    // of it whose text reads from the front, at 20 text units per metre (the plug-in's sign units, 40 a metre, are
+    // half a text unit), centred on the board. The holder is inactive, so the prefab itself never wakes or counts
+    // as live; its clones do.
     public static GameObject MakePrefab(string name, Transform holder)
     {
         int layer = LayerMask.NameToLayer("piece");
@@ -118,12 +119,14 @@ public class Sign : MonoBehaviour, TextReceiver, Interactable
         canvas.transform.SetParent(go.transform, false);
         canvas.transform.localPosition = new Vector3(0f, 0f, 0.03f);
         canvas.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
-        canvas.transform.localScale = Vector3.one * 0.025f;
+        canvas.transform.localScale = Vector3.one * 0.05f;
         canvas.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
         var text = new GameObject("Text", typeof(RectTransform)) { layer = layer };
         text.transform.SetParent(canvas.transform, false);
-        ((RectTransform)text.transform).sizeDelta = new Vector2(38f, 18f);
-        go.AddComponent<Sign>().m_textWidget = text.AddComponent<TextMeshProUGUI>();
+        ((RectTransform)text.transform).sizeDelta = new Vector2(19f, 9f);
+        var widget = text.AddComponent<TextMeshProUGUI>();
+        widget.alignment = TextAlignmentOptions.Center;
+        go.AddComponent<Sign>().m_textWidget = widget;
         return go;
     }
 }

@@ -202,7 +202,8 @@ public abstract class TMP_Text : MaskableGraphic
                 continue;
             }
             x += Advance * size;
-            lineWidth = Math.Max(lineWidth, x);
+            // The line's width is where its pen ends, below zero after a negative pos or indent, so centring halves it.
+            lineWidth = x;
             lineTallest = Math.Max(lineTallest, size);
         }
         EndLine();
