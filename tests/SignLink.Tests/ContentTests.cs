@@ -40,7 +40,7 @@ public class ContentTests
         return 0;
     }
 
-    private static void Press(HostWorld world, Func<GuiDriver.Control, bool> want, string what)
+    internal static void Press(HostWorld world, Func<GuiDriver.Control, bool> want, string what)
     {
         Assert.True(GuiDriver.Press(Wait(world, want, what)));
         world.Frames(3);

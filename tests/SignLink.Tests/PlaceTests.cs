@@ -92,7 +92,7 @@ public class PlaceTests
     static string Images(HostWorld world) => Path.Combine(world.Folder, "GameData", "SignLink", "images");
 
     // A stock picture in the images folder (the plug-in places them once a process, so only the first world has them).
-    static void Stock(HostWorld world, string name)
+    internal static void Stock(HostWorld world, string name)
     {
         Directory.CreateDirectory(Images(world));
         using Stream from = typeof(Plugin).Assembly.GetManifestResourceStream("SignLink.Stock." + name);
@@ -100,7 +100,7 @@ public class PlaceTests
         from.CopyTo(to);
     }
 
-    static Canvas CanvasOf(Sign s) => s.m_textWidget.GetComponentInParent<Canvas>();
+    internal static Canvas CanvasOf(Sign s) => s.m_textWidget.GetComponentInParent<Canvas>();
 
     // Job 13: offsets and size show on the local preview only (the old text veiled), then Apply writes them.
     [Fact]

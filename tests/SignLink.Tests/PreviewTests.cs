@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -19,15 +18,6 @@ public class PreviewTests
     // The parts of the highlight hanging on this sign that show.
     static string[] Parts(Sign s) => s.GetComponentsInChildren<Transform>().Where(t => t.parent && t.parent.name == "SignLinkGhost")
         .Select(t => t.name).OrderBy(n => n).ToArray();
-
-    static Canvas CanvasOf(Sign s) => s.m_textWidget.GetComponentInParent<Canvas>();
-
-    static void Press(HostWorld world, Func<GuiDriver.Control, bool> want, string what)
-    {
-        world.Until(() => GuiDriver.Controls.Any(c => c.Enabled && want(c)), what);
-        Assert.True(GuiDriver.Press(GuiDriver.Controls.ToList().FindIndex(c => c.Enabled && want(c)) + 1));
-        world.Frames(3);
-    }
 
     // Window open with no sign: an outline on every board; a sign chosen: its board and its content's footprint.
     [Fact]
@@ -62,28 +52,23 @@ public class PreviewTests
     [Fact]
     public void PicturePreviewAndVeilLastWhileTheWindowIsOpen()
     {
-        using var world = new HostWorld(folder =>
-        {
-            string images = Directory.CreateDirectory(Path.Combine(folder, "GameData", "SignLink", "images")).FullName;
-            using Stream from = typeof(Plugin).Assembly.GetManifestResourceStream("SignLink.Stock.heart.png");
-            using FileStream to = File.Create(Path.Combine(images, "heart.png"));
-            from.CopyTo(to);
-        });
+        using var world = new HostWorld();
+        PlaceTests.Stock(world, "heart.png");
         Sign sign = world.Signs[1];
         world.Key(KeyCode.PageUp);
         world.Player.LookAt(sign.transform.position);
         world.Key(KeyCode.E);
         world.Click("Picture");
-        Press(world, c => c.Text.StartsWith("heart.png   8 x 7"), "heart.png");
+        ContentTests.Press(world, c => c.Text.StartsWith("heart.png   8 x 7"), "heart.png");
         world.Until(() => Shown("SignLinkPreviewPicture").Length == 1, "the preview");
         Transform picture = Shown("SignLinkPreviewPicture")[0];
         Assert.Equal(sign.m_textWidget.transform.position, picture.position);
         Assert.NotNull(picture.GetComponent<UnityEngine.UI.RawImage>().texture);
-        Assert.False(CanvasOf(sign).enabled);
+        Assert.False(PlaceTests.CanvasOf(sign).enabled);
 
         world.Key(KeyCode.PageUp);
         Assert.Empty(Named("SignLinkPreview"));
-        Assert.True(CanvasOf(sign).enabled);
+        Assert.True(PlaceTests.CanvasOf(sign).enabled);
     }
 
     // A new pose for sign 2: a double of its board at that pose stands in for the board, which hides until the
@@ -128,7 +113,7 @@ public class PreviewTests
             world.Key(KeyCode.E);
             world.Click("Art");
             if (!GuiDriver.Controls.Any(c => c.Text.StartsWith("Heart   (")))
-                Press(world, c => c.Text.Contains(" Shapes "), "Shapes");
+                ContentTests.Press(world, c => c.Text.Contains(" Shapes "), "Shapes");
         }
         ShapesShown();
         // the heart's file (8 x 7; the moving group may be open too) replaced by a 2 x 2 one
