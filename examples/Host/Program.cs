@@ -29,62 +29,76 @@ while ((line = System.Console.ReadLine()) != null)
     string[] w = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
     if (w.Length == 0) continue;
     string rest = line.Trim().Length > w[0].Length ? line.Trim().Substring(w[0].Length + 1) : "";
-    switch (w[0])
+    // A line that can't be carried out (a sign that isn't there, a word where a number belongs) is answered, and the host reads on.
+    try
     {
-        case "quit": return;
-        case "restart":   // the plug-in unloaded and loaded again over the same world, as a new game session
-            Object.Destroy(manager);
-            Frames(1);
-            (manager = new GameObject("BepInEx_Manager")).AddComponent(pluginType);
-            Frames(1);
-            break;
-        case "frames": Frames(int.Parse(w[1])); break;
-        case "screen": System.Console.Write(GuiDriver.Print()); break;
-        case "click": if (int.TryParse(rest, out int n) ? GuiDriver.Press(n) : GuiDriver.Press(rest)) Frames(2); else Say("no such control in view"); break;
-        case "type": if (GuiDriver.Type(int.Parse(w[1]), w.Length > 2 ? w[2] : "")) Frames(2); else Say("no such field in view"); break;
-        case "slide": if (GuiDriver.Slide(int.Parse(w[1]), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture))) Frames(2); else Say("no such slider in view"); break;
-        case "drag":
-            float[] at = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            Drag(new Vector2(at[0], at[1]), new Vector2(at[2], at[3]));
-            break;
-        case "wheel":
-            float[] wh = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            Wheel(new Vector2(wh[0], wh[1]), wh[2]);
-            break;
-        case "hover": Say(player.GetHoverObject()?.GetComponentInParent<Sign>()?.GetHoverText() ?? "(nothing)"); break;
-        case "remove": Signs()[int.Parse(w[1]) - 1].GetComponent<WearNTear>().Remove(); Frames(1); Say("resources dropped so far: " + Piece.s_droppedResources); break;
-        case "wear": WearNTear wear = Signs()[int.Parse(w[1]) - 1].GetComponent<WearNTear>(); Say($"wear updated {wear.m_wearUpdates} times, last at {wear.m_lastWearTime:0.00} s"); break;
-        case "goto":   // the player stands at x y z (the signs' zone stays loaded within 64 m or so)
-            float[] to = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            player.transform.position = new Vector3(to[0], to[1], to[2]);
-            Frames(1);
-            break;
-        case "objects":   // the live objects not a sign's, the player's or the manager's; the plug-in's own under signs; veiled canvases
-            foreach (GameObject g in Resources.FindObjectsOfTypeAll<GameObject>())
-            {
-                bool veiled = g.GetComponent<Canvas>() is { enabled: false };
-                if (g.GetComponentInParent<Player>(true) || g.GetComponentInParent(pluginType, true) || (g.transform.parent
-                    ? !veiled && !(g.name.StartsWith("SignLink") && !g.transform.parent.name.StartsWith("SignLink")) : g.GetComponent<Sign>()))
-                    continue;
-                Transform[] parts = g.GetComponentsInChildren<Transform>(true);
-                Say($"{g.name} {g.transform.position} {g.transform.eulerAngles} {(g.activeInHierarchy ? "on" : "off")}{(veiled ? ", canvas off" : "")}, {parts.Count(t => t != g.transform && t.gameObject.activeInHierarchy)} of {parts.Length - 1} parts on");
-            }
-            break;
-        case "key": Keys(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
-        case "hold": Hold(w[1].Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray(), w[2].Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()); break;
-        case "me": Say($"at {player.transform.position} yaw {player.m_lookYaw.eulerAngles.y:0.#} pitch {player.m_lookPitch:0.#} camera {GameCamera.instance.m_distance:0.##} m"); break;
-        case "look": player.LookAt(Signs()[int.Parse(w[1]) - 1].transform.position); Frames(1); break;
-        case "signs":
-            int id = 0;
-            foreach (Sign s in Signs())
-                Say($"{++id} {s.transform.position} {s.transform.rotation.eulerAngles} {s.GetText().Length} {Head(s.GetText())}");
-            break;
-        case "clip": if (rest.Length > 0) GUIUtility.systemCopyBuffer = rest; else Say(GUIUtility.systemCopyBuffer); break;
-        default:
-            if (!line.TrimStart().StartsWith("/")) { Say("unknown: " + w[0]); break; }
-            console.TryRunCommand(line);
-            Frames(1);
-            break;
+        switch (w[0])
+        {
+            case "quit": return;
+            case "restart":   // the plug-in unloaded and loaded again over the same world, as a new game session
+                Object.Destroy(manager);
+                Frames(1);
+                (manager = new GameObject("BepInEx_Manager")).AddComponent(pluginType);
+                Frames(1);
+                break;
+            case "frames": Frames(int.Parse(w[1])); break;
+            case "screen": System.Console.Write(GuiDriver.Print()); break;
+            case "click": if (int.TryParse(rest, out int n) ? GuiDriver.Press(n) : GuiDriver.Press(rest)) Frames(2); else Say("no such control in view"); break;
+            case "type": if (GuiDriver.Type(int.Parse(w[1]), w.Length > 2 ? w[2] : "")) Frames(2); else Say("no such field in view"); break;
+            case "slide": if (GuiDriver.Slide(int.Parse(w[1]), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture))) Frames(2); else Say("no such slider in view"); break;
+            case "drag":
+                float[] at = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                Drag(new Vector2(at[0], at[1]), new Vector2(at[2], at[3]));
+                break;
+            case "wheel":
+                float[] wh = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                Wheel(new Vector2(wh[0], wh[1]), wh[2]);
+                break;
+            case "hover": Say(player.GetHoverObject()?.GetComponentInParent<Sign>()?.GetHoverText() ?? "(nothing)"); break;
+            case "remove": SignAt(w[1]).GetComponent<WearNTear>().Remove(); Frames(1); Say("resources dropped so far: " + Piece.s_droppedResources); break;
+            case "wear": WearNTear wear = SignAt(w[1]).GetComponent<WearNTear>(); Say($"wear updated {wear.m_wearUpdates} times, last at {wear.m_lastWearTime:0.00} s"); break;
+            case "goto":   // the player stands at x y z (the signs' zone stays loaded within 64 m or so)
+                float[] to = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                player.transform.position = new Vector3(to[0], to[1], to[2]);
+                Frames(1);
+                break;
+            case "objects":   // the live objects not a sign's, the player's or the manager's; the plug-in's own under signs; veiled canvases
+                foreach (GameObject g in Resources.FindObjectsOfTypeAll<GameObject>())
+                {
+                    bool veiled = g.GetComponent<Canvas>() is { enabled: false };
+                    if (g.GetComponentInParent<Player>(true) || g.GetComponentInParent(pluginType, true) || (g.transform.parent
+                        ? !veiled && !(g.name.StartsWith("SignLink") && !g.transform.parent.name.StartsWith("SignLink")) : g.GetComponent<Sign>()))
+                        continue;
+                    Transform[] parts = g.GetComponentsInChildren<Transform>(true);
+                    Say($"{g.name} {g.transform.position} {g.transform.eulerAngles} {(g.activeInHierarchy ? "on" : "off")}{(veiled ? ", canvas off" : "")}, {parts.Count(t => t != g.transform && t.gameObject.activeInHierarchy)} of {parts.Length - 1} parts on");
+                }
+                break;
+            case "key": Keys(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
+            case "hold": Hold(w[1].Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray(), w[2].Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()); break;
+            case "me": Say($"at {player.transform.position} yaw {player.m_lookYaw.eulerAngles.y:0.#} pitch {player.m_lookPitch:0.#} camera {GameCamera.instance.m_distance:0.##} m"); break;
+            case "look": player.LookAt(SignAt(w[1]).transform.position); Frames(1); break;
+            case "signs":
+                int id = 0;
+                foreach (Sign s in Signs())
+                {
+                    string drawn = s.m_textWidget.text;
+                    Say($"{++id} {s.transform.position} {s.transform.rotation.eulerAngles} {s.GetText().Length} {Head(s.GetText())}; drawn {drawn.Length}{(drawn == s.GetText() ? "" : " " + Head(drawn))}");
+                }
+                break;
+            case "write":   // sign N's saved text changed in the world's data only, as another player's edit arrives
+                SignAt(w[1]).m_nview.GetZDO().Set(ZDOVars.s_text, w.Length > 2 ? w[2] : "");
+                break;
+            case "clip": if (rest.Length > 0) GUIUtility.systemCopyBuffer = rest; else Say(GUIUtility.systemCopyBuffer); break;
+            default:
+                if (!line.TrimStart().StartsWith("/")) { Say("unknown: " + w[0]); break; }
+                console.TryRunCommand(line);
+                Frames(1);
+                break;
+        }
+    }
+    catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException)
+    {
+        Say($"cannot do \"{line.Trim()}\": {e.Message}");
     }
     while (heard < console.m_chatBuffer.Count) Say(console.m_chatBuffer[heard++]);
 }
@@ -146,6 +160,13 @@ static void Wheel(Vector2 at, float steps)
     Input.Scroll(new Vector2(0f, -steps));
     GuiDriver.Scroll(at, new Vector2(0f, steps));
     Frames(2);
+}
+
+static Sign SignAt(string number)
+{
+    List<Sign> signs = Signs();
+    int n = int.Parse(number);
+    return n >= 1 && n <= signs.Count ? signs[n - 1] : throw new ArgumentException($"there is no sign {n}; there are {signs.Count}");
 }
 
 static List<Sign> Signs() => Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).OrderBy(s => s.GetInstanceID()).ToList();
