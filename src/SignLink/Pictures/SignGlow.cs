@@ -25,7 +25,7 @@ namespace SignLink.Pictures
         {
             if (mode == GlowMode.AsMade || string.IsNullOrEmpty(text)) return text;
             string bare = Strip(text);
-            // Lit strips the glow scope and adds nothing back, while Glow puts one opening tag in
+            // Lit strips the glow scope and adds nothing back, while Glowing puts one opening tag in
             // front; it is never closed, so it runs to the end of the text.
             return mode == GlowMode.Lit ? bare : Tag + bare;
         }

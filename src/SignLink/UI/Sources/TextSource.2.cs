@@ -351,7 +351,7 @@ namespace SignLink.UI.Sources
             if (previewOnSign == null || (ReferenceEquals(measuredText, previewOnSign) && ReferenceEquals(measuredFor, s.Target))) { return; }
             TMP_Text shown = Plugin.Preview.First;
             // When the preview widget does not show this text, the chosen sign's own widget is
-            // measured instead, and only in Get.
+            // measured instead, and only while no verb is chosen (Verb.None).
             if (shown == null || shown.text != previewOnSign)
             {
                 Sign look = s.Verb == Verb.None ? (s.Stack.Count > 0 ? s.Stack[0] : s.Target) : null;
