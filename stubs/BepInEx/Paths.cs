@@ -16,5 +16,4 @@ public static class Paths
 
     public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
     public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-    public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 }

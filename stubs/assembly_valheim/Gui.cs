@@ -43,8 +43,6 @@ public class Localization
 
     public string Localize(string text) =>
         Regex.Replace(text ?? "", @"\$([A-Za-z0-9_]+)", m => m_words.TryGetValue(m.Groups[1].Value, out string w) ? w : m.Groups[1].Value);
-
-    public string GetSelectedLanguage() => "English";
 }
 
 public class Container : MonoBehaviour

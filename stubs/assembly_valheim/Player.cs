@@ -73,7 +73,6 @@ public class Player : Humanoid
         UpdateHover();
     }
 
-    public Vector3 GetLookDir() => m_eye.forward;
     public GameObject GetHoverObject() => m_hovering;
     public float GetStamina() => m_stamina;
     public long GetPlayerID() => m_playerID;

@@ -18,7 +18,6 @@ public interface Interactable
 public class Sign : MonoBehaviour, TextReceiver, Interactable
 {
     public TextMeshProUGUI m_textWidget;
-    public string m_name = "$piece_sign";
     public string m_defaultText = "";
     public int m_characterLimit = 50;
     public bool m_isViewable = true;
@@ -86,8 +85,6 @@ public class Sign : MonoBehaviour, TextReceiver, Interactable
         return text + "\n" + Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
     }
 
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-
     // Use opens the game's text input for the sign; holding Use does nothing.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -140,7 +137,6 @@ public class Piece : MonoBehaviour
     // Host side: resources given back to the world so far, all pieces together.
     public static int s_droppedResources;
 
-    public string m_name = "$piece_sign";
     // What building the piece cost.
     public int m_resourceAmount = 1;
     public ZNetView m_nview;

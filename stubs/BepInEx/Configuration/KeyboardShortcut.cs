@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's KeyboardShortcut: a main key plus modifiers, tested against UnityEngine.Input.
+// Stand-in for BepInEx's KeyboardShortcut: a main key plus modifiers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,12 +10,6 @@ namespace BepInEx.Configuration;
 public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
 {
     public static readonly KeyboardShortcut Empty = new KeyboardShortcut();
-
-    // Held modifiers that are not part of the shortcut block it, so Ctrl+X does not fire for X.
-    private static readonly KeyCode[] ModifierKeys =
-    {
-        KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftAlt, KeyCode.RightAlt,
-    };
 
     private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
@@ -37,16 +31,6 @@ public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     public KeyCode MainKey => keys != null && keys.Length > 0 ? keys[0] : KeyCode.None;
 
     public IEnumerable<KeyCode> Modifiers => (keys ?? new KeyCode[0]).Skip(1);
-
-    public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-    public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-    public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
-    private bool ModifiersHeld()
-    {
-        var mine = keys;
-        return Modifiers.All(Input.GetKey) && ModifierKeys.Where(k => !mine.Contains(k)).All(k => !Input.GetKey(k));
-    }
 
     // "PageUp" or "UpArrow + LeftShift": the main key first; blank for no key.
     public string Serialize() => string.Join(" + ", (keys ?? new KeyCode[0]).Select(k => k.ToString()));

@@ -19,21 +19,11 @@ public static class Application
         set => dataPath = value;
     }
 
-    public static bool isFocused { get; set; } = true;
-    public static bool isPlaying => true;
     public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
 
     public static event Action quitting;
 
     public static void OpenURL(string url) => OpenedUrls.Add(url);
-
-    // Host side: the game shuts down; listeners hear it once.
-    public static void Quit()
-    {
-        Action a = quitting;
-        quitting = null;
-        a?.Invoke();
-    }
 }
 
 public enum RuntimePlatform
@@ -44,18 +34,8 @@ public enum RuntimePlatform
 
 public static class Screen
 {
-    public static int width { get; private set; } = 1920;
-    public static int height { get; private set; } = 1080;
-    public static float dpi { get; set; } = 96f;
-    public static bool fullScreen { get; set; }
-
-    // As Unity's; the host uses it to size the screen.
-    public static void SetResolution(int w, int h, bool fullscreen)
-    {
-        width = w;
-        height = h;
-        fullScreen = fullscreen;
-    }
+    public static int width { get; } = 1920;
+    public static int height { get; } = 1080;
 }
 
 public static class Time
@@ -66,7 +46,6 @@ public static class Time
     public static float deltaTime { get; private set; }
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
-    public static float realtimeSinceStartup => unscaledTime;
 
     // Host side: one frame of the given length has passed.
     public static void Advance(float seconds)

@@ -8,11 +8,9 @@ public class Camera : Behaviour
 {
     public float fieldOfView { get; set; } = 60f;
     public float nearClipPlane { get; set; } = 0.3f;
-    public float farClipPlane { get; set; } = 1000f;
     public bool allowHDR { get; set; } = true;
-    public RenderTexture targetTexture { get; set; }
-    public int pixelWidth => targetTexture ? targetTexture.width : Screen.width;
-    public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;
+    public int pixelWidth => Screen.width;
+    public int pixelHeight => Screen.height;
     public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
 
     // Unity picks the camera tagged MainCamera; here that tag wins, else the first enabled camera on an active object.
@@ -52,8 +50,6 @@ public class Canvas : Behaviour
 {
     public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
     public Camera worldCamera { get; set; }
-    public int sortingOrder { get; set; }
-    public float scaleFactor { get; set; } = 1f;
 }
 
 public enum RenderMode

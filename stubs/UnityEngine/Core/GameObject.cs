@@ -182,12 +182,6 @@ public sealed class GameObject : Object
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
     public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && c);
 
-    public bool TryGetComponent<T>(out T component)
-    {
-        component = GetComponent<T>();
-        return component != null;
-    }
-
     public T[] GetComponents<T>() => components.Where(c => c is T && c).Cast<T>().ToArray();
     public Component[] GetComponents(Type type) => components.Where(c => type.IsInstanceOfType(c) && c).ToArray();
 
@@ -261,22 +255,6 @@ public sealed class GameObject : Object
         }
         return null;
     }
-
-    // As Unity's: calls the named method on every script of this object (active objects only).
-    public void SendMessage(string methodName)
-    {
-        if (!activeInHierarchy)
-        {
-            return;
-        }
-        foreach (Component c in components.ToArray())
-        {
-            if (c is MonoBehaviour m && m)
-            {
-                MonoBehaviour.Send(m, methodName);
-            }
-        }
-    }
 }
 
 public class Component : Object
@@ -305,7 +283,6 @@ public class Component : Object
     public bool CompareTag(string t) => m_GameObject?.tag == t;
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public Component GetComponent(Type type) => gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
     public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
@@ -317,7 +294,6 @@ public class Component : Object
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
     public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
     public Component GetComponentInParent(Type type, bool includeInactive = false) => gameObject.GetComponentInParent(type, includeInactive);
-    public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
 
     // Lifecycle, called when the object becomes active in the scene or stops being so.
     internal virtual void Activate()
@@ -393,8 +369,6 @@ public class MonoBehaviour : Behaviour
 {
     static readonly Dictionary<(Type, string), MethodInfo> messages = new();
     internal bool started;
-
-    public bool useGUILayout { get; set; } = true;
 
     internal override void OnAwake() => Send(this, "Awake");
     internal override void OnEnabled() => Send(this, "OnEnable");

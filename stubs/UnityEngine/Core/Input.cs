@@ -5,7 +5,7 @@ namespace UnityEngine;
 
 public static class Input
 {
-    static readonly HashSet<KeyCode> held = new(), down = new(), up = new(), tapped = new();
+    static readonly HashSet<KeyCode> held = new(), down = new(), tapped = new();
 
     static Vector3? mouse, lastFrameMouse;
 
@@ -14,15 +14,11 @@ public static class Input
     public static Vector2 mouseScrollDelta { get; private set; }
     // How far the pointer moved since the last frame, whether or not anything read it then.
     public static Vector3 mousePositionDelta => mousePosition - (lastFrameMouse ?? mousePosition);
-    public static bool anyKey => held.Count > 0;
-    public static bool anyKeyDown => down.Count > 0;
 
     public static bool GetKey(KeyCode key) => held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => up.Contains(key);
     public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
     public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
     // Host side: a key (or KeyCode.Mouse0..) goes down now and is let go at the end of this frame.
     public static void Press(KeyCode key)
@@ -37,10 +33,7 @@ public static class Input
         if (held.Add(key)) down.Add(key);
     }
 
-    public static void Release(KeyCode key)
-    {
-        if (held.Remove(key)) up.Add(key);
-    }
+    public static void Release(KeyCode key) => held.Remove(key);
 
     // Host side: the pointer in screen pixels, origin at the bottom left as in Unity.
     public static void SetMouse(Vector2 position) => mouse = new Vector3(position.x, position.y, 0f);
@@ -52,7 +45,6 @@ public static class Input
     public static void EndFrame()
     {
         down.Clear();
-        up.Clear();
         foreach (KeyCode k in tapped) Release(k);
         tapped.Clear();
         mouseScrollDelta = Vector2.zero;
@@ -64,7 +56,6 @@ public static class Input
     {
         held.Clear();
         down.Clear();
-        up.Clear();
         tapped.Clear();
         mouseScrollDelta = Vector2.zero;
         mouse = lastFrameMouse = null;

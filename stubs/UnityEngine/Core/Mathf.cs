@@ -6,7 +6,6 @@ namespace UnityEngine;
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
@@ -31,7 +30,6 @@ public static class Mathf
     public static float Floor(float f) => (float)Math.Floor(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
@@ -40,20 +38,6 @@ public static class Mathf
 
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-
-    public static float MoveTowards(float current, float target, float maxDelta) =>
-        Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-
-    public static float SmoothStep(float from, float to, float t)
-    {
-        t = Clamp01(t);
-        t = -2f * t * t * t + 3f * t * t;
-        return to * t + from * (1f - t);
-    }
-
-    public static bool Approximately(float a, float b) =>
-        Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
 
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
 
@@ -66,7 +50,4 @@ public static class Mathf
 
     public static float GammaToLinearSpace(float c) =>
         c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055) / 1.055, 2.4);
-
-    public static float LinearToGammaSpace(float c) =>
-        c <= 0.0031308f ? c * 12.92f : (float)(1.055 * Math.Pow(c, 1.0 / 2.4) - 0.055);
 }

@@ -64,14 +64,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 
     public Vector4 GetColumn(int i) => new(this[0, i], this[1, i], this[2, i], this[3, i]);
 
-    public void SetColumn(int i, Vector4 c)
-    {
-        this[0, i] = c.x;
-        this[1, i] = c.y;
-        this[2, i] = c.z;
-        this[3, i] = c.w;
-    }
-
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
     {
         Matrix4x4 r = default;
@@ -109,7 +101,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
             new Vector4(f.x, f.y, f.z, 0f), new Vector4(pos.x, pos.y, pos.z, 1f));
     }
 
-    public bool isIdentity => this == identity;
     public Matrix4x4 inverse => Inverse(this);
 
     // General inverse by cofactors; a singular matrix gives the zero matrix, as in Unity.

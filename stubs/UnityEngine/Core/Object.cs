@@ -101,7 +101,6 @@ public partial class Object
     };
 
     public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => LiveOf<T>(false).ToArray();
-    public static T FindObjectOfType<T>() where T : Object => LiveOf<T>(false).FirstOrDefault();
 
     // Destruction is immediate here (Unity waits for the end of the frame); code written for Unity copes with both.
     public static void Destroy(Object obj) => DestroyNow(obj);
@@ -150,8 +149,6 @@ public partial class Object
 
 public class ScriptableObject : Object
 {
-    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-    public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
 }
 
 public class UnityException : Exception

@@ -53,8 +53,6 @@ public class BoxCollider : Collider
 
 public class Rigidbody : Component
 {
-    public bool isKinematic { get; set; }
-    public float mass { get; set; } = 1f;
 }
 
 public struct RaycastHit
@@ -64,7 +62,6 @@ public struct RaycastHit
     public float distance { get; set; }
     public Collider collider { get; set; }
     public Transform transform => collider ? collider.transform : null;
-    public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
 }
 
 public enum QueryTriggerInteraction
@@ -104,14 +101,6 @@ public struct LayerMask
                 i = names.Count - 1;
             }
             return i;
-        }
-    }
-
-    public static string LayerToName(int layer)
-    {
-        lock (names)
-        {
-            return layer >= 0 && layer < names.Count ? names[layer] : "";
         }
     }
 

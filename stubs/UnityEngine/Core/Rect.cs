@@ -29,7 +29,6 @@ public struct Rect : IEquatable<Rect>
     }
 
     public static Rect zero => new(0f, 0f, 0f, 0f);
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
 
     public Vector2 position
     {
@@ -119,8 +118,6 @@ public struct Rect : IEquatable<Rect>
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     public bool Contains(Vector3 p) => Contains((Vector2)p);
 
-    public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-
     public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
     public static bool operator !=(Rect a, Rect b) => !(a == b);
 
@@ -188,9 +185,6 @@ public struct Bounds : IEquatable<Bounds>
     public bool Contains(Vector3 p) =>
         p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 
-    public bool Intersects(Bounds b) =>
-        min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-
     public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
     public static bool operator !=(Bounds a, Bounds b) => !(a == b);
 
@@ -223,7 +217,6 @@ public struct Ray
         set => m_Direction = value.normalized;
     }
 
-    public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
 }
 

@@ -47,7 +47,6 @@ namespace UnityEngine
         public void SetInt(string name, int value) => floats[name] = value;
         public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
         public int GetInt(string name) => (int)GetFloat(name);
-        public bool HasProperty(string name) => floats.ContainsKey(name);
     }
 
     public sealed class Mesh : Object
@@ -82,7 +81,6 @@ namespace UnityEngine
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public Vector3[] normals { get; private set; } = Array.Empty<Vector3>();
         public Bounds bounds { get; set; }
-        public int vertexCount => m_Vertices.Length;
 
         public void Clear()
         {
@@ -203,7 +201,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
 
         public LOD[] GetLODs() => lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
-        public void SetLODs(LOD[] value) => lods = value.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
 
         internal override void Remap(Func<object, object> map)
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Texture, Texture2D, RenderTexture, Sprite and Font: textures hold real pixels, nothing is uploaded or drawn.
+// Stand-in for UnityEngine's Texture, Texture2D and Font: textures hold real pixels, nothing is uploaded or drawn.
 using System;
 
 namespace UnityEngine;
@@ -111,27 +111,6 @@ public sealed class Texture2D : Texture
         _ => c,
     };
 
-    int Index(int x, int y, TextureWrapMode mode)
-    {
-        if (mode == TextureWrapMode.Repeat)
-        {
-            x = ((x % w) + w) % w;
-            y = ((y % h) + h) % h;
-        }
-        else
-        {
-            x = Mathf.Clamp(x, 0, w - 1);
-            y = Mathf.Clamp(y, 0, h - 1);
-        }
-        return y * w + x;
-    }
-
-    public Color GetPixel(int x, int y)
-    {
-        CheckReadable();
-        return texels[Index(x, y, wrapMode)];
-    }
-
     public void SetPixel(int x, int y, Color color)
     {
         CheckReadable();
@@ -139,12 +118,6 @@ public sealed class Texture2D : Texture
         {
             texels[y * w + x] = Stored(color);
         }
-    }
-
-    public Color[] GetPixels()
-    {
-        CheckReadable();
-        return Array.ConvertAll(texels, c => (Color)c);
     }
 
     public Color32[] GetPixels32()
@@ -271,21 +244,6 @@ public sealed class Texture2D : Texture
     }
 }
 
-public sealed class RenderTexture : Texture
-{
-    public RenderTexture(int width, int height, int depth)
-    {
-        this.width = width;
-        this.height = height;
-    }
-}
-
-public sealed class Sprite : Object
-{
-    public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-}
-
 public sealed class Font : Object
 {
     public Font()
@@ -296,9 +254,6 @@ public sealed class Font : Object
     {
         this.name = name;
     }
-
-    // Host-settable: whether the font makes glyphs on demand (OS fonts do).
-    public bool dynamic { get; set; } = true;
 }
 
 public enum TextureFormat

@@ -109,8 +109,6 @@ public class Transform : Component, IEnumerable
         return m_Parent ? m_Parent.TransformVector(q) : q;
     }
 
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
     Vector3 Unscale(Vector3 v) => new(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
     static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
@@ -149,9 +147,6 @@ public class Transform : Component, IEnumerable
         get => m_Parent ? m_Parent : null;
         set => SetParent(value, true);
     }
-
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
 
     public void SetSiblingIndex(int index)
     {

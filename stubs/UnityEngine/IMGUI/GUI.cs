@@ -276,23 +276,10 @@ public static class GUIUtility
     }
 
     // GUI space is the current window or scroll view's, under GUI.matrix; screen space is the whole screen, y down.
-    public static Vector2 GUIToScreenPoint(Vector2 guiPoint)
-    {
-        Vector2 p = guiPoint + GuiDriver.Offset;
-        return GUI.matrix == Matrix4x4.identity ? p : (Vector2)GUI.matrix.MultiplyPoint(p);
-    }
-
     public static Vector2 ScreenToGUIPoint(Vector2 screenPoint)
     {
         Vector2 p = GUI.matrix == Matrix4x4.identity ? screenPoint : (Vector2)GUI.matrix.inverse.MultiplyPoint(screenPoint);
         return p - GuiDriver.Offset;
-    }
-
-    public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
-    {
-        Vector3 p = pivotPoint + GuiDriver.Offset;
-        GUI.matrix = Matrix4x4.TRS(p, Quaternion.Euler(0f, 0f, angle), Vector3.one)
-            * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
     }
 }
 

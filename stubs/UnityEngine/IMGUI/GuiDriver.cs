@@ -61,8 +61,6 @@ public static class GuiDriver
     public static IReadOnlyList<Control> Controls => shown;
     // What the OnGUI handlers threw during the last Run (ExitGUIException aside).
     public static IReadOnlyList<Exception> Errors => errors;
-    // Layout calls in the last Run that did not match the Layout pass (0 when Layout and the events drew alike).
-    public static int LayoutMisses => GuiLayout.Misses;
     // The pointer in screen space (GUI space, y down); every event made afterwards carries it.
     public static Vector2 Mouse { get; set; }
     // Modifier keys held for every event made afterwards.
@@ -80,7 +78,6 @@ public static class GuiDriver
     public static void Run(params Action[] onGui)
     {
         errors.Clear();
-        GuiLayout.Misses = 0;
         Event[] events = queued.ToArray();
         queued.Clear();
         foreach (Event e in events)

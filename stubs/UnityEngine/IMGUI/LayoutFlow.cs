@@ -29,8 +29,8 @@ internal static class GuiLayout
         {
             MinW = MaxW = width;
             MinH = MaxH = height;
-            FixWidth();
-            FixHeight();
+            FixSize(true);
+            FixSize(false);
         }
 
         public Entry(GUIStyle style, GUIContent content, GUILayoutOption[] options) : this(style, options)
@@ -43,60 +43,41 @@ internal static class GuiLayout
                 MinW = Mathf.Min(MinW, Style.MinWrapWidth(content));
                 Wrapped = content;
             }
-            FixWidth();
-            FixHeight();
+            FixSize(true);
+            FixSize(false);
         }
 
-        // The style's fixed size, then the options, override the natural size.
-        protected void FixWidth()
+        // The style's fixed size, then the options, override the natural size along one axis (x when horizontal).
+        protected void FixSize(bool horizontal)
         {
-            if (Style.fixedWidth > 0f)
+            ref float min = ref horizontal ? ref MinW : ref MinH;
+            ref float max = ref horizontal ? ref MaxW : ref MaxH;
+            ref bool stretch = ref horizontal ? ref StretchW : ref StretchH;
+            float fixedSize = horizontal ? Style.fixedWidth : Style.fixedHeight;
+            if (fixedSize > 0f)
             {
-                MinW = MaxW = Style.fixedWidth;
-                StretchW = false;
+                min = max = fixedSize;
+                stretch = false;
             }
+            GUILayoutOption.Kind size = horizontal ? GUILayoutOption.Kind.Width : GUILayoutOption.Kind.Height;
+            GUILayoutOption.Kind least = horizontal ? GUILayoutOption.Kind.MinWidth : GUILayoutOption.Kind.MinHeight;
+            GUILayoutOption.Kind expand = horizontal ? GUILayoutOption.Kind.ExpandWidth : GUILayoutOption.Kind.ExpandHeight;
             foreach (GUILayoutOption o in Options ?? System.Array.Empty<GUILayoutOption>())
             {
-                switch (o.kind)
+                if (o.kind == size)
                 {
-                    case GUILayoutOption.Kind.Width:
-                        MinW = MaxW = o.value;
-                        StretchW = false;
-                        break;
-                    case GUILayoutOption.Kind.MinWidth:
-                        // A group is never narrower than its content needs (a leaf may be).
-                        MinW = this is Group ? Mathf.Max(MinW, o.value) : o.value;
-                        MaxW = Mathf.Max(MaxW, o.value);
-                        break;
-                    case GUILayoutOption.Kind.ExpandWidth:
-                        StretchW = o.value != 0f;
-                        break;
+                    min = max = o.value;
+                    stretch = false;
                 }
-            }
-        }
-
-        protected void FixHeight()
-        {
-            if (Style.fixedHeight > 0f)
-            {
-                MinH = MaxH = Style.fixedHeight;
-                StretchH = false;
-            }
-            foreach (GUILayoutOption o in Options ?? System.Array.Empty<GUILayoutOption>())
-            {
-                switch (o.kind)
+                else if (o.kind == least)
                 {
-                    case GUILayoutOption.Kind.Height:
-                        MinH = MaxH = o.value;
-                        StretchH = false;
-                        break;
-                    case GUILayoutOption.Kind.MinHeight:
-                        MinH = this is Group ? Mathf.Max(MinH, o.value) : o.value;
-                        MaxH = Mathf.Max(MaxH, o.value);
-                        break;
-                    case GUILayoutOption.Kind.ExpandHeight:
-                        StretchH = o.value != 0f;
-                        break;
+                    // A group is never smaller than its content needs (a leaf may be).
+                    min = this is Group ? Mathf.Max(min, o.value) : o.value;
+                    max = Mathf.Max(max, o.value);
+                }
+                else if (o.kind == expand)
+                {
+                    stretch = o.value != 0f;
                 }
             }
         }
@@ -116,7 +97,7 @@ internal static class GuiLayout
             if (Wrapped != null)
             {
                 MinH = MaxH = Style.CalcHeight(Wrapped, Rect.width);
-                FixHeight();
+                FixSize(false);
             }
         }
 
@@ -166,7 +147,7 @@ internal static class GuiLayout
             MinW = min + gaps + Style.padding.horizontal;
             MaxW = max + gaps + Style.padding.horizontal;
             StretchW = Style.stretchWidth;
-            FixWidth();
+            FixSize(true);
         }
 
         public override void SetX(float x, float width)
@@ -218,7 +199,7 @@ internal static class GuiLayout
                 contentHeight = MinH;
                 MinH = 0f;
             }
-            FixHeight();
+            FixSize(false);
         }
 
         // Where a wheel turn moves a scroll view: Unity's 20 px a step, within the content's extent.
@@ -318,7 +299,6 @@ internal static class GuiLayout
     static bool building;
 
     internal static Rect Last { get; private set; }
-    internal static int Misses;
 
     internal static void Clear() => trees.Clear();
 
@@ -342,15 +322,11 @@ internal static class GuiLayout
         }
     }
 
-    // A new tree in the Layout pass; afterwards the one it built (a missing one counts as a miss).
+    // A new tree in the Layout pass; afterwards the one it built (or a new one if that pass made none).
     static Group Tree(int handler, int id, System.Func<Group> make)
     {
         if (building || !trees.TryGetValue((handler, id), out Group g))
         {
-            if (!building)
-            {
-                Misses++;
-            }
             trees[(handler, id)] = g = make();
         }
         return g;
@@ -362,7 +338,6 @@ internal static class GuiLayout
         {
             return current.Kids[current.Next++];
         }
-        Misses++;
         return null;
     }
 
@@ -386,7 +361,6 @@ internal static class GuiLayout
         }
         else
         {
-            Misses++;
             g.Rect = Dummy;
         }
         Push(g);
@@ -442,7 +416,6 @@ internal static class GuiLayout
         Entry got = Take();
         if (got == null || got is Group)
         {
-            Misses += got == null ? 0 : 1;
             return Last = new Rect(0f, 0f, e.MinW, e.MinH);
         }
         return Last = got.Rect;

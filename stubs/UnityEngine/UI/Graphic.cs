@@ -12,11 +12,9 @@ public abstract class Graphic : MonoBehaviour
 
 public abstract class MaskableGraphic : Graphic
 {
-    public bool maskable { get; set; } = true;
 }
 
 public class RawImage : MaskableGraphic
 {
     public Texture texture { get; set; }
-    public Rect uvRect { get; set; } = new(0f, 0f, 1f, 1f);
 }

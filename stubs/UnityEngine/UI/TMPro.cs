@@ -40,8 +40,6 @@ public struct TMP_CharacterInfo
     public TMP_Vertex vertex_TL;
     public TMP_Vertex vertex_TR;
     public TMP_Vertex vertex_BR;
-    public Vector3 bottomLeft => vertex_BL.position;
-    public Vector3 topRight => vertex_TR.position;
 }
 
 public class TMP_TextInfo
@@ -80,8 +78,6 @@ public abstract class TMP_Text : MaskableGraphic
 
     public float fontSize { get; set; } = 36f;
     public bool richText { get; set; } = true;
-    public bool enableWordWrapping { get; set; } = true;
-    public bool enableAutoSizing { get; set; }
     public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
 
     public TMP_TextInfo textInfo
