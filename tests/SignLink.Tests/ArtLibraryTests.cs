@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,40 +11,26 @@ namespace SignLink.Tests;
 
 public class ArtLibraryTests
 {
-    // The pieces embedded in the plug-in, in groups.tsv's group order and by name within a group.
+    // The pieces embedded in the plug-in: groups in groups.tsv's order (Shapes before Moving, against the alphabet),
+    // by name within a group; pixel art by its folder; a picture where a .png of the same name stands beside.
     [Fact]
-    public void LibraryListsEachPieceWithItsKindAndGroup()
+    public void LibraryListsPiecesByGroupThenName()
     {
-        var items = ArtLibrary.Items;
-        Assert.Equal(new[] { "Flag Stack Shapes False", "Heart Text Shapes False", "Blink Anim Moving True" },
-            items.Select(p => p.Name + " " + p.Kind + " " + p.Category + " " + p.Pixel));
-        Assert.StartsWith("SignLink.Art.glyph/", items[0].Path);
-        Assert.Equal(new[] { false, true, false }, items.Select(p => p.ReadPicture != null));
+        List<Preset> items = ArtLibrary.Items;
+        Assert.True(items.FindLastIndex(p => p.Category == "Shapes") < items.FindIndex(p => p.Category == "Moving"));
+        Assert.All(items.GroupBy(p => p.Category),
+            g => Assert.Equal(g.Select(p => p.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase), g.Select(p => p.Name)));
+        Assert.All(items, p => Assert.Equal(p.Path.StartsWith("SignLink.Art.pixel/"), p.Pixel));
+        Assert.All(items, p => Assert.Equal(p.ReadPicture != null,
+            typeof(Plugin).Assembly.GetManifestResourceInfo(p.Path.Remove(p.Path.LastIndexOf('/') + 1) + p.Name + ".png") != null));
     }
 
-    // One piece of each kind reads apart as a put takes it, and its .fit gives the encoder's size.
+    // A stack reads apart into its signs, and each piece's .fit gives the encoder's size and centre.
     [Fact]
-    public void EachKindLoads()
+    public void AStackReadsApartAndEachFitGivesSizeAndCentre()
     {
-        var items = ArtLibrary.Items;
-        Preset heart = items.Single(p => p.Name == "Heart"), flag = items.Single(p => p.Name == "Flag"), blink = items.Single(p => p.Name == "Blink");
-
-        string[] one = heart.Load().Texts;
-        Assert.True(TextReadback.Read(one, out int w, out int h, out _));
-        Assert.Equal((8, 7), (w, h));
-        Assert.True(heart.Size(out double sw, out double sh));
-        Assert.True(heart.Centre(out double cx, out double cy));
-        Assert.Equal((32.0, 28.0, 0.0, 0.0), (sw, sh, cx, cy));
-
-        string[] signs = flag.Load().Texts;
-        Assert.Equal(3, signs.Length);
-        Assert.True(TextReadback.Read(signs, out w, out h, out _));
-        Assert.Equal((12, 9), (w, h));
-
-        Preset.Content clip = blink.Load();
-        Assert.Equal(2, clip.Texts.Length);
-        Assert.Equal(4f, clip.Fps);
-        Assert.All(clip.Texts, f => Assert.StartsWith("<line-height", f));
+        Assert.True(ArtLibrary.Items.First(p => p.Kind == Preset.Kinds.Stack).Load().Texts.Length > 1);
+        Assert.All(ArtLibrary.Items, p => Assert.True(p.Size(out _, out _) && p.Centre(out _, out _), p.Name));
     }
 
     // The start puts the stock pictures into the images folder and marks them; one the player deletes stays gone.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -13,7 +12,8 @@ using Object = UnityEngine.Object;
 
 namespace SignLink.Tests;
 
-// Jobs 9-12: the Content tab's three sources (Art, Picture, Text), driven as a player drives the window.
+// Art pieces, pictures, moving GIFs and text put on signs: the Content tab's three sources (Art, Picture, Text),
+// driven as a player drives the window.
 public class ContentTests
 {
     // The window opened on sign 2 (PageUp, look at it, E), with the Content page of this source shown.
@@ -26,18 +26,12 @@ public class ContentTests
         world.Click(source);
     }
 
-    // Frames run until an enabled control answers (the window's own work runs on worker threads).
+    // Frames run until an enabled control answers (the window's own work runs on worker threads); its number.
     private static int Wait(HostWorld world, Func<GuiDriver.Control, bool> want, string what)
     {
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed.TotalSeconds < 30)
-        {
-            for (int i = 0; i < GuiDriver.Controls.Count; i++)
-                if (GuiDriver.Controls[i].Enabled && want(GuiDriver.Controls[i])) return i + 1;
-            world.Frames(1);
-        }
-        Assert.Fail("no " + what + " on the screen:\n" + GuiDriver.Print());
-        return 0;
+        int at = 0;
+        world.Until(() => (at = GuiDriver.Controls.ToList().FindIndex(c => c.Enabled && want(c)) + 1) > 0, "no " + what + " on the screen");
+        return at;
     }
 
     internal static void Press(HostWorld world, Func<GuiDriver.Control, bool> want, string what)
@@ -54,8 +48,7 @@ public class ContentTests
         string before = sign.GetText();
         Press(world, "Next ▸");
         Press(world, c => c.Kind == GuiDriver.Kind.Button && c.Text.StartsWith("Update"), "the verb button");
-        var clock = Stopwatch.StartNew();
-        while (sign.GetText() == before && clock.Elapsed.TotalSeconds < 30) world.Frames(1);
+        world.Until(() => sign.GetText() != before, "the sign's text changed");
         return sign.GetText();
     }
 
@@ -67,25 +60,8 @@ public class ContentTests
         Press(world, c => c.Kind == GuiDriver.Kind.Toggle && c.Text.StartsWith(file + "   ") && c.Text.Contains(" x "), file);
     }
 
-    // A restart over the same world and folder: the plug-in goes and comes back; the caller destroys the new one.
-    private static GameObject Restart(HostWorld world)
-    {
-        Object.Destroy(Object.FindObjectsByType<Plugin>(FindObjectsSortMode.None).Single().gameObject);
-        world.Frames(1);
-        var again = new GameObject("BepInEx_Manager");
-        again.AddComponent<Plugin>();
-        return again;
-    }
-
-    // Frames run until the screen on this sign plays (or 30 s pass).
-    private static bool Plays(HostWorld world, Sign sign)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!Plugin.Screens.Plays(sign) && clock.Elapsed.TotalSeconds < 30) world.Frames(10);
-        return Plugin.Screens.Plays(sign);
-    }
-
-    private static string Images(string folder)
+    // The images folder under a world's folder, made if it is not there yet.
+    internal static string Images(string folder)
     {
         string images = Path.Combine(folder, "GameData", "SignLink", "images");
         Directory.CreateDirectory(images);
@@ -93,7 +69,7 @@ public class ContentTests
     }
 
     // An RGBA PNG (no filter, one zlib stream).
-    private static byte[] Png(int w, int h, Func<int, int, uint> rgba)
+    internal static byte[] Png(int w, int h, Func<int, int, uint> rgba)
     {
         var raw = new MemoryStream();
         using (var z = new ZLibStream(raw, CompressionLevel.Fastest, true))
@@ -146,7 +122,9 @@ public class ContentTests
         return n;
     }
 
-    // Job 10: an 8x8 PNG (left half red, bottom right blue, top right see-through) becomes glyphs in its colours.
+    // Picture import: an 8x8 PNG (left half red, bottom right blue, top right see-through) becomes glyphs in its
+    // colours; with PNG transparency off the see-through pixels are drawn too, and a picture lit by the scene has
+    // no glow.
     [Fact]
     public void PngBecomesGlyphsInItsColours()
     {
@@ -160,9 +138,20 @@ public class ContentTests
         Assert.DoesNotContain("<#0f0>", text);
         Assert.Equal(48, Count(text, "■"));
         Assert.StartsWith("pic|", SignLink.Signs.SignMarks.Source(world.Signs[1]));
+
+        PluginConfig.PngTransparency.Value = false;
+        Open(world, "Picture", 2);
+        Pick(world, "small.png", false);
+        Press(world, "Lit by the scene");
+        Wait(world, c => c.Text == "Next ▸", "Next");
+        text = Put(world, world.Signs[2]);
+        Assert.Equal(64, Count(text, "■"));
+        Assert.False(SignGlow.IsGlowing(text));
+        var recipe = SignLink.Signs.SignRecipe.Parse(SignLink.Signs.SignMarks.Source(world.Signs[2]));
+        Assert.False(recipe.Transparent || recipe.Glow);
     }
 
-    // Job 10: a picture of more pixels than one sign takes is split over a stack of signs.
+    // Picture import: a picture of more pixels than one sign takes is split over a stack of signs.
     [Fact]
     public void LargePictureIsSplitOverAStack()
     {
@@ -181,9 +170,9 @@ public class ContentTests
         Assert.Contains(world.Signs[1], pictures);
     }
 
-    // Job 11: a GIF put with Moving ticked plays as a screen over the sign, and plays again after a restart.
+    // Moving GIF: one put with Moving ticked plays as a screen over the sign.
     [Fact]
-    public void MovingGifPlaysAsAScreenAndIsRestored()
+    public void MovingGifPlaysAsAScreen()
     {
         byte[][] frames = Enumerable.Range(0, 4).Select(f => Enumerable.Range(0, 64).Select(i => (byte)((i % 8 / 2 + f) % 4)).ToArray()).ToArray();
         using var world = new HostWorld(folder => File.WriteAllBytes(Path.Combine(Images(folder), "moving.gif"), Gif(frames)));
@@ -196,29 +185,18 @@ public class ContentTests
         Put(world, sign);
         // A put that waited for its import (the count not done at the press) lands before the window has read
         // the sign back, and the window's veil keeps the new screen hidden until it has.
-        var clock = Stopwatch.StartNew();
-        UnityEngine.UI.RawImage image;
-        while ((image = sign.m_textWidget.GetComponentInChildren<UnityEngine.UI.RawImage>()) == null && clock.Elapsed.TotalSeconds < 30) world.Frames(1);
+        UnityEngine.UI.RawImage image = null;
+        world.Until(() => (image = sign.m_textWidget.GetComponentInChildren<UnityEngine.UI.RawImage>()) != null, "the screen shown");
         Assert.True(Plugin.Screens.Plays(sign));
         Assert.False(sign.m_textWidget.enabled);
-        Assert.NotNull(image);
         var screen = (Texture2D)image.texture;
         byte[] shown = screen.GetRawTextureData();
         world.Frames(5);
         Assert.NotEqual(shown, screen.GetRawTextureData());
-
-        GameObject again = Restart(world);
-        try
-        {
-            Assert.True(Plays(world, sign));
-        }
-        finally
-        {
-            Object.Destroy(again);
-        }
     }
 
-    // Job 12: each template inserted into the text (the QR's modules as glyphs), undo and redo, glowing, put.
+    // Text with templates: each template inserted into the text (the QR's modules as glyphs), undo and redo,
+    // glowing, put.
     [Fact]
     public void TemplatesAreInsertedUndoneRedoneAndPut()
     {
@@ -254,28 +232,6 @@ public class ContentTests
         Assert.StartsWith("text", SignLink.Signs.SignMarks.Source(world.Signs[1]));
     }
 
-    // The settings that change the glyphs: with PNG transparency off (Settings) the see-through pixels are
-    // drawn too, and a picture lit by the scene has no glow.
-    [Fact]
-    public void TransparencyOffAndLitPictureDrawEveryPixelUnlit()
-    {
-        using var world = new HostWorld(folder => File.WriteAllBytes(Path.Combine(Images(folder), "small.png"),
-            Png(8, 8, (x, y) => x < 4 ? 0xFF0000FFu : 0x00FF0000u)));
-        Open(world, "Picture");
-        world.Click("Settings");
-        Press(world, "PNG transparency");
-        world.Click("2 Content");
-        Pick(world, "small.png", false);
-        Press(world, "Lit by the scene");
-        Wait(world, c => c.Text == "Next ▸", "Next");
-        string text = Put(world, world.Signs[1]);
-        Assert.False(PluginConfig.PngTransparency.Value);
-        Assert.Equal(64, Count(text, "■"));
-        Assert.False(SignGlow.IsGlowing(text));
-        var recipe = SignLink.Signs.SignRecipe.Parse(SignLink.Signs.SignMarks.Source(world.Signs[1]));
-        Assert.False(recipe.Transparent || recipe.Glow);
-    }
-
     // Files that cannot go on a sign say why on the page, and Next stays off: one that does not decode, one
     // with nothing drawn.
     [Fact]
@@ -297,8 +253,8 @@ public class ContentTests
         Assert.Equal("Sign 2", world.Signs[1].GetText());
     }
 
-    // A GIF put with Moving unticked stays a still; a moving one whose file is gone stays a still after a
-    // restart, and plays once the file is back (looked for again every minute).
+    // Moving GIF: one put with Moving unticked stays a still; a moving one whose file is gone stays a still after
+    // a restart, and plays once the file is back (looked for again every minute).
     [Fact]
     public void GifStaysStillWithoutMovingOrItsFile()
     {
@@ -320,23 +276,16 @@ public class ContentTests
         Assert.True(Plugin.Screens.Plays(world.Signs[2]));
         byte[] kept = File.ReadAllBytes(gif);
         File.Delete(gif);
-        GameObject again = Restart(world);
-        try
-        {
-            world.Frames(30 * 10);
-            Assert.False(Plugin.Screens.Plays(world.Signs[2]));
-            File.WriteAllBytes(gif, kept);
-            world.Frames(30 * 60);
-            Assert.True(Plays(world, world.Signs[2]));
-            Assert.False(Plugin.Screens.Plays(world.Signs[1]));
-        }
-        finally
-        {
-            Object.Destroy(again);
-        }
+        world.Restart();
+        world.Frames(30 * 10);
+        Assert.False(Plugin.Screens.Plays(world.Signs[2]));
+        File.WriteAllBytes(gif, kept);
+        world.Frames(30 * 60);
+        world.Until(() => Plugin.Screens.Plays(world.Signs[2]), "the GIF playing again");
+        Assert.False(Plugin.Screens.Plays(world.Signs[1]));
     }
 
-    // Job 9: a one-sign piece of the art library put with each light: as made, glowing, lit by the scene.
+    // Art library: a one-sign piece put with each light: as made, glowing, lit by the scene.
     [Fact]
     public void ArtPieceIsPutWithEachLight()
     {

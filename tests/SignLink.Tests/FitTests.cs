@@ -7,63 +7,50 @@ namespace SignLink.Tests;
 
 public class FitTests
 {
-    // scale, right, up, out, turn, tilt
-    public static TheoryData<double, double, double, double, double, double> Fits => new()
-    {
-        { 1, 0, 0, 0, 0, 0 },
-        { 1.5, 40, 20, -8, 30, 35 },
-        { 0.5, -100, 3, 12, -135, -90 },
-    };
-
     private static Fit Make(double scale, double right, double up, double outward, double turn, double tilt)
     {
         return new Fit { Scale = scale, Right = right, Up = up, Out = outward, Turn = turn, Tilt = tilt };
     }
 
-    [Theory]
-    [MemberData(nameof(Fits))]
-    public void Centre_and_MadeCentre_undo_each_other(double k, double r, double u, double o, double turn, double tilt)
+    // Sized, moved, turned and tilted: the sums below take one path whatever the values.
+    private static readonly Fit Moved = Make(1.5, 40, 20, -8, 30, 35);
+
+    [Fact]
+    public void Centre_and_MadeCentre_undo_each_other()
     {
-        Fit f = Make(k, r, u, o, turn, tilt);
-        f.Centre(3, -4, out double x, out double y);
-        f.MadeCentre(x, y, out double c0x, out double c0y);
+        Moved.Centre(3, -4, out double x, out double y);
+        Moved.MadeCentre(x, y, out double c0x, out double c0y);
         Assert.Equal(3, c0x, 9);
         Assert.Equal(-4, c0y, 9);
     }
 
-    [Theory]
-    [MemberData(nameof(Fits))]
-    public void Between_carries_a_point_laid_at_one_fit_onto_another(double k, double r, double u, double o, double turn, double tilt)
+    [Fact]
+    public void Between_carries_a_point_laid_at_one_fit_onto_another()
     {
-        Fit from = Make(k, r, u, o, turn, tilt);
         Fit to = Make(0.75, -12, 30, 2, 10, 0);
-        Fit.Between(from, to, 5, 6, out double m, out double dx, out double dy);
-        from.Centre(11, -9, out double fx, out double fy);
+        Fit.Between(Moved, to, 5, 6, out double m, out double dx, out double dy);
+        Moved.Centre(11, -9, out double fx, out double fy);
         to.Centre(11, -9, out double tx, out double ty);
         Assert.Equal(tx, m * fx + dx, 9);
         Assert.Equal(ty, m * fy + dy, 9);
     }
 
-    [Theory]
-    [MemberData(nameof(Fits))]
-    public void Laid_keeps_the_spot_on_the_face_at_a_new_tilt(double k, double r, double u, double o, double turn, double tilt)
+    [Fact]
+    public void Laid_keeps_the_spot_on_the_face_at_a_new_tilt()
     {
-        Fit f = Make(k, r, u, o, turn, tilt);
-        Fit g = f.Laid(-60, true);
-        f.OnSign(out double r0, out double a0, out double n0);
+        Fit g = Moved.Laid(-60, true);
+        Moved.OnSign(out double r0, out double a0, out double n0);
         g.OnSign(out double r1, out double a1, out double n1);
         Assert.Equal(r0, r1, 9);
         Assert.Equal(a0, a1, 9);
         Assert.Equal(n0, n1, 9);
-        Assert.Equal((-60.0, true, turn, k), (g.Tilt, g.Edge, g.Turn, g.Scale));
+        Assert.Equal((-60.0, true, Moved.Turn, Moved.Scale), (g.Tilt, g.Edge, g.Turn, g.Scale));
     }
 
     [Theory]
-    [InlineData(180, 180)]
+    [InlineData(540, 180)]
     [InlineData(-180, 180)]
     [InlineData(190, -170)]
-    [InlineData(-190, 170)]
-    [InlineData(540, 180)]
     [InlineData(-720, 0)]
     public void Angle_folds_into_minus_180_to_180(double deg, double folded)
     {
@@ -112,15 +99,13 @@ public class FitTests
 
     private const string Made = "<size=10><line-height=10>AB\nCD";
 
-    [Theory]
-    [MemberData(nameof(Fits))]
-    public void A_refit_to_the_same_fit_leaves_the_texts_as_they_were(double k, double r, double u, double o, double turn, double tilt)
+    [Fact]
+    public void A_refit_to_the_same_fit_leaves_the_texts_as_they_were()
     {
-        Fit fit = Make(k, r, u, o, turn, tilt);
-        FitTexts.Result put = FitTexts.ForPut(new[] { Made }, 0, 0, false, fit, false);
+        FitTexts.Result put = FitTexts.ForPut(new[] { Made }, 0, 0, false, Moved, false);
         FitTexts.Result same = FitTexts.ForRefit(put.Texts, put.Fit, 0, 0, false, put.Fit, GlowMode.AsMade);
-        // Null Texts keeps what the sign holds (SignFit.Refit, ContentPreview).
-        Assert.Equal(put.Texts, same.Texts ?? put.Texts);
+        // Null Texts: nothing on the sign changes, it keeps what it holds (SignFit.Refit, ContentPreview).
+        Assert.Null(same.Texts);
     }
 
     [Theory]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SignLink.Tests;
 
-// Job 22's sign-side patches, seen from the game: the signs it finds, the hover text its HUD shows, what the
+// The patches' sign side, seen from the game: the signs it finds, the hover text its HUD shows, what the
 // hammer drops and what the log says.
 public class GameTests
 {

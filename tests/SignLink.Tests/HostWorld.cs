@@ -20,7 +20,7 @@ internal sealed class HostWorld : IDisposable
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "signlink-test-" + Guid.NewGuid().ToString("N"));
     public readonly Player Player;
     public readonly List<Sign> Signs = new List<Sign>();
-    private readonly GameObject manager;
+    private GameObject manager;
 
     // before: what the folder holds before the plug-in starts (an old config, old pictures, ...)
     public HostWorld(Action<string> before = null)
@@ -35,10 +35,24 @@ internal sealed class HostWorld : IDisposable
         Player = Player.CreateLocal(Vector3.zero);
         for (int i = 0; i < 3; i++)
             Signs.Add(ZNetScene.instance.SpawnSign(new Vector3(i * 2 - 2, 1.5f, 3), Quaternion.Euler(0, 180, 0), "Sign " + (i + 1)));
+        Load();
+        Frames(1);
+    }
+
+    // The plug-in loaded as the loader loads it: its [BepInPlugin] class added to a GameObject, so Awake runs.
+    private void Load()
+    {
         Type plugin = typeof(Plugin).Assembly.GetTypes().First(t => t.GetCustomAttribute<BepInPlugin>() != null);
         manager = new GameObject("BepInEx_Manager");
         manager.AddComponent(plugin);
+    }
+
+    // A restart over the same world and folders, as a new game session does: the plug-in unloaded and loaded again.
+    public void Restart()
+    {
+        Object.Destroy(manager);
         Frames(1);
+        Load();
     }
 
     public void Frames(int count)

@@ -10,13 +10,12 @@ using Object = UnityEngine.Object;
 
 namespace SignLink.Tests;
 
-// Jobs 13 to 21 (and the parts of 22-23 on these tabs): the Place tab's content and sign rows, the verb button,
-// a SignLink sign opened again, the Playing and Settings tabs, stored animations and the fast refresh, each as a
-// player does it (keys through Input, the window through GuiDriver).
+// The Place tab's content and sign rows (and the patches and previews they use), the verb button, a SignLink sign
+// opened again, the Playing and Settings tabs, stored animations and the fast refresh, each as a player does it
+// (keys through Input, the window through GuiDriver).
 public class PlaceTests
 {
-    static SignLinkWindow Window => SignLinkWindow.Instance;
-    static Session Session => Window.Session;
+    static Session Session => WindowTests.Window.Session;
 
     static string Screen => GuiDriver.Print();
 
@@ -68,7 +67,7 @@ public class PlaceTests
         world.Key(KeyCode.PageUp);
         world.Frames(3);
         Assert.Contains("toggle [x] 3 Place", Screen);
-        return Window.Target;
+        return Session.Target;
     }
 
     // A sized text on sign 2, put through Content > Text.
@@ -89,20 +88,18 @@ public class PlaceTests
         world.Click(row);
     }
 
-    static string Images(HostWorld world) => Path.Combine(world.Folder, "GameData", "SignLink", "images");
-
     // A stock picture in the images folder (the plug-in places them once a process, so only the first world has them).
     internal static void Stock(HostWorld world, string name)
     {
-        Directory.CreateDirectory(Images(world));
         using Stream from = typeof(Plugin).Assembly.GetManifestResourceStream("SignLink.Stock." + name);
-        using FileStream to = File.Create(Path.Combine(Images(world), name));
+        using FileStream to = File.Create(Path.Combine(ContentTests.Images(world.Folder), name));
         from.CopyTo(to);
     }
 
     internal static Canvas CanvasOf(Sign s) => s.m_textWidget.GetComponentInParent<Canvas>();
 
-    // Job 13: offsets and size show on the local preview only (the old text veiled), then Apply writes them.
+    // Content place and size: offsets and size show on the local preview only (the old text veiled), then Apply
+    // writes them.
     [Fact]
     public void ContentOffsetsShowInThePreviewUntilApplied()
     {
@@ -130,7 +127,7 @@ public class PlaceTests
 
     static readonly int PoseKey = "signlink_pose".GetStableHashCode();
 
-    // Job 14: a pose shows on a board double until Update sign writes it: the sign stands anew, face up, for everyone.
+    // Pose: it shows on a board double until Update sign writes it: the sign stands anew, face up, for everyone.
     [Fact]
     public void PoseIsWrittenToTheSignForEveryone()
     {
@@ -156,7 +153,7 @@ public class PlaceTests
         world.Until(() => Find(c => c.Text == "Width") > 0, "the size row in metres");
     }
 
-    // Job 14, the support check: a sign held from below by the ground may not lie face up above it. (Sign 3: a pose
+    // Pose, the support check: a sign held from below by the ground may not lie face up above it. (Sign 3: a pose
     // that passed is remembered per sign id and place, and the ids come again in every fresh world.)
     [Fact]
     public void PoseWithoutSupportIsRefused()
@@ -187,11 +184,9 @@ public class PlaceTests
         return world.Signs[index];
     }
 
-    static readonly int NudgeKey = "signlink_nudge".GetStableHashCode();
-
     static void Near(Vector3 want, Vector3 got) => Assert.True(Vector3.Distance(want, got) < 0.0005f, want + " wanted, " + got + " found");
 
-    // Job 15 (and 22's paused wear): steps move the sign here only, its wear held; Apply writes them for everyone;
+    // Steps (and the paused wear): steps move the sign here only, its wear held; Apply writes them for everyone;
     // Undo steps drops open steps; Reset goes back to as built, and Undo steps brings the applied place back.
     [Fact]
     public void StepsMoveTheSignOnlyLocallyUntilApplied()
@@ -214,7 +209,7 @@ public class PlaceTests
         Sign moved = Session.Target;
         Assert.False(sign);
         Near(built + new Vector3(0f, 0f, 0.05f), Zdo(moved).GetPosition());
-        Near(new Vector3(0f, 0f, 0.05f), Zdo(moved).GetVec3(NudgeKey, Vector3.zero));
+        Near(new Vector3(0f, 0f, 0.05f), Zdo(moved).GetVec3(SignMove.NudgeKey, Vector3.zero));
         worn = moved.GetComponent<WearNTear>().m_wearUpdates;
         world.Frames(2);
         Assert.True(moved.GetComponent<WearNTear>().m_wearUpdates > worn);
@@ -228,7 +223,7 @@ public class PlaceTests
         Near(built + new Vector3(0f, 0f, 0.05f), Zdo(Session.Target).GetPosition());
     }
 
-    // Job 15's limits: a step that leaves the sign without what held it blocks Apply; no step goes past 5 m.
+    // The steps' limits: a step that leaves the sign without what held it blocks Apply; no step goes past 5 m.
     [Fact]
     public void StepsStopWhereTheSignWouldNotHoldOrGoTooFar()
     {
@@ -248,7 +243,7 @@ public class PlaceTests
         Assert.Equal(5.5f, Session.Target.transform.position.y, 3);
     }
 
-    // Job 16: the verb button names what changes and commits it all; Undo changes drops it all.
+    // The verb button names what changes and commits it all; Undo changes drops it all.
     [Fact]
     public void VerbButtonCommitsOrUndoesThePendingChange()
     {
@@ -270,53 +265,13 @@ public class PlaceTests
         Assert.Equal(new Vector3(90f, 0f, 0f), Zdo(done).GetVec3(PoseKey, Vector3.zero));
     }
 
-    // A picture of noise, as a PNG file.
-    static void Noise(string path, int size)
-    {
-        var random = new System.Random(7);
-        var raw = new MemoryStream();
-        using (var z = new System.IO.Compression.ZLibStream(raw, System.IO.Compression.CompressionLevel.Fastest, true))
-            for (int y = 0; y < size; y++)
-            {
-                var row = new byte[1 + size * 3];
-                random.NextBytes(row);
-                row[0] = 0;
-                z.Write(row);
-            }
-        var png = new MemoryStream();
-        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-        void Chunk(string type, byte[] data)
-        {
-            byte[] head = System.Text.Encoding.ASCII.GetBytes(type);
-            png.Write(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(data.Length)));
-            png.Write(head);
-            png.Write(data);
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in head.Concat(data))
-            {
-                crc ^= b;
-                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-            }
-            crc = ~crc;
-            png.Write(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(crc)));
-        }
-        var ihdr = new byte[13];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr, size);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), size);
-        ihdr[8] = 8; ihdr[9] = 2;
-        Chunk("IHDR", ihdr);
-        Chunk("IDAT", raw.ToArray());
-        Chunk("IEND", new byte[0]);
-        File.WriteAllBytes(path, png.ToArray());
-    }
-
-    // Job 16: content that keeps arriving players waiting over 10 s asks first; Cancel puts nothing on.
+    // The verb button: content that keeps arriving players waiting over 10 s asks first; Cancel puts nothing on.
     [Fact]
     public void HeavyContentAsksBeforeItGoesOn()
     {
         using var world = new HostWorld();
-        Directory.CreateDirectory(Images(world));
-        Noise(Path.Combine(Images(world), "noise.png"), 512);
+        var random = new System.Random(7);   // a picture of noise
+        File.WriteAllBytes(Path.Combine(ContentTests.Images(world.Folder), "noise.png"), ContentTests.Png(512, 512, (x, y) => (uint)random.Next() | 0xFF));
         OpenContent(world, "Picture");
         PickPicture(world, "noise.png   512 x 512");
         world.Until(() => Enabled("Native: 512 px"), "the picture read");
@@ -335,7 +290,8 @@ public class PlaceTests
         Assert.Equal(4, SignFinder.Stack(Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).Single(s => SignMarks.IsSignLinks(SignFinder.Zdo(s)) && SignFinder.Root(s) == s)).Count);
     }
 
-    // Job 17: a SignLink sign picked again opens on Place with its recipe loaded: the text as written, unfitted.
+    // SignLink content edited again: a SignLink sign picked again opens on Place with its recipe loaded: the text as
+    // written, unfitted.
     [Fact]
     public void ASignLinkSignOpensWithItsRecipeLoaded()
     {
@@ -356,7 +312,7 @@ public class PlaceTests
         Assert.Equal("<size=20>Hello world", GuiDriver.Controls.Single(c => c.Kind == GuiDriver.Kind.Area).Text);
     }
 
-    // Job 17: a picture whose file is gone is read back from the glyphs on the sign.
+    // SignLink content edited again: a picture whose file is gone is read back from the glyphs on the sign.
     [Fact]
     public void APictureWithoutItsFileIsReadFromTheSign()
     {
@@ -366,7 +322,7 @@ public class PlaceTests
         PickPicture(world, "heart.png   8 x 7");
         Put(world);
         world.Key(KeyCode.PageUp);
-        File.Delete(Path.Combine(Images(world), "heart.png"));
+        File.Delete(Path.Combine(ContentTests.Images(world.Folder), "heart.png"));
         world.Key(KeyCode.PageUp);
         world.Click("2 Content");
         world.Until(() => Screen.Contains("image  8x7"), "the picture read from the sign");
@@ -375,7 +331,7 @@ public class PlaceTests
         Assert.Contains("button  Next ▸", Screen);
     }
 
-    // Job 18 (and 20): a moving art piece plays its stored frames; on the Playing tab Pause holds it on the sign's
+    // Playing tab (and stored animations): a moving art piece plays its stored frames; Pause holds it on the sign's
     // own text here, Play moves it again, the Moving switch stops it for everyone and starts it again.
     [Fact]
     public void PlayingTabPausesPlaysAndStopsAGlyphAnimation()
@@ -404,7 +360,7 @@ public class PlaceTests
         world.Until(() => Plugin.Stored.Drives(sign), "the animation playing again");
     }
 
-    // Job 18 (and 11's screens): a moving GIF; Pause holds its still picture here, the Moving switch writes the
+    // Playing tab (and the GIF screens): a moving GIF; Pause holds its still picture here, the Moving switch writes the
     // recipe (every SignLink player follows it) and Pause all freezes every GIF here.
     [Fact]
     public void PlayingTabPausesAndStopsAGif()
@@ -435,7 +391,7 @@ public class PlaceTests
 
     static string Config(HostWorld world) => File.ReadAllText(Path.Combine(world.Folder, "BepInEx", "config", Plugin.Guid + ".cfg"));
 
-    // Job 19: each setting on the tab is saved in the config file; Reset to defaults (pressed twice) takes them back.
+    // Settings tab: each setting on it is saved in the config file; Reset to defaults (pressed twice) takes them back.
     [Fact]
     public void SettingsAreSavedAndResetToDefaults()
     {
@@ -474,7 +430,7 @@ public class PlaceTests
             Assert.Contains(line + "\n", saved);
     }
 
-    // Job 19: Change key takes the next key pressed (Esc keeps the old one), and No key leaves only the console.
+    // Settings tab: Change key takes the next key pressed (Esc keeps the old one), and No key leaves only the console.
     [Fact]
     public void HotkeyIsCapturedAndUnbound()
     {
@@ -505,8 +461,9 @@ public class PlaceTests
         Assert.True(SignLinkWindow.IsOpen);
     }
 
-    // Job 20: frames stored on a sign play by the network clock, so every client shows the same frame at once; beyond
-    // the pause distance the sign holds its frame, and paused here (the Playing tab's Pause all) it shows its own text.
+    // Stored animations: frames stored on a sign play by the network clock, so every client shows the same frame at
+    // once; beyond the pause distance the sign holds its frame, and paused here (the Playing tab's Pause all) it shows
+    // its own text.
     [Fact]
     public void StoredFramesPlayByTheNetworkClock()
     {
@@ -538,7 +495,7 @@ public class PlaceTests
         Holds(frames[0]);
     }
 
-    // Job 21: a text another player wrote is redrawn at the Refresh pace, not only at the game's own 2 s.
+    // Fast refresh: a text another player wrote is redrawn at the Refresh pace, not only at the game's own 2 s.
     [Fact]
     public void FastRefreshRedrawsOthersTextsAtItsPace()
     {

@@ -2,11 +2,10 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace SignLink.Tests;
 
-// Job 23: the highlights and previews the open window makes in the world (board outlines, content footprints, the
+// Highlights and previews: the ones the open window makes in the world (board outlines, content footprints, the
 // local preview, the veil over the old text, the board double), gone again when it closes; thumbnails cached on disk.
 public class PreviewTests
 {
@@ -122,19 +121,9 @@ public class PreviewTests
         string heart = Heart();
         File.WriteAllBytes(heart, new byte[] { 2, 0, 0, 0, 2, 0, 0, 0 }.Concat(Enumerable.Repeat((byte)255, 16)).ToArray());
 
-        Object.Destroy(Object.FindObjectsByType<Plugin>(FindObjectsSortMode.None).Single().gameObject);
-        world.Frames(1);
-        GameObject again = new GameObject("BepInEx_Manager");
-        again.AddComponent<Plugin>();
-        try
-        {
-            ShapesShown();
-            world.Until(() => GuiDriver.Controls.Any(c => c.Text == "2x2"), "the cached heart");
-            Assert.Equal(24, new FileInfo(heart).Length);
-        }
-        finally
-        {
-            Object.Destroy(again);
-        }
+        world.Restart();
+        ShapesShown();
+        world.Until(() => GuiDriver.Controls.Any(c => c.Text == "2x2"), "the cached heart");
+        Assert.Equal(24, new FileInfo(heart).Length);
     }
 }

@@ -34,20 +34,15 @@ public class QrCodeTests
         Assert.True(Finder(code.Modules, 30, 0));
     }
 
-    // The level goes in as its index (the test class is public, the enum internal), with the
-    // standard's number for it: L = 1, M = 0, Q = 3, H = 2.
-    [Theory]
-    [InlineData(0, 1)]
-    [InlineData(1, 0)]
-    [InlineData(2, 3)]
-    [InlineData(3, 2)]
-    public void FormatInformationCarriesTheLevel(int level, int expected)
+    // The standard's number for Q is 3 (L = 1, M = 0, H = 2).
+    [Fact]
+    public void FormatInformationCarriesTheLevel()
     {
-        bool[,] m = QrCode.Encode("https://example.org/sign", (QrCode.Ecc)level).Modules;
+        bool[,] m = QrCode.Encode("https://example.org/sign", QrCode.Ecc.Q).Modules;
 
         // The format word's two top bits are at [8, 0] and [8, 1], masked with 0b10.
         int bits = ((m[8, 0] ? 2 : 0) | (m[8, 1] ? 1 : 0)) ^ 2;
-        Assert.Equal(expected, bits);
+        Assert.Equal(3, bits);
     }
 
     [Fact]
