@@ -16,13 +16,14 @@ namespace SignLink.Tests;
 // driven as a player drives the window.
 public class ContentTests
 {
-    // The window opened on sign 2 (PageUp, look at it, E), with the Content page of this source shown.
-    private static void Open(HostWorld world, string source, int sign = 1)
+    // The window opened on sign 2 (PageUp, look at it, E), with the Content tab's page of this source shown.
+    internal static void Open(HostWorld world, string source, int sign = 1)
     {
         world.Key(KeyCode.PageUp);
         world.Player.LookAt(world.Signs[sign].transform.position);
         world.Frames(1);
         world.Key(KeyCode.E);
+        world.Click("2 Content");
         world.Click(source);
     }
 
@@ -54,7 +55,7 @@ public class ContentTests
 
     // A picture file picked on the Picture page, once its row shows the size its header gave: a GIF's row
     // reads "two.gif   moving" before that, and a press on it is lost when the header job renames the row.
-    private static void Pick(HostWorld world, string file, bool open = true)
+    internal static void Pick(HostWorld world, string file, bool open = true)
     {
         if (open) Open(world, "Picture");
         Press(world, c => c.Kind == GuiDriver.Kind.Toggle && c.Text.StartsWith(file + "   ") && c.Text.Contains(" x "), file);

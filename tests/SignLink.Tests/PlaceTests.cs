@@ -46,16 +46,6 @@ public class PlaceTests
 
     static bool Enabled(string text) => GuiDriver.Controls.Last(c => c.Text == text).Enabled;
 
-    // The window opened on sign 2 (looked at, E), on the Content tab's source of this title.
-    static void OpenContent(HostWorld world, string source)
-    {
-        world.Player.LookAt(world.Signs[1].transform.position);
-        world.Key(KeyCode.PageUp);
-        world.Key(KeyCode.E);
-        world.Click("2 Content");
-        world.Click(source);
-    }
-
     // What the Content tab has chosen put on the sign with the verb button; the window closes after the put and
     // opens again on the sign (the Place tab, a SignLink sign).
     static Sign Put(HostWorld world)
@@ -73,7 +63,7 @@ public class PlaceTests
     // A sized text on sign 2, put through Content > Text.
     static Sign PutText(HostWorld world, string text = "<size=20>Hello world")
     {
-        OpenContent(world, "Text");
+        ContentTests.Open(world, "Text");
         GuiDriver.Type(Find(c => c.Kind == GuiDriver.Kind.Area), text);
         world.Frames(15);
         return Put(world);
@@ -81,12 +71,6 @@ public class PlaceTests
 
     static ZDO Zdo(Sign s) => SignFinder.Zdo(s);
 
-    // A picture of the list, once its size is read.
-    static void PickPicture(HostWorld world, string row)
-    {
-        world.Until(() => Screen.Contains("toggle [ ] " + row + "\n"), "the picture listed");
-        world.Click(row);
-    }
 
     // A stock picture in the images folder (the plug-in places them once a process, so only the first world has them).
     internal static void Stock(HostWorld world, string name)
@@ -272,8 +256,7 @@ public class PlaceTests
         using var world = new HostWorld();
         var random = new System.Random(7);   // a picture of noise
         File.WriteAllBytes(Path.Combine(ContentTests.Images(world.Folder), "noise.png"), ContentTests.Png(512, 512, (x, y) => (uint)random.Next() | 0xFF));
-        OpenContent(world, "Picture");
-        PickPicture(world, "noise.png   512 x 512");
+        ContentTests.Pick(world, "noise.png");
         world.Until(() => Enabled("Native: 512 px"), "the picture read");
         world.Click("Native: 512 px");
         world.Until(() => Screen.Contains("button  Next ▸\n") && !Screen.Contains("counting"), "the picture counted");
@@ -318,8 +301,7 @@ public class PlaceTests
     {
         using var world = new HostWorld();
         Stock(world, "heart.png");
-        OpenContent(world, "Picture");
-        PickPicture(world, "heart.png   8 x 7");
+        ContentTests.Pick(world, "heart.png");
         Put(world);
         world.Key(KeyCode.PageUp);
         File.Delete(Path.Combine(ContentTests.Images(world.Folder), "heart.png"));
@@ -337,7 +319,7 @@ public class PlaceTests
     public void PlayingTabPausesPlaysAndStopsAGlyphAnimation()
     {
         using var world = new HostWorld();
-        OpenContent(world, "Art");
+        ContentTests.Open(world, "Art");
         world.Click("▸  Moving   (1)");
         world.Click("Blink   (animation, 1 KB)");
         Sign sign = Put(world);
@@ -367,8 +349,7 @@ public class PlaceTests
     {
         using var world = new HostWorld();
         Stock(world, "blink.gif");
-        OpenContent(world, "Picture");
-        PickPicture(world, "blink.gif   8 x 8   moving");
+        ContentTests.Pick(world, "blink.gif");
         Sign sign = Put(world);
         world.Until(() => Plugin.Screens.Plays(sign), "the GIF playing");
         world.Click("Playing");
