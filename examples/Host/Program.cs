@@ -81,8 +81,8 @@ while ((line = System.Console.ReadLine()) != null)
                 int id = 0;
                 foreach (Sign s in Signs())
                 {
-                    string drawn = s.m_textWidget.text;
-                    Say($"{++id} {s.transform.position} {s.transform.rotation.eulerAngles} {s.GetText().Length} {Head(s.GetText())}; drawn {drawn.Length}{(drawn == s.GetText() ? "" : " " + Head(drawn))}");
+                    string saved = s.GetText(), drawn = s.m_textWidget.text;
+                    Say($"{++id} {s.transform.position} {s.transform.rotation.eulerAngles} {saved.Length} {Head(saved)}; drawn {drawn.Length}{(drawn == saved ? "" : " " + Head(drawn))}");
                 }
                 break;
             case "write":   // sign N's saved text changed in the world's data only, as another player's edit arrives
