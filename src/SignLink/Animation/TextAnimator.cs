@@ -141,7 +141,7 @@ namespace SignLink.Animation
                 Last = new string[ids.Length], Fps = fps, Local = local, Loop = loop, Started = now });
             foreach (var s in signs) driven.Add(s);
             long chars = 0;
-            foreach (var f in frames) foreach (var t in f) chars += t.Length;
+            foreach (var f in frames) foreach (var t in f) chars += t?.Length ?? 0;
             return $"{{\"ok\":true,\"signs\":{ids.Length},\"frames\":{frames.Length},\"chars\":{chars}}}";
         }
 
