@@ -169,6 +169,8 @@ public class ContentTests
         Assert.Equal(2, pictures.Count);
         Assert.Equal(int.Parse(grid[0]) * int.Parse(grid[2].TrimEnd(',')), pictures.Sum(s => Count(s.GetText(), "■")));
         Assert.Contains(world.Signs[1], pictures);
+        // a decoded picture is halved until it is under 4,000,000 pixels: 4,000 x 3,000 once, to 2,000 x 1,500
+        Assert.Equal(1, RawPixels.Halvings(4000, 3000, 4000000L));
     }
 
     // Moving GIF: one put with Moving ticked plays as a screen over the sign.

@@ -22,10 +22,10 @@ internal static class RawPixels
 	public static int Halvings(int w, int h, long limit)
 	{
 		int n = 0;
-		// Tests the size after one more halving, so the loop stops when that size would fall under
+		// Tests the current size, so the loop stops once that size has fallen under
 		// the limit. Example: 1000x1000 with limit 100000 gives 500x500 (250000), then 250x250
 		// (62500), so n is 2.
-		while ((long)(w / 2) * (h / 2) >= limit)
+		while ((long)w * h >= limit)
 		{
 			w /= 2;
 			h /= 2;
