@@ -42,8 +42,8 @@ namespace SignLink.UI
         public const long LiveBytes = 150 * 1024;
 
         /// <summary>
-        /// Text is checked before content identity, so a text choice only ever yields None or
-        /// Apply.
+        /// Nothing chosen is checked before content identity, so it only ever yields None or
+        /// Apply; a text goes on as content.
         /// </summary>
         public static Verb Decide(Held h, Choice c)
         {
@@ -52,11 +52,11 @@ namespace SignLink.UI
                 return Verb.None;
             }
 
-            if (c.Recipe.Kind == SignTools.Kinds.Text)
+            if (c.Recipe.Kind == SignTools.Kinds.None)
             {
                 if (!h.Empty)
                 {
-                    // over held content the text applies when its fit or light changes
+                    // over held content nothing chosen applies when its fit or light changes
                     return c.Fit.Same(h.Fit) && c.Light == GlowMode.AsMade ? Verb.None : Verb.Apply;
                 }
 
