@@ -246,6 +246,7 @@ namespace SignLink.UI
             // needed to spot back and forth between two keys.
             CountRebuild(shownKey, key);
             shownKey = key;
+            boardFor = null;
             RectTransform rt = (RectTransform)root.transform;
             rt.SetPositionAndRotation(at, turn);
             Vector3 parentScale = rt.parent.lossyScale;
@@ -790,6 +791,7 @@ namespace SignLink.UI
                 return;
             }
             shownKey = key;
+            boardFor = null;
             RectTransform rt = (RectTransform)root.transform;
             rt.SetPositionAndRotation(target.transform.position, target.transform.rotation);
             Vector3 parentScale = rt.parent.lossyScale;
