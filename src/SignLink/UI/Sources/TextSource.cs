@@ -197,7 +197,7 @@ namespace SignLink.UI.Sources
             int want = Widgets.Choice(Lang.T("Light"), choice, LightRow.PictureNames, 320f, null);
             if (want >= 0 && want != choice)
             {
-                var mode = want == 0 ? GlowMode.AsMade : GlowMode.Lit;
+                var mode = want == 0 ? GlowMode.Glowing : GlowMode.Lit;
                 w.Later(() =>
                 {
                     SetText(SignGlow.Apply(text, mode));
