@@ -183,9 +183,9 @@ internal sealed class TemplateRows
     /** A picked shape has to fit in what is left on the sign */
     private string TooLong(int room)
     {
-        // The description text is the cache key, so pixels are only composed again when it
-        // changes.
-        string key = Describe();
+        // The description text, plus the pattern glyph and Colour B opacity it leaves out, is the
+        // cache key, so pixels are only composed again when it changes.
+        string key = Describe() + "|" + patternGlyph + "|" + b.Alpha;
         if (key != longFor)
         {
             longFor = key;
