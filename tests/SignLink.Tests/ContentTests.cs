@@ -235,6 +235,25 @@ public class ContentTests
         Assert.StartsWith("text", SignLink.Signs.SignMarks.Source(world.Signs[1]));
     }
 
+    // Text with templates: the too-long check weighs the pattern's Colour B opacity, which its description
+    // leaves out (16 x 16 chessboard, about 16.9 k characters, 17.2 k at 50 %, with 17.05 k left).
+    [Fact]
+    public void PatternTooLongWeighsColourBOpacity()
+    {
+        using var world = new HostWorld();
+        Open(world, "Text");
+        Press(world, c => c.Kind == GuiDriver.Kind.Toggle && c.Text == "Pattern", "Pattern");
+        List<int> sliders = Enumerable.Range(1, GuiDriver.Controls.Count).Where(n => GuiDriver.Controls[n - 1].Kind == GuiDriver.Kind.Slider).ToList();
+        Assert.True(GuiDriver.Slide(sliders[0], 16) && GuiDriver.Slide(sliders[1], 16));
+        world.Frames(3);
+        Assert.True(GuiDriver.Type(Wait(world, c => c.Kind == GuiDriver.Kind.Area, "the text"), new string('x', 32950)));
+        world.Frames(3);
+        Wait(world, c => c.Text == "Insert", "Insert");
+        Assert.True(GuiDriver.Slide(sliders[^1], 50));
+        world.Frames(3);
+        Wait(world, c => c.Text.StartsWith("Too long"), "the too-long line");
+    }
+
     // Files that cannot go on a sign say why on the page, and Next stays off: one that does not decode, one
     // with nothing drawn.
     [Fact]

@@ -217,14 +217,14 @@ namespace SignLink.UI
 
         /// <summary>
         /// Why the chosen block, label, symbol or pattern will not go into the given
-        /// room, or null. The length is worked out again only when the description changes.
+        /// room, or null. The length is worked out again only when the key below changes.
         /// </summary>
         private string TooLong(int room)
         {
-            string what = Describe();
-            // Describe covers every setting of these four templates, so an unchanged description
-            // means the cached length still holds, and the lines are not composed again on each
-            // frame.
+            // Describe covers every setting of these four templates but the pattern glyph and
+            // Colour B's opacity, so with those added an unchanged key means the cached length
+            // still holds, and the lines are not composed again on each frame.
+            string what = Describe() + "|" + patternGlyph + "|" + b.Alpha;
             if (what != longFor)
             {
                 longFor = what;
