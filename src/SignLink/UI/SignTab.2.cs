@@ -308,12 +308,12 @@ namespace SignLink.UI
                 SignMarks.SetSource(root, spell.ToString());
             if (clip.HasFit)
             {
-                float x0, z0; bool known;
+                float tilt, turn; bool edge;
                 // The fit is moved to match where this sign stands, using the clip's c0 values
                 // against the target's own pose.
-                SignPose.Read(root, out x0, out z0, out known);
+                SignPose.Read(root, out tilt, out turn, out edge);
                 SignFit.Keep(root,
-                    Fit.Repose(clip.Fit, z0, x0, known, clip.C0x, clip.C0y),
+                    Fit.Repose(clip.Fit, turn, tilt, edge, clip.C0x, clip.C0y),
                     clip.C0x, clip.C0y, clip.C0Known);
             }
             return all.Count;

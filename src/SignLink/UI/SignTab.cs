@@ -307,7 +307,7 @@ namespace SignLink.UI
             SignRecipe r = SignRecipe.Parse(clip.Recipe);
             if (r.Kind == SignRecipe.Kinds.Picture || r.Kind == SignRecipe.Kinds.Art) SignMarks.SetSource(root, r.ToString());
             // The fit last, reposed to this sign's pose.
-            if (clip.HasFit) { float w, tl; bool sq; SignPose.Read(root, out w, out tl, out sq); SignFit.Keep(root, Fit.Repose(clip.Fit, tl, w, sq, clip.C0x, clip.C0y), clip.C0x, clip.C0y, clip.C0Known); }
+            if (clip.HasFit) { float tilt, turn; bool edge; SignPose.Read(root, out tilt, out turn, out edge); SignFit.Keep(root, Fit.Repose(clip.Fit, turn, tilt, edge, clip.C0x, clip.C0y), clip.C0x, clip.C0y, clip.C0Known); }
             return placed.Count;
         }
     }
