@@ -507,13 +507,13 @@ namespace CynoVex.Kit
       float minHeight = Mathf.Max(560f * Widgets.Scale, 0.4f * Screen.height);
       WindowSizing.Drag(dragFrom.x, dragFrom.y, dragFrom.width, dragFrom.height, d.x, d.y, dragEdges,
         minWidth, minHeight, Screen.width, Screen.height,
-        out float x, out float y, out float wShare, out float hShare);
+        out float x, out float y, out float width, out float height);
       if (e.type == EventType.Repaint)
       {
         // Set only on repaint. Layout picks up the place, and the look gets the size as shares of
         // the screen.
         dragPlace = new Vector2(x, y);
-        look.Resizing(wShare / Screen.width, hShare / Screen.height);
+        look.Resizing(width / Screen.width, height / Screen.height);
       }
       if (e.type == EventType.MouseDrag || e.type == EventType.MouseUp)
       {
