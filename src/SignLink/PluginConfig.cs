@@ -2,7 +2,6 @@ using System;
 using BepInEx.Configuration;
 using CynoVex.Kit;
 using UnityEngine;
-using KittyLang = CynoVex.Kit.Lang;
 
 namespace SignLink
 {
@@ -121,7 +120,7 @@ namespace SignLink
             MenuLanguage = cfg.Bind("1 - Menu", "Language", "Game default", Desc(
                 "The window's language: Game default follows the game's language setting (" +
                 "English where SignLink has no translation for it), or a language chosen here.",
-                order: 2, range: new AcceptableValueList<string>(KittyLang.Choices)));
+                order: 2, range: new AcceptableValueList<string>(Lang.Choices)));
             // -1 on either axis means the default place.
             WindowX = cfg.Bind("1 - Menu", "WindowX", -1f,
                 Desc("Where the window was dragged: its left edge in screen pixels (-1: the default place).", 0));

@@ -1,5 +1,5 @@
 using SignLink.Pictures;
-using KittyLang = CynoVex.Kit.Lang;
+using Lang = CynoVex.Kit.Lang;
 
 namespace SignLink.UI
 {
@@ -34,14 +34,14 @@ namespace SignLink.UI
                 ? CynoVex.Kit.Meter.Over
                 : drawn > 460800L ? CynoVex.Kit.Meter.Near : CynoVex.Kit.Meter.Good;
             string mark = SaveCost.Label(after) + " / " + SaveCost.Label(614400L);
-            string already = after != now ? " · " + KittyLang.F("already {0}", SaveCost.Label(now)) : "";
-            string count = " · " + (s.AreaCount == 1 ? KittyLang.T("1 SignLink sign") : KittyLang.F("{0} SignLink signs", s.AreaCount));
+            string already = after != now ? " · " + Lang.F("already {0}", SaveCost.Label(now)) : "";
+            string count = " · " + (s.AreaCount == 1 ? Lang.T("1 SignLink sign") : Lang.F("{0} SignLink signs", s.AreaCount));
 
             // Filled to the smaller of now and after, and drawn up to the larger, so the
             // difference shows either way.
-            CynoVex.Kit.Meter.Bar(KittyLang.T("Area"), System.Math.Min(now, after), drawn, 614400L, color, new[]
+            CynoVex.Kit.Meter.Bar(Lang.T("Area"), System.Math.Min(now, after), drawn, 614400L, color, new[]
             {
-                KittyLang.F("{0} within {1} m", mark, 100) + already + count,
+                Lang.F("{0} within {1} m", mark, 100) + already + count,
                 mark + already + count,
                 mark + already,
                 mark
@@ -66,10 +66,10 @@ namespace SignLink.UI
             var color = after > budget ? CynoVex.Kit.Meter.Over : after > budget * 3 / 4 ? CynoVex.Kit.Meter.Near : CynoVex.Kit.Meter.Good;
             // >> 20 turns bytes into whole MB, rounding down.
             string mark = string.Format("{0} / {1} MB", after >> 20, budget >> 20);
-            string already = after != now ? " · " + KittyLang.F("already {0} MB", now >> 20) : "";
-            CynoVex.Kit.Meter.Bar(KittyLang.T("GIFs"), now, after, budget, color, new[]
+            string already = after != now ? " · " + Lang.F("already {0} MB", now >> 20) : "";
+            CynoVex.Kit.Meter.Bar(Lang.T("GIFs"), now, after, budget, color, new[]
             {
-                KittyLang.F("{0} of moving GIF frames here", mark) + already,
+                Lang.F("{0} of moving GIF frames here", mark) + already,
                 mark + already,
                 mark
             });

@@ -1,7 +1,6 @@
 using SignLink.Pictures;
 using SignLink.Signs;
 using GlowMode = SignLink.Pictures.GlowMode;
-using SignTools = SignLink.Signs.SignRecipe;
 
 namespace SignLink.UI
 {
@@ -9,7 +8,7 @@ namespace SignLink.UI
     internal sealed class Held
     {
         public bool Empty = true;        // carries no content
-        public SignTools Recipe = SignLink.Signs.SignRecipe.None;  // the content this works on
+        public SignRecipe Recipe = SignLink.Signs.SignRecipe.None;  // the content this works on
         public Fit Fit = Fit.AsMade;     // size and pose this works on
         public string Text = "";         // as asked this time
         public string Made = "";         // its exact text (same Text asked again is not a change)
@@ -22,7 +21,7 @@ namespace SignLink.UI
     // the player's choice before its Change click
     internal sealed class Choice
     {
-        public SignTools Recipe = SignLink.Signs.SignRecipe.None;
+        public SignRecipe Recipe = SignLink.Signs.SignRecipe.None;
         public Fit Fit = Fit.AsMade;
         public GlowMode Light;
         public string Text = "";
@@ -52,7 +51,7 @@ namespace SignLink.UI
                 return Verb.None;
             }
 
-            if (c.Recipe.Kind == SignTools.Kinds.None)
+            if (c.Recipe.Kind == SignRecipe.Kinds.None)
             {
                 if (!h.Empty)
                 {
@@ -68,7 +67,7 @@ namespace SignLink.UI
             if (!h.Recipe.SameItem(c.Recipe))
             {
                 // new content: an art piece is put, anything else placed
-                return c.Recipe.Kind == SignTools.Kinds.Art ? Verb.Put : Verb.Place;
+                return c.Recipe.Kind == SignRecipe.Kinds.Art ? Verb.Put : Verb.Place;
             }
 
             // the same content with other settings (or another exact text)
@@ -78,7 +77,7 @@ namespace SignLink.UI
             }
 
             // an art piece on its old layers is written anew
-            if (h.OldLayers && c.Recipe.Kind == SignTools.Kinds.Art)
+            if (h.OldLayers && c.Recipe.Kind == SignRecipe.Kinds.Art)
             {
                 return Verb.Update;
             }
@@ -117,7 +116,7 @@ namespace SignLink.UI
         public static bool LightChanged(Held h, Choice c)
         {
             // text: any light choice; other content: a light other than its own
-            return c.Recipe.Kind == SignTools.Kinds.Text ? c.Light != GlowMode.AsMade : c.Light != LightOf(h);
+            return c.Recipe.Kind == SignRecipe.Kinds.Text ? c.Light != GlowMode.AsMade : c.Light != LightOf(h);
         }
 
         public static bool SamePose(Fit a, Fit b)
@@ -131,7 +130,7 @@ namespace SignLink.UI
         // the same content's settings, and for a text its exact wording
         internal static bool SameSettings(Held h, Choice c)
         {
-            return h.Recipe.SameSettings(c.Recipe) && (c.Recipe.Kind != SignTools.Kinds.Text || c.Text == h.Made);
+            return h.Recipe.SameSettings(c.Recipe) && (c.Recipe.Kind != SignRecipe.Kinds.Text || c.Text == h.Made);
         }
 
         // the light a picture gets: without a choice a picked one is lit, or
@@ -158,7 +157,7 @@ namespace SignLink.UI
         {
             // a new picture or art piece replaces the held content
             return h.HasSign && !h.Empty &&
-                (c.Recipe.Kind == SignTools.Kinds.Picture || c.Recipe.Kind == SignTools.Kinds.Art) && !h.Recipe.SameItem(c.Recipe);
+                (c.Recipe.Kind == SignRecipe.Kinds.Picture || c.Recipe.Kind == SignRecipe.Kinds.Art) && !h.Recipe.SameItem(c.Recipe);
         }
 
         public static GlowMode LightOf(Held h)
@@ -168,14 +167,14 @@ namespace SignLink.UI
 
         // the content's own light mode: a picture's glow, an art piece's light,
         // AsMade for anything else
-        public static GlowMode LightOf(SignTools r)
+        public static GlowMode LightOf(SignRecipe r)
         {
-            if (r.Kind == SignTools.Kinds.Picture)
+            if (r.Kind == SignRecipe.Kinds.Picture)
             {
                 return r.Glow ? GlowMode.Glowing : GlowMode.Lit;
             }
 
-            return r.Kind == SignTools.Kinds.Art ? r.Light : GlowMode.AsMade;
+            return r.Kind == SignRecipe.Kinds.Art ? r.Light : GlowMode.AsMade;
         }
     }
 }

@@ -7,8 +7,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
-using SignAnim = SignLink.Animation.StoredAnims;
-using Screen = SignLink.Animation.ScreenPlayer;
 
 namespace SignLink.UI
 {
@@ -293,7 +291,7 @@ namespace SignLink.UI
                 string[] frames;
                 // Stored frames are used only if they unpack and are not empty. Otherwise the
                 // sign's plain content is read.
-                heldFrames = SignAnim.TryUnpack(SignAnim.Blob(sign), out frames, out heldFps) && frames.Length != 0 ? frames : null;
+                heldFrames = Animation.StoredAnims.TryUnpack(Animation.StoredAnims.Blob(sign), out frames, out heldFps) && frames.Length != 0 ? frames : null;
                 if (heldFrames == null)
                 {
                     heldTexts = SignBuilder.Content(sign);
@@ -623,7 +621,7 @@ namespace SignLink.UI
             {
                 image.texture = c.Picture;
             }
-            Material material = c.Lit ? Screen.LitMaterial() : null;
+            Material material = c.Lit ? Animation.ScreenPlayer.LitMaterial() : null;
             // The material is changed only when lit-ness changes.
             if (imageLit != (material != null))
             {

@@ -4,7 +4,6 @@ using CynoVex.Kit;
 using SignLink.Pictures;
 using SignLink.Signs;
 using UnityEngine;
-using WidgetKit = CynoVex.Kit.Widgets;
 
 namespace SignLink.UI
 {
@@ -153,7 +152,7 @@ namespace SignLink.UI
       float fitTurn = (!float.IsNaN(chosenTurn) &&
                        Mathf.Abs(Mathf.DeltaAngle(turned, chosenTurn)) < 0.01f)
         ? chosenTurn : turned;
-      float dragTurn = WidgetKit.Number("move.turn",
+      float dragTurn = Widgets.Number("move.turn",
         "Turn (clockwise)", fitTurn, -180f, 180f, 5f, "°");
       GUI.enabled = saved;
       // A change under 0.001° counts as no drag, so float noise from the widget does not start a
@@ -174,39 +173,39 @@ namespace SignLink.UI
       Sign target = hasTarget ? s.Target : null;
       bool saved = GUI.enabled; GUI.enabled = hasTarget;
       int key = -1;
-      using (WidgetKit.Vertical(Theme.Section))
+      using (Widgets.Vertical(Theme.Section))
       {
-        int pick = WidgetKit.Choice("Move by", moveStep, MoveStepNames, 440f);
+        int pick = Widgets.Choice("Move by", moveStep, MoveStepNames, 440f);
         // The step is changed after the draw, so the layout and repaint passes of this frame draw
         // the same controls.
         if (pick != moveStep) window.Later(() => moveStep = pick);
-        WidgetKit.Space(4);
-        using (var row = WidgetKit.Horizontal())
+        Widgets.Space(4);
+        using (var row = Widgets.Horizontal())
         {
           // Away sits above Towards you: the depth pair reads together.
           GUILayout.FlexibleSpace();
-          GUILayout.Label("", Theme.ButtonGap, WidgetKit.W(46f), WidgetKit.H(32f));
-          if (WidgetKit.Button("▲", KeyStyle(3), WidgetKit.W(46f), WidgetKit.H(32f))) key = 3;
-          GUILayout.Label("", Theme.ButtonGap, WidgetKit.W(46f), WidgetKit.H(32f));
-          WidgetKit.Space(20f);
-          if (WidgetKit.Button("Away", KeyStyle(5), WidgetKit.W(132f), WidgetKit.H(32f))) key = 5;
+          GUILayout.Label("", Theme.ButtonGap, Widgets.W(46f), Widgets.H(32f));
+          if (Widgets.Button("▲", KeyStyle(3), Widgets.W(46f), Widgets.H(32f))) key = 3;
+          GUILayout.Label("", Theme.ButtonGap, Widgets.W(46f), Widgets.H(32f));
+          Widgets.Space(20f);
+          if (Widgets.Button("Away", KeyStyle(5), Widgets.W(132f), Widgets.H(32f))) key = 5;
           GUILayout.FlexibleSpace();
         }
-        using (WidgetKit.Horizontal())
+        using (Widgets.Horizontal())
         {
           GUILayout.FlexibleSpace();
-          if (WidgetKit.Button("◄", KeyStyle(0), WidgetKit.W(46f), WidgetKit.H(32f))) key = 0;
-          if (WidgetKit.Button("▼", KeyStyle(2), WidgetKit.W(46f), WidgetKit.H(32f))) key = 2;
-          if (WidgetKit.Button("►", KeyStyle(1), WidgetKit.W(46f), WidgetKit.H(32f))) key = 1;
-          WidgetKit.Space(20f);
-          if (WidgetKit.Button("Towards you", KeyStyle(4), WidgetKit.W(132f), WidgetKit.H(32f))) key = 4;
+          if (Widgets.Button("◄", KeyStyle(0), Widgets.W(46f), Widgets.H(32f))) key = 0;
+          if (Widgets.Button("▼", KeyStyle(2), Widgets.W(46f), Widgets.H(32f))) key = 2;
+          if (Widgets.Button("►", KeyStyle(1), Widgets.W(46f), Widgets.H(32f))) key = 1;
+          Widgets.Space(20f);
+          if (Widgets.Button("Towards you", KeyStyle(4), Widgets.W(132f), Widgets.H(32f))) key = 4;
           GUILayout.FlexibleSpace();
         }
       }
       GUI.enabled = saved;
       // The panel's controls must not keep the keyboard (the arrows would
       // type into them afterwards).
-      if (key >= 0) { WidgetKit.DropFocus(); Move(s, target, key); }
+      if (key >= 0) { Widgets.DropFocus(); Move(s, target, key); }
     }
 
     /// Changes: what the move panel (and the free edit) have done to the
@@ -221,47 +220,47 @@ namespace SignLink.UI
       // The apply lands the free edit's steps too (SignMove.Write below).
       bool unapplied = pendingNow || (hasTarget && posePending);
       string now = (moved || posed || pendingNow) ? movedText : "";
-      WidgetKit.Space(4);
-      using (WidgetKit.Vertical(Theme.Section))
+      Widgets.Space(4);
+      using (Widgets.Vertical(Theme.Section))
       {
-        using (WidgetKit.Horizontal())
+        using (Widgets.Horizontal())
         {
-          GUILayout.Label("Changes", Theme.Label, WidgetKit.W(WidgetKit.LabelW));
+          GUILayout.Label("Changes", Theme.Label, Widgets.W(Widgets.LabelW));
           GUILayout.Label(!hasTarget ? ""
             : (!moved && !posed && !unapplied) ? "none"
             : now + (hasTarget && posePending
               ? (now.Length > 0 ? " → " : "") + poseText : "")
               + (unapplied ? " · only you see it" : ""),
-            unapplied ? Theme.Notice : Theme.Label, WidgetKit.W(WidgetKit.RestW));
+            unapplied ? Theme.Notice : Theme.Label, Widgets.W(Widgets.RestW));
         }
         // Apply takes 62% of the row after a 30 px margin and Undo takes the rest less an 8 px
         // gap. For example, 500 px of content gives 291.6 px and 170.4 px.
-        float wideW = (WidgetKit.ContentWidth - 30f) * 0.62f;
-        float undoW = WidgetKit.ContentWidth - 30f - wideW - 8f;
+        float wideW = (Widgets.ContentWidth - 30f) * 0.62f;
+        float undoW = Widgets.ContentWidth - 30f - wideW - 8f;
         // The apply: the free edit's steps and the pose latched on Content,
         // one press. Undo steps goes back to the last applied sign (or
         // undoes the last reset), Reset to default goes back to the sign as
         // it was built.
-        using (WidgetKit.Horizontal())
+        using (Widgets.Horizontal())
         {
           // Apply stays off while a sign would be left without support or the pose has a problem,
           // so nothing that cannot stand is written for every player.
           GUI.enabled = hasTarget && unapplied && unheldNow == null && poseWhy == null;
-          applied = WidgetKit.NextButton("Apply sign coord changes",
+          applied = Widgets.NextButton("Apply sign coord changes",
             26f, wideW);
           // Undo is on when there are steps to revert or when there is a reset to unmake.
           GUI.enabled = hasTarget && (unapplied || beforeReset != null);
-          stepBack = WidgetKit.Button("Undo steps", Theme.ButtonLess,
-            WidgetKit.W(undoW), WidgetKit.H(26f));
+          stepBack = Widgets.Button("Undo steps", Theme.ButtonLess,
+            Widgets.W(undoW), Widgets.H(26f));
         }
-        using (WidgetKit.Horizontal())
+        using (Widgets.Horizontal())
         {
           GUI.enabled = hasTarget && (moved || posed || pendingNow);
-          reset = WidgetKit.Button("Reset to default",
+          reset = Widgets.Button("Reset to default",
             Theme.ButtonLess,
-            WidgetKit.W(180f), WidgetKit.H(26f));
+            Widgets.W(180f), Widgets.H(26f));
           GUI.enabled = saved;
-          GUILayout.Label("as built", Theme.SideNote, WidgetKit.H(26f));
+          GUILayout.Label("as built", Theme.SideNote, Widgets.H(26f));
         }
         // The blockers before the apply: a sign left hovering, and a pose
         // that cannot be applied.

@@ -6,7 +6,6 @@ using SignLink.Presets;
 using SignLink.Pictures;
 using SignLink.Signs;
 using UnityEngine;
-using Fields = CynoVex.Kit.Widgets;
 
 namespace SignLink.UI.Sources
 {
@@ -430,12 +429,12 @@ namespace SignLink.UI.Sources
                 GUILayout.Label(Current == null
                     ? "Nothing picked yet"
                     : Current.Name + "   (" + Current.KindLabel + ", " + Current.SizeLabel + ")" + (onSign ? "   · on the sign" : string.Empty),
-                    Theme.Label, Fields.W(Fields.ContentWidth - 30f - 250f));
+                    Theme.Label, Widgets.W(Widgets.ContentWidth - 30f - 250f));
 
-                Fields.Keys("↑ ↓", "← →");
+                Widgets.Keys("↑ ↓", "← →");
                 GUI.enabled = Current != null || !browsing;
-                bool want = Fields.Toggle(browsing, browsing ? "Hide list" : "Browse pieces",
-                    CynoVex.Kit.Theme.Tab, Fields.W(170f));
+                bool want = Widgets.Toggle(browsing, browsing ? "Hide list" : "Browse pieces",
+                    CynoVex.Kit.Theme.Tab, Widgets.W(170f));
                 GUI.enabled = true;
                 if (want != browsing)
                 {
@@ -447,11 +446,11 @@ namespace SignLink.UI.Sources
 
             if (browsing)
             {
-                using (Fields.Scroll(ref scroll, 260f))
+                using (Widgets.Scroll(ref scroll, 260f))
                 {
                     if (items.Count == 0)
                     {
-                        Fields.Hint("   nothing here yet");
+                        Widgets.Hint("   nothing here yet");
                     }
                     bool paint = Event.current.type == EventType.Repaint;
                     if (layout)
@@ -463,10 +462,10 @@ namespace SignLink.UI.Sources
                         {
                             // reveal is used once to scroll the stepped-to row into view and then
                             // cleared, so the user can scroll freely afterwards.
-                            lines.Reveal(reveal, ref scroll.y, Fields.U(Fields.Tall(260f)));
+                            lines.Reveal(reveal, ref scroll.y, Widgets.U(Widgets.Tall(260f)));
                             reveal = -1;
                         }
-                        lines.Plan(lineItem.Length, scroll.y, Fields.U(Fields.Tall(260f)), lineItem, Fields.ContentWidth, Fields.U(1f));
+                        lines.Plan(lineItem.Length, scroll.y, Widgets.U(Widgets.Tall(260f)), lineItem, Widgets.ContentWidth, Widgets.U(1f));
                     }
                     if (lines.Above > 0f)
                     {
@@ -480,7 +479,7 @@ namespace SignLink.UI.Sources
                         if (item < 0 && lineCategory[row])
                         {
                             string group = lineGroup[row];
-                            if (Fields.Button(lineWords[row], group == focusGroup ? CynoVex.Kit.Theme.FoldOn : CynoVex.Kit.Theme.Fold))
+                            if (Widgets.Button(lineWords[row], group == focusGroup ? CynoVex.Kit.Theme.FoldOn : CynoVex.Kit.Theme.Fold))
                             {
                                 w.Later(() =>
                                 {
@@ -506,7 +505,7 @@ namespace SignLink.UI.Sources
                                 ? Thumbs.Get(p.ThumbKey, () => Thumbs.FromPiece(p), now)
                                 : Thumbs.Peek(p.ThumbKey);
                             int pick = item;
-                            if (Fields.PictureItem(item == Selected && focusGroup == null, tile, lineWords[row], Fields.ContentWidth - 30f, string.Empty))
+                            if (Widgets.PictureItem(item == Selected && focusGroup == null, tile, lineWords[row], Widgets.ContentWidth - 30f, string.Empty))
                             {
                                 w.Later(() =>
                                 {
@@ -540,7 +539,7 @@ namespace SignLink.UI.Sources
             if (Current != null && Current.Kind == Preset.Kinds.Anim)
             {
                 GUI.enabled = ready;
-                bool movingShow = Fields.Check(!s.Chosen.Still, "Moving");
+                bool movingShow = Widgets.Check(!s.Chosen.Still, "Moving");
                 // The check shows moving, the opposite of Still, so the two being equal means the
                 // user has changed it.
                 if (movingShow == s.Chosen.Still)
@@ -550,13 +549,13 @@ namespace SignLink.UI.Sources
                 GUI.enabled = true;
             }
 
-            if (Fields.Foldout("art.view", "Quick view", true, true))
+            if (Widgets.Foldout("art.view", "Quick view", true, true))
             {
-                thumb.Draw(Fields.ContentWidth - 30f, 200f);
+                thumb.Draw(Widgets.ContentWidth - 30f, 200f);
             }
             if (!ready)
             {
-                Fields.Hint(NotReady(s));
+                Widgets.Hint(NotReady(s));
             }
             GUI.enabled = ready;
             LightRow.Draw(s, w, LightRow.PieceLights, LightRow.PieceNames);
@@ -584,22 +583,22 @@ namespace SignLink.UI.Sources
             double whole = q.Load + receiving;
             int level = SaveCost.Level(whole);
             string limit = Limit(s);
-            Fields.Field("Arriving", whole.ToString("0.#") + " s ("
+            Widgets.Field("Arriving", whole.ToString("0.#") + " s ("
                 + receiving.ToString("0.#") + " s download, " + q.Load.ToString("0.#") + " s build)",
                 level == 2 ? CynoVex.Kit.Theme.Warn : level == 1 ? Theme.Notice : Theme.Good);
             if (limit != null)
             {
-                Fields.Field("Multiplayer", limit, CynoVex.Kit.Theme.Warn);
+                Widgets.Field("Multiplayer", limit, CynoVex.Kit.Theme.Warn);
             }
             else if (SignText.Shared())
             {
-                Fields.Field("Multiplayer", "fits the limits", CynoVex.Kit.Theme.Good);
+                Widgets.Field("Multiplayer", "fits the limits", CynoVex.Kit.Theme.Good);
             }
             else
             {
-                Fields.Field("Multiplayer", "no limit here", CynoVex.Kit.Theme.Small);
+                Widgets.Field("Multiplayer", "no limit here", CynoVex.Kit.Theme.Small);
             }
-            Fields.Field("World save", SaveCost.Label(forTheSave));
+            Widgets.Field("World save", SaveCost.Label(forTheSave));
         }
 
         /// <summary>
