@@ -26,13 +26,13 @@ int heard = console.m_chatBuffer.Count;
 string line;
 while ((line = System.Console.ReadLine()) != null)
 {
-    string[] w = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-    if (w.Length == 0) continue;
-    string rest = line.Trim().Length > w[0].Length ? line.Trim().Substring(w[0].Length + 1) : "";
+    string[] words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0) continue;
+    string rest = line.Trim().Length > words[0].Length ? line.Trim().Substring(words[0].Length + 1) : "";
     // A line that can't be carried out (a sign that isn't there, a word where a number belongs) is answered, and the host reads on.
     try
     {
-        switch (w[0])
+        switch (words[0])
         {
             case "quit": return;
             case "restart":   // the plug-in unloaded and loaded again over the same world, as a new game session
@@ -41,22 +41,22 @@ while ((line = System.Console.ReadLine()) != null)
                 (manager = new GameObject("BepInEx_Manager")).AddComponent(pluginType);
                 Frames(1);
                 break;
-            case "frames": Frames(int.Parse(w[1])); break;
+            case "frames": Frames(int.Parse(words[1])); break;
             case "screen": System.Console.Write(GuiDriver.Print()); break;
             case "click": if (int.TryParse(rest, out int n) ? GuiDriver.Press(n) : GuiDriver.Press(rest)) Frames(2); else Say("no such control in view"); break;
-            case "type": if (GuiDriver.Type(int.Parse(w[1]), w.Length > 2 ? w[2] : "")) Frames(2); else Say("no such field in view"); break;
-            case "slide": if (GuiDriver.Slide(int.Parse(w[1]), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture))) Frames(2); else Say("no such slider in view"); break;
+            case "type": if (GuiDriver.Type(int.Parse(words[1]), words.Length > 2 ? words[2] : "")) Frames(2); else Say("no such field in view"); break;
+            case "slide": if (GuiDriver.Slide(int.Parse(words[1]), float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture))) Frames(2); else Say("no such slider in view"); break;
             case "drag":
                 float[] at = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                 Drag(new Vector2(at[0], at[1]), new Vector2(at[2], at[3]));
                 break;
             case "wheel":
-                float[] wh = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-                Wheel(new Vector2(wh[0], wh[1]), wh[2]);
+                float[] wheel = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                Wheel(new Vector2(wheel[0], wheel[1]), wheel[2]);
                 break;
             case "hover": Say(player.GetHoverObject()?.GetComponentInParent<Sign>()?.GetHoverText() ?? "(nothing)"); break;
-            case "remove": SignAt(w[1]).GetComponent<WearNTear>().Remove(); Frames(1); Say("resources dropped so far: " + Piece.s_droppedResources); break;
-            case "wear": WearNTear wear = SignAt(w[1]).GetComponent<WearNTear>(); Say($"wear updated {wear.m_wearUpdates} times, last at {wear.m_lastWearTime:0.00} s"); break;
+            case "remove": SignAt(words[1]).GetComponent<WearNTear>().Remove(); Frames(1); Say("resources dropped so far: " + Piece.s_droppedResources); break;
+            case "wear": WearNTear wear = SignAt(words[1]).GetComponent<WearNTear>(); Say($"wear updated {wear.m_wearUpdates} times, last at {wear.m_lastWearTime:0.00} s"); break;
             case "goto":   // the player stands at x y z (the signs' zone stays loaded within 64 m or so)
                 float[] to = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                 player.transform.position = new Vector3(to[0], to[1], to[2]);
@@ -74,23 +74,23 @@ while ((line = System.Console.ReadLine()) != null)
                 }
                 break;
             case "key": Keys(rest.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray()); break;
-            case "hold": Hold(w[1].Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray(), w[2].Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()); break;
+            case "hold": Hold(words[1].Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray(), words[2].Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()); break;
             case "me": Say($"at {player.transform.position} yaw {player.m_lookYaw.eulerAngles.y:0.#} pitch {player.m_lookPitch:0.#} camera {GameCamera.instance.m_distance:0.##} m"); break;
-            case "look": player.LookAt(SignAt(w[1]).transform.position); Frames(1); break;
+            case "look": player.LookAt(SignAt(words[1]).transform.position); Frames(1); break;
             case "signs":
-                int id = 0;
+                int number = 0;
                 foreach (Sign s in Signs())
                 {
                     string saved = s.GetText(), drawn = s.m_textWidget.text;
-                    Say($"{++id} {s.transform.position} {s.transform.rotation.eulerAngles} {saved.Length} {Head(saved)}; drawn {drawn.Length}{(drawn == saved ? "" : " " + Head(drawn))}");
+                    Say($"{++number} {s.transform.position} {s.transform.rotation.eulerAngles} {saved.Length} {Head(saved)}; drawn {drawn.Length}{(drawn == saved ? "" : " " + Head(drawn))}");
                 }
                 break;
             case "write":   // sign N's saved text changed in the world's data only, as another player's edit arrives
-                SignAt(w[1]).m_nview.GetZDO().Set(ZDOVars.s_text, w.Length > 2 ? w[2] : "");
+                SignAt(words[1]).m_nview.GetZDO().Set(ZDOVars.s_text, words.Length > 2 ? words[2] : "");
                 break;
             case "clip": if (rest.Length > 0) GUIUtility.systemCopyBuffer = rest; else Say(GUIUtility.systemCopyBuffer); break;
             default:
-                if (!line.TrimStart().StartsWith("/")) { Say("unknown: " + w[0]); break; }
+                if (!line.TrimStart().StartsWith("/")) { Say("unknown: " + words[0]); break; }
                 console.TryRunCommand(line);
                 Frames(1);
                 break;
@@ -123,14 +123,14 @@ static void Keys(KeyCode[] keys)
     Frames(1);
 }
 
-// Keys (or mouse buttons) held down for n[0] frames, the pointer gliding meanwhile to n[1], n[2] (pixels from the top left) if given.
-static void Hold(KeyCode[] keys, float[] n)
+// Keys (or mouse buttons) held down for args[0] frames, the pointer gliding meanwhile to args[1], args[2] (pixels from the top left) if given.
+static void Hold(KeyCode[] keys, float[] args)
 {
     foreach (KeyCode k in keys) Input.Hold(k);
     Vector2 from = Input.mousePosition;
-    for (int i = 1; i <= n[0]; i++)
+    for (int i = 1; i <= args[0]; i++)
     {
-        if (n.Length > 2) Input.SetMouse(Vector2.Lerp(from, new Vector2(n[1], Screen.height - n[2]), i / n[0]));
+        if (args.Length > 2) Input.SetMouse(Vector2.Lerp(from, new Vector2(args[1], Screen.height - args[2]), i / args[0]));
         Frames(1);
     }
     foreach (KeyCode k in keys) Input.Release(k);

@@ -143,9 +143,9 @@ public class ZNetScene : MonoBehaviour
     {
         if (!Player.m_localPlayer)
             return false;
-        Vector2s zone = ZoneSystem.GetZone(point), me = ZoneSystem.GetZone(Player.m_localPlayer.transform.position);
+        Vector2s zone = ZoneSystem.GetZone(point), playerZone = ZoneSystem.GetZone(Player.m_localPlayer.transform.position);
         int area = ZoneSystem.instance ? ZoneSystem.instance.m_activeArea : 1;
-        return Math.Abs(zone.x - me.x) > area || Math.Abs(zone.y - me.y) > area;
+        return Math.Abs(zone.x - playerZone.x) > area || Math.Abs(zone.y - playerZone.y) > area;
     }
 
     // Builds the body of a stored ZDO, handing the ZDO over as the game does.

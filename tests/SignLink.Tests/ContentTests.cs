@@ -114,7 +114,7 @@ public class ContentTests
 
     // An 8 x 8 GIF, each frame its colour indices top row first, 10 cs apart.
     private static byte[] Gif(byte[][] frames) =>
-        GifDecoderTests.Gif(8, 8, frames.Select(px => new GifDecoderTests.F { W = 8, H = 8, DelayCs = 10, Px = px }).ToArray());
+        GifDecoderTests.Gif(8, 8, frames.Select(px => new GifDecoderTests.Frame { W = 8, H = 8, DelayCs = 10, Pixels = px }).ToArray());
 
     private static int Count(string text, string part)
     {

@@ -15,38 +15,38 @@ public class GifDecoderTests
     private const int Red = 0xFF0000, Green = 0x00FF00, Blue = 0x0000FF, White = 0xFFFFFF;
 
     // One image for the test encoder: colour indices top row first (in file order when interlaced).
-    internal sealed class F
+    internal sealed class Frame
     {
-        public int X, Y, W = 1, H = 1, DelayCs = -1, Trans = -1, Dispose;
+        public int X, Y, W = 1, H = 1, DelayCs = -1, TransparentIndex = -1, Dispose;
         public bool Interlaced;
-        public byte[] Px = { 0 }, Local;
+        public byte[] Pixels = { 0 }, Local;
     }
 
     // A minimal GIF89a writer: 4-entry colour tables, a control extension when DelayCs >= 0, and
     // uncompressed LZW (9-bit literals, a clear code every 254 so the code size never grows).
-    internal static byte[] Gif(int w, int h, params F[] frames)
+    internal static byte[] Gif(int w, int h, params Frame[] frames)
     {
         var o = new List<byte>(Encoding.ASCII.GetBytes("GIF89a"));
         void U16(int v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }
         U16(w); U16(h);
         o.AddRange(new byte[] { 0x81, 3, 0 });
         o.AddRange(Colours);
-        foreach (F f in frames)
+        foreach (Frame f in frames)
         {
             if (f.DelayCs >= 0)
             {
-                o.AddRange(new byte[] { 0x21, 0xF9, 4, (byte)(f.Dispose << 2 | (f.Trans >= 0 ? 1 : 0)),
-                    (byte)f.DelayCs, (byte)(f.DelayCs >> 8), (byte)Math.Max(0, f.Trans), 0 });
+                o.AddRange(new byte[] { 0x21, 0xF9, 4, (byte)(f.Dispose << 2 | (f.TransparentIndex >= 0 ? 1 : 0)),
+                    (byte)f.DelayCs, (byte)(f.DelayCs >> 8), (byte)Math.Max(0, f.TransparentIndex), 0 });
             }
             o.Add(0x2C);
             U16(f.X); U16(f.Y); U16(f.W); U16(f.H);
             o.Add((byte)((f.Local != null ? 0x81 : 0) | (f.Interlaced ? 0x40 : 0)));
             if (f.Local != null) o.AddRange(f.Local);
             var codes = new List<int> { 256 };
-            for (int i = 0; i < f.Px.Length; i++)
+            for (int i = 0; i < f.Pixels.Length; i++)
             {
                 if (i > 0 && i % 254 == 0) codes.Add(256);
-                codes.Add(f.Px[i]);
+                codes.Add(f.Pixels[i]);
             }
             codes.Add(257);
             var data = new List<byte>();
@@ -83,7 +83,7 @@ public class GifDecoderTests
         Assert.False(GifDecoder.IsGif(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }));
         Assert.False(GifDecoder.IsGif(Encoding.ASCII.GetBytes("GIF8")));
 
-        byte[] gif = Gif(5, 4, new F(), new F(), new F());
+        byte[] gif = Gif(5, 4, new Frame(), new Frame(), new Frame());
         Assert.True(GifDecoder.IsGif(gif));
         Assert.True(GifDecoder.Inspect(gif, out int w, out int h, out int n));
         Assert.Equal((5, 4, 3), (w, h, n));
@@ -94,11 +94,11 @@ public class GifDecoderTests
     public void CompositesFramesOverEachOther()
     {
         byte[] gif = Gif(3, 2,
-            new F { W = 3, H = 2, Px = new byte[6], DelayCs = 5 },
+            new Frame { W = 3, H = 2, Pixels = new byte[6], DelayCs = 5 },
             // Over the red: a green pixel and a transparent one, at an offset.
-            new F { X = 1, Y = 1, W = 2, Px = new byte[] { 1, 2 }, Trans = 2, DelayCs = 0 },
+            new Frame { X = 1, Y = 1, W = 2, Pixels = new byte[] { 1, 2 }, TransparentIndex = 2, DelayCs = 0 },
             // No control extension; its own table makes index 0 a grey.
-            new F { Local = new byte[] { 10, 20, 30, 0, 0, 0, 0, 0, 0, 0, 0, 0 } });
+            new Frame { Local = new byte[] { 10, 20, 30, 0, 0, 0, 0, 0, 0, 0, 0, 0 } });
         GifImage g = GifDecoder.Decode(gif, long.MaxValue, int.MaxValue, null);
 
         Assert.Equal((3, 2, 3, 3), (g.Width, g.Height, g.SourceFrames, g.Frames.Count));
@@ -109,19 +109,19 @@ public class GifDecoderTests
         Assert.Equal(Green, At(g.Frames[2], 3, 1, 1));
 
         // Interlaced rows come in the order 0, 4, 2, 6, 1, 3, 5, 7; each row's colour is its row % 4.
-        GifImage i8 = GifDecoder.Decode(Gif(1, 8, new F { H = 8, Interlaced = true, Px = new byte[] { 0, 0, 2, 2, 1, 3, 1, 3 } }),
+        GifImage interlaced = GifDecoder.Decode(Gif(1, 8, new Frame { H = 8, Interlaced = true, Pixels = new byte[] { 0, 0, 2, 2, 1, 3, 1, 3 } }),
             long.MaxValue, 1, null);
-        Assert.Equal(new[] { Red, Green, Blue, White, Red, Green, Blue, White }, new[] { 0, 1, 2, 3, 4, 5, 6, 7 }.Select(y => At(i8.Frames[0], 1, 0, y)));
+        Assert.Equal(new[] { Red, Green, Blue, White, Red, Green, Blue, White }, new[] { 0, 1, 2, 3, 4, 5, 6, 7 }.Select(y => At(interlaced.Frames[0], 1, 0, y)));
     }
 
     [Fact]
     public void DisposesToBackgroundAndToPrevious()
     {
         byte[] gif = Gif(2, 2,
-            new F { W = 2, H = 2, Px = new byte[4] },
-            new F { Px = new byte[] { 1 }, DelayCs = 0, Dispose = 2 },
-            new F { X = 1, Px = new byte[] { 2 }, DelayCs = 0, Dispose = 3 },
-            new F { X = 1, Y = 1, Px = new byte[] { 2 }, DelayCs = 0, Trans = 2 });
+            new Frame { W = 2, H = 2, Pixels = new byte[4] },
+            new Frame { Pixels = new byte[] { 1 }, DelayCs = 0, Dispose = 2 },
+            new Frame { X = 1, Pixels = new byte[] { 2 }, DelayCs = 0, Dispose = 3 },
+            new Frame { X = 1, Y = 1, Pixels = new byte[] { 2 }, DelayCs = 0, TransparentIndex = 2 });
         List<byte[]> f = GifDecoder.Decode(gif, long.MaxValue, int.MaxValue, null).Frames;
 
         Assert.Equal((Green, Red), (At(f[1], 2, 0, 0), At(f[1], 2, 1, 0)));
@@ -133,8 +133,8 @@ public class GifDecoderTests
     public void ACapKeepsOneFrameInStrideWithTheSkippedDelays()
     {
         // Five 1x1 frames of 3 bytes each; a cap of 6 fits two, so one frame in 3 is kept.
-        int[] cs = { 10, 0, 20, 30, 5 };
-        byte[] gif = Gif(1, 1, new[] { 0, 1, 2, 3, 1 }.Select((c, i) => new F { Px = new[] { (byte)c }, DelayCs = cs[i] }).ToArray());
+        int[] delaysCs = { 10, 0, 20, 30, 5 };
+        byte[] gif = Gif(1, 1, new[] { 0, 1, 2, 3, 1 }.Select((c, i) => new Frame { Pixels = new[] { (byte)c }, DelayCs = delaysCs[i] }).ToArray());
         Assert.Equal((3, 2), (GifDecoder.Stride(5, 3, 6), GifDecoder.Kept(5, 3, 6)));
         Assert.Equal((1, 5), (GifDecoder.Stride(5, 3, 15), GifDecoder.Kept(5, 3, 15)));
         Assert.Equal((5, 1), (GifDecoder.Stride(5, 3, 2), GifDecoder.Kept(5, 3, 2)));
@@ -155,7 +155,7 @@ public class GifDecoderTests
     [Fact]
     public void RefusesWhatItCannotReadAndStopsWhenCancelled()
     {
-        byte[] gif = Gif(1, 1, new F(), new F());
+        byte[] gif = Gif(1, 1, new Frame(), new Frame());
         Assert.Throws<InvalidDataException>(() => GifDecoder.Decode(Encoding.ASCII.GetBytes("not a picture at all"), long.MaxValue, 1, null));
         Assert.Throws<InvalidDataException>(() => GifDecoder.Decode(Gif(4, 4), long.MaxValue, 1, null));
         byte[] bad = (byte[])gif.Clone();

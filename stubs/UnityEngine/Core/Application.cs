@@ -7,7 +7,7 @@ namespace UnityEngine;
 
 public static class Application
 {
-    static string dataPath;
+    static string persistentPath;
 
     // Host side: every URL the code asked to open, oldest first; nothing is opened.
     public static readonly List<string> OpenedUrls = new();
@@ -15,8 +15,8 @@ public static class Application
     // A folder under the working folder unless the host sets another.
     public static string persistentDataPath
     {
-        get => dataPath ??= Path.Combine(Directory.GetCurrentDirectory(), "GameData");
-        set => dataPath = value;
+        get => persistentPath ??= Path.Combine(Directory.GetCurrentDirectory(), "GameData");
+        set => persistentPath = value;
     }
 
     public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;

@@ -39,10 +39,10 @@ public class Camera : Behaviour
     public Vector3 WorldToScreenPoint(Vector3 p)
     {
         Transform t = transform;
-        Vector3 l = Quaternion.Inverse(t.rotation) * (p - t.position);
-        float z = Math.Abs(l.z) < 1e-6f ? 1e-6f : l.z;
-        float nx = l.x / (z * TanHalf * aspect), ny = l.y / (z * TanHalf);
-        return new Vector3((nx + 1f) / 2f * pixelWidth, (ny + 1f) / 2f * pixelHeight, l.z);
+        Vector3 local = Quaternion.Inverse(t.rotation) * (p - t.position);
+        float z = Math.Abs(local.z) < 1e-6f ? 1e-6f : local.z;
+        float nx = local.x / (z * TanHalf * aspect), ny = local.y / (z * TanHalf);
+        return new Vector3((nx + 1f) / 2f * pixelWidth, (ny + 1f) / 2f * pixelHeight, local.z);
     }
 }
 

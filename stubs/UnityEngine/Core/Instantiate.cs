@@ -41,26 +41,26 @@ public partial class Object
                 Remap(c, map);
             }
         }
-        Transform st = source.transform, ct = copy.transform;
+        Transform from = source.transform, to = copy.transform;
         if (pose is Pose p)
         {
-            ct.SetParent(parent, false);
-            ct.SetPositionAndRotation(p.position, p.rotation);
+            to.SetParent(parent, false);
+            to.SetPositionAndRotation(p.position, p.rotation);
         }
         else if (parent == null || worldSpace)
         {
-            ct.SetParent(parent, false);
-            ct.SetPositionAndRotation(st.position, st.rotation);
+            to.SetParent(parent, false);
+            to.SetPositionAndRotation(from.position, from.rotation);
             if (parent != null)
             {
-                Vector3 ls = st.lossyScale, ps = parent.lossyScale;
-                ct.localScale = new Vector3(ls.x / ps.x, ls.y / ps.y, ls.z / ps.z);
+                Vector3 scale = from.lossyScale, parentScale = parent.lossyScale;
+                to.localScale = new Vector3(scale.x / parentScale.x, scale.y / parentScale.y, scale.z / parentScale.z);
             }
         }
         else
         {
             // Local values stay as they were on the original, under the new parent.
-            ct.SetParent(parent, false);
+            to.SetParent(parent, false);
         }
         if (copy.activeInHierarchy)
         {
@@ -75,15 +75,15 @@ public partial class Object
         map[source] = copy;
         foreach (Component c in source.components)
         {
-            var k = (Component)c.CloneRaw();
-            k.awoken = false;
-            if (k is MonoBehaviour m)
+            var clone = (Component)c.CloneRaw();
+            clone.awoken = false;
+            if (clone is MonoBehaviour m)
             {
                 m.started = false;
             }
-            copy.Attach(k);
-            map[c] = k;
-            if (k is Transform t)
+            copy.Attach(clone);
+            map[c] = clone;
+            if (clone is Transform t)
             {
                 t.m_Parent = null;
                 t.children = new List<Transform>();
@@ -91,9 +91,9 @@ public partial class Object
         }
         foreach (Transform child in source.transform.children)
         {
-            Transform ct = CopyTree(child.gameObject, map).transform;
-            ct.m_Parent = copy.transform;
-            copy.transform.children.Add(ct);
+            Transform childCopy = CopyTree(child.gameObject, map).transform;
+            childCopy.m_Parent = copy.transform;
+            copy.transform.children.Add(childCopy);
         }
         return copy;
     }
@@ -102,7 +102,7 @@ public partial class Object
     // so the copy does not share them with the original (Unity's copy is by serialisation).
     static void Remap(Component c, Dictionary<Object, Object> map)
     {
-        object Map(object o) => o is Object u && map.TryGetValue(u, out Object n) ? n : o;
+        object Map(object o) => o is Object u && map.TryGetValue(u, out Object copy) ? copy : o;
         for (Type t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
         {
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -137,10 +137,10 @@ public partial class Object
     // members that have a copy constructor are copied through it.
     static Object CopyAsset(Object original)
     {
-        ConstructorInfo own = CopyConstructor(original.GetType());
-        if (own != null)
+        ConstructorInfo copyCtor = CopyConstructor(original.GetType());
+        if (copyCtor != null)
         {
-            var made = (Object)own.Invoke(new object[] { original });
+            var made = (Object)copyCtor.Invoke(new object[] { original });
             made.name = original.name + "(Clone)";
             return made;
         }

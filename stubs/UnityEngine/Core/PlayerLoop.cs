@@ -21,8 +21,8 @@ public static class PlayerLoop
         var onGui = new List<Action>();
         foreach (MonoBehaviour m in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
         {
-            MethodInfo f = m.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (f != null && m.isActiveAndEnabled) onGui.Add(() => f.Invoke(m, null));
+            MethodInfo onGuiMethod = m.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (onGuiMethod != null && m.isActiveAndEnabled) onGui.Add(() => onGuiMethod.Invoke(m, null));
         }
         GuiDriver.Run(onGui.ToArray());
         Input.EndFrame();

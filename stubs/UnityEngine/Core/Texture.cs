@@ -160,7 +160,7 @@ public sealed class Texture2D : Texture
         for (int lw = w, lh = h, l = 0; l < mipmapCount; l++, lw = Math.Max(1, lw / 2), lh = Math.Max(1, lh / 2)) total += lw * lh * bpp;
         var data = new byte[total];
         Color32[] level = texels;
-        int lvw = w, lvh = h, at = 0;
+        int levelW = w, levelH = h, at = 0;
         for (int l = 0; l < mipmapCount; l++)
         {
             foreach (Color32 c in level)
@@ -168,7 +168,7 @@ public sealed class Texture2D : Texture
                 Write(c, data, at);
                 at += bpp;
             }
-            (level, lvw, lvh) = Half(level, lvw, lvh);
+            (level, levelW, levelH) = Half(level, levelW, levelH);
         }
         return data;
     }

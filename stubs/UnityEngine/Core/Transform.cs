@@ -93,20 +93,20 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 p)
     {
-        Vector3 q = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
-        return m_Parent ? m_Parent.TransformPoint(q) : q;
+        Vector3 inParent = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
+        return m_Parent ? m_Parent.TransformPoint(inParent) : inParent;
     }
 
     public Vector3 InverseTransformPoint(Vector3 p)
     {
-        Vector3 q = m_Parent ? m_Parent.InverseTransformPoint(p) : p;
-        return Unscale(Quaternion.Inverse(m_LocalRotation) * (q - m_LocalPosition));
+        Vector3 inParent = m_Parent ? m_Parent.InverseTransformPoint(p) : p;
+        return Unscale(Quaternion.Inverse(m_LocalRotation) * (inParent - m_LocalPosition));
     }
 
     public Vector3 TransformVector(Vector3 v)
     {
-        Vector3 q = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
-        return m_Parent ? m_Parent.TransformVector(q) : q;
+        Vector3 inParent = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
+        return m_Parent ? m_Parent.TransformVector(inParent) : inParent;
     }
 
     Vector3 Unscale(Vector3 v) => new(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
@@ -181,8 +181,8 @@ public class Transform : Component, IEnumerable
         {
             rotation = rot;
             position = pos;
-            Vector3 ps = m_Parent ? m_Parent.lossyScale : Vector3.one;
-            m_LocalScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            Vector3 parentScale = m_Parent ? m_Parent.lossyScale : Vector3.one;
+            m_LocalScale = new Vector3(Div(scale.x, parentScale.x), Div(scale.y, parentScale.y), Div(scale.z, parentScale.z));
         }
         if (wasActive != gameObject.activeInHierarchy)
         {

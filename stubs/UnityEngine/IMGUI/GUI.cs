@@ -202,12 +202,12 @@ public static class GUI
         {
             return text;
         }
-        var ed = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
-        if (ed.text != text)
+        var editor = (TextEditor)GUIUtility.GetStateObject(typeof(TextEditor), id);
+        if (editor.text != text)
         {
-            ed.text = text;
+            editor.text = text;
         }
-        int at = Mathf.Clamp(ed.cursorIndex, 0, text.Length);
+        int at = Mathf.Clamp(editor.cursorIndex, 0, text.Length);
         if (e.typed != null)
         {
             if (e.target != n)
@@ -242,8 +242,8 @@ public static class GUI
         {
             text = text.Substring(0, maxLength);
         }
-        ed.text = text;
-        ed.cursorIndex = ed.selectIndex = Mathf.Min(at, text.Length);
+        editor.text = text;
+        editor.cursorIndex = editor.selectIndex = Mathf.Min(at, text.Length);
         e.Use();
         return text;
     }

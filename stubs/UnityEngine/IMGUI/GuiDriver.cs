@@ -55,7 +55,7 @@ public static class GuiDriver
     static List<Control> pass = new();
     static List<Control> shown = new();
     static GUISkin defaultSkin;
-    static int ids;
+    static int lastId;
 
     // The controls of the last Repaint pass, numbered from 1 in Print.
     public static IReadOnlyList<Control> Controls => shown;
@@ -99,7 +99,7 @@ public static class GuiDriver
         for (int i = 0; i < onGui.Length; i++)
         {
             Handler = i;
-            ids = 0;
+            lastId = 0;
             NextName = null;
             clips.Clear();
             GUI.ResetState();
@@ -147,7 +147,7 @@ public static class GuiDriver
     // Click the first button, toggle or toolbar item showing this text (else the first control showing it).
     public static bool Press(string text)
     {
-        int any = 0;
+        int firstMatch = 0;
         for (int i = 0; i < shown.Count; i++)
         {
             if (shown[i].Text != text)
@@ -158,9 +158,9 @@ public static class GuiDriver
             {
                 return Press(i + 1);
             }
-            any = any == 0 ? i + 1 : any;
+            firstMatch = firstMatch == 0 ? i + 1 : firstMatch;
         }
-        return any > 0 && Press(any);
+        return firstMatch > 0 && Press(firstMatch);
     }
 
     // Type into text field n: it is clicked (taking the keyboard focus) and then holds this text.
@@ -310,7 +310,7 @@ public static class GuiDriver
 
     internal static int NextId()
     {
-        int id = (Handler + 1) * 1000000 + ++ids;
+        int id = (Handler + 1) * 1000000 + ++lastId;
         if (NextName != null)
         {
             names[id] = NextName;

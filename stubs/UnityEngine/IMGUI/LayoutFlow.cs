@@ -449,7 +449,7 @@ internal static class GuiLayout
         Group win = Tree(GuiDriver.Handler, id, () => new Group(false, false, style, null));
         Vector2 size = building ? rect.size : win.Rect.size;
         GuiDriver.Record(GuiDriver.Kind.Window, 0, new Rect(rect.position, size), style.Visible(text));
-        int depth = stack.Count, clips = GuiDriver.PushClip(new Rect(rect.position, size), Vector2.zero);
+        int depth = stack.Count, clipDepth = GuiDriver.PushClip(new Rect(rect.position, size), Vector2.zero);
         GuiDriver.WindowMove = Vector2.zero;
         Push(win);
         try
@@ -462,7 +462,7 @@ internal static class GuiLayout
             {
                 current = stack.Pop();
             }
-            GuiDriver.RestoreClip(clips);
+            GuiDriver.RestoreClip(clipDepth);
             if (building)
             {
                 float w = rect.width, h = rect.height;

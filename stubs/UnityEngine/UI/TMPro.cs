@@ -119,7 +119,7 @@ public abstract class TMP_Text : MaskableGraphic
         }
         laidOutKey = key;
         var chars = new List<TMP_CharacterInfo>();
-        var lineOf = new List<(int first, float width, float height)>();
+        var lines = new List<(int first, float width, float height)>();
         var colors = new Stack<Color32>();
         Color32 col = color;
         float size = fontSize, x = 0f, indent = 0f, voffset = 0f, lineTallest = 0f, lineWidth = 0f;
@@ -128,7 +128,7 @@ public abstract class TMP_Text : MaskableGraphic
 
         void EndLine()
         {
-            lineOf.Add((lineStart, lineWidth, lineHeight ?? LineGap * Math.Max(lineTallest, size)));
+            lines.Add((lineStart, lineWidth, lineHeight ?? LineGap * Math.Max(lineTallest, size)));
             lineStart = chars.Count;
             x = indent;
             lineWidth = 0f;
@@ -184,14 +184,14 @@ public abstract class TMP_Text : MaskableGraphic
                         x += Measure(value, size, size, 0f);
                         break;
                     case "br":
-                        chars.Add(Glyph('\n', chars.Count, lineOf.Count, false, col, x, voffset, size));
+                        chars.Add(Glyph('\n', chars.Count, lines.Count, false, col, x, voffset, size));
                         EndLine();
                         break;
                 }
                 continue;
             }
             bool visible = !char.IsWhiteSpace(ch) && ch != '\u200B';
-            chars.Add(Glyph(ch, i, lineOf.Count, visible, col, x, voffset, size));
+            chars.Add(Glyph(ch, i, lines.Count, visible, col, x, voffset, size));
             if (ch == '\n')
             {
                 EndLine();
@@ -203,11 +203,11 @@ public abstract class TMP_Text : MaskableGraphic
             lineTallest = Math.Max(lineTallest, size);
         }
         EndLine();
-        Place(chars, lineOf, area);
+        Place(chars, lines, area);
         m_textInfo ??= new TMP_TextInfo(this);
         m_textInfo.characterInfo = chars.ToArray();
         m_textInfo.characterCount = chars.Count;
-        m_textInfo.lineCount = lineOf.Count;
+        m_textInfo.lineCount = lines.Count;
     }
 
     TMP_CharacterInfo Glyph(char ch, int index, int line, bool visible, Color32 col, float x, float voffset, float size)
@@ -297,26 +297,26 @@ public abstract class TMP_Text : MaskableGraphic
     // A tag length: plain units, "em" of the current size, "%" of the given whole, or +/- relative to the base.
     static float Measure(string v, float size, float whole, float baseValue)
     {
-        float k = 1f, add = 0f;
+        float unit = 1f, add = 0f;
         if (v.EndsWith("em"))
         {
-            k = size;
+            unit = size;
             v = v.Substring(0, v.Length - 2);
         }
         else if (v.EndsWith("%"))
         {
-            k = whole / 100f;
+            unit = whole / 100f;
             v = v.Substring(0, v.Length - 1);
         }
         else if (v.EndsWith("px"))
         {
             v = v.Substring(0, v.Length - 2);
         }
-        if (v.StartsWith("+") || (v.StartsWith("-") && baseValue != 0f && k == 1f))
+        if (v.StartsWith("+") || (v.StartsWith("-") && baseValue != 0f && unit == 1f))
         {
             add = baseValue;
         }
-        return float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? add + f * k : baseValue;
+        return float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? add + f * unit : baseValue;
     }
 
     static Color32 ParseColor(string v, Color32 fallback)
