@@ -119,8 +119,7 @@ static void Keys(KeyCode[] keys)
     foreach (KeyCode k in keys) Input.Press(k);
     KeyCode main = keys[^1];
     GuiDriver.Key(main, keys.Any(k => k is KeyCode.LeftShift or KeyCode.RightShift), keys.Any(k => k is KeyCode.LeftControl or KeyCode.RightControl));
-    Frames(1);
-    Frames(1);
+    Frames(2);
 }
 
 // Keys (or mouse buttons) held down for args[0] frames, the pointer gliding meanwhile to args[1], args[2] (pixels from the top left) if given.

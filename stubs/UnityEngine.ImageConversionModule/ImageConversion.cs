@@ -9,9 +9,9 @@ public static class ImageConversion
     // Unity reads PNG and JPG; StbImageSharp also reads a GIF's first frame. Other formats it knows are turned down, as Unity does.
     private static bool Known(byte[] d)
         => d.Length > 8
-           && ((d[0] == 0x89 && d[1] == (byte)'P' && d[2] == (byte)'N' && d[3] == (byte)'G')
+           && ((d[0] == 0x89 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G')
                || (d[0] == 0xFF && d[1] == 0xD8)
-               || (d[0] == (byte)'G' && d[1] == (byte)'I' && d[2] == (byte)'F' && d[3] == (byte)'8'));
+               || (d[0] == 'G' && d[1] == 'I' && d[2] == 'F' && d[3] == '8'));
 
     public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
     {

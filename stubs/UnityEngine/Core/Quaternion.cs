@@ -170,11 +170,11 @@ public struct Quaternion : IEquatable<Quaternion>
     {
         Vector3 a = from.normalized, b = to.normalized;
         float d = Vector3.Dot(a, b);
-        if (d > 1f - 1e-6f)
+        if (d > 1f - kEpsilon)
         {
             return identity;
         }
-        if (d < -1f + 1e-6f)
+        if (d < -1f + kEpsilon)
         {
             Vector3 axis = Vector3.Cross(Vector3.right, a);
             if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(Vector3.up, a);

@@ -318,5 +318,5 @@ public sealed class RectTransform : Transform
 public static class RectTransformUtility
 {
     // No camera means a screen-space overlay canvas, whose world space is screen pixels.
-    public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam ? (Vector2)cam.WorldToScreenPoint(worldPoint) : (Vector2)worldPoint;
+    public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam ? cam.WorldToScreenPoint(worldPoint) : worldPoint;
 }

@@ -28,7 +28,7 @@ public struct Vector2 : IEquatable<Vector2>
         get
         {
             float m = magnitude;
-            return m > 1e-5f ? this / m : zero;
+            return m > Vector3.kEpsilon ? this / m : zero;
         }
     }
 
@@ -50,7 +50,7 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
 
     // Unity compares vectors within a small squared distance, not exactly.
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
+    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < Vector3.kEpsilon * Vector3.kEpsilon;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);

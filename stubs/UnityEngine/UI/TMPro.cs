@@ -111,7 +111,7 @@ public abstract class TMP_Text : MaskableGraphic
 
     void Layout(bool force)
     {
-        Rect area = rectTransform ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f);
+        Rect area = rectTransform ? rectTransform.rect : Rect.zero;
         string key = string.Join("|", m_text, fontSize, color, alignment, richText, area);
         if (!force && key == laidOutKey)
         {
