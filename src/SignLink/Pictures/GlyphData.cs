@@ -9,7 +9,7 @@ namespace SignLink.Pictures
     internal static class GlyphData
     {
         /// <summary>
-        /// A, D and Bold are per-font values passed to every glyph of that font. D is negative for
+        /// Ascent, Descent and Bold are per-font values passed to every glyph of that font. Descent is negative for
         /// all three fonts shown, and Norsebold's Bold value is zero.
         /// </summary>
         public static readonly Font Jp = new Font("jp", 1.16, -0.288, 0.0203);
@@ -337,8 +337,8 @@ namespace SignLink.Pictures
         public sealed class Font
         {
             public readonly string Name;
-            public readonly double A;
-            public readonly double D;
+            public readonly double Ascent;
+            public readonly double Descent;
             public readonly double Bold;
 
             /// <summary>
@@ -348,8 +348,8 @@ namespace SignLink.Pictures
             public Font(string name, double a, double d, double bold)
             {
                 Name = name;
-                A = a;
-                D = d;
+                Ascent = a;
+                Descent = d;
                 Bold = bold;
             }
         }

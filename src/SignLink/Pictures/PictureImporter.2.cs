@@ -562,10 +562,10 @@ namespace SignLink.Pictures
         /// <summary>Colors in, text layout out: the pixel text bands on the plan's grid.  stale abandons the encode.</summary>
         public static EncodedPicture EncodeGrid(int[] px, PicturePlan plan, PictureOptions o, Func<bool> stale = null)
         {
-            double scale = PixelText.GlyphSize(plan.Pitch, o.Cover);
+            double glyphSize = PixelText.GlyphSize(plan.Pitch, o.Cover);
             px = PixelText.ForCover(px, o.Cover);
             o.Origin(plan, out double x, out double y);
-            List<PixelText.Band> bands = PixelText.Bands(px, plan.W, plan.H, plan.Pitch, x, y, scale, o.MaxKb, 49500, o.Glow, stale);
+            List<PixelText.Band> bands = PixelText.Bands(px, plan.W, plan.H, plan.Pitch, x, y, glyphSize, o.MaxKb, 49500, o.Glow, stale);
             return new EncodedPicture { W = plan.W, H = plan.H, Pitch = plan.Pitch, Plan = plan, CenterX = x, Bottom = y, Bands = bands };
         }
 

@@ -712,13 +712,13 @@ namespace SignLink.Pictures
         public static EncodedPicture EncodeGrid(int[] px, PicturePlan plan, PictureOptions o,
             Func<bool> stale = null)
         {
-            double pixel = PixelText.GlyphSize(plan.Pitch, o.Cover);
+            double glyphSize = PixelText.GlyphSize(plan.Pitch, o.Cover);
             px = PixelText.ForCover(px, o.Cover);
             double cx;
             double bottom;
             o.Origin(plan, out cx, out bottom);
             List<PixelText.Band> bands = PixelText.Bands(px, plan.W, plan.H, plan.Pitch,
-                cx, bottom, pixel, o.MaxKb, 49500, o.Glow, stale);
+                cx, bottom, glyphSize, o.MaxKb, 49500, o.Glow, stale);
             return new EncodedPicture { W = plan.W, H = plan.H, Pitch = plan.Pitch, Plan = plan,
                 CenterX = cx, Bottom = bottom, Bands = bands };
         }

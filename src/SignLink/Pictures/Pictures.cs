@@ -594,13 +594,13 @@ namespace SignLink.Pictures
             // the most common half-gap between pixels stacked in one column is the line step
             var gaps = new Dictionary<double, int>();
             var order = new List<double>();
-            double lastA = double.NaN, lastQ = 0, lastB = double.NaN, lastS = 0, lastGap = double.NaN, lastHalf = 0;
+            double colX = double.NaN, colR = 0, nextX = double.NaN, nextR = 0, lastGap = double.NaN, lastHalf = 0;
             for (int i = 0; i + 1 < n; i++)
             {
                 double y0 = ys[i] - size * f, y1 = ys[i + 1] - size * f;
                 // Only pairs in the same rounded column with the first above the second count
                 // toward the line step. Column changes are ignored.
-                if (Memo(xs[i], nd, ref lastA, ref lastQ) == Memo(xs[i + 1], nd, ref lastB, ref lastS) && y0 > y1 + 1e-6)
+                if (Memo(xs[i], nd, ref colX, ref colR) == Memo(xs[i + 1], nd, ref nextX, ref nextR) && y0 > y1 + 1e-6)
                 {
                     double gap = y0 - y1;
                     if (gap != lastGap) { lastGap = gap; lastHalf = PyMath.Round(gap / 2, 6); }
@@ -640,15 +640,15 @@ namespace SignLink.Pictures
             }
             double voItem = 2.0 * rs * 0;
             double voSnap = 0.5 * (nd == 1 ? 0.1 : 0.01);   // within half a unit of the last voffset: keep the last, so the tag is not repeated
-            var voLast = new double[n]; var inLast = new double[n];
-            double maxTag = 0, lastW = double.NaN, lastX = 0;
+            var voRounded = new double[n]; var inRounded = new double[n];
+            double maxTag = 0, inX = double.NaN, inR = 0;
             for (int i = 0; i < n; i++)
             {
                 // A voffset within half a unit of the previous one reuses it, so that no new tag
                 // is written.
-                voLast[i] = i > 0 && Math.Abs(vo[i] - voLast[i - 1]) < voSnap ? voLast[i - 1] : PyMath.Round(vo[i], nd);
-                inLast[i] = Memo(xs[i] - voItem - 0, nd, ref lastW, ref lastX);
-                maxTag = Math.Max(maxTag, Math.Max(Math.Abs(voLast[i]), Math.Abs(inLast[i])));
+                voRounded[i] = i > 0 && Math.Abs(vo[i] - voRounded[i - 1]) < voSnap ? voRounded[i - 1] : PyMath.Round(vo[i], nd);
+                inRounded[i] = Memo(xs[i] - voItem - 0, nd, ref inX, ref inR);
+                maxTag = Math.Max(maxTag, Math.Max(Math.Abs(voRounded[i]), Math.Abs(inRounded[i])));
             }
             // The tag numbers have to stay within what the text encoding can read, and 32000
             // leaves margin under 32767.
@@ -657,7 +657,7 @@ namespace SignLink.Pictures
             var sb = new StringBuilder(n * 9 + 64);
             sb.Append("<line-height=").Append(PyMath.Num(lh, 6)).Append('>');
             int lastColor = DefaultColor;
-            double lastVo = 0, lastIn = 0; double lastIp = double.NaN, lastVp = 0, lastMa = double.NaN, lastIq = 0;
+            double lastVo = 0, lastIn = 0; double voMemoX = double.NaN, voMemoR = 0, inMemoX = double.NaN, inMemoR = 0;
             for (int i = 0; i < n; i++)
             {
                 if (i > 0) sb.Append('\n');
@@ -666,12 +666,12 @@ namespace SignLink.Pictures
                 // colour tag.
                 if (cs[i] != lastColor) { sb.Append('<'); AppendHex(sb, cs[i]); sb.Append('>'); lastColor = cs[i]; }
                 if (i == 0) sb.Append("<size=").Append(PyMath.Num(rs, 2)).Append('>');  // one size for every pixel
-                double tv = Memo(voLast[i], nd, ref lastIp, ref lastVp);
+                double tv = Memo(voRounded[i], nd, ref voMemoX, ref voMemoR);
                 // A voffset or indent tag is written only when its rounded value changes from the
                 // last one written. Both start at 0, so a first value of 0 writes no tag.
-                if (tv != lastVo) { sb.Append("<voffset=").Append(PyMath.Num(voLast[i], nd)).Append('>'); lastVo = tv; }
-                double ti = Memo(inLast[i], nd, ref lastMa, ref lastIq);
-                if (ti != lastIn) { sb.Append("<indent=").Append(PyMath.Num(inLast[i], nd)).Append('>'); lastIn = ti; }
+                if (tv != lastVo) { sb.Append("<voffset=").Append(PyMath.Num(voRounded[i], nd)).Append('>'); lastVo = tv; }
+                double ti = Memo(inRounded[i], nd, ref inMemoX, ref inMemoR);
+                if (ti != lastIn) { sb.Append("<indent=").Append(PyMath.Num(inRounded[i], nd)).Append('>'); lastIn = ti; }
                 sb.Append("■");
             }
             return sb.ToString();
@@ -808,13 +808,13 @@ namespace SignLink.Pictures
         static void Mul64(ulong a, ulong b, out ulong hi, out ulong lo)
         {
             ulong al = a & 0xFFFFFFFFUL, ah = a >> 32, bl = b & 0xFFFFFFFFUL, bh = b >> 32;
-            ulong ll = al * bl, lh = al * bh, l_l = ah * bl, hh = ah * bh;
+            ulong ll = al * bl, lh = al * bh, hl = ah * bl, hh = ah * bh;
             // The middle 32-bit column sums the carry out of ll and the low halves of both cross
             // products. Its own carry (mid >> 32) moves into hi, and that carry is why it is kept
             // separate rather than added straight into lo.
-            ulong mid = (ll >> 32) + (lh & 0xFFFFFFFFUL) + (l_l & 0xFFFFFFFFUL);
+            ulong mid = (ll >> 32) + (lh & 0xFFFFFFFFUL) + (hl & 0xFFFFFFFFUL);
             lo = (ll & 0xFFFFFFFFUL) | (mid << 32);
-            hi = hh + (lh >> 32) + (l_l >> 32) + (mid >> 32);
+            hi = hh + (lh >> 32) + (hl >> 32) + (mid >> 32);
         }
 
         static bool Bit(ulong hi, ulong lo, int i) { return i >= 64 ? ((hi >> (i - 64)) & 1UL) == 1UL : ((lo >> i) & 1UL) == 1UL; }

@@ -345,10 +345,10 @@ internal static class Resampler
 			{
 				// Where both dimensions shrink the intermediate is reused across calls; it is only read by the vertical
 				// pass, which writes its own output.
-				bool last = H == h;
+				bool widthOnly = H == h;
 				// Where only the width changes, this buffer is the result, so it is newly
 				// allocated and not reused.
-				mid = last ? new float[W * th] : between ?? (between = new float[W * th]);
+				mid = widthOnly ? new float[W * th] : between ?? (between = new float[W * th]);
 				for (int y = 0; y < th; y++)
 				{
 					Ask(stale);
@@ -356,7 +356,7 @@ internal static class Resampler
 					Horizontal(mid, y * W);
 				}
 
-				if (last)
+				if (widthOnly)
 				{
 					return mid;
 				}
@@ -454,7 +454,7 @@ internal static class Resampler
 			for (int y = 0; y < H; y++)
 			{
 				Ask(stale);
-				int left = bv[y * 2], n = bv[y * 2 + 1];
+				int top = bv[y * 2], n = bv[y * 2 + 1];
 				for (int x = 0; x < W; x++)
 				{
 					double ss = 0.0;
@@ -471,7 +471,7 @@ internal static class Resampler
 					{
 						for (int k = 0; k < n; k++)
 						{
-							ss += img[(k + left) * W + x] * cv[y * kv + k];
+							ss += img[(k + top) * W + x] * cv[y * kv + k];
 						}
 					}
 

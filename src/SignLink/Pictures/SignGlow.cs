@@ -354,7 +354,7 @@ namespace SignLink.Pictures
             return new List<Line> { Single(g, size, scale, 0, rgb, alpha, xM, yM) };
         }
 
-        public static readonly double K = GlyphData.Jp.A + GlyphData.Jp.D;
+        public static readonly double JpLineSpan = GlyphData.Jp.Ascent + GlyphData.Jp.Descent;
         // the pos and voffset tags that put the line's ink centre on its X and Y
         public static void Tags(Line l, out double pos, out double voffset)
         {
@@ -362,14 +362,14 @@ namespace SignLink.Pictures
             // ink centre lands on X.
             pos = l.X - 2 * l.Scale * l.Size * ((l.BoxLeft + l.BoxRight) / 2 - l.Adv / 2);
             // Tags and Model are inverses: feeding these values to Model gives back X and Y.
-            voffset = (l.Y - l.Size * (l.Glyph.Y0 + l.Glyph.Y1) + K) / 2;
+            voffset = (l.Y - l.Size * (l.Glyph.Y0 + l.Glyph.Y1) + JpLineSpan) / 2;
         }
 
         // where a glyph drawn with the given tags puts its ink centre
         public static void Model(GlyphData.Glyph g, double pos, double voffset, double size, double scale, out double x, out double y)
         {
             x = pos + 2 * scale * size * ((g.X0 + g.X1) / 2 - g.Adv / 2);
-            y = 2 * voffset + size * (g.Y0 + g.Y1) - K;
+            y = 2 * voffset + size * (g.Y0 + g.Y1) - JpLineSpan;
         }
         public static string Render(Line l)
         {

@@ -107,7 +107,7 @@ namespace SignLink.Pictures
             grids = null;
             // Newlines are counted across every frame first, so a huge text is turned down before
             // any Dot lists are built.
-            long L = 0;
+            long lines = 0;
             foreach (IList<string> t in frames)
             {
                 foreach (string s in t)
@@ -116,13 +116,13 @@ namespace SignLink.Pictures
                         continue;
                     for (int i = s.IndexOf('\n'); i >= 0; i = s.IndexOf('\n', i + 1))
                     {
-                        if (++L > MaxLines)
+                        if (++lines > MaxLines)
                             return false;
                     }
                 }
             }
 
-            List<List<Dot>> F = new List<List<Dot>>();
+            List<List<Dot>> frameDots = new List<List<Dot>>();
             double pitch = 0;
             foreach (IList<string> t in frames)
             {
@@ -141,13 +141,13 @@ namespace SignLink.Pictures
                     else if (Math.Abs(s - pitch) > 1e-6)
                         return false;
                 }
-                F.Add(d);
+                frameDots.Add(d);
             }
             if (pitch <= 0)
                 return false;
             double minX = double.MaxValue, maxX = double.MinValue;
             double minY = double.MaxValue, maxY = double.MinValue;
-            foreach (List<Dot> d in F)
+            foreach (List<Dot> d in frameDots)
             {
                 foreach (Dot p in d)
                 {
@@ -172,7 +172,7 @@ namespace SignLink.Pictures
             pitchWu = pitch;
             double sumX = 0, sumY = 0;
             long n = 0;
-            foreach (List<Dot> d in F)
+            foreach (List<Dot> d in frameDots)
             {
                 foreach (Dot p in d)
                 {
@@ -187,7 +187,7 @@ namespace SignLink.Pictures
             left = n > 0 ? sumX / n : minX;
             top = n > 0 ? sumY / n : maxY;
             grids = new List<int[]>();
-            foreach (List<Dot> d in F)
+            foreach (List<Dot> d in frameDots)
             {
                 int[] grid = new int[w * h];
                 // A value of -1 marks a cell with no dot.
@@ -216,7 +216,7 @@ namespace SignLink.Pictures
             double lineHeight = 0, sizePx = 0, voffset = 0, indent = 0;
             // The color used until the first # tag.
             int packed = DefaultColor;
-            List<double[]> ok = new List<double[]>();
+            List<double[]> glyphs = new List<double[]>();
             int i = 0;
             bool afterQuad = false;
             while (i < text.Length)
@@ -269,11 +269,11 @@ namespace SignLink.Pictures
                 }
                 if (c != Square || afterQuad)
                     return false;
-                ok.Add(new double[] { indent, voffset, packed });
+                glyphs.Add(new double[] { indent, voffset, packed });
                 afterQuad = true;
                 i++;
             }
-            int n = ok.Count;
+            int n = glyphs.Count;
             if (n == 0 || sizePx <= 0)
                 return false;
             // A single line needs no line-height, so it defaults to 1.
@@ -285,21 +285,21 @@ namespace SignLink.Pictures
 
             double usize = sizePx;
             double usize2 = usize * BbSum;
-            double S = usize * Asc + usize * Desc;
-            double v0 = ok[0][1], vlast = ok[n - 1][1];
+            double lineSpan = usize * Asc + usize * Desc;
+            double v0 = glyphs[0][1], vlast = glyphs[n - 1][1];
             // Positive voffset on the first line and negative voffset on the last line stretch the
             // block, which is why they enter the height.
-            double sum = S
+            double sum = lineSpan
                        + Math.Max(v0, 0) + Math.Min(vlast, 0);
 
             double[] xs = new double[n];
             double[] ys = new double[n];
             for (int k = 0; k < n; k++)
             {
-                xs[k] = ok[k][0];
+                xs[k] = glyphs[k][0];
                 // Lines run downward by 2*lineHeight each, with voffset counted twice. The term (n
                 // - 1)*lineHeight centres the block vertically.
-                ys[k] = 2 * ok[k][1] - 2 * k * lineHeight + usize2 - sum + (n - 1) * lineHeight;
+                ys[k] = 2 * glyphs[k][1] - 2 * k * lineHeight + usize2 - sum + (n - 1) * lineHeight;
             }
             double pitch1 = SmallestStep(xs);
             // If indents are closer together than the row pitch, the pitch is divided by the whole
@@ -310,10 +310,10 @@ namespace SignLink.Pictures
 
             double cover = PixelText.CoverOf(usize, pitch);
             // Only when asSeen is set and a glyph covers 1.5 cells or more is the color adjusted,
-            // with A taken as the rounded cover squared.
-            double A = asSeen && cover >= 1.5 ? Math.Round(cover) * Math.Round(cover) : 1;
+            // with layers taken as the rounded cover squared.
+            double layers = asSeen && cover >= 1.5 ? Math.Round(cover) * Math.Round(cover) : 1;
             for (int k = 0; k < n; k++)
-                dots.Add(new Dot { X = xs[k], Y = ys[k], Color = PixelText.AsSeen((int)ok[k][2], A) });
+                dots.Add(new Dot { X = xs[k], Y = ys[k], Color = PixelText.AsSeen((int)glyphs[k][2], layers) });
             return true;
         }
 

@@ -302,11 +302,11 @@ namespace SignLink.Pictures
             pitch = 2.0 * lh;
             size = extra;
             double b = size * BbSum;
-            double line0 = size * Asc + size * Desc;
+            double lineSpan = size * Asc + size * Desc;
             double vTop = marks[0][1], vBot = marks[lines - 1][1];
             // Only the first block's voffset above zero and the last block's voffset below zero
             // change doc.
-            double doc = line0 + Math.Max(vTop, 0) + Math.Min(vBot, 0);
+            double doc = lineSpan + Math.Max(vTop, 0) + Math.Min(vBot, 0);
             double[] xs = new double[lines];
             double[] ys = new double[lines];
             for (int k = 0; k < lines; k++)
@@ -323,11 +323,11 @@ namespace SignLink.Pictures
             if (step > 0 && step < pitch)
                 pitch = pitch / Math.Max(1.0, Math.Round(pitch / step));
             double cover = PixelText.CoverOf(size, pitch);
-            // With asSeen, subX is the rounded cover squared once cover reaches 1.5, otherwise 1.
+            // With asSeen, layers is the rounded cover squared once cover reaches 1.5, otherwise 1.
             // For example, cover 2.4 gives 4.
-            double subX = asSeen && cover >= 1.5 ? Math.Round(cover) * Math.Round(cover) : 1;
+            double layers = asSeen && cover >= 1.5 ? Math.Round(cover) * Math.Round(cover) : 1;
             for (int k = 0; k < lines; k++)
-                dots.Add(new Dot { X = xs[k], Y = ys[k], Color = PixelText.AsSeen((int)marks[k][2], subX) });
+                dots.Add(new Dot { X = xs[k], Y = ys[k], Color = PixelText.AsSeen((int)marks[k][2], layers) });
             return true;
         }
 

@@ -354,12 +354,12 @@ namespace SignLink.Pictures
 
             double k = fit.Scale > 0 ? fit.Scale : 1;
             fit.Scale = k;
-            double l, t;
-            fit.Offset(0, 0, out l, out t);
+            double dx, dy;
+            fit.Offset(0, 0, out dx, out dy);
             string o;
             try
             {
-                o = l == 0 && t == 0 ? text : Apply(text, 1, -l, -t);
+                o = dx == 0 && dy == 0 ? text : Apply(text, 1, -dx, -dy);
                 if (Math.Abs(k - 1) >= 1e-9)
                     o = Apply(o, 1 / k, 0, 0);
                 // Removes the zero lead tags that an earlier Apply may have added.

@@ -237,7 +237,7 @@ namespace SignLink.Pictures
         {
             if (heights.Count == 0)
                 return k;
-            double lh = 0;
+            double best = 0;
             foreach (int n in new[] { 16, 8, 4 })
             {
                 // For example, k 1.5 with a first height of 0.7 gives 1.05 * 16 = 16.8, rounded to
@@ -250,12 +250,12 @@ namespace SignLink.Pictures
                 double kk = l / heights[0];
                 if (heights.TrueForAll(h => Exact(h * kk)))
                 {
-                    lh = kk;
+                    best = kk;
                     break;
                 }
             }
             // 0 means no grid fits and is not a usable scale.
-            return lh;
+            return best;
         }
 
         // A positive line-height on the 16ths grid that is written out at six digits and
@@ -283,7 +283,7 @@ namespace SignLink.Pictures
             if (!Check(text, out why))
                 throw new System.ArgumentException(why);
             bool hasLine = false, got = false, hasIndent = false, hasPos = false;
-            double last = 0, sum = 0, L = 0; // the voffset in force, at the first glyph and at the last one
+            double last = 0, start = 0, end = 0; // the voffset in force, at the first glyph and at the last one
             bool dyToFirst = false;
             int i = 0;
             while (i < text.Length)
@@ -312,17 +312,17 @@ namespace SignLink.Pictures
                 else if (IsGlyph(text[i++]))
                 {
                     if (!got)
-                        sum = last;
+                        start = last;
                     got = true;
-                    L = last;
+                    end = last;
                 }
             }
             // Scaled before solving, because the voffsets written are v * k + dyI.
-            sum *= k;
-            L *= k;
+            start *= k;
+            end *= k;
             // For example, with no voffset at the first or last glyph, F(f) = f, so dy 4 gives dyI
             // 4.
-            double dyI = dy == 0 ? 0 : PyMath.Round(Solve(sum, L, dy), 2);
+            double dyI = dy == 0 ? 0 : PyMath.Round(Solve(start, end, dy), 2);
             // The negated comparisons also reject NaN.
             if (!(System.Math.Abs(dx) <= MaxTag) || !(System.Math.Abs(dyI) <= MaxTag))
                 throw new System.ArgumentException(Lang.T("too far from the sign: its tag numbers would pass what a sign reads"));

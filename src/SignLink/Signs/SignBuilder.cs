@@ -152,13 +152,13 @@ namespace SignLink.Signs
             SignText.Apply(head, texts[0], false);
             bool bare = true;
             foreach (var t in texts) bare &= string.IsNullOrEmpty(t);
-            var down = SignFinder.Zdo(head);
+            var headZdo = SignFinder.Zdo(head);
             // The head is marked as holding content only when at least one text is non-empty.
-            SignMarks.Mark(down, !bare, name);
+            SignMarks.Mark(headZdo, !bare, name);
             // The head may have been a copy before, so its copy flag, fit and centre are reset.
-            down?.Set(CopyKey, 0); // the head is no copy
-            down?.Set(SignFit.FitKey, Vector3.zero);
-            down?.Set(SignFit.CentreKey, Vector3.zero);
+            headZdo?.Set(CopyKey, 0); // the head is no copy
+            headZdo?.Set(SignFit.FitKey, Vector3.zero);
+            headZdo?.Set(SignFit.CentreKey, Vector3.zero);
             List<Sign> result = new List<Sign> { head };
             int reused = Math.Min(keep, surplus.Count);
             for (int i = 0; i < reused; i++)
@@ -185,7 +185,7 @@ namespace SignLink.Signs
             List<Sign> extra = surplus.GetRange(reused, surplus.Count - reused);
             if (extra.Count > 0) Delete(extra);
             // The number of faces, kept on the head so others can tell when the stack has fully loaded.
-            down?.Set(SignFinder.CountKey, result.Count);
+            headZdo?.Set(SignFinder.CountKey, result.Count);
             return result;
         }
 

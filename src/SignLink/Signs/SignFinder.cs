@@ -244,9 +244,9 @@ namespace SignLink.Signs
                 if (z == null || z.GetPrefab() != prefab) continue;
                 if (Quaternion.Angle(s.transform.rotation, rot) >= 1f) continue;
                 Vector3 d = s.transform.position - pos;
-                float out_ = Vector3.Dot(d, fwd);
-                if (Mathf.Abs(out_) >= StackDepth) continue;
-                if ((d - out_ * fwd).magnitude < StackRadius) return s;
+                float depth = Vector3.Dot(d, fwd);
+                if (Mathf.Abs(depth) >= StackDepth) continue;
+                if ((d - depth * fwd).magnitude < StackRadius) return s;
             }
             return null;
         }

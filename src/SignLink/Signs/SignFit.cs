@@ -129,11 +129,11 @@ namespace SignLink.Signs
         public static List<Sign> Put(Sign target, IList<string> texts,
             double c0x, double c0y, bool known, Fit fit, string name, float fps = 0, bool centred = false)
         {
-            FitTexts.Result w = FitTexts.ForPut(texts, c0x, c0y, known, fit, centred);
-            List<Sign> stack = Place(target, w.Texts, fps, name, w.Fit);
+            FitTexts.Result fitted = FitTexts.ForPut(texts, c0x, c0y, known, fit, centred);
+            List<Sign> stack = Place(target, fitted.Texts, fps, name, fitted.Fit);
             // The fit is written on the first sign of the new stack, since that is where Read
             // looks for it afterwards.
-            Write(stack[0], w.Fit, w.C0x, w.C0y, w.Known);
+            Write(stack[0], fitted.Fit, fitted.C0x, fitted.C0y, fitted.Known);
             return stack;
         }
 
@@ -161,16 +161,16 @@ namespace SignLink.Signs
             string name = SignMarks.Name(target);
             // An animated picture is refitted from its saved frames, not from
             // the wall text.
-            bool still = StoredAnims.TryUnpack(StoredAnims.Blob(target),
-                out string[] poured, out float fps);
+            bool animated = StoredAnims.TryUnpack(StoredAnims.Blob(target),
+                out string[] frames, out float fps);
             // A paused animation is put back paused after the re-place, which would otherwise
             // leave it moving.
-            bool stopped = still && StoredAnims.Still(SignFinder.Zdo(target));
-            IList<string> source = still ? (IList<string>)poured
+            bool stopped = animated && StoredAnims.Still(SignFinder.Zdo(target));
+            IList<string> source = animated ? (IList<string>)frames
                 : SignBuilder.Content(target);
             FitTexts.Result refit = FitTexts.ForRefit(source, fit, c0x, c0y, known, to, light);
             // A frame rate of 0 makes Place take the still path.
-            float fpsKept = still ? fps : 0;
+            float fpsKept = animated ? fps : 0;
             List<Sign> made = Place(target, refit.Texts, fpsKept, name, refit.Fit);
             if (stopped)
             {

@@ -161,10 +161,10 @@ namespace SignLink.Signs
             unheld = null;
             if (!Paces) return;
             WearNTear wear = root.GetComponent<WearNTear>();
-            ZDO board = SignFinder.Zdo(root);
+            ZDO zdo = SignFinder.Zdo(root);
             // A piece without support wear is never refused here, and any earlier reason has
             // already been cleared.
-            if (!wear || !wear.m_noSupportWear || board == null) return;
+            if (!wear || !wear.m_noSupportWear || zdo == null) return;
             try
             {
                 var own = new HashSet<Collider>();
@@ -174,7 +174,7 @@ namespace SignLink.Signs
                 // This is the support at the written pose. The shift and turn back from where the
                 // root now stands to where its document says it stands give the "before" side of
                 // the comparison.
-                float before = SupportAt(root, wear, own, board.GetPosition() - tr.position, board.GetRotation() * Quaternion.Inverse(tr.rotation), false);
+                float before = SupportAt(root, wear, own, zdo.GetPosition() - tr.position, zdo.GetRotation() * Quaternion.Inverse(tr.rotation), false);
                 float after = SupportAt(root, wear, own, Vector3.zero, Quaternion.identity, false);
                 if (SupportMath.Refuse(before, after, least)) unheld = Weak(after, least);
             }
@@ -286,9 +286,9 @@ namespace SignLink.Signs
             var own = new HashSet<Collider>();
             foreach (Sign s in stack) if (s) own.UnionWith(s.GetComponentsInChildren<Collider>(true));
             float least = wear.GetMinSupport();
-            float holds = SupportAt(root, wear, own, Vector3.zero, Quaternion.identity, false);
+            float before = SupportAt(root, wear, own, Vector3.zero, Quaternion.identity, false);
             float after = SupportAt(root, wear, own, delta, q, false);
-            if (SupportMath.Refuse(holds, after, least))
+            if (SupportMath.Refuse(before, after, least))
             {
                 why = Weak(after, least);
                 return false;
@@ -323,14 +323,14 @@ namespace SignLink.Signs
         private static float SupportAt(Sign root, WearNTear wear, HashSet<Collider> own, Vector3 delta, Quaternion q, bool seen)
         {
             Vector3 at = root.transform.position;
-            var pos = new List<KeyValuePair<Vector3, Vector3>>();
-            var rot = new List<Quaternion>();
+            var boxes = new List<KeyValuePair<Vector3, Vector3>>();
+            var rotations = new List<Quaternion>();
             if (seen)
             {
                 foreach (WearNTear.BoundData b in wear.m_bounds)
                 {
-                    pos.Add(new KeyValuePair<Vector3, Vector3>(b.m_pos, b.m_size));
-                    rot.Add(b.m_rot);
+                    boxes.Add(new KeyValuePair<Vector3, Vector3>(b.m_pos, b.m_size));
+                    rotations.Add(b.m_rot);
                 }
             }
             else
@@ -356,8 +356,8 @@ namespace SignLink.Signs
                     }
                     // The rebuilt shell grows the box by 0.3, and its value is
                     // counted at that size.
-                    pos.Add(new KeyValuePair<Vector3, Vector3>(at + q * (ctr - at) + delta, (full + Vector3.one * 0.3f) * 0.5f));
-                    rot.Add(q * cq);
+                    boxes.Add(new KeyValuePair<Vector3, Vector3>(at + q * (ctr - at) + delta, (full + Vector3.one * 0.3f) * 0.5f));
+                    rotations.Add(q * cq);
                 }
             }
             // The centre of mass moves the same way as the boxes, so distances are measured from
@@ -373,29 +373,29 @@ namespace SignLink.Signs
             int mask = WearNTear.s_rayMask != 0 ? WearNTear.s_rayMask : supportMask;
             int terrain = LayerMask.NameToLayer("terrain");
             var supporters = new List<SupportMath.Supporter>();
-            for (int i = 0; i < pos.Count; i++)
+            for (int i = 0; i < boxes.Count; i++)
             {
-                int n = Physics.OverlapBoxNonAlloc(pos[i].Key, pos[i].Value, supportHits, rot[i], mask);
+                int n = Physics.OverlapBoxNonAlloc(boxes[i].Key, boxes[i].Value, supportHits, rotations[i], mask);
                 for (int j = 0; j < n; j++)
                 {
-                    Collider supportDC = supportHits[j];
-                    if (!supportDC.attachedRigidbody && !supportDC.isTrigger && !own.Contains(supportDC))
+                    Collider hit = supportHits[j];
+                    if (!hit.attachedRigidbody && !hit.isTrigger && !own.Contains(hit))
                     {
                         // Ground, or any collider without a WearNTear, ends the count at once with
                         // full support, whatever else overlaps.
-                        if (supportDC.gameObject.layer == terrain) return maxSupport;
-                        WearNTear colliderAsWear = supportDC.GetComponentInParent<WearNTear>();
-                        if (colliderAsWear == null) return maxSupport;
-                        if (colliderAsWear.m_supports)
+                        if (hit.gameObject.layer == terrain) return maxSupport;
+                        WearNTear hitWear = hit.GetComponentInParent<WearNTear>();
+                        if (hitWear == null) return maxSupport;
+                        if (hitWear.m_supports)
                         {
                             // Adding 0.1 keeps the distance above zero when both centres coincide.
-                            float dist = Vector3.Distance(center, colliderAsWear.GetCOM()) + 0.1f;
-                            float dist2 = Vector3.Distance(center, colliderAsWear.transform.position) + 0.1f;
+                            float dist = Vector3.Distance(center, hitWear.GetCOM()) + 0.1f;
+                            float dist2 = Vector3.Distance(center, hitWear.transform.position) + 0.1f;
                             // The nearer of the supporter's centre of mass and its pivot is used,
                             // unless the sign forces the centre-of-mass reading.
                             if (dist2 < dist && !wear.m_forceCorrectCOMCalculation) dist = dist2;
-                            Vector3 supP = WearNTear.FindSupportPoint(center, colliderAsWear, supportDC) - center;
-                            supporters.Add(new SupportMath.Supporter { Support = colliderAsWear.GetSupport(), Distance = dist, Px = supP.x, Py = supP.y, Pz = supP.z });
+                            Vector3 supP = WearNTear.FindSupportPoint(center, hitWear, hit) - center;
+                            supporters.Add(new SupportMath.Supporter { Support = hitWear.GetSupport(), Distance = dist, Px = supP.x, Py = supP.y, Pz = supP.z });
                         }
                     }
                 }
@@ -511,16 +511,16 @@ namespace SignLink.Signs
             // The collider boxes are remade, so what the game checks later
             // are the boxes where the signs now stand.
             Rebox(stack);
-            Sign builtBy = stack.Count > 0 ? stack[0] : null;
-            ZDO last = SignFinder.Zdo(builtBy);
-            if (last == null) return;
+            Sign head = stack.Count > 0 ? stack[0] : null;
+            ZDO headZdo = SignFinder.Zdo(head);
+            if (headZdo == null) return;
             // The nudge and turn totals live only on the first sign of the stack. For example, a
             // saved (1,0,0) plus a stroke of (0.5,0,0) is stored as (1.5,0,0).
-            last.Set(NudgeKey, last.GetVec3(NudgeKey, Vector3.zero) + delta);
+            headZdo.Set(NudgeKey, headZdo.GetVec3(NudgeKey, Vector3.zero) + delta);
             // The stored turn is kept in (-180, 180] as well. For example, a saved 170 plus a turn
             // of 30 is stored as -160.
-            if (Mathf.Abs(turn) > 0.0001f) last.Set(TurnKey, Mathf.DeltaAngle(0f, last.GetFloat(TurnKey, 0f) + turn));
-            SignPose.MoveBase(builtBy, delta, turn);
+            if (Mathf.Abs(turn) > 0.0001f) headZdo.Set(TurnKey, Mathf.DeltaAngle(0f, headZdo.GetFloat(TurnKey, 0f) + turn));
+            SignPose.MoveBase(head, delta, turn);
         }
 
         /// <summary>True while the open stroke is of these signs.</summary>

@@ -117,9 +117,9 @@ internal static class SignMove
   private static void Moving(Sign s)
   {
     moving.Add(s);
-    WearNTear back = s.GetComponent<WearNTear>();
-    if (back)
-      paused.Add(back);
+    WearNTear wear = s.GetComponent<WearNTear>();
+    if (wear)
+      paused.Add(wear);
   }
 
   private static void Stopped()
@@ -221,10 +221,10 @@ internal static class SignMove
     SignBuilder.Guard();
     SignFinder.RequireLoaded(first);
     Vector3 moved = Moved(first);
-    Vector3 card = moved + delta;
+    Vector3 next = moved + delta;
     // e.g. 4.8 m out, a 0.5 m step away gives 5.3 m and is refused; from 5.3 m a step back to 4.8
     // m is smaller and allowed
-    if (card.magnitude > MaxM + 0.0001f && card.magnitude > moved.magnitude + 0.0001f)
+    if (next.magnitude > MaxM + 0.0001f && next.magnitude > moved.magnitude + 0.0001f)
       throw new InvalidOperationException(Lang.F("at most {0:0} m from where it was built", MaxM));//only counted while it still gets farther, so walking it back in is always allowed
     string reason;
     if (!Paces && !Holds(first, stack, delta, Quaternion.identity, out reason))//without the patch, whether it holds is checked before anything is moved
@@ -268,21 +268,21 @@ internal static class SignMove
       own.UnionWith(s.GetComponentsInChildren<Collider>(true));
     }
     float least = wear.GetMinSupport();
-    float after = SupportAt(root, wear, own, Vector3.zero, Quaternion.identity, false);//the support where the sign sits now
-    float moved = SupportAt(root, wear, own, delta, q, false);
-    if (SupportMath.Refuse(after, moved, least))
+    float before = SupportAt(root, wear, own, Vector3.zero, Quaternion.identity, false);//the support where the sign sits now
+    float after = SupportAt(root, wear, own, delta, q, false);
+    if (SupportMath.Refuse(before, after, least))
     {
-      why = Weak(moved, least);
+      why = Weak(after, least);
       return false;
     }
     //the same with the bounds the game took for the sign
     if (wear.m_bounds != null && !remade)
     {
-      float now = SupportAt(root, wear, own, Vector3.zero, Quaternion.identity, true);
-      float beside = SupportAt(root, wear, own, delta, q, true);
-      if (SupportMath.Refuse(now, beside, least))
+      float beforeSeen = SupportAt(root, wear, own, Vector3.zero, Quaternion.identity, true);
+      float afterSeen = SupportAt(root, wear, own, delta, q, true);
+      if (SupportMath.Refuse(beforeSeen, afterSeen, least))
       {
-        why = Lang.F("too weakly held there until the move is applied ({0:0} of the {1:0} it needs, as the game counts it): apply the steps so far first", beside, least);
+        why = Lang.F("too weakly held there until the move is applied ({0:0} of the {1:0} it needs, as the game counts it): apply the steps so far first", afterSeen, least);
         return false;
       }
     }
@@ -310,23 +310,23 @@ internal static class SignMove
           continue;
         Vector3 p;
         Vector3 extents;
-        Quaternion local;
+        Quaternion boxRot;
         if (col is BoxCollider bc)
         {
-          local = bc.transform.rotation;
+          boxRot = bc.transform.rotation;
           p = bc.transform.position + bc.transform.TransformVector(bc.center);
           extents = Vector3.Scale(bc.transform.lossyScale, bc.size);
         }
         else
         {
-          local = Quaternion.identity;
+          boxRot = Quaternion.identity;
           p = col.bounds.center;
           extents = col.bounds.size;
         }
         // each box is turned about the first sign and then shifted; its half size gets 0.15 more
         // on each axis, e.g. a 1 m side gives 0.65
         boxes.Add(new KeyValuePair<Vector3, Vector3>(base0 + q * (p - base0) + delta, (extents + Vector3.one * 0.3f) * 0.5f));
-        rotations.Add(q * local);
+        rotations.Add(q * boxRot);
       }
     }
     // the centre of mass is moved the same way as the boxes

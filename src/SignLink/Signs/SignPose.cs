@@ -499,7 +499,7 @@ namespace SignLink.Signs
             // leaves; the base used here must match the one Check tested.
             SignMove.WriteFor(root);
             Base(root, out Vector3 bp, out Quaternion br);
-            Place(root, bp, br, tilt, turn, shift, pivot, out Vector3 lz, out Vector3 eul);
+            Place(root, bp, br, tilt, turn, shift, pivot, out Vector3 firstPos, out Vector3 eul);
             Quaternion rot = Quaternion.Euler(eul);
             float pitch = Mathf.Abs(tilt) > 0.05f ? 0.0003f : 0.0005f;
             bool natural = Mathf.Abs(tilt) < 0.05f && Mathf.Abs(turn) < 0.05f
@@ -579,7 +579,7 @@ namespace SignLink.Signs
             try
             {
                 for (int j = 0; j < want; j++)
-                    made.Add(Create(datas[j].Prefab, lz + rot * Vector3.forward * (pitch * j), eul, datas[j]));
+                    made.Add(Create(datas[j].Prefab, firstPos + rot * Vector3.forward * (pitch * j), eul, datas[j]));
             }
             catch
             {
@@ -760,8 +760,8 @@ namespace SignLink.Signs
                 if (off.magnitude < best) { best = off.magnitude; near = s; }
             }
             if (near == null) return null;
-            List<Sign> up = SignFinder.Stack(near);
-            return up.Count > 0 ? up[0] : near;
+            List<Sign> stack = SignFinder.Stack(near);
+            return stack.Count > 0 ? stack[0] : near;
         }
 
         private sealed class Data

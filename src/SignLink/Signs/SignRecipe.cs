@@ -40,14 +40,14 @@ namespace SignLink.Signs
             if (string.IsNullOrEmpty(src)) return r;
             if (src == "text") { r.Kind = Kinds.Text; return r; }
 
-            bool b4 = src.StartsWith("pic|", System.StringComparison.Ordinal);
+            bool isPicture = src.StartsWith("pic|", System.StringComparison.Ordinal);
             // Only a picture may hold a '|' in its file, so it alone is split into nine fields;
             // the tenth and later pieces stay in the last one. Art is split into three, so the
             // path keeps any '|' after the glow field.
-            string[] f = src.Split(new[] { '|' }, b4 ? 9 : 3);
+            string[] f = src.Split(new[] { '|' }, isPicture ? 9 : 3);
             var inv = System.Globalization.CultureInfo.InvariantCulture;
 
-            if (b4)
+            if (isPicture)
             {
                 // Nine fields with a whole number in the eighth means the detail is present.
                 // Otherwise the eighth and ninth together are a file that held one '|', e.g.

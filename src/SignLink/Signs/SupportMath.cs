@@ -33,13 +33,13 @@ namespace SignLink.Signs
                 if (f.Py < 0.05)
                 {
                     double len = Math.Sqrt(f.Px * f.Px + f.Py * f.Py + f.Pz * f.Pz);
-                    double rope = len > 1e-12 ? f.Py / len : 0;   // 1 vertical up, -1 vertical down
-                    if (rope < 0)
+                    double rise = len > 1e-12 ? f.Py / len : 0;   // 1 vertical up, -1 vertical down
+                    if (rise < 0)
                     {
                         // A downward source's loss lies between the horizontal and the vertical loss.
-                        double t = Math.Max(0, Math.Min(1, Math.Acos(1 - Math.Abs(rope)) / (Math.PI / 2)));
-                        double pl = horizontalLoss + (verticalLoss - horizontalLoss) * t;
-                        best = Math.Max(best, f.Support - pl * f.Distance * f.Support);
+                        double t = Math.Max(0, Math.Min(1, Math.Acos(1 - Math.Abs(rise)) / (Math.PI / 2)));
+                        double loss = horizontalLoss + (verticalLoss - horizontalLoss) * t;
+                        best = Math.Max(best, f.Support - loss * f.Distance * f.Support);
                     }
                     below.Add(f);
                     terms.Add(f.Support - verticalLoss * f.Distance * f.Support);
