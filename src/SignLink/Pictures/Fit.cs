@@ -256,7 +256,7 @@ internal struct Fit
 
     private static void Metres(StringBuilder sb, string comma, double units, string plus, string minus)
     {
-        double m = Math.Round(units / 40, 3);
+        double m = Math.Round(units / Snippets.WuPerM, 3);
         if (m != 0)
         {
             sb.Append(comma).Append(Number(Math.Abs(m))).Append(" m ").Append(m > 0 ? plus : minus);

@@ -161,8 +161,7 @@ internal static class ImageHeader
         using (var f = new MemoryStream(jpeg, false))
         {
             f.Position = 2;
-            int sof;
-            app1 = App1(f, out sof);
+            app1 = App1(f, out _);
         }
         if (app1 == null || app1.Length < 14) return false;
         if (app1[0] != 'E' || app1[1] != 'x' || app1[2] != 'i' || app1[3] != 'f') return false;

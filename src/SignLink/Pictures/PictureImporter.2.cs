@@ -565,7 +565,7 @@ namespace SignLink.Pictures
             double glyphSize = PixelText.GlyphSize(plan.Pitch, o.Cover);
             px = PixelText.ForCover(px, o.Cover);
             o.Origin(plan, out double x, out double y);
-            List<PixelText.Band> bands = PixelText.Bands(px, plan.W, plan.H, plan.Pitch, x, y, glyphSize, o.MaxKb, 49500, o.Glow, stale);
+            List<PixelText.Band> bands = PixelText.Bands(px, plan.W, plan.H, plan.Pitch, x, y, glyphSize, o.MaxKb, PixelText.MaxPixelsPerSign, o.Glow, stale);
             return new EncodedPicture { W = plan.W, H = plan.H, Pitch = plan.Pitch, Plan = plan, CenterX = x, Bottom = y, Bands = bands };
         }
 

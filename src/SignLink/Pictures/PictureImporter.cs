@@ -572,10 +572,8 @@ namespace SignLink.Pictures
         /// <summary>The frames' width at the given quality (the current one when not given).</summary>
         public static int ScreenWidth(int w, int h, int planW, bool? full = null)
         {
-            int k;
-            int r;
             int screenW;
-            ScreenShape(w, h, planW, full ?? FullQuality, out k, out screenW, out r);
+            ScreenShape(w, h, planW, full ?? FullQuality, out _, out screenW, out _);
             return screenW;
         }
 
@@ -585,10 +583,9 @@ namespace SignLink.Pictures
         /// </summary>
         public static long ScreenBytes(int w, int h, int frames, int planW, bool? full = null)
         {
-            int factor;
             int screenW;
             int screenH;
-            ScreenShape(w, h, planW, full ?? FullQuality, out factor, out screenW, out screenH);
+            ScreenShape(w, h, planW, full ?? FullQuality, out _, out screenW, out screenH);
             return (long)frames * screenW * screenH * 3;
         }
 
@@ -718,7 +715,7 @@ namespace SignLink.Pictures
             double bottom;
             o.Origin(plan, out cx, out bottom);
             List<PixelText.Band> bands = PixelText.Bands(px, plan.W, plan.H, plan.Pitch,
-                cx, bottom, glyphSize, o.MaxKb, 49500, o.Glow, stale);
+                cx, bottom, glyphSize, o.MaxKb, PixelText.MaxPixelsPerSign, o.Glow, stale);
             return new EncodedPicture { W = plan.W, H = plan.H, Pitch = plan.Pitch, Plan = plan,
                 CenterX = cx, Bottom = bottom, Bands = bands };
         }

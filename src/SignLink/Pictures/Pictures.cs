@@ -94,7 +94,7 @@ namespace SignLink.Pictures
         public float WidthM { get { return W * Pitch / 40f; } }
         public float HeightM { get { return H * Pitch / 40f; } }
 
-        public float LoadSeconds { get { return (float)(Pixels * 1.35e-05); } }
+        public float LoadSeconds { get { return (float)(Pixels * SaveCost.GlyphSeconds); } }
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ namespace SignLink.Pictures
         {
             return new Fit
             {
-                Scale = 1.0, Right = RightM * 40.0, Up = UpFor(plan.HeightM) * 40.0, Out = OutM * 40.0,
+                Scale = 1.0, Right = RightM * Snippets.WuPerM, Up = UpFor(plan.HeightM) * Snippets.WuPerM, Out = OutM * Snippets.WuPerM,
                 Turn = TurnDeg, Tilt = TiltDeg, Edge = EdgePivot
             };
         }
@@ -175,7 +175,7 @@ namespace SignLink.Pictures
 
         public static float PitchFor(float widthM, int w)
         {
-            double raw = widthM * 40.0 / Math.Max(1, w);
+            double raw = widthM * Snippets.WuPerM / Math.Max(1, w);
             // Steps are counted in units of PitchStep and kept within 1..320, which is 0.125 to
             // MaxPitch 40. For example, 6 m across 320 pixels is 240/320 = 0.75, which is 6 steps.
             int q = (int)Math.Max(1d, Math.Min(320d, Math.Round(raw / PitchStep, MidpointRounding.AwayFromZero)));
@@ -198,13 +198,13 @@ namespace SignLink.Pictures
         {
             int v = Math.Max(1, most), floor = Math.Min(8, v);
             pitch = PitchFor(widthM, Math.Max(floor, Math.Min(v, near)));
-            int res = (int)Math.Round(widthM * 40.0 / pitch, MidpointRounding.AwayFromZero);
+            int res = (int)Math.Round(widthM * Snippets.WuPerM / pitch, MidpointRounding.AwayFromZero);
             if (res >= floor && res <= v) return res;
             // outside the range: the exact pitch from the end it overshot
-            float alt = ExactPitch(widthM * 40.0 / (res > v ? v : floor), res > v);
+            float alt = ExactPitch(widthM * Snippets.WuPerM / (res > v ? v : floor), res > v);
             if (alt > 0f)
             {
-                int t = (int)Math.Round(widthM * 40.0 / alt, MidpointRounding.AwayFromZero);
+                int t = (int)Math.Round(widthM * Snippets.WuPerM / alt, MidpointRounding.AwayFromZero);
                 if (t >= floor && t <= v) { pitch = alt; return t; }
             }
             // With no exact pitch inside 8..most, the detail is clamped and given the nearest
@@ -359,10 +359,10 @@ namespace SignLink.Pictures
                     p.W = Math.Min(p.W, cap);
                     p.Pitch = PitchFor(WidthM, p.W);
                     // the pitch misses the width by more than a unit: go up to the nearest exact pitch
-                    if (Fine && Math.Abs(p.W * p.Pitch - WidthM * 40.0) > 1.0)
+                    if (Fine && Math.Abs(p.W * p.Pitch - WidthM * Snippets.WuPerM) > 1.0)
                     {
-                        float up = ExactPitch(WidthM * 40.0 / p.W, true);
-                        int t = up > 0f ? (int)Math.Round(WidthM * 40.0 / up, MidpointRounding.AwayFromZero) : 0;
+                        float up = ExactPitch(WidthM * Snippets.WuPerM / p.W, true);
+                        int t = up > 0f ? (int)Math.Round(WidthM * Snippets.WuPerM / up, MidpointRounding.AwayFromZero) : 0;
                         // The exact pitch above gives fewer pixels. It is accepted only when that
                         // stays between min(8, W) and the current W, so the detail never grows
                         // here.
@@ -546,7 +546,7 @@ namespace SignLink.Pictures
         public static long SaveBytes(List<Band> bands)
         {
             long total = 0;
-            foreach (var b in bands) total += 100 + b.Bytes;
+            foreach (var b in bands) total += SaveCost.PerSign + b.Bytes;
             return total;
         }
 
@@ -604,9 +604,8 @@ namespace SignLink.Pictures
                 {
                     double gap = y0 - y1;
                     if (gap != lastGap) { lastGap = gap; lastHalf = PyMath.Round(gap / 2, 6); }
-                    double gc = lastHalf;
-                    if (gaps.TryGetValue(gc, out int c)) gaps[gc] = c + 1;
-                    else { gaps[gc] = 1; order.Add(gc); }
+                    if (gaps.TryGetValue(lastHalf, out int c)) gaps[lastHalf] = c + 1;
+                    else { gaps[lastHalf] = 1; order.Add(lastHalf); }
                 }
             }
             double step = order.Count > 0 ? order[0] : PyMath.Round(pitch / 2, 6);
@@ -638,7 +637,6 @@ namespace SignLink.Pictures
                         throw new ArgumentException("mixed-sign voffsets are not solvable");
                 }
             }
-            double voItem = 2.0 * rs * 0;
             double voSnap = 0.5 * (nd == 1 ? 0.1 : 0.01);   // within half a unit of the last voffset: keep the last, so the tag is not repeated
             var voRounded = new double[n]; var inRounded = new double[n];
             double maxTag = 0, inX = double.NaN, inR = 0;
@@ -647,7 +645,7 @@ namespace SignLink.Pictures
                 // A voffset within half a unit of the previous one reuses it, so that no new tag
                 // is written.
                 voRounded[i] = i > 0 && Math.Abs(vo[i] - voRounded[i - 1]) < voSnap ? voRounded[i - 1] : PyMath.Round(vo[i], nd);
-                inRounded[i] = Memo(xs[i] - voItem - 0, nd, ref inX, ref inR);
+                inRounded[i] = Memo(xs[i], nd, ref inX, ref inR);
                 maxTag = Math.Max(maxTag, Math.Max(Math.Abs(voRounded[i]), Math.Abs(inRounded[i])));
             }
             // The tag numbers have to stay within what the text encoding can read, and 32000
@@ -672,7 +670,7 @@ namespace SignLink.Pictures
                 if (tv != lastVo) { sb.Append("<voffset=").Append(PyMath.Num(voRounded[i], nd)).Append('>'); lastVo = tv; }
                 double ti = Memo(inRounded[i], nd, ref inMemoX, ref inMemoR);
                 if (ti != lastIn) { sb.Append("<indent=").Append(PyMath.Num(inRounded[i], nd)).Append('>'); lastIn = ti; }
-                sb.Append("■");
+                sb.Append(Glyph);
             }
             return sb.ToString();
         }
@@ -838,7 +836,7 @@ namespace SignLink.Pictures
             // so -0.125 at two places gives -0.12 rather than going through a negative BigInteger.
             // The fast path is tried first and the exact BigInteger path is used only where it
             // declines.
-            double mag = ScaledFast(x, nd, out ulong fq) ? (double)fq / Pow10[nd] : (double)(double)Scaled(x, nd) / Pow10[nd];
+            double mag = ScaledFast(x, nd, out ulong fq) ? (double)fq / Pow10[nd] : (double)Scaled(x, nd) / Pow10[nd];
             return Negative(x) ? -mag : mag;
         }
 

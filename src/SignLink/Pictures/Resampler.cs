@@ -103,10 +103,9 @@ internal static class Resampler
 			ch[c] = horiz.Resize((y, row) =>
 			{
 				float[] lut = LinearOf;
-				bool un = opaque;
 				for (int x = 0, i = y * row.Length * 4; x < row.Length; x++, i += 4)
 				{
-					float a = un ? 1f : rgba[i + 3] / 255f;
+					float a = opaque ? 1f : rgba[i + 3] / 255f;
 					// Colour is turned to linear light and multiplied by alpha before filtering,
 					// so transparent pixels add no colour to their neighbours.
 					row[x] = lut[rgba[i + cc]] * a;

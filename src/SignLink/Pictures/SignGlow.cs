@@ -82,7 +82,7 @@ namespace SignLink.Pictures
             // Whitespace and surrounding quotes are trimmed, so a quoted name and a bare name
             // match the same way.
             value = value.Trim().Trim('"');
-            return value.Equals("valheim_fonts/valheim-norse", StringComparison.OrdinalIgnoreCase) ||
+            return value.Equals(PixelText.Font, StringComparison.OrdinalIgnoreCase) ||
                    TmpHash(value) == NorseHash;
         }
 
@@ -177,7 +177,7 @@ namespace SignLink.Pictures
         {
             int c = Shifted ? planW : FileColumns(planW, W, fileW);
             // pitchWu/40 turns world units into metres, so 300 here means a plan wider than 300 m.
-            return c * pitchWu / 40.0 > 300 ? planW : c;
+            return c * pitchWu / Snippets.WuPerM > Signs.SignRecipe.MaxWidthM ? planW : c;
         }
 
         public static ulong TextsHash(IList<string> texts)
@@ -260,7 +260,7 @@ namespace SignLink.Pictures
         /// The block glyph is recognised by its character alone; every other glyph is measured from
         /// its glyph data.
         /// </summary>
-        static bool Measured(GlyphData.Glyph g) { return g.Ch == "\u25A0"; }
+        static bool Measured(GlyphData.Glyph g) { return g.Ch == GlyphData.Block; }
         public static List<Line> Symbol(string ch, double hM, int rgb, int alpha, bool mirror, double rotate, double xM = 0, double yM = 0)
         {
             // An unknown symbol yields an empty list, not an error.
@@ -342,7 +342,7 @@ namespace SignLink.Pictures
         // A block wM by hM metres; one too narrow for its height is drawn turned by 90 degrees.
         public static List<Line> Block(double wM, double hM, int rgb, int alpha, double xM = 0, double yM = 0)
         {
-            var g = GlyphData.Find("\u25A0");
+            var g = GlyphData.Find(GlyphData.Block);
             double size = SizeFor(g, hM * WuPerM), scale = ScaleFor(g, size, wM * WuPerM);
             // Below LieUnder the block is too narrow to draw with its scale, so it is sized by its
             // width and turned 90 degrees, which swaps its width and height.

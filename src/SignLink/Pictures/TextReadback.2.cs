@@ -70,15 +70,13 @@ namespace SignLink.Pictures
         public static bool ReadFrames(IList<IList<string>> frames, out int w, out int h,
             out List<int[]> grids, bool asSeen = false)
         {
-            double p;
-            return ReadFrames(frames, out w, out h, out grids, out p, asSeen);
+            return ReadFrames(frames, out w, out h, out grids, out _, asSeen);
         }
 
         public static bool ReadFrames(IList<IList<string>> frames, out int w, out int h,
             out List<int[]> grids, out double pitchWu, bool asSeen)
         {
-            double left, top;
-            return ReadFrames(frames, out w, out h, out grids, out pitchWu, out left, out top, asSeen);
+            return ReadFrames(frames, out w, out h, out grids, out pitchWu, out _, out _, asSeen);
         }
 
         public static bool ReadBox(IList<string> texts, out int w, out int h, out int[] px,
@@ -283,9 +281,8 @@ namespace SignLink.Pictures
             // The line step, and so the row pitch, is twice the line-height.
             pitch = 2 * lineHeight;
 
-            double usize = sizePx;
-            double usize2 = usize * BbSum;
-            double lineSpan = usize * Asc + usize * Desc;
+            double usize2 = sizePx * BbSum;
+            double lineSpan = sizePx * Asc + sizePx * Desc;
             double v0 = glyphs[0][1], vlast = glyphs[n - 1][1];
             // Positive voffset on the first line and negative voffset on the last line stretch the
             // block, which is why they enter the height.
@@ -308,7 +305,7 @@ namespace SignLink.Pictures
             if (pitch1 > 0 && pitch1 < pitch)
                 pitch = pitch / Math.Max(1, Math.Round(pitch / pitch1));
 
-            double cover = PixelText.CoverOf(usize, pitch);
+            double cover = PixelText.CoverOf(sizePx, pitch);
             // Only when asSeen is set and a glyph covers 1.5 cells or more is the color adjusted,
             // with layers taken as the rounded cover squared.
             double layers = asSeen && cover >= 1.5 ? Math.Round(cover) * Math.Round(cover) : 1;

@@ -84,15 +84,13 @@ namespace SignLink.Pictures
         // Every frame as a grid of the same size.
         public static bool ReadFrames(IList<IList<string>> frames, out int w, out int h, out List<int[]> grids, bool asSeen = false)
         {
-            double pitch;
-            return ReadFrames(frames, out w, out h, out grids, out pitch, asSeen);
+            return ReadFrames(frames, out w, out h, out grids, out _, asSeen);
         }
 
         // The grids and the block pitch in world units.
         public static bool ReadFrames(IList<IList<string>> frames, out int w, out int h, out List<int[]> grids, out double pitchWu, bool asSeen)
         {
-            double left, top;
-            return ReadFrames(frames, out w, out h, out grids, out pitchWu, out left, out top, asSeen);
+            return ReadFrames(frames, out w, out h, out grids, out pitchWu, out _, out _, asSeen);
         }
 
         // The same reading, with the middle of the picture on the sign's front.
@@ -220,7 +218,6 @@ namespace SignLink.Pictures
             pitch = 0;
             double lh = 0;      // the text's line-height
             double size = 0;    // the size the blocks are drawn at
-            double extra = 0;   // the text's <size=..>
             double voffset = 0;
             double indent = 0;
             int color = DefaultColor;
@@ -247,7 +244,7 @@ namespace SignLink.Pictures
                     }
                     else if (tag.StartsWith("size=", StringComparison.Ordinal))
                     {
-                        if (!Num(tag, 5, out extra))
+                        if (!Num(tag, 5, out size))
                             return false;
                     }
                     else if (tag.StartsWith("voffset=", StringComparison.Ordinal))
@@ -292,7 +289,7 @@ namespace SignLink.Pictures
             int lines = marks.Count;
             // A positive <size> is required. Only the last <size> in the text counts, for every
             // block.
-            if (lines == 0 || extra <= 0)
+            if (lines == 0 || size <= 0)
                 return false;
             if (lines == 1)
                 lh = lh > 0 ? lh : 1; // a single line needs no line-height
@@ -300,7 +297,6 @@ namespace SignLink.Pictures
                 return false;
             // Rows are 2 * lh apart in the Y formula below. For example, lh 0.5 gives pitch 1.
             pitch = 2.0 * lh;
-            size = extra;
             double b = size * BbSum;
             double lineSpan = size * Asc + size * Desc;
             double vTop = marks[0][1], vBot = marks[lines - 1][1];

@@ -42,13 +42,13 @@ namespace SignLink.Signs
         {
             // Each stacked board sits Step higher than the one below it, e.g. the third (k = 2) at
             // -0.012 + 0.0006.
-            return -0.012000000000000004 + k * Step;
+            return BoardHalf - TextZ + Lift + k * Step;
         }
 
         /// <summary>The top of the <paramref name="k"/>th stacked collider.</summary>
         public static double ColliderTop(int k)
         {
-            return -0.01750000000000001 + k * Step;
+            return ColliderHalf - TextZ + Lift + k * Step;
         }
     }
 }

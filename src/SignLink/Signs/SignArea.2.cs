@@ -31,7 +31,7 @@ namespace SignLink.Signs
                 byte[] anims = zdo.GetByteArray(StoredAnims.Key, null);
                 // Each sign is costed at 100 bytes plus its text, plus its animation bytes and 8
                 // when it has any.
-                bytes += 100 + SignText.TextBytes(sign) + (anims != null && anims.Length != 0 ? anims.Length + 8 : 0);
+                bytes += SignLink.Pictures.SaveCost.PerSign + SignText.TextBytes(sign) + (anims != null && anims.Length != 0 ? anims.Length + 8 : 0);
                 // Copies add to the bytes but are not counted among the stacks.
                 if (!SignMarks.IsCopy(zdo)) { stacks++; }
             }

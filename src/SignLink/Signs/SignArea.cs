@@ -30,7 +30,7 @@ namespace SignLink.Signs
                 var anim = zdo.GetByteArray(Animation.StoredAnims.Key, null);
                 // Each sign costs 100, plus its text, plus its animation and 8 more when it has
                 // one.
-                sum += 100
+                sum += SignLink.Pictures.SaveCost.PerSign
                        + SignText.TextBytes(sign)
                        + (anim != null && anim.Length > 0 ? anim.Length + 8 : 0);
                 // Copies add to the cost but are not counted in stacks.

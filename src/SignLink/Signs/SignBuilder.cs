@@ -48,7 +48,7 @@ namespace SignLink.Signs
                 front = Mathf.Max(front, Vector3.Dot(s.transform.position - t.position, t.forward));
             // Example: with 0.5 mm steps and an empty stack, 500 texts reach 0.25 m and are
             // refused, while 499 reach 249.5 mm and pass.
-            if (front + stepM * texts.Count >= 0.25f)
+            if (front + stepM * texts.Count >= SignFinder.StackDepth)
                 throw new ArgumentException($"too many copies for one sign ({texts.Count} more in front of {front * 1000f:0.#} mm)");
             var created = new List<Sign>();
             for (int i = 0; i < texts.Count; i++)
@@ -83,7 +83,7 @@ namespace SignLink.Signs
             float step = SignPose.Tipped(root) ? 0.0003f : DefaultStep;
             // Unlike Clone this counts from the head and ignores copies already in front, so n
             // alone must stay under 0.25 m.
-            if (n * step >= 0.25f) throw new ArgumentException($"too many copies for one sign ({n})");
+            if (n * step >= SignFinder.StackDepth) throw new ArgumentException($"too many copies for one sign ({n})");
         }
 
         /// <summary>Removes the signs the player may edit; returns how many were removed.</summary>

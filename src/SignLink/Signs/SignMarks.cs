@@ -32,7 +32,7 @@ internal static class SignMarks
       return;
     if (source != null && source.Length > MaxSource)
     {
-      Plugin.Log.LogWarning(string.Format("a recipe of {0} characters is not kept on {1} (at most {2})", (object) source.Length, (object) SignFinder.Id(root), (object) MaxSource));
+      Plugin.Log.LogWarning(string.Format("a recipe of {0} characters is not kept on {1} (at most {2})", source.Length, SignFinder.Id(root), MaxSource));
       // a longer source is not kept cut short: the sign gets an empty one
       source = "";
     }

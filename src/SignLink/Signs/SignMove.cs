@@ -170,11 +170,11 @@ internal static class SignMove
     catch (Exception e)
     {
       // a failure to weigh counts as not held, so Write refuses the steps
-      unheld = Lang.F("it could not be weighed: {0}", (object) e.Message);
+      unheld = Lang.F("it could not be weighed: {0}", e.Message);
     }
   }
 
-  private static string Weak(float after, float least) => after <= 0f ? Lang.T("nothing holds it there") : Lang.F("too weak there ({0:0} of {1:0})", (object) after, (object) least);
+  private static string Weak(float after, float least) => after <= 0f ? Lang.T("nothing holds it there") : Lang.F("too weak there ({0:0} of {1:0})", after, least);
 
   //whether a reason says the sign is too weak where it would stand
   public static bool WeakReason(string why)
@@ -331,7 +331,7 @@ internal static class SignMove
     }
     // the centre of mass is moved the same way as the boxes
     Vector3 com = base0 + q * (wear.GetCOM() - base0) + delta;
-    wear.GetMaterialProperties(out float maxSupport, out float minSupport, out float horizontalLoss, out float verticalLoss);
+    wear.GetMaterialProperties(out float maxSupport, out _, out float horizontalLoss, out float verticalLoss);
     // looked up once and kept for later calls
     if (supportMask == 0)
       supportMask = LayerMask.GetMask("piece", "Default", "static_solid", "Default_small", "terrain");
@@ -439,7 +439,7 @@ internal static class SignMove
       Weigh(pending[0], pending);
     // thrown before anything is cleared, so the steps stay pending and can still be reverted
     if (unheld != null)
-      throw new InvalidOperationException(Lang.F("no support: {0}", (object) unheld));
+      throw new InvalidOperationException(Lang.F("no support: {0}", unheld));
     List<Sign> stack = pending;
     Vector3 delta = pendingDelta;
     float turned = pendingTurn;

@@ -490,8 +490,8 @@ namespace SignLink.Signs
             // stack within 0.25 of depth. With a tilt the pitch is 0.0003, so 834 texts give
             // 0.2502 and are refused; standing, the pitch is 0.0005 and 500 texts already reach
             // the limit.
-            if (texts != null && texts.Count * (Mathf.Abs(tilt) > 0.05f ? 0.0003f : 0.0005f)
-                >= 0.25f)
+            if (texts != null && texts.Count * (Mathf.Abs(tilt) > 0.05f ? 0.0003f : SignBuilder.DefaultStep)
+                >= SignFinder.StackDepth)
                 throw new ArgumentException(
                     $"too many copies for one sign ({texts.Count})");
             int pivot = PivotFor(root, tilt, turn, edge);
@@ -501,7 +501,7 @@ namespace SignLink.Signs
             Base(root, out Vector3 bp, out Quaternion br);
             Place(root, bp, br, tilt, turn, shift, pivot, out Vector3 firstPos, out Vector3 eul);
             Quaternion rot = Quaternion.Euler(eul);
-            float pitch = Mathf.Abs(tilt) > 0.05f ? 0.0003f : 0.0005f;
+            float pitch = Mathf.Abs(tilt) > 0.05f ? 0.0003f : SignBuilder.DefaultStep;
             bool natural = Mathf.Abs(tilt) < 0.05f && Mathf.Abs(turn) < 0.05f
                 && Mathf.Abs(shift) < 0.0005f;
             List<SignPose.Data> datas = new List<SignPose.Data>();
@@ -599,7 +599,7 @@ namespace SignLink.Signs
             // length and 8 more.
             long sum = 0;
             foreach (Sign x in SignFinder.Stack(root))
-                sum += 100 + SignText.TextBytes(x);
+                sum += SignLink.Pictures.SaveCost.PerSign + SignText.TextBytes(x);
             byte[] blob = SignLink.Animation.StoredAnims.Blob(root);
             return sum + (blob != null && blob.Length > 0 ? blob.Length + 8 : 0);
         }

@@ -25,7 +25,7 @@ namespace SignLink.Signs
             // Written in the !(x >= lo) form so that a NaN step is refused. 0 is allowed and means
             // the default spacing.
             if (step != 0 && (!(step >= lo) || !(step <= maxGap)))
-                return String.Format(CultureInfo.InvariantCulture, "step is 0 (the default spacing) or {0}..{1} m: copies must stay one stack", 0.0003, Math.Round(maxGap, 6));
+                return String.Format(CultureInfo.InvariantCulture, "step is 0 (the default spacing) or {0}..{1} m: copies must stay one stack", lo, Math.Round(maxGap, 6));
             double effective = step == 0 ? lo : step;
             // The default counts as 0.3 mm per copy. For example, 100 copies need 0.03 m, so depth
             // must exceed that. count is a long, so the product does not overflow.
