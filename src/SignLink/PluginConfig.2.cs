@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
 using UnityEngine;
-using File = BepInEx.Configuration.ConfigFile;
 
 namespace SignLink;
 
@@ -40,7 +39,7 @@ internal static class PluginConfig
     // versions kept elsewhere: values move into the sections the options live in now (a setting
     // already changed here keeps its value), the retired entries leave the config file, and the
     // old size presets become Width/Height.
-    public static void Bind(File cfg)
+    public static void Bind(ConfigFile cfg)
     {
         _file = cfg;
         // The order matters: once the older id's file has been moved and reloaded, the Bind calls
@@ -95,7 +94,7 @@ internal static class PluginConfig
 
     // The plugin's id changed, so BepInEx opened a file under the new name; the older id's file
     // takes that name when no file has it yet, and its settings are read again.
-    private static void MoveOldFile(File cfg)
+    private static void MoveOldFile(ConfigFile cfg)
     {
         try
         {
@@ -107,14 +106,14 @@ internal static class PluginConfig
         catch (Exception ex) { Plugin.Log.LogWarning("config: " + ConfigMoves.OldFile + " could not take the new name, the settings start anew: " + ex.Message); }
     }
 
-    private static void Migrate(File cfg)
+    private static void Migrate(ConfigFile cfg)
     {
         try
         {
             // BepInEx keeps entries that no Bind claimed in a non-public OrphanedEntries
             // dictionary; reading it by reflection yields null if the property is missing, and
             // then nothing is migrated.
-            Dictionary<ConfigDefinition, string> orphaned = typeof(File)
+            Dictionary<ConfigDefinition, string> orphaned = typeof(ConfigFile)
                 .GetProperty("OrphanedEntries", BindingFlags.Instance | BindingFlags.NonPublic)?
                 .GetValue(cfg) as Dictionary<ConfigDefinition, string>;
             if (orphaned == null || orphaned.Count == 0) return;
@@ -168,7 +167,7 @@ internal static class PluginConfig
         catch (Exception ex) { Plugin.Log.LogWarning("config: the older settings could not be moved: " + ex.Message); }
     }
 
-    private static File _file;   // the config itself, for resetting it to defaults
+    private static ConfigFile _file;   // the config itself, for resetting it to defaults
 
     // Puts every changed setting back to its DefaultValue and saves once. Returns how many
     // settings changed so the caller can say what it did.

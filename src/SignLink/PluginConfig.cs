@@ -174,16 +174,16 @@ namespace SignLink
         {
             try
             {
-                string oldName = System.IO.Path.GetFileName(cfg.ConfigFilePath);
+                string currentName = System.IO.Path.GetFileName(cfg.ConfigFilePath);
 
                 // When MoveFile reports false, the file stays as loaded and nothing is reloaded.
-                if (!ConfigMoves.MoveFile(System.IO.Path.GetDirectoryName(cfg.ConfigFilePath), oldName))
+                if (!ConfigMoves.MoveFile(System.IO.Path.GetDirectoryName(cfg.ConfigFilePath), currentName))
                 {
                     return;
                 }
 
                 cfg.Reload();
-                Plugin.Log.LogInfo($"config: torrilor.signlink.cfg is {oldName} now (the plugin's id changed), its settings kept");
+                Plugin.Log.LogInfo($"config: torrilor.signlink.cfg is {currentName} now (the plugin's id changed), its settings kept");
             }
             catch (Exception e)
             {

@@ -74,20 +74,20 @@ namespace CynoVex.Kit
       {
         return got;
       }
-      float down = snap(was);
-      float up = snap(got);
-      if (!(down > 0) || !(up > 0))
+      float from = snap(was);
+      float reached = snap(got);
+      if (!(from > 0) || !(reached > 0))
       {
         return got;
       }
       int way = Math.Sign(got - was);
-      if (!dragged && Math.Sign(up - down) != way)
+      if (!dragged && Math.Sign(reached - from) != way)
       {
         // A negative way-sign means up in Notch, so this continues in the move's own direction
         // from the old choice.
-        up = Notch(down, -way, step, "0.#", lo, hi, snap);
+        reached = Notch(from, -way, step, "0.#", lo, hi, snap);
       }
-      return Math.Max(lo, Math.Min(hi, up));
+      return Math.Max(lo, Math.Min(hi, reached));
     }
 
     public static float Nudge(float value, float wheel, float step, string format, float lo, float hi)

@@ -90,21 +90,21 @@ namespace CynoVex.Kit
             // At 1080 px high and a text scale of 1 this is 1; on a 2160 px screen it is 2, and it
             // never goes below 0.5 or above 3.
             float scale = Mathf.Clamp(Screen.height / 1080f * look.TextScale, 0.5f, 3f);
-            float w, h, widget;
-            WindowSizing.Size(Screen.width, Screen.height, look.WidthShare, look.HeightShare, scale, out w, out h, out widget);
+            float w, h, widgetScale;
+            WindowSizing.Size(Screen.width, Screen.height, look.WidthShare, look.HeightShare, scale, out w, out h, out widgetScale);
             rect.width = w;
             rect.height = h;
             // While resizing, the place comes from the drag, so moving the left or top edge moves
             // the window as its size changes.
             if (resizing) rect.position = dragPlace;
-            Widgets.Scale = widget;
+            Widgets.Scale = widgetScale;
             // The content width is in unscaled units: 1280 px wide at a widget scale of 2 gives
             // 640 - 64 = 576.
-            Widgets.ContentWidth = w / widget - 64f;
+            Widgets.ContentWidth = w / widgetScale - 64f;
             // A window 1520 px high at scale 1 gives 2, clamped to 1.6; anything under 760 units
             // gives 1.
-            Widgets.HeightFactor = Mathf.Clamp(h / widget / 760f, 1f, 1.6f);
-            Theme.Ensure(widget, look.Opacity);
+            Widgets.HeightFactor = Mathf.Clamp(h / widgetScale / 760f, 1f, 1.6f);
+            Theme.Ensure(widgetScale, look.Opacity);
 
             // A saved place below zero counts as none, and the default place at 60,60 stays.
             if (!placed) { placed = true; if (look.X >= 0f) rect.x = look.X; if (look.Y >= 0f) rect.y = look.Y; savedX = rect.x; savedY = rect.y; }
@@ -116,7 +116,7 @@ namespace CynoVex.Kit
                 // drawing is forgotten.
                 overSaid = false; drawnWidth = drawnHeight = 0f;
                 logInfo(string.Format("window: open at text scale {0:0.00}, {1:0} x {2:0} px at {3:0},{4:0} on {5} x {6}",
-                    widget, w, h, rect.x, rect.y, Screen.width, Screen.height));
+                    widgetScale, w, h, rect.x, rect.y, Screen.width, Screen.height));
             }
         }
 
@@ -186,7 +186,7 @@ namespace CynoVex.Kit
             float left = Widgets.U(12f);
             float top = Widgets.U(6f);
             float height = Widgets.U(30f);
-            float right0 = rect.width - Widgets.U(12f);
+            float rightEdge = rect.width - Widgets.U(12f);
 
             GUIContent nameText = new GUIContent(name), versionText = new GUIContent(version);
             float nameW = Theme.TitleName.CalcSize(nameText).x;
@@ -195,7 +195,7 @@ namespace CynoVex.Kit
             GUI.Label(new Rect(left + nameW + Widgets.U(7f), top, versionW, height - Widgets.U(5f)), versionText, Theme.TitleVersion);
 
             float area = left + nameW + Widgets.U(7f) + versionW + Widgets.U(28f);
-            float room = right0 - area;
+            float room = rightEdge - area;
             // With no lines, or under 40 units of room, nothing is drawn on the right.
             if (right == null || right.Length == 0 || room < Widgets.U(40f)) return;
 

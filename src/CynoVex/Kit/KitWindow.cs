@@ -283,7 +283,7 @@ namespace CynoVex.Kit
     public void TitleBar(string name, string version, string[] right, bool warn)
     {
       float pad = Widgets.U(12), top = Widgets.U(6), h = Widgets.U(30);
-      float right0 = rect.width - Widgets.U(12);
+      float rightEdge = rect.width - Widgets.U(12);
     GUIContent nameContent = new GUIContent(name);
     GUIContent versionContent = new GUIContent(version);
     float nameW = Theme.TitleName.CalcSize(nameContent).x;
@@ -299,23 +299,23 @@ namespace CynoVex.Kit
 
       // The facts start 28 units after the version.
       float at = pad + nameW + Widgets.U(7) + versionW + Widgets.U(28);
-      float room = right0 - at;
+      float room = rightEdge - at;
       // With less than 40 units of room, no fact is drawn.
       if (right == null || right.Length == 0 || room < Widgets.U(40)) { return; }
-      GUIStyle small = warn ? Theme.TitleAreaOver : Theme.TitleArea;
+      GUIStyle style = warn ? Theme.TitleAreaOver : Theme.TitleArea;
       GUIContent show = new GUIContent(right[right.Length - 1]);
       // The first one in list order that fits wins. When none fits, the last one is shown in that
       // room.
-      foreach (string neat in right)
+      foreach (string line in right)
       {
-        GUIContent k = new GUIContent(neat);
-        if (small.CalcSize(k).x <= room)
+        GUIContent content = new GUIContent(line);
+        if (style.CalcSize(content).x <= room)
         {
-          show = k;
+          show = content;
           break;
         }
       }
-      GUI.Label(new Rect(at, top, room, h), show, Theme.Fitted(small, show, room));
+      GUI.Label(new Rect(at, top, room, h), show, Theme.Fitted(style, show, room));
     }
 
     public void BeginTop()
@@ -377,12 +377,12 @@ namespace CynoVex.Kit
     public void Footer(int what, Action draw, bool boxed = true)
     {
       // True for 0.75 s after input was last seen in a layout pass.
-      bool concerned = Time.unscaledTime - inputAt < FootSettle;
+      bool inputRecent = Time.unscaledTime - inputAt < FootSettle;
       if (Event.current.type == EventType.Layout)
       {
         // Once input is quiet, every layout pass starts the held height at zero, so the footer
         // takes its natural height. It is also reset when the screen, width or scale changes.
-        if (!concerned || what != footFor || Mathf.Abs(rect.width - footWidth) > 0.5f
+        if (!inputRecent || what != footFor || Mathf.Abs(rect.width - footWidth) > 0.5f
           || Widgets.Scale != footScale)
         {
           footFor = what;
@@ -547,14 +547,14 @@ namespace CynoVex.Kit
       }
       Color was = GUI.color;
       float thick = Mathf.Max(2, Widgets.U(2.5f));
-      Color crest = resizing ? Theme.GripHeld : Theme.GripColor;
-      GUI.color = new Color(crest.r, crest.g, crest.b, resizing ? 0.9f : Theme.Painted ? 1f : 0.45f);
+      Color grip = resizing ? Theme.GripHeld : Theme.GripColor;
+      GUI.color = new Color(grip.r, grip.g, grip.b, resizing ? 0.9f : Theme.Painted ? 1f : 0.45f);
       // A triangle of 1 + 2 + 3 = 6 dots, two thicknesses apart, growing from the corner.
-      for (int o = 0; o < 3; o++)
+      for (int row = 0; row < 3; row++)
       {
-        for (int s = 0; s <= o; s++)
+        for (int col = 0; col <= row; col++)
         {
-          GUI.DrawTexture(new Rect(rect.width - thick * 2 * (s + 1), rect.height - thick * 2 * (o - s + 1), thick, thick), Texture2D.whiteTexture);
+          GUI.DrawTexture(new Rect(rect.width - thick * 2 * (col + 1), rect.height - thick * 2 * (row - col + 1), thick, thick), Texture2D.whiteTexture);
         }
       }
       // Hover bars show only while no control holds the mouse.

@@ -47,7 +47,7 @@ namespace CynoVex.Kit
             int invalid = -1;
             // No skin ID, scale or opacity key is -1, so the next Ensure always takes the full
             // rebuild path.
-            builtOpacity = builtScale = built = invalid;
+            builtOpacity = builtScale = builtSkin = invalid;
         }
 
         // The width-aware faces: the base style while the text fits the width, a smaller and
@@ -142,7 +142,7 @@ namespace CynoVex.Kit
             return t;
         }
 
-        static int built = -1;
+        static int builtSkin = -1;
         static int builtScale = -1;
         static int builtOpacity = -1;
         public static void Ensure(float scale, float opacity = 1f)
@@ -161,8 +161,8 @@ namespace CynoVex.Kit
             // Opacity is clamped to 0.5 through 1. For example, 0.3 becomes key 50.
             int opacityKey = Mathf.RoundToInt(Mathf.Clamp(opacity, 0.5f, 1f) * 100f);
             // The bg check catches textures destroyed by Release since the last build.
-            if (built == guiId && builtScale == scaleKey && builtOpacity == opacityKey && Window != null && bg) return;
-            built = guiId;
+            if (builtSkin == guiId && builtScale == scaleKey && builtOpacity == opacityKey && Window != null && bg) return;
+            builtSkin = guiId;
             // The fit caches are keyed by the old style objects, which the rebuild below replaces.
             variants.Clear();
             fits.Clear();

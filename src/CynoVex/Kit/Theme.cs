@@ -164,7 +164,7 @@ namespace CynoVex.Kit
 
         // the smallest font a window's text is scaled down to
 
-        const int FoldArrowSize = 12;
+        const int MinFontSize = 12;
 
         public static GUIStyle MeterWords;
 
@@ -405,7 +405,7 @@ namespace CynoVex.Kit
 
             // font sizes never go below the smallest size
 
-            int F(float basePx) => Mathf.Max(FoldArrowSize,
+            int F(float basePx) => Mathf.Max(MinFontSize,
 
                 Mathf.RoundToInt(basePx * scale));
 
@@ -417,13 +417,13 @@ namespace CynoVex.Kit
             int key = Mathf.RoundToInt(scale * 100f);
 
             // Opacity is held between 0.5 and 1: 0.3 builds the same as 0.5, key 50.
-            int alpha = Mathf.RoundToInt(Mathf.Clamp(opacity, 0.5f, 1f) * 100f);
+            int opacityKey = Mathf.RoundToInt(Mathf.Clamp(opacity, 0.5f, 1f) * 100f);
 
             // An unknown or null theme falls back to Names[0], Classic.
             if (System.Array.IndexOf(Names, theme) < 0) theme = Names[0];
 
             // A destroyed bg compares false, so Release alone forces the next call to rebuild.
-            if (built == skin && builtScale == key && builtOpacity == alpha
+            if (built == skin && builtScale == key && builtOpacity == opacityKey
 
                 && builtTheme == theme && Window != null && bg) return;
 
@@ -441,13 +441,13 @@ namespace CynoVex.Kit
 
             // The solid and framed textures do not depend on scale, so a scale change alone keeps
             // them. A new opacity, or bg having gone, remakes them.
-            if (!bg || builtOpacity != alpha)
+            if (!bg || builtOpacity != opacityKey)
 
             {
 
-                builtOpacity = alpha;
+                builtOpacity = opacityKey;
 
-                float a = alpha / 100f;
+                float a = opacityKey / 100f;
 
                 // The toggle textures are left out here because they are remade on every build
                 // further down.
@@ -505,7 +505,7 @@ namespace CynoVex.Kit
 
             }
 
-            float fade = alpha / 100f;
+            float fade = opacityKey / 100f;
 
             Window = new GUIStyle(GUI.skin.window)
 
@@ -1047,15 +1047,15 @@ namespace CynoVex.Kit
 
             };
 
-            foreach (GUIStyleState normal in new[] { Toggle.normal, Toggle.hover,
+            foreach (GUIStyleState state in new[] { Toggle.normal, Toggle.hover,
 
                          Toggle.active, Toggle.focused })
 
             {
 
-                normal.background = toggleOff;
+                state.background = toggleOff;
 
-                normal.textColor = Text;
+                state.textColor = Text;
 
             }
 
@@ -1202,7 +1202,7 @@ namespace CynoVex.Kit
 
             // a text area's frame drawn separately from its text
 
-            int width = Mathf.Max(1, Mathf.RoundToInt(2f * scale));
+            int frame = Mathf.Max(1, Mathf.RoundToInt(2f * scale));
 
             AreaBox = new GUIStyle(GUIStyle.none)
 
@@ -1212,7 +1212,7 @@ namespace CynoVex.Kit
 
                 margin = Area.margin,
 
-                padding = new RectOffset(width, width, width, width)
+                padding = new RectOffset(frame, frame, frame, frame)
 
             };
 
@@ -1254,9 +1254,9 @@ namespace CynoVex.Kit
             // in the row. At box 18 and pad 4 that is 20×26.
             int w = box + 2, h = box + 2 * pad;
 
-            // fill insets the lit square: box 18 gives 18 / 5 = 3, so the square spans pixels 3 to
+            // inset pads the lit square: box 18 gives 18 / 5 = 3, so the square spans pixels 3 to
             // 14. Small boxes still get an inset of at least 2.
-            int fill = Mathf.Max(2, box / 5);
+            int inset = Mathf.Max(2, box / 5);
 
             Texture2D t = new Texture2D(w, h, TextureFormat.RGBA32, false)
 
@@ -1286,9 +1286,9 @@ namespace CynoVex.Kit
 
                         bool edge = px == 0 || px == box - 1 || ry == 0 || ry == box - 1;
 
-                        bool inner = on && px >= fill && px < box - fill
+                        bool inner = on && px >= inset && px < box - inset
 
-                            && ry >= fill && ry < box - fill;
+                            && ry >= inset && ry < box - inset;
 
                         // Only the body takes the opacity; the frame and the Amber square stay
                         // opaque.
@@ -1797,11 +1797,11 @@ namespace CynoVex.Kit
 
             int b3 = p.P(3f), b4 = p.P(4f);
 
-            int wt = p.P(5f), tr = p.P(6f);
+            int windowSide = p.P(5f), windowTop = p.P(6f);
 
 
 
-            int Body(float basePx) => Mathf.Max(FoldArrowSize,
+            int Body(float basePx) => Mathf.Max(MinFontSize,
 
                 Mathf.RoundToInt(basePx * s));
 
@@ -1864,8 +1864,8 @@ namespace CynoVex.Kit
                     q.Box(0, 0, kw, kh, 3f * s, Rgba(frame), 15, false, null);
 
                     // The inner face stops 2·lw above the bottom, so the frame is twice as thick
-                    // there. Its fill follows the opacity through See.
-                    q.Box(lw, lw, kw - lw, kh - 2 * lw, 2f * s, p.See(c.Bg), 15, true, null);
+                    // there. Its fill follows the opacity through Faded.
+                    q.Box(lw, lw, kw - lw, kh - 2 * lw, 2f * s, p.Faded(c.Bg), 15, true, null);
 
                 }));
 
@@ -1891,14 +1891,14 @@ namespace CynoVex.Kit
 
 
 
-            // Left and right of wt, top of tr, bottom of wt: at scale 1 a 12×13 texture.
+            // Left and right of windowSide, top of windowTop, bottom of windowSide: at scale 1 a 12×13 texture.
             // Window.border below uses the same four widths so the lit top edge stays in the top
             // slice.
-            Texture2D window = p.Box(wt, tr, wt, wt, p.Outer(4f),
+            Texture2D window = p.Box(windowSide, windowTop, windowSide, windowSide, p.Outer(4f),
 
                 c.Bg, true, c.WindowFrame, Cap);
 
-            Texture2D section = p.Box(wt, p.Outer(4f), c.Panel, true, c.Line);
+            Texture2D section = p.Box(windowSide, p.Outer(4f), c.Panel, true, c.Line);
 
             Texture2D well = p.Box(b4, p.Outer(4f), c.Track, true, c.TrackFrame);
 
@@ -1971,7 +1971,7 @@ namespace CynoVex.Kit
 
                 q.Box(0, barY, q.Width, barY + barH,
 
-                    barH / 2f, p.See(c.Track), 15, true, null);
+                    barH / 2f, p.Faded(c.Track), 15, true, null);
 
                 q.Frame(0, barY, q.Width, barY + barH, barH / 2f, lw,
 
@@ -1989,7 +1989,7 @@ namespace CynoVex.Kit
 
 
 
-            Texture2D scrollWell = p.Pill(p.P(10f), 2 * wt + 2, c.Track, true);
+            Texture2D scrollWell = p.Pill(p.P(10f), 2 * windowSide + 2, c.Track, true);
 
             Texture2D scrollGrip = p.Pill(p.P(6f), 2 * b3 + 2, c.ScrollThumb, false);
 
@@ -2033,7 +2033,7 @@ namespace CynoVex.Kit
 
                     }
 
-                    q.Box(m, m, box - m, box - m, p.Outer(3f), p.See(c.Track), 15, true, null);
+                    q.Box(m, m, box - m, box - m, p.Outer(3f), p.Faded(c.Track), 15, true, null);
 
                     q.Frame(m, m, box - m, box - m, p.Outer(3f), lw,
 
@@ -2069,7 +2069,7 @@ namespace CynoVex.Kit
 
             RectOffset edge = Insets(b4, b4, b4, b4);
 
-            RectOffset wide = Insets(wt, wt, wt, wt);
+            RectOffset wide = Insets(windowSide, windowSide, windowSide, windowSide);
 
 
 
@@ -2085,7 +2085,7 @@ namespace CynoVex.Kit
 
             Window.onHover.background = window;
 
-            Window.border = Insets(wt, tr, wt, wt);
+            Window.border = Insets(windowSide, windowTop, windowSide, windowSide);
 
             TextAll(Window, c.Title);
 
@@ -2353,7 +2353,7 @@ namespace CynoVex.Kit
 
                 padding = p.Off(2, 2, 2, 2),
 
-                border = Insets(0, wt, 0, wt),
+                border = Insets(0, windowSide, 0, windowSide),
 
                 margin = p.Off(4, 0, 0, 0)
 
@@ -2792,16 +2792,16 @@ namespace CynoVex.Kit
 
 
             /// <summary>
-            /// Multiplies the colour's own alpha by the opacity; only fills drawn with see set
+            /// Multiplies the colour's own alpha by the opacity; only fills drawn with faded set
             /// fade.
             /// </summary>
-            public Paint.Rgba See(Color c) => Theme.Rgba(c, Opacity);
+            public Paint.Rgba Faded(Color c) => Theme.Rgba(c, Opacity);
 
 
 
             public Texture2D Box(int bl, int bt, int br, int bb, float r, Color fill,
 
-                bool see, Color? frame, System.Action<Paint, int, int> more = null)
+                bool faded, Color? frame, System.Action<Paint, int, int> more = null)
 
             {
 
@@ -2814,7 +2814,7 @@ namespace CynoVex.Kit
 
                 Paint q = new Paint(w, h);
 
-                q.Box(0, 0, w, h, r, see ? See(fill) : Theme.Rgba(fill), 15, true, null);
+                q.Box(0, 0, w, h, r, faded ? Faded(fill) : Theme.Rgba(fill), 15, true, null);
 
                 if (frame.HasValue)
 
@@ -2828,24 +2828,24 @@ namespace CynoVex.Kit
 
 
 
-            public Texture2D Box(int b, float r, Color fill, bool see, Color? frame,
+            public Texture2D Box(int b, float r, Color fill, bool faded, Color? frame,
 
                 System.Action<Paint, int, int> more = null)
 
-                => Box(b, b, b, b, r, fill, see, frame, more);
+                => Box(b, b, b, b, r, fill, faded, frame, more);
 
 
 
             /// <summary>
             /// The radius is half the shorter side, so both short ends are fully round.
             /// </summary>
-            public Texture2D Pill(int w, int h, Color c, bool see)
+            public Texture2D Pill(int w, int h, Color c, bool faded)
 
                 => Theme.Made(Theme.Drawn(w, h, q =>
 
                     q.Box(0, 0, w, h, System.Math.Min(w, h) / 2f,
 
-                        see ? See(c) : Theme.Rgba(c), 15, true, null)));
+                        faded ? Faded(c) : Theme.Rgba(c), 15, true, null)));
 
 
 

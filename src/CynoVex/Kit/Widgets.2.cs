@@ -296,14 +296,14 @@ internal static class Widgets
 		bool picked;
 		using (Horizontal())
 		{
-			Rect shoed = GUILayoutUtility.GetRect(U(56f), U(44f), W(56), H(44));
+			Rect thumbRect = GUILayoutUtility.GetRect(U(56f), U(44f), W(56), H(44));
 			if (thumb)
-				GUI.DrawTexture(shoed, thumb, ScaleMode.ScaleToFit);
+				GUI.DrawTexture(thumbRect, thumb, ScaleMode.ScaleToFit);
 			else
 			{
-				GUI.Box(shoed, GUIContent.none, Theme.Section);
+				GUI.Box(thumbRect, GUIContent.none, Theme.Section);
 				if (boxText.Length > 0)
-					GUI.Label(shoed, boxText, Theme.BoxText);
+					GUI.Label(thumbRect, boxText, Theme.BoxText);
 			}
 			picked = GUILayout.Toggle(selected, label, Theme.Item, W(width - 62), H(44)) != selected && (openWhenSelected || !selected);
 		}
@@ -458,7 +458,7 @@ internal static class Widgets
 					DropFocus();
 			}
 		}
-		if (returned.TryGetValue(key, out float asked2) && Math.Abs(asked2 - value) > 1e-6f)
+		if (returned.TryGetValue(key, out float last) && Math.Abs(last - value) > 1e-6f)
 			ChangedAt = Time.unscaledTime;
 		returned[key] = value;
 		return value;

@@ -140,7 +140,7 @@ namespace CynoVex.Kit
         {
             var area = Strip(texts, style, options, out var cs, out float each, out float gap, out GUIStyle fitted);
             bool wasEnabled = GUI.enabled;
-            int back = selected;
+            int next = selected;
             for (int i = 0; i < texts.Length; i++)
             {
                 // A null usable array, or one shorter than texts, leaves the tabs without an entry
@@ -149,10 +149,10 @@ namespace CynoVex.Kit
                 // A toggle reports true for the tab already on, so only a click on another tab
                 // changes the result.
                 if (GUI.Toggle(new Rect(area.x + i * (each + gap), area.y, each, area.height), selected == i, cs[i], fitted) && selected != i)
-                    back = i;
+                    next = i;
             }
             GUI.enabled = wasEnabled;
-            return back;
+            return next;
         }
 
         private static Rect Strip(string[] texts, GUIStyle style, GUILayoutOption[] options, out GUIContent[] cs, out float each, out float gap, out GUIStyle fitted)
@@ -191,9 +191,9 @@ namespace CynoVex.Kit
             using (Horizontal())
             {
                 GUILayout.Label(rowLabel, Theme.Label, W(LabelW));
-                int far = Toolbar(selected, names, style ?? Theme.Chip, W(most > 0f ? Mathf.Min(most, RestW) : RestW));
+                int chosen = Toolbar(selected, names, style ?? Theme.Chip, W(most > 0f ? Mathf.Min(most, RestW) : RestW));
                 GUILayout.FlexibleSpace();
-                return far;
+                return chosen;
             }
         }
 

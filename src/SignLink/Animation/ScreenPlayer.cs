@@ -486,15 +486,14 @@ namespace SignLink.Animation
                 // never counts as stale and never logs idle.
                 if (sc.Paused || (sc.Go && !sc.Go.activeSelf)) { sc.LastUpload = now; continue; }  // rests, nothing wrong
                 if (!play) { Idle(sc, now, "GIFs are paused (Playing tab)", expected: true); continue; }
-                float aim = sc.Dist;
-                if (aim > far) { if (Stale(sc, now)) Idle(sc, now, string.Format("{0:0} m from the sign, over the Playback Distance of {1:0} m", aim, far), expected: true); continue; }
+                if (sc.Dist > far) { if (Stale(sc, now)) Idle(sc, now, string.Format("{0:0} m from the sign, over the Playback Distance of {1:0} m", sc.Dist, far), expected: true); continue; }
 
-                // This local shadows the held field. It is the play position in ms since Started.
-                long held = (long)((now - sc.Started) * 1000);
+                // This local is the play position in ms since Started.
+                long elapsedMs = (long)((now - sc.Started) * 1000);
                 // A non-looping GIF freezes on its last frame: total - 1 still falls inside the
                 // final frame's span.
-                if (!sc.Loop && held >= sc.Total) held = sc.Total - 1;
-                int due = FrameTimes.FrameAt(sc.Ends, sc.Loop ? held % sc.Total : held);
+                if (!sc.Loop && elapsedMs >= sc.Total) elapsedMs = sc.Total - 1;
+                int due = FrameTimes.FrameAt(sc.Ends, sc.Loop ? elapsedMs % sc.Total : elapsedMs);
                 // A screen shows a NEW frame or rests: re-uploading the frame already shown is
                 // not done.
                 if (due == sc.Index)
@@ -564,11 +563,11 @@ namespace SignLink.Animation
             if (Room + gain < need) return false;  // keep the wall; THIS GIF cannot play
             while (Room < need)
             {
-                var far2 = Farthest(at, idle);
-                if (far2 == null) return false;
-                screens.Remove(far2);
-                Dispose(far2, $"parked to make room for a GIF {Vector3.Distance(at, near.transform.position):0} m from you (it stood " +
-                    $"{Vector3.Distance(at, far2.Sign.transform.position):0} m away{(far2.Paused ? ", paused" : "")})", now, keep: true);
+                var farthest = Farthest(at, idle);
+                if (farthest == null) return false;
+                screens.Remove(farthest);
+                Dispose(farthest, $"parked to make room for a GIF {Vector3.Distance(at, near.transform.position):0} m from you (it stood " +
+                    $"{Vector3.Distance(at, farthest.Sign.transform.position):0} m away{(farthest.Paused ? ", paused" : "")})", now, keep: true);
             }
             return true;
         }

@@ -182,7 +182,7 @@ namespace SignLink.Animation
 
             Sign play = null;
             string src = null;
-            SignRecipe pr = null;
+            SignRecipe pickRecipe = null;
             foreach (Sign a in SignFinder.Loaded())
             {
                 ZDO zd = SignFinder.Zdo(a);
@@ -218,9 +218,9 @@ namespace SignLink.Animation
                 // this one. Signs at 5 and then 3 end with the one at 3. One sign starts per scan.
                 range = d;
                 src = s;
-                pr = r;
+                pickRecipe = r;
             }
-            if (play) Start(play, src, pr, now);
+            if (play) Start(play, src, pickRecipe, now);
 
             // Each list is emptied once it grows past 2000.
             if (skipped.Count > 2000) skipped.Clear();
@@ -310,34 +310,34 @@ namespace SignLink.Animation
             // The file is read and decoded on a worker thread; the result goes back
             // to the main thread, where game state lives.
             busy = true;
-            // This is a local, unrelated to the noRoom field. The worker sets it and the posted
+            // refusedForRoom is a local: the worker sets it and the posted
             // catch reads it.
-            bool noRoom = false;
+            bool refusedForRoom = false;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try
                 {
                     // The shape is read before the decode, so a gif too big for the
                     // room is refused without decoding it.
-                    var show = new Stopwatch();
-                    show.Start();
+                    var watch = new Stopwatch();
+                    watch.Start();
                     byte[] bytes = File.ReadAllBytes(file);
                     // Inspect reads only the header fields, so a file too large for the room is
                     // refused before GifDecoder does a full decode.
-                    if (GifDecoder.Inspect(bytes, out int src0W, out int src0H, out int n0))
+                    if (GifDecoder.Inspect(bytes, out int srcW, out int srcH, out int frameCount))
                     {
-                        if (key != null) lock (measured) measured[key] = new Measured { W = src0W, H = src0H, Count = n0 };
+                        if (key != null) lock (measured) measured[key] = new Measured { W = srcW, H = srcH, Count = frameCount };
                         // A still gif is not an animation. This is not an IOException, so the sign
                         // is skipped rather than retried.
-                        if (n0 < 2) throw new InvalidOperationException("the file has one frame");
+                        if (frameCount < 2) throw new InvalidOperationException("the file has one frame");
 
-                        int target = o.PlanFor(src0W, src0H).W;
-                        long need = PictureImporter.ScreenBytes(src0W, src0H,
-                            PictureImporter.ScreenKept(src0W, src0H, n0, target), target);
+                        int target = o.PlanFor(srcW, srcH).W;
+                        long need = PictureImporter.ScreenBytes(srcW, srcH,
+                            PictureImporter.ScreenKept(srcW, srcH, frameCount, target), target);
                         // The room was read on the main thread before queuing. Screens may have
                         // freed or filled since then.
-                        noRoom = need > room;
-                        if (noRoom) throw new InvalidOperationException(string.Format(
+                        refusedForRoom = need > room;
+                        if (refusedForRoom) throw new InvalidOperationException(string.Format(
                             "its frames would be {0} MB, the screens have room for {1} MB",
                             need >> 20, Math.Max(0, room) >> 20));
                     }
@@ -351,7 +351,7 @@ namespace SignLink.Animation
                     // The frame key includes the decoded width, matching the gate built from
                     // measured sizes.
                     f.Key = PictureImporter.ScreenKey(key, f.W);
-                    string how = string.Format("decoded in {0:0.0} s", show.Elapsed.TotalSeconds);
+                    string how = string.Format("decoded in {0:0.0} s", watch.Elapsed.TotalSeconds);
                     // Finish runs on the main thread, because it touches signs and screens.
                     MainThread.Post(() => Finish(s, src, name, o, plan, f, how));
                 }
@@ -361,7 +361,7 @@ namespace SignLink.Animation
                     {
                         // Every path back clears busy, or no further sign would ever start.
                         busy = false;
-                        if (noRoom)
+                        if (refusedForRoom)
                         {
                             // On a room refusal the gate is cleared and the scan runs again at
                             // once. The measured shape then lets the main thread try MakeRoom, or

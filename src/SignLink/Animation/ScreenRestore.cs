@@ -315,7 +315,7 @@ namespace SignLink.Animation
             long room = Plugin.Screens.Room;
             bool full = PictureImporter.FullQuality;
             busy = true;
-            bool noRoom = false;
+            bool refusedForRoom = false;
             // Only the measured table is written here, under its lock; every other change of state
             // is posted back to the main thread.
             ThreadPool.QueueUserWorkItem(_ =>
@@ -339,8 +339,8 @@ namespace SignLink.Animation
                         int w = o.PlanFor(sw, sh).W;
                         long bytes = PictureImporter.ScreenBytes(sw, sh, PictureImporter.ScreenKept(sw, sh, n, w, full), w, full);
                         // Kept so the catch can tell a lack of room from a broken file.
-                        noRoom = bytes > room;
-                        if (noRoom)
+                        refusedForRoom = bytes > room;
+                        if (refusedForRoom)
                             throw new InvalidOperationException(
                                 $"its frames would be {bytes >> 20} MB, the screens have room for {(Math.Max(0L, room) >> 20)} MB");
                     }
@@ -360,7 +360,7 @@ namespace SignLink.Animation
                         // Too big for the room there was: the attempt is forgotten and the sign is
                         // neither skipped nor made to wait, so the next scan, now knowing the
                         // size, goes through MakeRoom before reading.
-                        if (noRoom)
+                        if (refusedForRoom)
                         {
                             if (gate != null)
                                 decoded.Remove(gate);
@@ -403,12 +403,12 @@ namespace SignLink.Animation
             o.TiltDeg = (float)fit.Tilt;
             o.TurnDeg = (float)fit.Turn;
             o.EdgePivot = fit.Edge;
-            o.Origin(plan, out double left, out double right);
+            o.Origin(plan, out double originX, out double originY);
 
-            bool done = PictureImporter.PlayOver(s, frames, plan, left, right, !o.Glow, out string why, out bool buffer);
+            bool done = PictureImporter.PlayOver(s, frames, plan, originX, originY, !o.Glow, out string why, out bool buffer);
             // A full buffer gets one more try after room is made for exactly these frames.
             if (!done && buffer && Plugin.Screens.MakeRoom(frames.Bytes, s, Time.unscaledTime))
-                done = PictureImporter.PlayOver(s, frames, plan, left, right, !o.Glow, out why, out buffer);
+                done = PictureImporter.PlayOver(s, frames, plan, originX, originY, !o.Glow, out why, out buffer);
             if (!done)
             {
                 if (buffer)        // a full buffer is not this file's fault: kept for when there is room, the screen tried again then

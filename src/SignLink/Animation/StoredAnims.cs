@@ -166,7 +166,7 @@ namespace SignLink.Animation
 
             var player = Player.m_localPlayer;
             float maxDist = PluginConfig.PlayDistance.Value;
-            double z = ZNet.instance.GetTimeSeconds();
+            double netTime = ZNet.instance.GetTimeSeconds();
 
             due.Clear(); due.AddRange(playing.Values);
             if (player && due.Count > 1)            // closest signs get their frames first within a tick
@@ -190,9 +190,9 @@ namespace SignLink.Animation
                 if (player && Vector3.Distance(player.transform.position, p.Sign.transform.position) > maxDist) continue;
 
                 // Frame index comes from the network time, not a local counter, so every client
-                // shows the same frame. Example: z = 10.3 s at 4 fps over 6 frames gives
+                // shows the same frame. Example: netTime = 10.3 s at 4 fps over 6 frames gives
                 // floor(41.2) = 41, 41 % 6 = 5.
-                int frame = (int)(Math.Floor(z * p.Fps) % p.Frames.Length);
+                int frame = (int)(Math.Floor(netTime * p.Fps) % p.Frames.Length);
                 // Only a changed frame is drawn, so a sign costs time only when its frame changes.
                 if (frame == p.Index) continue;
                 p.Index = frame;
@@ -281,7 +281,7 @@ namespace SignLink.Animation
                 judgesThisSecond++;
                 judging.Add(zdo.m_uid);
                 Judge(s, zdo.m_uid, zdo.DataRevision, blob, hash, text);
-                // The old frames keep playing until Judged_ replaces or rejects them.
+                // The old frames keep playing until OnJudged replaces or rejects them.
                 if (p != null) keep.Add(s);  // keep playing the old frame set until the new one is judged
             }
             // Copy the keys because Forget removes from playing.
@@ -347,11 +347,11 @@ namespace SignLink.Animation
                     }
                 }
                 catch (Exception ex) { j.Why = ex.Message; }
-                MainThread.Post(() => Judged_(s, uid, revision, hash, j));
+                MainThread.Post(() => OnJudged(s, uid, revision, hash, j));
             });
         }
 
-        private void Judged_(Sign s, ZDOID uid, uint revision, int hash, Judged j)
+        private void OnJudged(Sign s, ZDOID uid, uint revision, int hash, Judged j)
         {
             judging.Remove(uid);
             var zdo = s ? SignFinder.Zdo(s) : null;

@@ -105,17 +105,17 @@ namespace SignLink.Animation
                 }
                 foreach (var g in groups)
                 {
-                    long stored = 0, cloud = 0;
+                    long stored = 0, heaviestFrame = 0;
                     foreach (int i in g.Value) stored += Encoding.UTF8.GetByteCount(SignText.SavedText(signs[i]));
                     foreach (var f in frames)
                     {
                         long total = 0;
                         foreach (int i in g.Value) total += Encoding.UTF8.GetByteCount(f[i] ?? "");
-                        cloud = Math.Max(cloud, total);
+                        heaviestFrame = Math.Max(heaviestFrame, total);
                     }
                     // The room needed is the root's current storage, minus what these signs hold
                     // now, plus the heaviest single frame of them.
-                    SignText.RequireRoom(g.Key, SignPose.Stored(g.Key) - stored + cloud, "this animation");
+                    SignText.RequireRoom(g.Key, SignPose.Stored(g.Key) - stored + heaviestFrame, "this animation");
                 }
                 if (SignText.Shared())
                 {

@@ -20,8 +20,8 @@ namespace SignLink.Patches
                 ZNetView nv = __instance && (bool)__instance.m_nview ? __instance.m_nview : null;
                 ZDO z = nv != null && nv.IsValid() ? nv.GetZDO() : null;
                 // Either marker being nonzero counts.
-                bool box = z != null && (z.GetInt(Signs.SignBuilder.CopyKey) != 0 || z.GetInt(Signs.SignBuilder.FreeKey) != 0);
-                return !box || !__instance.GetComponent<Sign>(); // run the real method for a marked piece that is not a sign
+                bool marked = z != null && (z.GetInt(Signs.SignBuilder.CopyKey) != 0 || z.GetInt(Signs.SignBuilder.FreeKey) != 0);
+                return !marked || !__instance.GetComponent<Sign>(); // run the real method for a marked piece that is not a sign
             }
             catch (System.Exception e)
             {
@@ -179,10 +179,10 @@ namespace SignLink.Patches
                 settle--;
                 return Vector2.zero;
             }
-            Vector2 dy = ZInput.GetMouseDelta() * PlayerController.m_mouseSens;
+            Vector2 delta = ZInput.GetMouseDelta() * PlayerController.m_mouseSens;
             if (PlayerController.m_invertMouse)
-                dy.y *= -1;
-            return dy;
+                delta.y *= -1;
+            return delta;
         }
     }
 
@@ -202,11 +202,11 @@ namespace SignLink.Patches
                 // Controllers of other players are left alone.
                 if (!self || self != Player.m_localPlayer)
                     return;
-                Vector2 dy = RightLook.Step(__instance);
+                Vector2 delta = RightLook.Step(__instance);
                 // Active is read after Step, which can start or end the look. SetMouseLook is
                 // called throughout the look, including zero deltas while settling.
                 if (RightLook.Active)
-                    self.SetMouseLook(dy);
+                    self.SetMouseLook(delta);
             }
             catch (System.Exception e)
             {

@@ -62,24 +62,24 @@ namespace SignLink.Patches
             // whole cache is dropped rather than trimmed.
             global::SignLink.Signs.SignFinder.Prune(lines, ref linesGone);
             if (lines.Count > 500) lines.Clear();
-            bool ours = z != null && Marked(z);
+            bool marked = z != null && Marked(z);
             // An unmarked sign is treated as a stack of one, so its count is always 1.
-            List<Sign> stack = ours ? global::SignLink.Signs.SignFinder.Stack(s) : new List<Sign> { s };
+            List<Sign> stack = marked ? global::SignLink.Signs.SignFinder.Stack(s) : new List<Sign> { s };
             int count = stack.Count;
             string text = global::SignLink.Signs.SignText.SavedText(s);
             bool picture = text.IndexOf('■') >= 0;
             bool tall = picture || text.StartsWith("<line-height", System.StringComparison.Ordinal) || text.StartsWith("<size", System.StringComparison.Ordinal);
             // Ours needs the whole stack to pass IsSignLinks, not just the mark; Hovers also needs
             // more than one sign or a picture.
-            bool links = ours && global::SignLink.Signs.SignMarks.IsSignLinks(stack);
+            bool ours = marked && global::SignLink.Signs.SignMarks.IsSignLinks(stack);
             // The art source is read from the first sign of the stack only.
-            bool art = ours && global::SignLink.Signs.SignMarks.Source(stack[0]).StartsWith("art|", System.StringComparison.Ordinal);
+            bool art = marked && global::SignLink.Signs.SignMarks.Source(stack[0]).StartsWith("art|", System.StringComparison.Ordinal);
             string what = count > 1
                 ? (picture ? CynoVex.Kit.Lang.F("A picture on {0} stacked signs", count) : art ? CynoVex.Kit.Lang.F("Glyph art on {0} stacked signs", count) : CynoVex.Kit.Lang.F("A long text on {0} stacked signs", count))
                 : (picture ? CynoVex.Kit.Lang.T("A picture") : art ? CynoVex.Kit.Lang.T("Glyph art") : CynoVex.Kit.Lang.T("A long text"));
             // Opens holds for any marked sign or any sized text, even when Ours is false.
-            e = new Entry { Revision = rev, At = Time.unscaledTime, Count = count, Ours = links, Opens = ours || tall,
-                Picture = picture, Line = what + (links ? " (SignLink)" : "") };
+            e = new Entry { Revision = rev, At = Time.unscaledTime, Count = count, Ours = ours, Opens = marked || tall,
+                Picture = picture, Line = what + (ours ? " (SignLink)" : "") };
             lines[s] = e;
             return e;
         }

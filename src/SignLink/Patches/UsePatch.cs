@@ -91,7 +91,7 @@ namespace SignLink.Patches
             else toggledRun = false;
             lastRun = run;
             // Running needs stamina left, whether it comes from the toggle or the held key.
-            bool temp = (ZInput.ToggleRun ? toggledRun : run) && p.GetStamina() > 0f;
+            bool doRun = (ZInput.ToggleRun ? toggledRun : run) && p.GetStamina() > 0f;
 
             bool autoRun = ZInput.GetButton("AutoRun");
             bool crouch = ZInput.GetButton("Crouch"), crouchDown = crouch && !lastCrouch; lastCrouch = crouch;
@@ -99,7 +99,7 @@ namespace SignLink.Patches
             // With no input, the character's controls are left alone so other sources still drive
             // it.
             if (dir.sqrMagnitude < 0.0001f && !jumpDown && !autoRun && !crouchDown) return;
-            p.SetControls(dir, false, false, false, false, false, false, jumpDown, crouchDown, temp, autoRun, false);
+            p.SetControls(dir, false, false, false, false, false, false, jumpDown, crouchDown, doRun, autoRun, false);
         }
     }
 }
