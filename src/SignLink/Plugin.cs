@@ -99,11 +99,10 @@ namespace SignLink
             foreach (string name in own.GetManifestResourceNames())
             {
                 if (!name.StartsWith("SignLink.Lang.", StringComparison.Ordinal) || !name.EndsWith(".txt", StringComparison.Ordinal)) continue;
-                string resource = name;
                 // "SignLink.Lang.Russian.txt" registers as "Russian". The text is read only when
                 // asked for.
-                Kit.Lang.Add(resource.Substring("SignLink.Lang.".Length, resource.Length - "SignLink.Lang.".Length - ".txt".Length),
-                    () => { using (var stream = new StreamReader(own.GetManifestResourceStream(resource))) return stream.ReadToEnd(); });
+                Kit.Lang.Add(name.Substring("SignLink.Lang.".Length, name.Length - "SignLink.Lang.".Length - ".txt".Length),
+                    () => { using (var stream = new StreamReader(own.GetManifestResourceStream(name))) return stream.ReadToEnd(); });
             }
             Kit.Lang.Order = new[] { "Hungarian", "Chinese", "Russian" };
             // `?.` gives null until Bind has set the setting.

@@ -183,11 +183,11 @@ namespace SignLink
                 }
 
                 cfg.Reload();
-                Plugin.Log.LogInfo($"config: torrilor.signlink.cfg is {currentName} now (the plugin's id changed), its settings kept");
+                Plugin.Log.LogInfo($"config: {ConfigMoves.OldFile} is {currentName} now (the plugin's id changed), its settings kept");
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning($"config: torrilor.signlink.cfg could not take the new name, the settings start anew: {e.Message}");
+                Plugin.Log.LogWarning($"config: {ConfigMoves.OldFile} could not take the new name, the settings start anew: {e.Message}");
             }
         }
 

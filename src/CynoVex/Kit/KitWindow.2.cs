@@ -171,7 +171,7 @@ namespace CynoVex.Kit
             EdgeMarks();
             // Last, over the clicks it must miss: the title bar moves it, and
             // a click off the focused control drops the keyboard focus.
-            GUI.DragWindow(new Rect(0f, 0f, 10000f, Widgets.U(37f)));
+            GUI.DragWindow(new Rect(0f, 0f, 10000f, Widgets.U(TitleRule)));
             // rawType is read because a control may already have used the event; a press that no
             // control took drops the keyboard focus.
             if (Event.current.rawType == EventType.MouseDown
@@ -305,9 +305,9 @@ namespace CynoVex.Kit
             bool nearT = p.y <= corner, nearB = p.y >= rect.height - corner;
             // In the 16-unit corner squares both edges are taken: top-left gives 1|4 = 5,
             // bottom-right gives 2|8 = 10.
-            if ((nearL || nearR) && (nearT || nearB)) return (nearL ? 1 : 2) | (nearT ? 4 : 8);
-            return (p.x <= band ? 1 : 0) | (p.x >= rect.width - band ? 2 : 0)
-                 | (p.y <= band ? 4 : 0) | (p.y >= rect.height - band ? 8 : 0);
+            if ((nearL || nearR) && (nearT || nearB)) return (nearL ? WindowSizing.Left : WindowSizing.Right) | (nearT ? WindowSizing.Top : WindowSizing.Bottom);
+            return (p.x <= band ? WindowSizing.Left : 0) | (p.x >= rect.width - band ? WindowSizing.Right : 0)
+                 | (p.y <= band ? WindowSizing.Top : 0) | (p.y >= rect.height - band ? WindowSizing.Bottom : 0);
         }
 
         private void ResizeEdges()
@@ -344,7 +344,7 @@ namespace CynoVex.Kit
             Vector2 move = Mouse - gripFrom;
             float x, y, w, h;
             WindowSizing.Drag(dragFrom.x, dragFrom.y, dragFrom.width, dragFrom.height, move.x, move.y, dragEdges,
-                Mathf.Max(620f * Widgets.Scale, 0.2f * Screen.width), Mathf.Max(560f * Widgets.Scale, 0.4f * Screen.height),
+                Mathf.Max(WindowSizing.MinWidth * Widgets.Scale, WindowSizing.WidthLeast * Screen.width), Mathf.Max(WindowSizing.MinHeight * Widgets.Scale, WindowSizing.HeightLeast * Screen.height),
                 Screen.width, Screen.height, out x, out y, out w, out h);
             if (e.type == EventType.Repaint)
             {
@@ -382,14 +382,14 @@ namespace CynoVex.Kit
             {
                 float band = Mathf.Max(2f, Widgets.U(3f));
                 GUI.color = new Color(0.98f, 0.76f, 0.36f, resizing ? 0.95f : 0.7f);
-                if ((under & 1) != 0) GUI.DrawTexture(new Rect(0f, 0f, band, rect.height), Texture2D.whiteTexture);
-                if ((under & 2) != 0) GUI.DrawTexture(new Rect(rect.width - band, 0f, band, rect.height), Texture2D.whiteTexture);
-                if ((under & 4) != 0) GUI.DrawTexture(new Rect(0f, 0f, rect.width, band), Texture2D.whiteTexture);
-                if ((under & 8) != 0) GUI.DrawTexture(new Rect(0f, rect.height - band, rect.width, band), Texture2D.whiteTexture);
+                if ((under & WindowSizing.Left) != 0) GUI.DrawTexture(new Rect(0f, 0f, band, rect.height), Texture2D.whiteTexture);
+                if ((under & WindowSizing.Right) != 0) GUI.DrawTexture(new Rect(rect.width - band, 0f, band, rect.height), Texture2D.whiteTexture);
+                if ((under & WindowSizing.Top) != 0) GUI.DrawTexture(new Rect(0f, 0f, rect.width, band), Texture2D.whiteTexture);
+                if ((under & WindowSizing.Bottom) != 0) GUI.DrawTexture(new Rect(0f, rect.height - band, rect.width, band), Texture2D.whiteTexture);
             }
             // The title bar's boundary: a single quiet amber rule.
             GUI.color = new Color(0.98f, 0.76f, 0.36f, 0.45f);
-            GUI.DrawTexture(new Rect(Widgets.U(12f), Widgets.U(37f), rect.width - Widgets.U(24f), Mathf.Max(1f, Widgets.U(1.5f))), Texture2D.whiteTexture);
+            GUI.DrawTexture(new Rect(Widgets.U(12f), Widgets.U(TitleRule), rect.width - Widgets.U(24f), Mathf.Max(1f, Widgets.U(1.5f))), Texture2D.whiteTexture);
             GUI.color = keep;
         }
     }

@@ -503,8 +503,8 @@ namespace CynoVex.Kit
       }
       Vector2 d = Mouse - gripFrom;
       // On 1920 x 1080 at scale 1: max(620, 384) = 620 wide and max(560, 432) = 560 high.
-      float minWidth = Mathf.Max(620f * Widgets.Scale, 0.2f * Screen.width);
-      float minHeight = Mathf.Max(560f * Widgets.Scale, 0.4f * Screen.height);
+      float minWidth = Mathf.Max(WindowSizing.MinWidth * Widgets.Scale, WindowSizing.WidthLeast * Screen.width);
+      float minHeight = Mathf.Max(WindowSizing.MinHeight * Widgets.Scale, WindowSizing.HeightLeast * Screen.height);
       WindowSizing.Drag(dragFrom.x, dragFrom.y, dragFrom.width, dragFrom.height, d.x, d.y, dragEdges,
         minWidth, minHeight, Screen.width, Screen.height,
         out float x, out float y, out float width, out float height);

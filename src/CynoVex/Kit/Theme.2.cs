@@ -44,10 +44,9 @@ namespace CynoVex.Kit
             nextActive = nextHover = next = toggleOn = toggleOff = null;
             thumbActive = thumbHover = thumb = fieldOn = field = accent = active = hover = null;
             button = panel = bg = null;
-            int invalid = -1;
             // No skin ID, scale or opacity key is -1, so the next Ensure always takes the full
             // rebuild path.
-            builtOpacity = builtScale = builtSkin = invalid;
+            builtOpacity = builtScale = builtSkin = -1;
         }
 
         // The width-aware faces: the base style while the text fits the width, a smaller and

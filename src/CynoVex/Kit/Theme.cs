@@ -943,11 +943,9 @@ namespace CynoVex.Kit
 
             Set(Item, panel, hover, active, Text);
 
-            GUIStyleState click = Item.onNormal;
-
             Item.onHover.background = Item.onActive.background = accent;
 
-            click.background = accent;
+            Item.onNormal.background = accent;
 
             Item.onNormal.textColor = Item.onHover.textColor = Item.onActive.textColor = Color.white;
 
@@ -967,11 +965,9 @@ namespace CynoVex.Kit
 
             };
 
-            GUIStyleState lit = FoldOn.normal;
-
             FoldOn.hover.background = FoldOn.active.background = accent;
 
-            lit.background = accent;
+            FoldOn.normal.background = accent;
 
             FoldOn.normal.textColor = FoldOn.hover.textColor = FoldOn.active.textColor = Color.white;
 
@@ -989,11 +985,9 @@ namespace CynoVex.Kit
 
             };
 
-            GUIStyleState paper = Field.normal;
-
             Field.hover.background = field;
 
-            paper.background = field;
+            Field.normal.background = field;
 
             Field.focused.background = fieldOn;
 
@@ -1085,11 +1079,9 @@ namespace CynoVex.Kit
 
             };
 
-            GUIStyleState bar = Slider.normal;
-
             Slider.hover.background = Slider.active.background = Slider.focused.background = field;
 
-            bar.background = field;
+            Slider.normal.background = field;
 
             Thumb = new GUIStyle(GUI.skin.horizontalSliderThumb)
 
@@ -1103,11 +1095,9 @@ namespace CynoVex.Kit
 
             };
 
-            GUIStyleState grip = Thumb.normal;
-
             Thumb.focused.background = thumb;
 
-            grip.background = thumb;
+            Thumb.normal.background = thumb;
 
             Thumb.hover.background = thumbHover;
 
@@ -1737,15 +1727,13 @@ namespace CynoVex.Kit
 
             // The flat rule, edge, grip, dim and meter colours match the properties' starting
             // values. Switching back from a painted look restores them.
-            Color dim = FlatRule;
+            RuleColor = FlatRule;
 
-            RuleColor = dim;
-
-            TitleRuleColor = dim;
+            TitleRuleColor = FlatRule;
 
             TitleRuleThickness = 1.5f;
 
-            EdgeColor = new Color(0.98f, 0.76f, 0.36f);
+            EdgeColor = Amber;
 
             EdgeThickness = 3f;
 
@@ -2881,17 +2869,17 @@ namespace CynoVex.Kit
 
         public static Color RuleColor { get; private set; }
 
-            = new Color(0.98f, 0.76f, 0.36f, 0.45f);
+            = FlatRule;
 
         public static Color TitleRuleColor { get; private set; }
 
-            = new Color(0.98f, 0.76f, 0.36f, 0.45f);
+            = FlatRule;
 
         public static float TitleRuleThickness { get; private set; } = 1.5f;
 
         public static Color EdgeColor { get; private set; }
 
-            = new Color(0.98f, 0.76f, 0.36f);
+            = Amber;
 
         public static float EdgeThickness { get; private set; } = 3f;
 
@@ -2911,7 +2899,7 @@ namespace CynoVex.Kit
 
         public static Color MeterNear { get; private set; }
 
-            = new Color(0.98f, 0.76f, 0.36f);
+            = Amber;
 
         public static Color MeterOver { get; private set; }
 

@@ -322,9 +322,8 @@ internal static class Widgets
 	/// </summary>
 	public static float SizeRows(string key, float pct, Vector2 naturalM, Func<double, double> scale = null)
 	{
-		float shown = pct;
 		float result = SizeRowsRaw(key, pct, naturalM, scale, out bool dragged);
-		return scale == null ? result : FineStep.Settle(shown, result, p => (float)(scale(p / 100d) * 100d), dragged, 5, 25, 400);
+		return scale == null ? result : FineStep.Settle(pct, result, p => (float)(scale(p / 100d) * 100d), dragged, 5, 25, 400);
 	}
 
 	private static float SizeRowsRaw(string key, float pct, Vector2 naturalM, Func<double, double> scale, out bool dragged)

@@ -686,11 +686,10 @@ namespace CynoVex.Kit
 
         public static float SizeRows(string key, float pct, Vector2 naturalM, Func<double, double> scale = null)
         {
-            float before = pct;
             float after = SizeRowsRaw(key, pct, naturalM, scale, out bool dragged);
             if (scale == null) return after;
             // With a curve, the result is settled by FineStep with a step of 5 within 25–400%.
-            return FineStep.Settle(before, after, p => (float)(scale(p / 100d) * 100d), dragged, 5f, 25f, 400f);
+            return FineStep.Settle(pct, after, p => (float)(scale(p / 100d) * 100d), dragged, 5f, 25f, 400f);
         }
 
         // A size as a percentage, or — where the natural size is known — as a width and a

@@ -244,7 +244,7 @@ namespace SignLink.Animation
             if (!File.Exists(file))
             {
                 // A missing file can turn up later, so this retries every minute and logs once.
-                Retry(s, SignRecipe.Clean(r.File) + " is not in the images folder, so its still stays (looked for again every minute)", now, true);
+                Retry(s, name + " is not in the images folder, so its still stays (looked for again every minute)", now, true);
                 return;
             }
 

@@ -254,7 +254,7 @@ namespace SignLink.Animation
             if (path == null)
             { Skip(s, $"{name} is not a file name here, so its still stays"); return; }
             if (!File.Exists(path))
-            { Retry(s, $"{SignRecipe.Clean(r.File)} is not in the images folder, so its still stays (looked for again every minute)", now, once: true); return; }
+            { Retry(s, $"{name} is not in the images folder, so its still stays (looked for again every minute)", now, once: true); return; }
 
             var o = new PictureOptions();
             r.Apply(o);

@@ -40,7 +40,7 @@ namespace SignLink.Animation
             if (fps <= 0f || fps > 60f)
                 throw new ArgumentException("fps must be in (0, 60]");
             if (!AnimBlob.Fits(frames, out long all))
-                throw new ArgumentException(all + " characters in all: over the " + 16777216 + " a saved animation holds (no game would play it)");
+                throw new ArgumentException(all + " characters in all: over the " + AnimBlob.MaxChars + " a saved animation holds (no game would play it)");
             SignText.RequireEdit(s);
             byte[] blob = Pack(frames, fps);
             // Both are sent: the blob and the first frame as the sign's text, so the cap counts
@@ -492,7 +492,7 @@ namespace SignLink.Animation
         private readonly Nearest nearest = new Nearest();
         private readonly Dictionary<Sign, Playing> playing = new Dictionary<Sign, Playing>();
         /// <summary>Largest blob plus first frame a sign may hold, in bytes.</summary>
-        public const int MaxBytes = 409600;
+        public const int MaxBytes = AnimBlob.MaxBytes;
         /// <summary>Slow limit for one frame's share of a second, in ms.</summary>
         private const double SlowMsPerSecond = 150;
         /// <summary>Most characters all playing signs may hold together.</summary>

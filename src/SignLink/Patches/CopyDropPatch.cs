@@ -17,7 +17,7 @@ namespace SignLink.Patches
             try
             {
                 // Unity's bool conversion treats destroyed objects as missing.
-                ZNetView nv = __instance && (bool)__instance.m_nview ? __instance.m_nview : null;
+                ZNetView nv = __instance && __instance.m_nview ? __instance.m_nview : null;
                 ZDO z = nv != null && nv.IsValid() ? nv.GetZDO() : null;
                 // Either marker being nonzero counts.
                 bool marked = z != null && (z.GetInt(Signs.SignBuilder.CopyKey) != 0 || z.GetInt(Signs.SignBuilder.FreeKey) != 0);

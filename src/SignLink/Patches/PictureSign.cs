@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace SignLink.Patches
 {
@@ -15,7 +14,7 @@ namespace SignLink.Patches
         {
             // A destroyed sign, one that is not viewable, or one with no text widget never gets
             // SignLink's hover line.
-            if (!(bool)s || !s.m_isViewable || s.m_textWidget == null) return false;
+            if (!s || !s.m_isViewable || s.m_textWidget == null) return false;
             int cap = s.m_characterLimit;
             // Text past the character limit hovers on its own, whether in the saved text or in the
             // shown text, even on a sign SignLink never marked.

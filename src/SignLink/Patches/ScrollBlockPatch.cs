@@ -1,7 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
 using SignLink.UI;
-using Object = UnityEngine.Object;
 
 namespace SignLink.Patches
 {

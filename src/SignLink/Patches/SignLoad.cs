@@ -48,7 +48,7 @@ namespace SignLink.Patches
         /// their time is included in the measurement.
         /// </summary>
         [HarmonyPriority(Priority.First)] static void Prefix(out long __state) { __state = SlowSign.Now(); }
-        [HarmonyPriority(0)] static void Postfix(Sign __instance, long __state) { SlowSign.Report(__instance, "hover text", __state); }
+        [HarmonyPriority(Priority.Last)] static void Postfix(Sign __instance, long __state) { SlowSign.Report(__instance, "hover text", __state); }
     }
 
     /// <summary>Times the game's text refresh of a sign.</summary>

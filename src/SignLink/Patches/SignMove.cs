@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 using SignLink.Signs;
 using SignLink.UI;
 

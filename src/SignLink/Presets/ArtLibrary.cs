@@ -40,9 +40,7 @@ namespace SignLink.Presets
                 string folder = rest.Substring(0, sep), file = rest.Substring(sep + 1);
                 string name; Preset.Kinds kind;
                 if (!Preset.FromFileName(file, out name, out kind)) continue;
-                // resource is copied into its own local so each ReadText lambda keeps its own
-                // resource name.
-                string resource = r, picture = names.Contains(Prefix + rest.Substring(0, sep + 1) + name + ".png")
+                string picture = names.Contains(Prefix + rest.Substring(0, sep + 1) + name + ".png")
                     ? Prefix + rest.Substring(0, sep + 1) + name + ".png" : null;
                 string fit = names.Contains(Prefix + rest.Substring(0, sep + 1) + name + ".fit")
                     ? Prefix + rest.Substring(0, sep + 1) + name + ".fit" : null;
@@ -58,7 +56,7 @@ namespace SignLink.Presets
                     Name = name, Kind = kind, Bytes = size, Path = r,
                     Category = overridden ? group : Classics,
                     Pixel = folder == "pixel",
-                    ReadText = () => ReadString(resource),
+                    ReadText = () => ReadString(r),
                     ReadPicture = picture == null ? (Func<byte[]>)null : () => ReadBytes(picture),
                     ReadFit = fit == null ? (Func<string>)null : () => ReadString(fit),
                 });
@@ -226,7 +224,7 @@ namespace SignLink.Presets
 
         // Limits on what Load reads.
         public const long MaxBytes = 32L * 1024 * 1024;
-        public const int MaxSigns = 64, MaxFrames = 5000;
+        public const int MaxSigns = 64, MaxFrames = Animation.AnimBlob.MaxFrames;
         public enum Kinds { Text, Stack, Anim }
 
         public string Name;
@@ -277,7 +275,7 @@ namespace SignLink.Presets
         }
 
         // What a piece holds once read: its sign texts or frames, and the frame rate for a clip.
-        private const char FrameSep = '\u001E', SignSep = '\u001D';
+        private const char FrameSep = Animation.AnimBlob.FrameSep, SignSep = Signs.SignClip.SignSep;
         private const string AnimHeader = "#signlink anim";
         internal sealed class Content
         {
