@@ -128,8 +128,8 @@ namespace SignLink.UI {
       if (apply) { Window.KeepOpen();
         // A heavy Update first asks for confirmation, keyed by the recipe and the fit description.
         // Anything else is performed at once.
-        if (verb == Verb.Update && src.Heavy(s, out long bytes, out long total))
-          confirm.Arm(Window, s.Chosen.Recipe + "|" + s.Chosen.Fit.Describe(s.Chosen.Light), src.What(s), bytes, total, src.Lighter(s), true);
+        if (verb == Verb.Update && src.Heavy(s, out long bytes, out long largest))
+          confirm.Arm(Window, s.Chosen.Recipe + "|" + s.Chosen.Fit.Describe(s.Chosen.Light), src.What(s), bytes, largest, src.Lighter(s), true);
         else ContentTab.Perform(Window, src, verb); }
       // Undo restores only scale and offsets from the held Fit, so rotations keep their chosen
       // values. Light falls back to No when nothing is picked, and settings are reverted only if
@@ -240,7 +240,7 @@ namespace SignLink.UI {
       // Unity's bool conversion is false for a destroyed sign, so rows for unloaded signs cannot
       // be switched.
       var can = (bool)sign && SignText.CanEdit(sign);
-      bool moveTwo;
+      bool next;
       using (Widgets.Horizontal(Theme.Section)) {
         // The label width leaves room for the 104 of the button or its spacer, the 14 gap, and the
         // switch area.
@@ -250,9 +250,9 @@ namespace SignLink.UI {
         else if (Widgets.Button(paused ? T("Play") : T("Pause"), paused ? Theme.ButtonGo : Theme.Button, Widgets.W(100f)))
           Window.Act(() => pause(!paused));
         Widgets.Space(14f);
-        moveTwo = MovingSwitch(moving, can);
+        next = MovingSwitch(moving, can);
       }
-      return moveTwo;
+      return next;
     }
     void Switched(Func<string> act) {
       Window.Act(() => { var said = act(); nextLook = 0f; return said; });    // the switch wrote the source: the next look re-reads which GIFs play
@@ -276,29 +276,29 @@ namespace SignLink.UI {
       AreaMeter.Gifs(0);
       var shown = Plugin.Screens.Describe(now);
       if (shown.Count == 0 && idleGifs.Count == 0) Widgets.EmptyList(T("None nearby"));
-      foreach (var row in shown) { var turn = row.Sign;
-        if (!Row(row.Text, turn, true, row.Paused, true, pause => { Plugin.Restore.Pause(turn, pause);
+      foreach (var row in shown) { var sign = row.Sign;
+        if (!Row(row.Text, sign, true, row.Paused, true, pause => { Plugin.Restore.Pause(sign, pause);
             // A playing row always shows Moving on, so a false result means the user turned it
             // off.
-            return Plugin.Screens.Pause(turn, pause) <= 0 ? T("that GIF is gone.") : !pause ? T("the GIF moves again.") : T("paused the GIF: its still picture shows; Play moves it again."); }))
-          Switched(() => SetGifMoving(turn, false));
+            return Plugin.Screens.Pause(sign, pause) <= 0 ? T("that GIF is gone.") : !pause ? T("the GIF moves again.") : T("paused the GIF: its still picture shows; Play moves it again."); }))
+          Switched(() => SetGifMoving(sign, false));
       }
-      foreach (var row in idleGifs) { var turn = row.Sign; var on = !row.Moving;
+      foreach (var row in idleGifs) { var sign = row.Sign; var on = !row.Moving;
         // Row returns the new state. When it equals the opposite of Moving, the user flipped the
         // switch.
-        if (Row(row.Text, turn, false, false, row.Moving, null) == on) Switched(() => SetGifMoving(turn, on));
+        if (Row(row.Text, sign, false, false, row.Moving, null) == on) Switched(() => SetGifMoving(sign, on));
       }
       Widgets.Space(6f); Widgets.Rule(); Widgets.Header(T("Glyph animations"));
       PauseAll(PluginConfig.PlayAnimations, T("Pause all glyph animations"), T("Play all glyph animations"), T("paused: first frame"));
       var animations = Plugin.Stored.Describe();
       if (animations.Count == 0 && idleAnims.Count == 0) Widgets.EmptyList(PluginConfig.PlayAnimations.Value ? T("None nearby") : T("Paused"));
-      foreach (var row in animations) { var turn = row.Value;
-        if (!Row(row.Key, turn, true, Plugin.Stored.Paused(turn), true, pause => { Plugin.Stored.Pause(turn, pause);
+      foreach (var row in animations) { var sign = row.Value;
+        if (!Row(row.Key, sign, true, Plugin.Stored.Paused(sign), true, pause => { Plugin.Stored.Pause(sign, pause);
             return !pause ? T("the animation moves again.") : T("paused: the sign shows its first frame here; Play moves it again."); }))
-          Switched(() => Plugin.Stored.SetMoving(turn, false));
+          Switched(() => Plugin.Stored.SetMoving(sign, false));
       }
-      foreach (var row in idleAnims) { var turn = row.Sign; var on = !row.Moving;     // glyph animations that stand still
-        if (Row(row.Text, turn, false, false, row.Moving, null) == on) Switched(() => Plugin.Stored.SetMoving(turn, on));
+      foreach (var row in idleAnims) { var sign = row.Sign; var on = !row.Moving;     // glyph animations that stand still
+        if (Row(row.Text, sign, false, false, row.Moving, null) == on) Switched(() => Plugin.Stored.SetMoving(sign, on));
       }
     }
     sealed class Idle { public Sign Sign; public string Text; public bool Moving; }   // a nearby sign that is not playing, with its own words and its Moving state

@@ -147,7 +147,7 @@ namespace SignLink.UI
         {
             // The box and the label button both flip the value; either click gives the new state
             // as the return value.
-            bool now = on;
+            bool next = on;
             // With can false both controls are drawn disabled, and GUI.enabled goes back to true
             // for the widgets after them.
             GUI.enabled = can;
@@ -155,12 +155,12 @@ namespace SignLink.UI
             {
                 if (GUILayout.Toggle(on, GUIContent.none, Theme.Toggle,
                         Widgets.W(30)) != on)
-                    now = !on;
+                    next = !on;
                 if (GUILayout.Button("Moving", Theme.CheckText))
-                    now = !on;
+                    next = !on;
             }
             GUI.enabled = true;
-            return now;
+            return next;
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace SignLink.UI
         bool Row(string text, Sign sign, bool plays, bool paused, bool moving, Func<bool, string> pause)
         {
             bool can = sign && SignText.CanEdit(sign);
-            bool now;
+            bool next;
             using (Widgets.Horizontal(Theme.Section))
             {
                 GUILayout.Label(text + " · " + Where(sign) + (sign && !can ? " · warded" : ""),
@@ -189,9 +189,9 @@ namespace SignLink.UI
                     // state is its opposite.
                     Window.Act(() => pause(!paused));
                 }
-                now = MovingSwitch(moving, can);
+                next = MovingSwitch(moving, can);
             }
-            return now;
+            return next;
         }
 
         /// <summary>A Moving switch left: do it, and let the idle rows redo right away.</summary>

@@ -190,12 +190,12 @@ namespace SignLink.UI {
                 // The held read is keyed on the stack's ids and revisions, the bottom sign's
                 // rotation and whether it is hidden. A turn or a change in the content settings
                 // re-reads it even when no sign's data changed.
-                string pk = Stack.Count > 0
+                string heldFor = Stack.Count > 0
                         ? stackKey + "|" + Stack[0].transform.rotation + (Hidden ? "|hidden" : "")
                         : null;
                 // The edit set up is kept only when the stack is unchanged or the caller said the
                 // content is the same. Any other change of target makes ReadHeld start over.
-                if (pk != heldKey) { ReadHeld(other && !sameContent); heldKey = pk; }
+                if (heldFor != heldKey) { ReadHeld(other && !sameContent); heldKey = heldFor; }
             }
 
             UpdateView(now);
@@ -323,17 +323,17 @@ namespace SignLink.UI {
             bool hid = Hidden && Held.Recipe.Kind == SignRecipe.Kinds.Text;
             // The hidden message is compared by reference to the constant, so it marks that the
             // last edit was blanked because the sign was hidden.
-            bool showing = loadedMissing == HiddenMissing;
+            bool wasHidden = loadedMissing == HiddenMissing;
 
             if (first && Held.Recipe.Kind != SignRecipe.Kinds.None && LoadInto != null) {
                 // Keep the edit only if the sign is unchanged, it is not a new target, the
                 // properties string is the same, and its hidden state matches the last time.
-                if (loaded != null && !other && raw == loadedRaw && showing == hid) {
+                if (loaded != null && !other && raw == loadedRaw && wasHidden == hid) {
                     // the same sign as before: keep the edit that is set up
                     Held.Recipe = loadedHeld.Copy();
                     Missing = loadedMissing;
                     Follow(before, other);
-                } else if (loaded != null && !other && !hid && !showing
+                } else if (loaded != null && !other && !hid && !wasHidden
                            && loaded.Recipe.SameItem(Held.Recipe)) {
                     if (raw != loadedRaw) {     // changed only in where or how it is shown: put it on with what is chosen
                         loaded = loaded.Copy(); loadedRaw = raw; loadedHeld = Held.Recipe.Copy(); loadedMissing = null;
@@ -375,12 +375,12 @@ namespace SignLink.UI {
 
         // before a release, and so can still have been written the way the old
         // file was
-        static bool Before(string version, int ma, int mi, int pa) {
+        static bool Before(string version, int major, int minor, int patch) {
             string[] p = (version ?? "").Split('.');
             // A version that is missing, has fewer than three parts or has a part that is not a
             // number counts as before, so an unknown version is treated as old.
             return p.Length < 3 || !int.TryParse(p[0], out int a) || !int.TryParse(p[1], out int b)
-                || !int.TryParse(p[2], out int c) || (a == ma ? (b == mi ? c < pa : b < mi) : a < ma);
+                || !int.TryParse(p[2], out int c) || (a == major ? (b == minor ? c < patch : b < minor) : a < major);
         }
 
         // Nothing chosen that is worth keeping: the fit that is there, no picture,
@@ -432,8 +432,8 @@ namespace SignLink.UI {
                 var texts = SignBuilder.Content(root);
                 var blob = StoredAnims.Blob(root);
                 var pieces = new List<Preset>(ArtLibrary.Items);
-                string piece = Name;
-                return () => Read(texts, blob, pieces, piece);
+                string signName = Name;
+                return () => Read(texts, blob, pieces, signName);
             }, r => {
                 Glyphs = r.Glyphs;
                 // The key the result was computed for is kept, so GlyphsKnown is false once the
@@ -466,7 +466,7 @@ namespace SignLink.UI {
             public byte[] Render;
             public string Info = "";
         }
-        static Reading Read(List<string> texts, byte[] blob, List<Preset> pieces, string piece) {
+        static Reading Read(List<string> texts, byte[] blob, List<Preset> pieces, string signName) {
             var r = new Reading { Glyphs = SaveCost.Glyphs(texts) };
 
             // If the sign holds a stored animation, its frames are the view
@@ -484,13 +484,13 @@ namespace SignLink.UI {
             if (texts.Count == 1 && texts[0].Length == 0) return r;
 
             // the words on the signs, read back as a picture
-            if (TextReadback.ReadFrames(new[] { texts }, out int w, out int h, out var words, out double per, true)) {
-                r.W = w; r.H = h; r.Pitch = per; r.Rows = words.ConvertAll(g => Thumb.Rows(g, w, h));
+            if (TextReadback.ReadFrames(new[] { texts }, out int w, out int h, out var grids, out double pitch, true)) {
+                r.W = w; r.H = h; r.Pitch = pitch; r.Rows = grids.ConvertAll(g => Thumb.Rows(g, w, h));
                 return r;
             }
             // a piece from the library that wrote exactly these words, or the one it is named after
             var made = Match(texts, pieces)
-                ?? pieces.Find(p => p.Name == piece && p.ReadPicture != null);
+                ?? pieces.Find(p => p.Name == signName && p.ReadPicture != null);
             if (made != null) { r.Render = made.ReadPicture(); return r; }
 
             // Words that did not turn into a picture at all: shown as words.

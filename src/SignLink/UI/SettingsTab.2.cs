@@ -182,13 +182,13 @@ namespace SignLink.UI
             {
                 // Zero width is the auto size.
                 float w = PreviewWidth ?? PluginConfig.MenuWidth.Value;
-                float hv = PreviewHeight ?? PluginConfig.MenuHeight.Value;
+                float height = PreviewHeight ?? PluginConfig.MenuHeight.Value;
                 Vector2 size = Window.Size;
                 bool wasOn = GUI.enabled;
                 bool narrow = Widgets.Narrow;
                 // The size counts as custom if the width is not auto or the height is off its
                 // default. This only decides whether Default size can be clicked.
-                bool custom = w > 0f || Mathf.Abs(hv - (float)PluginConfig.MenuHeight.DefaultValue) > 0.001f;
+                bool custom = w > 0f || Mathf.Abs(height - (float)PluginConfig.MenuHeight.DefaultValue) > 0.001f;
                 using (Widgets.Horizontal())
                 {
                     GUILayout.Label("Window size", Theme.Label, Widgets.W(Widgets.LabelW));
@@ -317,12 +317,12 @@ namespace SignLink.UI
                 { distance = newDistance; distanceDirty = true; }
 
                 // A stored size outside the list shows as the first option.
-                int memBase = Array.IndexOf(GifMemoryMB, PluginConfig.GifMemory.Value);
-                int pickMem = Widgets.Choice("GIF memory", memBase < 0 ? 0 : memBase,
+                int memIndex = Array.IndexOf(GifMemoryMB, PluginConfig.GifMemory.Value);
+                int pickMem = Widgets.Choice("GIF memory", memIndex < 0 ? 0 : memIndex,
                     GifMemoryNames, 330f);
-                // Compared against Math.Max(0, memBase), so an unlisted stored value is only
+                // Compared against Math.Max(0, memIndex), so an unlisted stored value is only
                 // replaced when the user picks a different option.
-                if (pickMem != Math.Max(0, memBase))
+                if (pickMem != Math.Max(0, memIndex))
                     Window.Later(() => PluginConfig.GifMemory.Value = GifMemoryMB[pickMem]);
                 Widgets.Hint("RAM for moving GIFs; 1024 wants 16 GB");
             }
@@ -335,7 +335,7 @@ namespace SignLink.UI
                         Theme.Button, Widgets.W(220f)))
                     Window.Act(() =>
                     {
-                        int left = PluginConfig.ResetToDefaults();
+                        int reset = PluginConfig.ResetToDefaults();
                         // All previews and local copies are cleared so that no pending value
                         // writes over the fresh defaults later.
                         PreviewOpacity = null; PreviewWidth = PreviewHeight = null;
@@ -343,9 +343,9 @@ namespace SignLink.UI
                         refresh = distance = float.NaN; refreshDirty = distanceDirty = false;
                         // The count comes from ResetToDefaults and is reported with singular or
                         // plural wording. For example, 1 gives "1 setting back to the default."
-                        return left == 0 ? "every setting is at its default already."
+                        return reset == 0 ? "every setting is at its default already."
                             : string.Format("{0} setting{1} back to the default.",
-                                left, left == 1 ? "" : "s");
+                                reset, reset == 1 ? "" : "s");
                     });
                 GUILayout.FlexibleSpace();
             }

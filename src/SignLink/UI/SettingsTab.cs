@@ -398,10 +398,10 @@ namespace SignLink.UI
                 }
                 Widgets.Hint(Lang.T("Saver: less RAM, coarser"));
                 // A stored size not in the list is shown as the first entry. Comparing against
-                // Math.Max(0, m) means that value is only replaced when another entry is picked.
-                int m = Array.IndexOf(GifMemoryMB, PluginConfig.GifMemory.Value);
-                int pickMem = Widgets.Choice(Lang.T("GIF memory"), m < 0 ? 0 : m, GifMemoryNames, 330f);
-                if (pickMem != Math.Max(0, m))
+                // Math.Max(0, memIndex) means that value is only replaced when another entry is picked.
+                int memIndex = Array.IndexOf(GifMemoryMB, PluginConfig.GifMemory.Value);
+                int pickMem = Widgets.Choice(Lang.T("GIF memory"), memIndex < 0 ? 0 : memIndex, GifMemoryNames, 330f);
+                if (pickMem != Math.Max(0, memIndex))
                 {
                     Window.Later(() => PluginConfig.GifMemory.Value = GifMemoryMB[pickMem]);
                 }

@@ -296,14 +296,14 @@ namespace SignLink.UI {
             string problem = src.Problem(s) ?? src.Limit(s) ?? s.Reason;
             // What a confirmation is armed for.
             string pending = s.Chosen.Recipe + "|" + s.Chosen.Fit.Describe(s.Chosen.Light);
-            var holds = PoseProblem(s);
+            var poseProblem = PoseProblem(s);
             if (!s.HasTarget) Grey("Select a sign first", null);
             else if (v == Verb.None) Grey("As it is",
                 s.Chosen.Recipe.Kind == SignRecipe.Kinds.None ? null : problem);
             else if (v == Verb.Apply || v == Verb.Refit) {
                 // Apply and Refit skip the weight check, but still wait for the session's reason,
                 // the pose and any busy work.
-                GUI.enabled = s.Reason == null && holds == null && !w.Busy && !SourcesBusy;
+                GUI.enabled = s.Reason == null && poseProblem == null && !w.Busy && !SourcesBusy;
                 var apply = VerbLabel(s, v);
                 if (Widgets.NextButton(w.Busy ? "Working ..." : apply, 36f)) {
                     // CloseAfterPut is set before the act starts, so the window closes when the
@@ -313,8 +313,8 @@ namespace SignLink.UI {
                 }
                 GUI.enabled = true;
                 if (s.Reason != null) Widgets.Hint(s.Reason);
-                else if (holds != null)
-                    GUILayout.Label(holds, Theme.Warn);
+                else if (poseProblem != null)
+                    GUILayout.Label(poseProblem, Theme.Warn);
             }
             else if (!src.Busy && confirm.Armed(pending)) {
                 if (confirm.Ask(w, "Put it on anyway", problem)) {
@@ -325,16 +325,16 @@ namespace SignLink.UI {
             }
             else {
                 bool busy = src.Busy || w.Busy || SourcesBusy;
-                GUI.enabled = problem == null && holds == null && !busy;
+                GUI.enabled = problem == null && poseProblem == null && !busy;
                 bool calculating = (problem != null || busy) && src.Calculating(s);
                 Stuck(calculating, problem);
                 if (Widgets.NextButton(calculating ? "Calculating ..."
                     : busy ? "Working ..." : VerbLabel(s, v), 36f)) {
-                    double total; long region, diag;
+                    double loadSeconds; long saveBytes, largest;
                     // A heavy content arms a confirmation and is not put yet; a light one is put
                     // at once.
-                    if (src.Heavy(s, out total, out region, out diag))
-                        confirm.Arm(w, pending, src.What(s), total, region, diag,
+                    if (src.Heavy(s, out loadSeconds, out saveBytes, out largest))
+                        confirm.Arm(w, pending, src.What(s), loadSeconds, saveBytes, largest,
                             src.Lighter(s), false);
                     else {
                         w.CloseAfterPut();
@@ -343,8 +343,8 @@ namespace SignLink.UI {
                 }
                 GUI.enabled = true;
                 if (problem != null && !busy) Widgets.Hint(problem);
-                else if (holds != null)
-                    GUILayout.Label(holds, Theme.Warn);
+                else if (poseProblem != null)
+                    GUILayout.Label(poseProblem, Theme.Warn);
             }
         }
 
@@ -435,7 +435,7 @@ namespace SignLink.UI {
             var light = s.Chosen.Light;
             // Refit marks the chosen recipe again; other verbs keep the held one, or nothing when
             // the sign holds none.
-            var same = v == Verb.Refit ? s.Chosen.Recipe.Copy()
+            var recipe = v == Verb.Refit ? s.Chosen.Recipe.Copy()
                 : s.Held.Recipe.Kind != SignRecipe.Kinds.None ? s.Held.Recipe.Copy() : null;
             var near = s.Target;
             w.Act(delegate {
@@ -443,13 +443,13 @@ namespace SignLink.UI {
                 Pictures.Fit used;
                 all = SignFit.Refit(near, fit, light, out used);
                 // With no refitted signs, nothing is marked or selected.
-                if (same != null && all.Count > 0) {
+                if (recipe != null && all.Count > 0) {
                     // The default light leaves the recipe's own light as it was.
-                    if (same.Kind == SignRecipe.Kinds.Picture && light != default(Pictures.GlowMode))
-                        same.Glow = light == Pictures.GlowMode.Glowing;
-                    if (same.Kind == SignRecipe.Kinds.Art && light != default(Pictures.GlowMode)) same.Light = light;
+                    if (recipe.Kind == SignRecipe.Kinds.Picture && light != default(Pictures.GlowMode))
+                        recipe.Glow = light == Pictures.GlowMode.Glowing;
+                    if (recipe.Kind == SignRecipe.Kinds.Art && light != default(Pictures.GlowMode)) recipe.Light = light;
                     // Only the first refitted sign takes the mark.
-                    SignMarks.SetSource(all[0], same.ToString());
+                    SignMarks.SetSource(all[0], recipe.ToString());
                 }
                 s.Chosen.Fit = used;
                 if (all.Count > 0) w.Select(all[0], true);
@@ -514,14 +514,14 @@ namespace SignLink.UI {
             bool building = s.Chosen.Recipe.Kind != SignRecipe.Kinds.None;
             bool placing = building || !s.Held.Empty;
             bool can = has && s.Reason == null;
-            bool fixedSize = building ? src.Movable(s) : s.Held.Movable;
-            bool onSpot = can && placing && fixedSize;
-            if (Widgets.Foldout("place.content", "Content", true, onSpot)) {
+            bool movable = building ? src.Movable(s) : s.Held.Movable;
+            bool live = can && placing && movable;
+            if (Widgets.Foldout("place.content", "Content", true, live)) {
                 GUI.enabled = can && placing;
                 Widgets.SubHeader("Positioning", true, "Shift+wheel");
-                panel.DrawContent(fixedSize);
+                panel.DrawContent(movable);
                 Widgets.SubHeader("Size", false, "Shift+wheel");
-                if (building) src.DrawSize(s, Window); else panel.DrawSize(fixedSize);
+                if (building) src.DrawSize(s, Window); else panel.DrawSize(movable);
                 GUI.enabled = true;
             }
             // When building, the size drawn by the source is copied into the panel after it is
@@ -529,7 +529,7 @@ namespace SignLink.UI {
             if (Event.current.type == EventType.Layout && building)
                 panel.SizePct = (float)(s.Chosen.Fit.Scale * 100.0);
 
-            DrawContentChanges(s, src, can, placing, fixedSize, building);
+            DrawContentChanges(s, src, can, placing, movable, building);
 
             Widgets.Space(6f);
             Widgets.Rule();
@@ -567,7 +567,7 @@ namespace SignLink.UI {
             bool can, bool holds, bool movable, bool building) {
             var v = s.Verb;
             var f = s.Chosen.Fit;
-            var e = s.Held.Fit;
+            var held = s.Held.Fit;
             bool size = Change.SizeChanged(s.Held, s.Chosen) || src.SizeDiffers(s, s.Held.Recipe);
             bool place = Change.PlaceChanged(s.Held, s.Chosen);
             bool light = Change.LightChanged(s.Held, s.Chosen);
@@ -577,7 +577,7 @@ namespace SignLink.UI {
             bool live = can && (v == Verb.Refit || v == Verb.Apply || v == Verb.Update)
                 && (size || place || light || settings);
             // A changed pose is to be applied first.
-            bool move = !Change.SamePose(e, f);
+            bool poseChanged = !Change.SamePose(held, f);
             var list = new List<string>();
             if (size) list.Add("size");
             if (place) list.Add("place");
@@ -588,12 +588,12 @@ namespace SignLink.UI {
             bool busy = Window.Busy || ContentTab.SourcesBusy || src.Busy;
             bool was = GUI.enabled;
             Widgets.Space(4f);
-            bool live_ok; bool live_reset; bool live_undo;
+            bool apply; bool reset; bool undo;
             using (Widgets.Vertical(Theme.Section)) {
                 using (Widgets.Horizontal()) {
                     GUILayout.Label("Changes", Theme.Label, Widgets.W(Widgets.LabelW));
                     GUILayout.Label(!s.HasTarget || !holds ? ""
-                        : live ? string.Join(", ", list.ToArray()) + " changed · only you see it" + (move ? " · apply Sign first" : "")
+                        : live ? string.Join(", ", list.ToArray()) + " changed · only you see it" + (poseChanged ? " · apply Sign first" : "")
                         : v == Verb.Place || v == Verb.Put ? "new item" : "none",
                         live ? Theme.Notice : Theme.Label, Widgets.W(Widgets.RestW));
                 }
@@ -602,18 +602,18 @@ namespace SignLink.UI {
                     float rest = Widgets.ContentWidth - 30f - wide - 8f;
                     // Apply needs a live change, no pending pose, no problem and no busy work;
                     // Undo needs only a live change.
-                    GUI.enabled = was && live && !move && problem == null && !busy;
-                    live_ok = Widgets.NextButton(busy && live ? "Working ..."
+                    GUI.enabled = was && live && !poseChanged && problem == null && !busy;
+                    apply = Widgets.NextButton(busy && live ? "Working ..."
                         : "Apply content changes", 26f, wide, true);
                     GUI.enabled = was && live;
-                    live_undo = Widgets.Button("Undo", Theme.ButtonLess, Widgets.W(rest), Widgets.H(26f));
+                    undo = Widgets.Button("Undo", Theme.ButtonLess, Widgets.W(rest), Widgets.H(26f));
                 }
                 using (Widgets.Horizontal()) {
                     // Reset is on only when the content is more than 0.01 away from the middle on
                     // some axis.
                     bool off = Math.Abs(f.Right) > 0.01 || Math.Abs(f.Up) > 0.01 || Math.Abs(f.Out) > 0.01;
                     GUI.enabled = was && can && holds && movable && off;
-                    live_reset = Widgets.Button("Reset to default", Theme.ButtonLess, Widgets.W(180f), Widgets.H(26f));
+                    reset = Widgets.Button("Reset to default", Theme.ButtonLess, Widgets.W(180f), Widgets.H(26f));
                     GUI.enabled = was;
                     GUILayout.Label("to the middle", Theme.SideNote, Widgets.H(26f));
                 }
@@ -621,20 +621,20 @@ namespace SignLink.UI {
             }
             GUI.enabled = was;
 
-            if (live_ok) {
+            if (apply) {
                 // Kept open while the save runs.
                 Window.KeepOpen();
-                double total; long region, diag;
+                double loadSeconds; long saveBytes, largest;
                 if (v == Verb.Update
-                    && src.Heavy(s, out total, out region, out diag))
+                    && src.Heavy(s, out loadSeconds, out saveBytes, out largest))
                     confirm.Arm(Window, s.Chosen.Recipe + "|" + s.Chosen.Fit.Describe(s.Chosen.Light),
-                        src.What(s), total, region, diag, src.Lighter(s), true);
+                        src.What(s), loadSeconds, saveBytes, largest, src.Lighter(s), true);
                 else ContentTab.Perform(Window, src, v);
             }
 
             // The undo puts the content's size and spot, light and settings back
             // to what the sign holds.
-            if (live_undo) {
+            if (undo) {
                 Window.Later(delegate {
                     var fit = s.Chosen.Fit;
                     // Only scale and position come back; turn and tilt stay as chosen.
@@ -650,7 +650,7 @@ namespace SignLink.UI {
             }
 
             // Puts the content's spot back to the middle.
-            if (live_reset) {
+            if (reset) {
                 Window.Later(delegate {
                     var fit = s.Chosen.Fit;
                     // Only position is zeroed; scale and light stay as chosen.
@@ -664,11 +664,11 @@ namespace SignLink.UI {
         public override void Footer() {
             var s = Window.Session;
             var src = content.Current;
-            bool has = s.HasTarget && s.Reason == null;
+            bool can = s.HasTarget && s.Reason == null;
             AreaMeter.Draw(s, Change.AreaBytes(s.Verb, src.Bytes(s)), false);
             using (Widgets.Horizontal()) {
                 // Nothing changed: nothing to drop, so undoing is off.
-                GUI.enabled = has && (!s.Chosen.Fit.Same(s.Held.Fit)
+                GUI.enabled = can && (!s.Chosen.Fit.Same(s.Held.Fit)
                     || s.Chosen.Light != Change.LightOf(s.Held)
                     || src.Reverts(s)
                     || move.Pending);

@@ -664,23 +664,23 @@ namespace SignLink.UI {
         var first = stack[0];
         float distance = Vector3.Distance(first.transform.position, me);
         if (distance > radius) continue;
-        bool links_ = SignMarks.IsSignLinks(stack);
+        bool ours = SignMarks.IsSignLinks(stack);
         // The links-only mode keeps just SignLink stacks; every mode keeps only those in range.
-        if (links && !links_) continue;
+        if (links && !ours) continue;
         var rel = first.transform.position - me;
         float ahead = Vector3.Dot(rel, fwd), aside = Vector3.Dot(rel, right), up = first.transform.position.y - cam.position.y;
         int bytes = 0; foreach (var s in stack) bytes += SignText.TextBytes(s);
-        var anim_ = SignLink.Animation.StoredAnims.Blob(first);
+        var blob = SignLink.Animation.StoredAnims.Blob(first);
         // The size estimate is text bytes, plus 100 per sign in the stack, plus the animation blob
         // with 8 bytes more if there is one. For example 2 signs holding 500 bytes with no
         // animation give 700. An empty stack counts as 0.
-        long save = bytes == 0 ? 0L : bytes + 100L * stack.Count + (anim_ != null && anim_.Length > 0 ? anim_.Length + 8 : 0);
+        long save = bytes == 0 ? 0L : bytes + 100L * stack.Count + (blob != null && blob.Length > 0 ? blob.Length + 8 : 0);
         string what = StackWhat(stack, first, bytes, save);
         string where = (ahead >= 0 ? ahead.ToString("0.0") + " m ahead" : (-ahead).ToString("0.0") + " m behind") + " · " + (aside >= 0 ? aside.ToString("0.0") + " m right" : (-aside).ToString("0.0") + " m left") + " · " + (up >= 0 ? up.ToString("0.0") + " m up" : (-up).ToString("0.0") + " m down");
         nearby.Add(new NearbyRow {
           Label = what + "   <size=" + Theme.SmallSize + "><color=#b3ab99>" + where + "</color></size>",
           SelectedLabel = what + "   <size=" + Theme.SmallSize + "><color=#4a3c22>" + where + "</color></size>",
-          Sign = first, Order = links_ ? 0 : bytes > 0 ? 1 : 2, Distance = distance });
+          Sign = first, Order = ours ? 0 : bytes > 0 ? 1 : 2, Distance = distance });
       }
       // SignLink stacks come first, then other signs with text, then empty ones. Within each group
       // the nearest comes first.
@@ -786,8 +786,8 @@ namespace SignLink.UI {
       using (var scroll = Widgets.Scroll(ref nearbyScroll, 170)) {
         if (nearby.Count == 0) Widgets.Hint(listMode == 1 ? "None within " + FarRadius + " m" : "None within " + NearbyRadius.ToString("0") + " m");
         var opts = Widgets.W(Widgets.ContentWidth - 30);
-        var wasted = Widgets.Tall(170);
-        float listBottom = nearbyScroll.y + Widgets.U(wasted);
+        var viewHeight = Widgets.Tall(170);
+        float listBottom = nearbyScroll.y + Widgets.U(viewHeight);
         foreach (var row in nearby) {
           bool selected = row.Sign == Target;
           if (GUILayout.Toggle(selected, selected ? row.SelectedLabel : row.Label, Theme.ItemRich, opts) != selected) {

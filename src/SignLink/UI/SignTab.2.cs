@@ -134,7 +134,7 @@ namespace SignLink.UI
             {
                 bool canBuild = has && s.CanEdit;
                 // Which sign a click ran on: naming the sign arms the same action on every sign.
-                string sign = has ? (SignFinder.Id(target) ?? "") : "";
+                string signId = has ? (SignFinder.Id(target) ?? "") : "";
 
                 const float fieldW = 150f, gap = 20f;
                 float labelW = ContentWidth - 30f - fieldW - gap;
@@ -143,7 +143,7 @@ namespace SignLink.UI
                     // Clearing needs an editable sign that holds something; nothing to clear
                     // leaves the button off.
                     GUI.enabled = canBuild && !s.Held.Empty;
-                    if (Armed.Button(Window, "sign.clear|" + sign, "Clear", "Sure? Click again", Theme.Button, W(fieldW), H(34f)))
+                    if (Armed.Button(Window, "sign.clear|" + signId, "Clear", "Sure? Click again", Theme.Button, W(fieldW), H(34f)))
                     {
                         // The copy count is taken before the action runs, because clearing removes
                         // the stacked copies and changes the stack.
@@ -184,7 +184,7 @@ namespace SignLink.UI
                     // one the first press settles it.
                     if (s.Held.Empty
                         ? Button("Paste", Theme.Button, W(fieldW), H(34f))
-                        : Armed.Button(Window, "sign.paste|" + sign, "Paste", "Sure? Click again", Theme.Button, W(fieldW), H(34f)))
+                        : Armed.Button(Window, "sign.paste|" + signId, "Paste", "Sure? Click again", Theme.Button, W(fieldW), H(34f)))
                         Window.Act(() =>
                         {
                             string raw = GUIUtility.systemCopyBuffer ?? "";
@@ -194,11 +194,11 @@ namespace SignLink.UI
                                 throw new InvalidOperationException("the clipboard holds no text (Copy a sign first)");
                             SignClip clip = SignClip.Unpack(raw);
                             bool moving;
-                            int won = Paste(target, clip, out moving);
+                            int count = Paste(target, clip, out moving);
                             return moving ? "the moving piece is on the sign."
                                  : clip.Anim != null && clip.Still ? "the piece is on the sign, not moving (Playing › Moving starts it)."
-                                 : won <= 1 ? "the text is on the sign."
-                                 : "a picture over " + won + " signs is on the sign.";
+                                 : count <= 1 ? "the text is on the sign."
+                                 : "a picture over " + count + " signs is on the sign.";
                         });
                     GUI.enabled = true;
                     GUILayout.Label("Pastes a copied sign's content onto this sign", Theme.SideNote, W(labelW), H(34f));
@@ -207,7 +207,7 @@ namespace SignLink.UI
                 using (Horizontal())
                 {
                     GUI.enabled = canBuild;
-                    if (Armed.Button(Window, "sign.delete|" + sign, "Delete", "Sure? Click again", Theme.Button, W(fieldW), H(34f)))
+                    if (Armed.Button(Window, "sign.delete|" + signId, "Delete", "Sure? Click again", Theme.Button, W(fieldW), H(34f)))
                         Window.Act(() =>
                         {
                             // The guard and load check come before the no-build check so that a
@@ -241,7 +241,7 @@ namespace SignLink.UI
                 throw new InvalidOperationException("the game hides this sign's content here (a blocked or muted author, or user content off)");
             SignClip clip = new SignClip();
             clip.Texts.AddRange(SignBuilder.Content(root));
-            SignRecipe marks = SignRecipe.Parse(SignMarks.Source(root));
+            SignRecipe recipe = SignRecipe.Parse(SignMarks.Source(root));
             byte[] anim = Animation.StoredAnims.Blob(root);
             // Only an animation that can be unpacked is copied; the out values are thrown away,
             // and the stored bytes are kept as they are.
@@ -253,9 +253,9 @@ namespace SignLink.UI
             }
             // The recipe, name and fit go with the clip only for picture or art marks; plain text
             // copies without them.
-            if (marks.Kind == SignRecipe.Kinds.Picture || marks.Kind == SignRecipe.Kinds.Art)
+            if (recipe.Kind == SignRecipe.Kinds.Picture || recipe.Kind == SignRecipe.Kinds.Art)
             {
-                clip.Recipe = marks.ToString();
+                clip.Recipe = recipe.ToString();
                 clip.Name = SignMarks.Name(root);
                 if (SignFit.Stored(root))
                 {
@@ -269,7 +269,7 @@ namespace SignLink.UI
         }
 
         /// <summary>Puts a clipboard sign on this one, or on all its picture: the piece moving,
-        /// the spell and its fit, or the text. Returns how many signs were set; moving reports
+        /// the recipe and its fit, or the text. Returns how many signs were set; moving reports
         /// that the target is playing now.</summary>
         static int Paste(Sign target, SignClip clip, out bool moving)
         {
@@ -303,9 +303,9 @@ namespace SignLink.UI
             // left alone.
             if (clip.Texts.TrueForAll(string.IsNullOrEmpty))
                 return all.Count;
-            SignRecipe spell = SignRecipe.Parse(clip.Recipe);
-            if (spell.Kind == SignRecipe.Kinds.Picture || spell.Kind == SignRecipe.Kinds.Art)
-                SignMarks.SetSource(root, spell.ToString());
+            SignRecipe recipe = SignRecipe.Parse(clip.Recipe);
+            if (recipe.Kind == SignRecipe.Kinds.Picture || recipe.Kind == SignRecipe.Kinds.Art)
+                SignMarks.SetSource(root, recipe.ToString());
             if (clip.HasFit)
             {
                 float tilt, turn; bool edge;
@@ -338,10 +338,10 @@ namespace SignLink.UI
                     List<Sign> mine = new List<Sign>(s.Stack);
                     Window.Act(() =>
                     {
-                        int was = 0;
+                        int stopped = 0;
                         foreach (Sign other in mine)
-                            was += Plugin.Text.Stop(other);
-                        return was > 0 ? "stopped: the sign shows its own text again." : "nothing was playing.";
+                            stopped += Plugin.Text.Stop(other);
+                        return stopped > 0 ? "stopped: the sign shows its own text again." : "nothing was playing.";
                     });
                 }
             }

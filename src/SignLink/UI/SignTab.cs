@@ -121,10 +121,10 @@ namespace SignLink.UI
             {
                 // Scale is forced to 1 because the scale is already in the metres. For example,
                 // scale 2 on a natural 1.5 x 0.5 gives "3 x 1 m", then the offsets and turns.
-                string x = new Fit { Scale = 1, Right = f.Right, Up = f.Up, Out = f.Out,
+                string rest = new Fit { Scale = 1, Right = f.Right, Up = f.Up, Out = f.Out,
                     Turn = f.Turn, Tilt = f.Tilt }.Describe(GlowMode.AsMade);
                 return string.Format("{0:0.##} x {1:0.##} m{2}",
-                    f.Scale * naturalM.x, f.Scale * naturalM.y, x);
+                    f.Scale * naturalM.x, f.Scale * naturalM.y, rest);
             }
             string words = f.Describe(GlowMode.AsMade);
             // Expects any non-empty description to begin with Lang.Comma. A shorter string would
@@ -145,7 +145,7 @@ namespace SignLink.UI
                 // The sign's id is in the arming key, so a click armed on one sign does not carry
                 // over to another. A sign without an id shares the "" key.
                 string tag = has ? SignFinder.Id(target) ?? "" : "";
-                float W = Widgets.ContentWidth - 30f - 150f - 20f;  // the text beside the button
+                float labelW = Widgets.ContentWidth - 30f - 150f - 20f;  // the text beside the button
                 using (Widgets.Horizontal())
                 {
                     GUI.enabled = live && !s.Held.Empty;
@@ -163,7 +163,7 @@ namespace SignLink.UI
                         });
                     }
                     GUI.enabled = true;
-                    GUILayout.Label(Lang.T("Clears the sign's content"), Theme.SideNote, Widgets.W(W), Widgets.H(34f));
+                    GUILayout.Label(Lang.T("Clears the sign's content"), Theme.SideNote, Widgets.W(labelW), Widgets.H(34f));
                 }
 
                 Widgets.Space(6f);
@@ -185,7 +185,7 @@ namespace SignLink.UI
                         });
                     }
                     GUI.enabled = true;
-                    GUILayout.Label(Lang.T("Copies all it holds, moving art and GIFs too"), Theme.SideNote, Widgets.W(W), Widgets.H(34f));
+                    GUILayout.Label(Lang.T("Copies all it holds, moving art and GIFs too"), Theme.SideNote, Widgets.W(labelW), Widgets.H(34f));
                 }
 
                 Widgets.Space(6f);
@@ -213,7 +213,7 @@ namespace SignLink.UI
                         });
                     }
                     GUI.enabled = true;
-                    GUILayout.Label(Lang.T("Pastes a copied sign's content onto this sign"), Theme.SideNote, Widgets.W(W), Widgets.H(34f));
+                    GUILayout.Label(Lang.T("Pastes a copied sign's content onto this sign"), Theme.SideNote, Widgets.W(labelW), Widgets.H(34f));
                 }
 
                 Widgets.Space(6f);
@@ -243,7 +243,7 @@ namespace SignLink.UI
                         });
                     }
                     GUI.enabled = true;
-                    GUILayout.Label(Lang.T("Deletes the sign completely"), Theme.SideNote, Widgets.W(W), Widgets.H(34f));
+                    GUILayout.Label(Lang.T("Deletes the sign completely"), Theme.SideNote, Widgets.W(labelW), Widgets.H(34f));
                 }
                 GUI.enabled = true;
             }

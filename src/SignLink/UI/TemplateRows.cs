@@ -255,17 +255,17 @@ internal sealed class TemplateRows
                 for (int i = from; i < Math.Min(row.Length, from + PerRow); i++)
                 {
                     // This local is new each pass, so each chip's lambda keeps its own symbol.
-                    string b = row[i];
+                    string chosen = row[i];
                     // Clicking the symbol already picked schedules nothing.
-                    if (W.Toggle(symbol == b, b, Theme.Chip, W.W(40f), W.H(30f)) && symbol != b)
+                    if (W.Toggle(symbol == chosen, chosen, Theme.Chip, W.W(40f), W.H(30f)) && symbol != chosen)
                     {
-                        w.Later(() => { symbol = b; });
+                        w.Later(() => { symbol = chosen; });
                     }
                 }
             }
         }
-        GlyphData.Glyph picked = GlyphData.Find(symbol);
-        W.Hint(picked != null ? symbol + "  " + picked.Name : Lang.T("Pick one"));
+        GlyphData.Glyph glyph = GlyphData.Find(symbol);
+        W.Hint(glyph != null ? symbol + "  " + glyph.Name : Lang.T("Pick one"));
         symbolM = W.Number("tpl.symbol", Lang.T("Size"), symbolM, 0.05f, 30f, 0.05f, "m");
         rotate = W.Number("tpl.rotate", Lang.T("Rotate"), rotate, -180f, 180f, 15f, "°", "0");
         mirror = W.Check(mirror, Lang.T("Mirror (flip left to right)"));
@@ -372,18 +372,18 @@ internal sealed class TemplateRows
     private string Describe()
     {
         // Opacity is named only below 99.5, so 100 shows nothing and 95 shows ", 95 %".
-        string shadow = a.Alpha < 99.5f ? string.Format(", {0:0} %", a.Alpha) : "";
+        string opacity = a.Alpha < 99.5f ? string.Format(", {0:0} %", a.Alpha) : "";
         switch (picked)
         {
-            case 0: return Lang.F("a {0:0.##} x {1:0.##} m block, {2}{3}, in the sign's middle", wM, hM, Hex(a.Rgb), shadow);
-            case 1: return Lang.F("'{0}' with {1:0} cm capitals, {2}{3}, in the middle", label, letterM * 100f, Hex(a.Rgb), shadow);
-            case 2: return Lang.F("{0} {1:0} cm tall", symbol, symbolM * 100f) + Lang.Comma + Hex(a.Rgb) + shadow +
+            case 0: return Lang.F("a {0:0.##} x {1:0.##} m block, {2}{3}, in the sign's middle", wM, hM, Hex(a.Rgb), opacity);
+            case 1: return Lang.F("'{0}' with {1:0} cm capitals, {2}{3}, in the middle", label, letterM * 100f, Hex(a.Rgb), opacity);
+            case 2: return Lang.F("{0} {1:0} cm tall", symbol, symbolM * 100f) + Lang.Comma + Hex(a.Rgb) + opacity +
                 (rotate != 0 ? Lang.Comma + Lang.F("rotated {0:0}°", rotate) : "") + (mirror ? Lang.Comma + Lang.T("mirrored") : "");
             case 3: return alternate
                 ? Lang.F("{0} x {1} cells of {2:0} cm ({3:0.##} x {4:0.##} m), {5} and {6}{7}", cols, rows, cellCm,
-                  cols * cellCm / 100f, rows * cellCm / 100f, Hex(a.Rgb), Hex(b.Rgb), shadow)
+                  cols * cellCm / 100f, rows * cellCm / 100f, Hex(a.Rgb), Hex(b.Rgb), opacity)
                 : Lang.F("{0} x {1} cells of {2:0} cm ({3:0.##} x {4:0.##} m), {5}{6}", cols, rows, cellCm,
-                  cols * cellCm / 100f, rows * cellCm / 100f, Hex(a.Rgb), shadow);
+                  cols * cellCm / 100f, rows * cellCm / 100f, Hex(a.Rgb), opacity);
             case 4: return qrWhat;
             default: return "";
         }

@@ -138,19 +138,19 @@ namespace SignLink.UI
                 return;
             }
 
-            List<byte[]> old = new List<byte[]>();
+            List<byte[]> kept = new List<byte[]>();
             // Rounded-up division: 600 frames give a step of 3 and keep 200, never more than
             // MaxFrames.
             int step = (rows.Count + MaxFrames - 1) / MaxFrames;
             for (int i = 0; i < rows.Count; i += step)
             {
-                old.Add(rows[i]);
+                kept.Add(rows[i]);
             }
 
             Texture2D next = new Texture2D(w, h, TextureFormat.RGBA32, false) {
                 filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.HideAndDontSave};
-            next.LoadRawTextureData(old[0]);
-            bool still = old.Count == 1;
+            next.LoadRawTextureData(kept[0]);
+            bool still = kept.Count == 1;
             // A single frame is made no longer readable, freeing its CPU copy; animated textures
             // stay readable so later frames can be loaded into them.
             next.Apply(false, still);
@@ -158,7 +158,7 @@ namespace SignLink.UI
             // leaves the current view showing.
             Clear();
             tex = next;
-            frames = still ? null : old;
+            frames = still ? null : kept;
             shown = 0;
             // The rate is divided by the step so the kept frames still play over the same time: 30
             // fps with a step of 3 plays at 10.
@@ -232,14 +232,14 @@ namespace SignLink.UI
             {
                 // The frame comes from the unscaled clock, so the animation runs when the game is
                 // paused and every view stays in step. A paused thumbnail shows the first frame.
-                int step = Paused ? 0 : (int)(Time.unscaledTime * fps) % frames.Count;
+                int frame = Paused ? 0 : (int)(Time.unscaledTime * fps) % frames.Count;
                 // A new frame is uploaded only on repaint and only when it changed, so each frame
                 // is uploaded once at most.
-                if (step != shown && Event.current.type == EventType.Repaint)
+                if (frame != shown && Event.current.type == EventType.Repaint)
                 {
-                    tex.LoadRawTextureData(frames[step]);
+                    tex.LoadRawTextureData(frames[frame]);
                     tex.Apply(false);
-                    shown = step;
+                    shown = frame;
                 }
             }
 

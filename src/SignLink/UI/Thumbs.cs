@@ -365,26 +365,26 @@ namespace SignLink.UI
                         g.Width,
                         g.Height);
                 }
-                if (!ImageHeader.Size(bytes, out int pw, out int ph, out int vi))
+                if (!ImageHeader.Size(bytes, out int pw, out int ph, out int orientation))
                 {
                     throw new System.ArgumentException("its header cannot be read");
                 }
                 // An orientation of 5 or more turns the picture on its side.
-                bool coded = vi >= 5;
-                int pwc = coded ? ph : pw, phc = coded ? pw : ph;
+                bool sideways = orientation >= 5;
+                int uprightW = sideways ? ph : pw, uprightH = sideways ? pw : ph;
                 if (ImageHeader.Thumbnail(bytes, out byte[] small)
-                    && ImageHeader.Size(small, out int qw, out int qh, out int vq) && (long)qw * qh <= MaxPreviewPixels)
+                    && ImageHeader.Size(small, out int qw, out int qh, out _) && (long)qw * qh <= MaxPreviewPixels)
                 {
                     try
                     {
                         PictureImporter.RawTexture r = MainThread.Run(() => PictureImporter.ReadRaw(small), 15000);
                         byte[] rgba = RawPixels.ToRgba(r.Bytes, r.Format, r.W, r.H, 0, out int gw, out int gh);
                         // The quick view is turned the way the picture is.
-                        rgba = ImageHeader.Orient(rgba, gw, gh, vi, out gw, out gh);
+                        rgba = ImageHeader.Orient(rgba, gw, gh, orientation, out gw, out gh);
                         // A quick view whose shape differs from the picture is cut to the
                         // picture's shape. It is null when the cut edges are not dark, and the
                         // picture itself is used then.
-                        rgba = CropToAspect(rgba, gw, gh, pwc, phc, out gw, out gh);
+                        rgba = CropToAspect(rgba, gw, gh, uprightW, uprightH, out gw, out gh);
                         if (rgba != null)
                         {
                             return Shrink(rgba, gw, gh);
@@ -407,7 +407,7 @@ namespace SignLink.UI
                 }
                 PictureImporter.RawTexture raw = MainThread.Run(() => PictureImporter.ReadRaw(bytes), 15000);
                 byte[] big = RawPixels.ToRgba(raw.Bytes, raw.Format, raw.W, raw.H, 0, out int bw, out int bh);
-                return Shrink(ImageHeader.Orient(big, bw, bh, vi, out bw, out bh), bw, bh);
+                return Shrink(ImageHeader.Orient(big, bw, bh, orientation, out bw, out bh), bw, bh);
             };
         }
 
@@ -491,11 +491,11 @@ namespace SignLink.UI
                 {
                     p.Kind == Preset.Kinds.Anim ? (IList<string>)new[] { content.Texts[0] } : content.Texts
                 };
-                if (!TextReadback.ReadFrames(pages, out int cw, out int ch, out List<int[]> per, true))
+                if (!TextReadback.ReadFrames(pages, out int cw, out int ch, out List<int[]> grids, true))
                 {
                     throw new ArgumentException("no quick view");
                 }
-                return Shrink(GridRgba(per[0], cw, ch), cw, ch);
+                return Shrink(GridRgba(grids[0], cw, ch), cw, ch);
             };
         }
 

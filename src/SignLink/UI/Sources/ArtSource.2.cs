@@ -203,16 +203,16 @@ namespace SignLink.UI.Sources
                 // For a moving piece the save holds the first frame as sign text plus the packed
                 // frames as extra bytes; a still or stacked piece is all its texts with nothing
                 // extra.
-                long width = p.Kind == Preset.Kinds.Anim
+                long save = p.Kind == Preset.Kinds.Anim
                     ? SaveCost.Bytes(new[] { content.Texts[0] }, StoredAnims.Pack(content.Texts, content.Fps).Length)
                     : SaveCost.Bytes(content.Texts, 0L);
-                describes += ", " + SaveCost.Label(width) + " in the world save";
-                q.Save = width;
+                describes += ", " + SaveCost.Label(save) + " in the world save";
+                q.Save = save;
                 // SaveStill is what a moving piece costs when only its first frame is kept; for
                 // other kinds it equals Save.
                 q.SaveStill = p.Kind == Preset.Kinds.Anim
                     ? SaveCost.Bytes(new[] { content.Texts[0] }, 0L)
-                    : width;
+                    : save;
                 foreach (string frame in content.Texts)
                 {
                     q.Largest = Math.Max(q.Largest, System.Text.Encoding.UTF8.GetByteCount(frame));
@@ -920,10 +920,10 @@ namespace SignLink.UI.Sources
             // A still moving piece previews only its first frame, which is what the put would
             // place.
             IList<string> applied = SignGlow.Apply(moving || !(p.Kind == Preset.Kinds.Anim) ? q.Texts : (IList<string>)new[] { q.Texts[0] }, light);
-            bool at = p.Centre(out double cx, out double cy);
+            bool centreKnown = p.Centre(out double cx, out double cy);
             try
             {
-                FitTexts.Result r = FitTexts.ForPut(applied, cx, cy, at, fit, true);
+                FitTexts.Result r = FitTexts.ForPut(applied, cx, cy, centreKnown, fit, true);
                 previewContent = moving
                     ? PreviewContent.Moving(r.Texts, r, key, q.Fps)
                     : PreviewContent.Made(r.Texts, r, key);
@@ -961,11 +961,11 @@ namespace SignLink.UI.Sources
                 // piece's frames, in which case they all stay and only the motion stops
                 bool retained = still && content.Texts.Length > 1 && KeepsFrames(SignFinder.Root(target), p);
                 IList<string> put = SignGlow.Apply(still && !retained ? new[] { content.Texts[0] } : content.Texts, light);
-                bool at = p.Centre(out double cx, out double cy);
+                bool centreKnown = p.Centre(out double cx, out double cy);
                 bool keepClock = (p.Kind == Preset.Kinds.Anim && !still) || retained;
                 // A frame rate of 0 puts the piece without motion; a moving or kept piece gets at
                 // least 0.1 fps so its clock never runs at zero.
-                List<Sign> signs = SignFit.Put(target, put, cx, cy, at, fit, p.Name, keepClock ? System.Math.Max(0.1f, content.Fps) : 0f, true);
+                List<Sign> signs = SignFit.Put(target, put, cx, cy, centreKnown, fit, p.Name, keepClock ? System.Math.Max(0.1f, content.Fps) : 0f, true);
                 SignMarks.SetSource(signs[0], SignRecipe.ForPiece(kind, light, p.Path, still).ToString());
                 if (retained)
                 {
@@ -975,10 +975,10 @@ namespace SignLink.UI.Sources
                 }
                 // The fit is read back from the sign, since the put may have changed the requested
                 // fit, and the window then shows what was really placed.
-                Fit now = SignFit.Read(signs[0], out _, out _, out _);
-                s.Chosen.Fit = now;
+                Fit placed = SignFit.Read(signs[0], out _, out _, out _);
+                s.Chosen.Fit = placed;
                 w.Select(signs[0]);
-                string suffix = now.Describe(light);
+                string suffix = placed.Describe(light);
                 if (retained)
                 {
                     return "'" + p.Name + "' is on the sign" + suffix + ", not moving.";

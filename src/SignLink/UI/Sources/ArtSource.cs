@@ -269,8 +269,8 @@ namespace SignLink.UI.Sources
 
         public override bool Step(Session s, int dir)
         {
-            var shown = Items;
-            Lines(shown);
+            var items = Items;
+            Lines(items);
             int[] item = lineItem;
             if (item == null || item.Length == 0) return false;
             // Where the focus is: the focused heading, else the picked piece's row.
@@ -379,18 +379,18 @@ namespace SignLink.UI.Sources
             // and state is changed only in Layout, and clicks are handed to w.Later.
             bool layout = Event.current.type == EventType.Layout;
 
-            Preset now_pick = Current;
+            Preset picked = Current;
             // With nothing picked, the list is always shown.
-            if (now_pick == null && !browsing && layout) browsing = true;
+            if (picked == null && !browsing && layout) browsing = true;
             // Opening the view, and whatever it is opened from, shows the group the current
             // piece is in already open, so the piece being filled in is at hand rather than
             // above a heading asking to be opened.
-            if (layout && now_pick != null && now_pick.Path != openedFor)
+            if (layout && picked != null && picked.Path != openedFor)
             {
-                openedFor = now_pick.Path;
+                openedFor = picked.Path;
                 // Done once per piece rather than every layout, so a group shut afterwards stays
                 // shut.
-                if (open.Add(now_pick.Category)) openVersion++;
+                if (open.Add(picked.Category)) openVersion++;
             }
 
             using (Widgets.Horizontal())
@@ -398,13 +398,13 @@ namespace SignLink.UI.Sources
                 Widgets.Header(Lang.T("Art"));
                 GUILayout.FlexibleSpace();
                 Widgets.KeysHere(Theme.Tab, AllArrows);
-                if (ListButton(browsing, now_pick != null, Lang.T("Browse pieces")))
+                if (ListButton(browsing, picked != null, Lang.T("Browse pieces")))
                     w.Later(browsing ? (hideList ?? (hideList = () => browsing = false))
                         : (showList ?? (showList = () => browsing = true)));
             }
-            if (now_pick != null && !browsing)
+            if (picked != null && !browsing)
                 GUILayout.Label(s.Editing && s.Held.Recipe.Kind == Kind && Preset.Find(items, s.Held.Recipe.Path) == Selected
-                    ? Lang.F("{0}   · on the sign", now_pick.Name) : now_pick.Name, Theme.Label);
+                    ? Lang.F("{0}   · on the sign", picked.Name) : picked.Name, Theme.Label);
 
             // Shown only while browsing.
             if (browsing)
@@ -712,12 +712,12 @@ namespace SignLink.UI.Sources
             previewKey = key;
             previewContent = null;
             // Painted before it is sized, so the size comes out of the lines that will be shown.
-            IList<string> unglowed = SignGlow.Apply(
+            IList<string> glowed = SignGlow.Apply(
                 p.Kind == Preset.Kinds.Anim && !moving ? new[] { q.Texts[0] } : q.Texts, glow);
             bool hasCentre = p.Centre(out double cx, out double cy);
             try
             {
-                var made = FitTexts.ForPut(unglowed, cx, cy, hasCentre, fit, true);
+                var made = FitTexts.ForPut(glowed, cx, cy, hasCentre, fit, true);
                 if (moving) previewContent = PreviewContent.Moving(made.Texts, made, key, q.Fps);
                 else previewContent = PreviewContent.Made(made.Texts, made, key, false);
             }
@@ -766,14 +766,14 @@ namespace SignLink.UI.Sources
                 // came out as.
                 s.Chosen.Fit = applied;
                 w.Select(rooted[0], false);
-                string size = applied.Describe(light);
-                if (holding) return Lang.F("'{0}' is on the sign{1}, not moving.", p.Name, size);
-                if (animating) return Lang.F("'{0}' is on the sign{1}, moving.", p.Name, size);
-                if (still) return Lang.F("'{0}' is on the sign{1}, still.", p.Name, size);
-                string signs = SaveCost.Label(SaveCost.Bytes(outTexts, 0));
+                string suffix = applied.Describe(light);
+                if (holding) return Lang.F("'{0}' is on the sign{1}, not moving.", p.Name, suffix);
+                if (animating) return Lang.F("'{0}' is on the sign{1}, moving.", p.Name, suffix);
+                if (still) return Lang.F("'{0}' is on the sign{1}, still.", p.Name, suffix);
+                string cost = SaveCost.Label(SaveCost.Bytes(outTexts, 0));
                 return rooted.Count <= 1
-                    ? Lang.F("'{0}' is on the sign{1} ({2}).", p.Name, size, signs)
-                    : Lang.F("'{0}' is on the sign{1} ({2} signs, {3}).", p.Name, size, rooted.Count, signs);
+                    ? Lang.F("'{0}' is on the sign{1} ({2}).", p.Name, suffix, cost)
+                    : Lang.F("'{0}' is on the sign{1} ({2} signs, {3}).", p.Name, suffix, rooted.Count, cost);
             });
         }
 

@@ -660,11 +660,11 @@ namespace SignLink.UI.Sources
                         Widgets.Field("Cost", costError ?? "error", Theme.Warn, width: col);
                     else if (Have || roughly)
                     {
-                        long sawn = Have ? cost.Glyphs : Est(cost.Glyphs);
+                        long glyphs = Have ? cost.Glyphs : Est(cost.Glyphs);
                         long world = SaveBytes();
-                        if (sawn < plan.Pixels)
+                        if (glyphs < plan.Pixels)
                             Widgets.Field("See-through", string.Format("{0} pixels, free",
-                                plan.Pixels - sawn), width: col);
+                                plan.Pixels - glyphs), width: col);
                         double load = Load();
                         double download = SaveCost.DownloadSeconds(world);
                         double total = load + download;
@@ -875,11 +875,11 @@ namespace SignLink.UI.Sources
             PictureOptions made = o.Clone();
             made.Transparent = signHeld.Transparent;
             made.Animate = signHeld.Animate;
-            SignRecipe made2 = SignRecipe.ForPicture(made, p, signHeld.File);
+            SignRecipe recipe = SignRecipe.ForPicture(made, p, signHeld.File);
             // Width is worked out from the sign's columns, so rewriting keeps the sign's edge
             // where it was.
-            made2.WidthM = signRead.P.RecipeColumns(p.W, p.Pitch, signFileCols) * p.Pitch / 40;
-            return made2;
+            recipe.WidthM = signRead.P.RecipeColumns(p.W, p.Pitch, signFileCols) * p.Pitch / 40;
+            return recipe;
         }
 
         public override string Problem(Session s) => Why(out _);
@@ -1075,7 +1075,7 @@ namespace SignLink.UI.Sources
             var wantedFor = optionsKey;
             var stamp = header?.Stamp;
             var from = source;
-            var counted = Have && costFor == wantedFor ? cost : null;
+            var countedCost = Have && costFor == wantedFor ? cost : null;
             bool gif = onDisk.EndsWith(".gif", System.StringComparison.OrdinalIgnoreCase);
             job.Say = w.Say;
             System.Action<Sign> done = x => Placed(s, w, target, x);
@@ -1091,21 +1091,21 @@ namespace SignLink.UI.Sources
                 }
                 // A counted GIF reuses the encoded frame; cached moving frames go straight to
                 // placing, otherwise the screen frames are built first.
-                if (gif && counted != null && counted.Stamp == stamp)
+                if (gif && countedCost != null && countedCost.Stamp == stamp)
                 {
-                    int screenW = counted.Pic.Plan.W;
+                    int screenW = countedCost.Pic.Plan.W;
                     var frames = o.Animate
                         ? Plugin.Screens.FramesFor(stamp, (gw, gh) => PictureImporter.ScreenWidth(gw, gh, screenW))
                         : null;
-                    if (!o.Animate || frames != null) { job.Place(target, counted.Pic.With(frames), o, done); return; }
-                    job.StartScreen(target, onDisk, counted.Pic, o, done);
+                    if (!o.Animate || frames != null) { job.Place(target, countedCost.Pic.With(frames), o, done); return; }
+                    job.StartScreen(target, onDisk, countedCost.Pic, o, done);
                     return;
                 }
                 if (gif) { job.Start(target, onDisk, o, done); return; }
                 // Fastest path first: encoded picture, then decoded pixels, then a full read from
                 // disk.
-                if (counted != null && counted.Stamp == stamp)
-                    job.Place(target, counted.Pic, o, done);
+                if (countedCost != null && countedCost.Stamp == stamp)
+                    job.Place(target, countedCost.Pic, o, done);
                 else if (from != null && from.File == onDisk && from.Stamp == stamp)
                     job.Start(target, onDisk, from.Rgba, from.W, from.H,
                         from.SrcW, from.SrcH, o, done);
@@ -1127,11 +1127,11 @@ namespace SignLink.UI.Sources
 
         private void ActFromSign(Session s, SignLinkWindow w, Sign target)
         {
-            var counted = Have && costFor == optionsKey ? cost : null;
-            if (!known || signRead == null || counted == null) return;
+            var countedCost = Have && costFor == optionsKey ? cost : null;
+            if (!known || signRead == null || countedCost == null) return;
             string readFor = signJob.Done;
             ulong hash = signRead.Hash;
-            SignRecipe write = SignRecipeFor(counted.Pic.Plan);
+            SignRecipe write = SignRecipeFor(countedCost.Pic.Plan);
             job.Say = w.Say;
             w.Later(() =>
             {
@@ -1142,7 +1142,7 @@ namespace SignLink.UI.Sources
                 { signJob.Forget(); w.Say(
                     "error: the sign's picture changed meanwhile; it is read again: press the button once more");
                   return; }
-                job.Place(target, counted.Pic, o, x =>
+                job.Place(target, countedCost.Pic, o, x =>
                 {
                     SignMarks.SetSource(x, write.ToString());
                     Placed(s, w, target, x);
@@ -1175,28 +1175,28 @@ namespace SignLink.UI.Sources
 
         private float NextWidth(int dir)
         {
-            float now = plan.WidthM, pix = plan.Pitch / 40f;
+            float width = plan.WidthM, pix = plan.Pitch / 40f;
             int small = 0, big = 1;
             // Doubling search for the least whole-pixel step that changes the planned width, up to
             // 4,096 pixels; then binary search between the last failing and first passing step.
-            while (big <= 1 << 12 && !Moves(now + dir * big * pix, now, dir))
+            while (big <= 1 << 12 && !Moves(width + dir * big * pix, width, dir))
             { small = big; big *= 2; }
             if (big > 1 << 12) return float.NaN;
             while (big - small > 1)
             {
                 int half = (small + big) / 2;
-                if (Moves(now + dir * (float)half * pix, now, dir)) big = half; else small = half;
+                if (Moves(width + dir * (float)half * pix, width, dir)) big = half; else small = half;
             }
             // Width is kept within 0.25 m and 60 m.
-            return Mathf.Clamp(now + dir * (float)big * pix, 0.25f, 60f);
+            return Mathf.Clamp(width + dir * (float)big * pix, 0.25f, 60f);
         }
 
-        private bool Moves(float m, float now, int dir)
+        private bool Moves(float m, float width, int dir)
         {
             PictureOptions one = o.Clone();
             one.WidthM = Mathf.Clamp(m, 0.25f, 60f);
             float got = one.PlanFor(header.W, header.H).WidthM;
-            return dir > 0 ? got > now + 0.0001f : got < now - 0.0001f;
+            return dir > 0 ? got > width + 0.0001f : got < width - 0.0001f;
         }
 
         private int fineCap;
@@ -1250,21 +1250,21 @@ namespace SignLink.UI.Sources
             return high ? got.HeightM : got.WidthM;
         }
 
-        private void SizeTo(float m, float now, bool high, int slid)
+        private void SizeTo(float m, float width, bool high, int slid)
         {
             // Works out the direction from the slider or from the value change; no change, no
             // work.
-            int dir = slid != 0 ? slid : System.Math.Sign(m - now);
-            if (dir == 0 || Mathf.Abs(m - now) < 0.0001f) return;
+            int dir = slid != 0 ? slid : System.Math.Sign(m - width);
+            if (dir == 0 || Mathf.Abs(m - width) < 0.0001f) return;
             if (!known || plan.W <= 0) { o.WidthM = m; return; }
             float after = Planned(m, high);
             // When the plan moves the requested way, the width is used as asked.
-            if (System.Math.Sign(after - now) == dir && Mathf.Abs(after - now) > 0.0001f)
+            if (System.Math.Sign(after - width) == dir && Mathf.Abs(after - width) > 0.0001f)
             { o.WidthM = m; return; }
             if (slid == 0) { Finer(dir); return; }
             float step = NextWidth(dir);
             // While dragging, moves only past the halfway point to the next reachable width.
-            if (!float.IsNaN(step) && (m - (now + Planned(step, false)) / 2f) * dir >= 0) o.WidthM = step;
+            if (!float.IsNaN(step) && (m - (width + Planned(step, false)) / 2f) * dir >= 0) o.WidthM = step;
         }
 
         public override void DrawSize(Session s, SignLinkWindow w)

@@ -647,9 +647,9 @@ namespace SignLink.UI.Sources
                             int row = r;
                             string into = up ? PictureImporter.DirOf(inFolder)
                                 : PictureImporter.Relative(folders[r - Up]);
-                            string light = r == at ? (up ? "←" : "→") : up ? Lang.T("up") : Lang.T("folder");
+                            string note = r == at ? (up ? "←" : "→") : up ? Lang.T("up") : Lang.T("folder");
                             if (Widgets.PictureItem(r == at, null, up ? ".." : Path.GetFileName(folders[r - Up]) + "/",
-                                ContentWidth - 30, light, true))
+                                ContentWidth - 30, note, true))
                                 w.Later(() => { cursor = row; Enter(into); });
                         }
                         else
@@ -721,22 +721,22 @@ namespace SignLink.UI.Sources
                 int want = Mathf.Clamp(Mathf.RoundToInt(pick), 1, Math.Max(1, most));
                 if (want != detail && known)
                 {
-                    int sign = Widgets.Slid != 0 ? Widgets.Slid : Math.Sign(want - detail);
+                    int dir = Widgets.Slid != 0 ? Widgets.Slid : Math.Sign(want - detail);
 
                     // A change that does not move the size is walked over,
                     // in its own direction, until the size does.
                     int had = o.Achievable(detail, header.W, header.H);
                     int got = o.Achievable(want, header.W, header.H);
                     // Nothing further to go to: it stays.
-                    if (Math.Sign(got - had) != sign && sign > 0
+                    if (Math.Sign(got - had) != dir && dir > 0
                         && o.Achievable(Math.Max(1, most), header.W, header.H) <= had)
                         got = detail;
-                    else if (Math.Sign(got - had) != sign)
+                    else if (Math.Sign(got - had) != dir)
                     {
-                        int were = Mathf.RoundToInt(FineStep.Notch(had, -sign, 1, "0", 1, Math.Max(1, most), snapDetail));
+                        int notch = Mathf.RoundToInt(FineStep.Notch(had, -dir, 1, "0", 1, Math.Max(1, most), snapDetail));
                         // While dragging, the value stays put until it is past the midpoint
                         // between had and the notched width; a click goes straight to the notch.
-                        got = Widgets.Slid != 0 && (want - (had + were) / 2f) * sign < 0 ? detail : were;
+                        got = Widgets.Slid != 0 && (want - (had + notch) / 2f) * dir < 0 ? detail : notch;
                     }
                     want = Mathf.Clamp(got, 1, Math.Max(1, most));
                 }
@@ -1293,11 +1293,11 @@ namespace SignLink.UI.Sources
 
             w.Later(() =>
             {
-                Sign now = SignFinder.Root(target);
+                Sign root = SignFinder.Root(target);
                 // The sign still counts as the one read if the stack key is unchanged, or if its
                 // root's texts hash the same as the read.
                 if (s.StackKey != readFor
-                    && !(now && SignPicture.TextsHash(SignBuilder.Content(now)) == hash))
+                    && !(root && SignPicture.TextsHash(SignBuilder.Content(root)) == hash))
                 {
                     signJob.Forget();
                     w.Say("error: " + Lang.T("the sign's picture changed meanwhile; it is read again: press the button once more"));
@@ -1430,9 +1430,9 @@ namespace SignLink.UI.Sources
         /// </summary>
         void SizeTo(float m, float now, bool high, int slid)
         {
-            int sign = slid != 0 ? slid : Math.Sign(m - now);
+            int dir = slid != 0 ? slid : Math.Sign(m - now);
 
-            if (sign == 0 || Math.Abs(m - now) < 1e-4f) return;
+            if (dir == 0 || Math.Abs(m - now) < 1e-4f) return;
 
             if (!known || plan_.W <= 0)
             {
@@ -1443,18 +1443,18 @@ namespace SignLink.UI.Sources
             float got = Planned(m, high);
 
             // The size moved the intended way, so the slider value is taken as it is.
-            if (Math.Sign(got - now) == sign && Math.Abs(got - now) > 1e-4f)
+            if (Math.Sign(got - now) == dir && Math.Abs(got - now) > 1e-4f)
             {
                 o.WidthM = m;
                 return;
             }
 
-            if (slid == 0) { Finer(sign); return; } // a click: one step
+            if (slid == 0) { Finer(dir); return; } // a click: one step
 
-            float next = NextWidth(sign);
+            float next = NextWidth(dir);
             // The next width is taken once the slider is past halfway between the current width
             // and it.
-            if (!float.IsNaN(next) && (m - (now + Planned(next, false)) / 2) * sign >= 0)
+            if (!float.IsNaN(next) && (m - (now + Planned(next, false)) / 2) * dir >= 0)
                 o.WidthM = next;
         }
 
@@ -1466,7 +1466,7 @@ namespace SignLink.UI.Sources
 
             using (Vertical(Theme.Section))
             {
-                float height = known ? (float)header.H / header.W : 0.75f;
+                float aspect = known ? (float)header.H / header.W : 0.75f;
                 float m = known ? plan_.WidthM : o.WidthM;
 
                 snapWidth ??= v => Planned(v, false);
@@ -1483,7 +1483,7 @@ namespace SignLink.UI.Sources
                     most = Mathf.Clamp(plan_.W * 40f / 40, min, 30f);
                 }
                 float relation = !fine && known && plan_.W > 0 && plan_.H > 0
-                    ? (float)plan_.H / plan_.W : height;
+                    ? (float)plan_.H / plan_.W : aspect;
 
                 float pick = Widgets.Number("pic.width", Lang.T("Width"), m, min, most, 0.05f, "m", "0.##",
                     0, fine ? null : snapWidth);
@@ -1491,13 +1491,13 @@ namespace SignLink.UI.Sources
                 if (Widgets.Notched != 0 & fine) Finer(Widgets.Notched);
                 else if (Math.Abs(pick - m) > 1e-4f) SizeTo(pick, m, false, sliding);
 
-                float h = known ? plan_.HeightM : o.WidthM * height;
+                float h = known ? plan_.HeightM : o.WidthM * aspect;
                 float wantH = Widgets.Number("pic.height", Lang.T("Height (same shape)"), h, min * relation, most * relation, 0.05f, "m", "0.##",
                     0, fine ? null : snapHeight);
                 int slidOne = Widgets.Slid;
                 if (Widgets.Notched != 0 & fine) Finer(Widgets.Notched);
                 else if (Math.Abs(wantH - h) > 1e-4f)
-                    SizeTo(Mathf.Clamp(known && plan_.H > 0 ? wantH * plan_.W / plan_.H : wantH / height, min, most), m, false, slidOne);
+                    SizeTo(Mathf.Clamp(known && plan_.H > 0 ? wantH * plan_.W / plan_.H : wantH / aspect, min, most), m, false, slidOne);
             }
 
             GUI.enabled = was;
@@ -1578,12 +1578,12 @@ namespace SignLink.UI.Sources
                 bool bad = h != null && h.Error != null;
                 string size = h == null ? "" : bad ? "   " + Lang.T(h.Error) : $"   {h.W} x {h.H}";
                 bool gif = f.EndsWith(".gif", StringComparison.OrdinalIgnoreCase);
-                long mp = h == null || bad ? 0L : (long)h.W * h.H;
+                long pixels = h == null || bad ? 0L : (long)h.W * h.H;
                 rowWords[i] = Path.GetFileName(f) + size + (gif && !bad ? "   " + Lang.T("moving") : "");
                 rowKey[i] = h == null || bad ? null : f + "|" + h.Stamp;
                 // Only pictures over 4 MP get a box, in whole megapixels. Example: 6000 x 4000
                 // shows "24 MP".
-                rowBox[i] = mp > 4_000_000L ? $"{mp / 1_000_000L} MP" : "";
+                rowBox[i] = pixels > 4_000_000L ? $"{pixels / 1_000_000L} MP" : "";
                 rowBad[i] = bad;
             }
         }

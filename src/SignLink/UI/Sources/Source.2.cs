@@ -119,18 +119,18 @@ namespace SignLink.UI.Sources
         public virtual bool Middle(Session s, Fit fit, bool still, out double x, out double y)
         {
             double tx, ty;
-            bool keep = Centre(s, out tx, out ty);
+            bool known = Centre(s, out tx, out ty);
             // An unknown centre is carried as the origin, so the fit still gets a point to move.
-            if (!keep) { tx = ty = 0; }
+            if (!known) { tx = ty = 0; }
             if (still)
             {
                 x = tx; y = ty;
-                return keep;
+                return known;
             }
             // Only a moving pose carries the centre through the fit; a still one keeps it as
             // measured.
             fit.Centre(tx, ty, out x, out y);
-            return keep;
+            return known;
         }
 
         /// <summary>The preview, or null when there is none.</summary>
@@ -154,15 +154,15 @@ namespace SignLink.UI.Sources
             // Only shared text and a chosen sign are held to the save limit; otherwise nothing is
             // said.
             if (!SignText.Shared() || !s.HasTarget) { return null; }
-            long limit; string way, also;
-            Heavy(s, out _, out limit, out _);
+            long bytes; string why, lighter;
+            Heavy(s, out _, out bytes, out _);
             // A negative byte count means the cost is not known, so no limit message is made for
             // it.
-            if (limit < 0 || SaveCost.Allowed(limit, s.SaveBytes, s.AreaOthers, true, out way)) { return null; }
-            also = Lighter(s);
+            if (bytes < 0 || SaveCost.Allowed(bytes, s.SaveBytes, s.AreaOthers, true, out why)) { return null; }
+            lighter = Lighter(s);
             // The reason from SaveCost starts lower case; its first letter is raised to begin the
-            // sentence, which assumes way is not empty.
-            return char.ToUpper(way[0]) + way.Substring(1) + (also != null ? ". " + also : ".");
+            // sentence, which assumes why is not empty.
+            return char.ToUpper(why[0]) + why.Substring(1) + (lighter != null ? ". " + lighter : ".");
         }
 
         /// <summary>How many bytes putting this costs in the save.</summary>

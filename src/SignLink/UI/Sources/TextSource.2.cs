@@ -349,16 +349,16 @@ namespace SignLink.UI.Sources
         private void Measure(Session s)
         {
             if (previewOnSign == null || (ReferenceEquals(measuredText, previewOnSign) && ReferenceEquals(measuredFor, s.Target))) { return; }
-            TMP_Text shown = Plugin.Preview.First;
+            TMP_Text widget = Plugin.Preview.First;
             // When the preview widget does not show this text, the chosen sign's own widget is
             // measured instead, and only while no verb is chosen (Verb.None).
-            if (shown == null || shown.text != previewOnSign)
+            if (widget == null || widget.text != previewOnSign)
             {
                 Sign look = s.Verb == Verb.None ? (s.Stack.Count > 0 ? s.Stack[0] : s.Target) : null;
-                shown = look && look.m_textWidget && look.m_textWidget.isActiveAndEnabled ? look.m_textWidget : null;
+                widget = look && look.m_textWidget && look.m_textWidget.isActiveAndEnabled ? look.m_textWidget : null;
             }
             Vector2 first, last;
-            if (shown == null || !Ink.Rect(shown, out first, out last)) return;
+            if (widget == null || !Ink.Rect(widget, out first, out last)) return;
             measuredText = previewOnSign;
             Fit made = previewPose;
             // The ink box is divided by the preview's scale, to give the size at scale 1; a zero
@@ -440,8 +440,7 @@ namespace SignLink.UI.Sources
                 SignMarks.SetSource(p[0], SignRecipe.ForText().ToString());
                 // What this put wrote is what the box follows when the sign reports it.
                 adopt = put;
-                double h, a; bool wrapped;
-                Fit full = SignFit.Read(p[0], out h, out a, out wrapped);
+                Fit full = SignFit.Read(p[0], out _, out _, out _);
                 // The fit is read back from the sign, so the controls show what was actually laid
                 // out.
                 s.Chosen.Fit = full;

@@ -469,9 +469,9 @@ namespace SignLink.UI.Sources
         /// <summary>Whether the current lines can be set at any size.</summary>
         public override bool Movable(Session s)
         {
-            if (pitchFor != shown)
+            if (movableFor != shown)
             {
-                pitchFor = shown;
+                movableFor = shown;
                 string why;
                 // An empty text counts as movable. The result is kept until the text changes.
                 movable = shown.Length == 0 || TextTransform.Supports(new[] { shown }, out why);
@@ -479,7 +479,7 @@ namespace SignLink.UI.Sources
 
             return movable;
         }
-        string pitchFor;
+        string movableFor;
 
         public override string Problem(Session s)
         {
@@ -515,9 +515,7 @@ namespace SignLink.UI.Sources
                 SignMarks.SetSource(put[0], SignRecipe.ForText().ToString());
                 // This lets Tick follow the sign's new text into the box.
                 adopt = t;
-                double x1, x2;
-                bool x3;
-                Fit placed = SignFit.Read(put[0], out x1, out x2, out x3);
+                Fit placed = SignFit.Read(put[0], out _, out _, out _);
                 // The fit is read back from the sign, since the sign may have set it differently.
                 s.Chosen.Fit = placed;
                 w.Select(put[0], false);
