@@ -285,7 +285,7 @@ namespace SignLink.UI {
 
                 // Only text of 50000 characters or less is unfitted. Longer text, and any other
                 // kind, is kept as it is, and hidden text gives an empty string.
-                Held.Made = Hidden ? "" : Held.Recipe.Kind == SignRecipe.Kinds.Text && Held.Text.Length <= 50000
+                Held.Made = Hidden ? "" : Held.Recipe.Kind == SignRecipe.Kinds.Text && Held.Text.Length <= Sources.TextSource.MaxChars
                     ? MadeOf(Held.Text, Held.Fit) : Held.Text;
 
                 // Whether the text of what is at the point can be rewritten at all has to be
@@ -443,7 +443,7 @@ namespace SignLink.UI {
                 // 40, over the fit scale. W=80, Pitch=0.5, Scale=2 gives 0.5. A zero pitch or
                 // scale gives zero.
                 NaturalM = r.Pitch > 0 && Held.Fit.Scale > 0
-                    ? new Vector2((float)(r.W * r.Pitch / 40.0 / Held.Fit.Scale), (float)(r.H * r.Pitch / 40.0 / Held.Fit.Scale))
+                    ? new Vector2((float)(r.W * r.Pitch / Snippets.WuPerM / Held.Fit.Scale), (float)(r.H * r.Pitch / Snippets.WuPerM / Held.Fit.Scale))
                     : Vector2.zero;
                 if (r.Rows != null) View.Set(r.W, r.H, r.Rows, r.Fps);
                 else if (r.Render != null) {

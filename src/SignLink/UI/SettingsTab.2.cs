@@ -26,10 +26,10 @@ namespace SignLink.UI
         {
             if (PreviewWidth.HasValue)
                 PluginConfig.MenuWidth.Value = PreviewWidth.Value <= 0f
-                    ? 0f : WindowSizing.Clamp(PreviewWidth.Value, 0.2f, 1f);
+                    ? 0f : WindowSizing.Clamp(PreviewWidth.Value, WindowSizing.WidthLeast, WindowSizing.WidthMost);
             if (PreviewHeight.HasValue)
                 PluginConfig.MenuHeight.Value = WindowSizing.Clamp(PreviewHeight.Value,
-                    0.4f, 1f);
+                    WindowSizing.HeightLeast, WindowSizing.HeightMost);
             PreviewWidth = PreviewHeight = null;
         }
 
@@ -117,8 +117,8 @@ namespace SignLink.UI
         {
             // A width of zero or below means auto and is kept as 0. Other values are clamped to
             // 20–100 %, and the height to 40–100 %.
-            PreviewWidth = width <= 0f ? 0f : WindowSizing.Clamp(width, 0.2f, 1f);
-            PreviewHeight = WindowSizing.Clamp(height, 0.4f, 1f);
+            PreviewWidth = width <= 0f ? 0f : WindowSizing.Clamp(width, WindowSizing.WidthLeast, WindowSizing.WidthMost);
+            PreviewHeight = WindowSizing.Clamp(height, WindowSizing.HeightLeast, WindowSizing.HeightMost);
         }
 
         // The Default size button: zero width is the auto size.

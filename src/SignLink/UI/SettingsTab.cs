@@ -59,8 +59,8 @@ namespace SignLink.UI
         /// </summary>
         public static void Resize(float width, float height)
         {
-            PreviewWidth = width <= 0f ? (float?)0f : WindowSizing.Clamp(width, 0.2f, 1f);
-            PreviewHeight = WindowSizing.Clamp(height, 0.4f, 1f);
+            PreviewWidth = width <= 0f ? 0f : WindowSizing.Clamp(width, WindowSizing.WidthLeast, WindowSizing.WidthMost);
+            PreviewHeight = WindowSizing.Clamp(height, WindowSizing.HeightLeast, WindowSizing.HeightMost);
         }
         /// <summary>
         /// Commits both previews and clears them, so the config is the source again on the next
@@ -71,11 +71,11 @@ namespace SignLink.UI
             if (PreviewWidth.HasValue)
             {
                 PluginConfig.MenuWidth.Value = PreviewWidth.Value > 0f
-                    ? WindowSizing.Clamp(PreviewWidth.Value, 0.2f, 1f) : 0f;
+                    ? WindowSizing.Clamp(PreviewWidth.Value, WindowSizing.WidthLeast, WindowSizing.WidthMost) : 0f;
             }
             if (PreviewHeight.HasValue)
             {
-                PluginConfig.MenuHeight.Value = WindowSizing.Clamp(PreviewHeight.Value, 0.4f, 1f);
+                PluginConfig.MenuHeight.Value = WindowSizing.Clamp(PreviewHeight.Value, WindowSizing.HeightLeast, WindowSizing.HeightMost);
             }
             PreviewWidth = PreviewHeight = null;
         }

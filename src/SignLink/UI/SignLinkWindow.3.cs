@@ -362,7 +362,7 @@ namespace SignLink.UI {
 
     string[] AreaTitle() {
       // 614400 bytes is 600 × 1024.
-      const long limitBytes = 614400;
+      const long limitBytes = SaveCost.AreaLimit;
       // The figures are worked out again at most every 0.5 s. An empty set is returned when the
       // text is not shared.
       if (UnityEngine.Time.unscaledTime - areaTitleAt < 0.5f) return areaTitle;
@@ -442,7 +442,7 @@ namespace SignLink.UI {
         tab = System.Array.FindIndex(tabs, x => x is SignTab);
         kit.Scroll = Vector2.zero; Widgets.DropFocus(); SettingsTab.StopCapture();
       }
-      var pickedTab = Widgets.Tabs(tab, names, usable, Theme.Tab, Widgets.H(NearbyRadius));
+      var pickedTab = Widgets.Tabs(tab, names, usable, Theme.Tab, Widgets.H(30f));
       // The tab switch is deferred because changing it mid-frame would draw a different layout in
       // Repaint than was measured in Layout.
       if (pickedTab != tab) Later(() => {
@@ -774,7 +774,7 @@ namespace SignLink.UI {
     }
 
     void NearbyPanel() {
-      int mode = Widgets.Toolbar(listMode, ListModes, Theme.Tab, Widgets.W(Widgets.ContentWidth - NearbyRadius));
+      int mode = Widgets.Toolbar(listMode, ListModes, Theme.Tab, Widgets.W(Widgets.ContentWidth - 30f));
       // A mode change forces both lists to refresh at the next Layout.
       if (mode != listMode) Later(() => { listMode = mode; nearbyAt = -1; farAt = -100; });
       if (Event.current.type == EventType.Layout) {

@@ -223,7 +223,7 @@ namespace SignLink.UI
                 // A pending open expires 30 seconds after it was asked for, or as soon as the
                 // window is already open; until then it waits for CanOpen, so an editor or menu
                 // still on screen only delays it.
-                if (IsOpen || Time.unscaledTime - openAt > NearbyRadius) { openAt = -1; openForSign = null; }
+                if (IsOpen || Time.unscaledTime - openAt > 30f) { openAt = -1; openForSign = null; }
                 else if (CanOpen())
                 {
                     openAt = -1;
@@ -421,7 +421,7 @@ namespace SignLink.UI
             areaTitleAt = Time.unscaledTime;
             // Without a target, it counts the other signs around the player.
             long area = Session.HasTarget ? Session.AreaNow : (Player.m_localPlayer ? SignArea.Others(Player.m_localPlayer.transform.position, null, out _) : 0L);
-            string here = SaveCost.Label(area), cap = SaveCost.Label(614400L);
+            string here = SaveCost.Label(area), cap = SaveCost.Label(SaveCost.AreaLimit);
             // Without shared text there is no limit to compare against, so the title shows only
             // the size, in three lengths.
             if (!SignText.Shared())
@@ -431,7 +431,7 @@ namespace SignLink.UI
             }
             // Over the limit, the title bar is flagged and the longest reading warns that only
             // lighter content is accepted.
-            areaOver = area > 614400L;
+            areaOver = area > SaveCost.AreaLimit;
             return areaTitle = new[] { areaOver ? Lang.F("{0} / {1} multiplayer area limit (over: only lighter content)", here, cap) : Lang.F("{0} / {1} multiplayer area limit", here, cap), areaOver ? Lang.F("{0} / {1} area limit (over)", here, cap) : Lang.F("{0} / {1} area limit", here, cap), here + " / " + cap };
         }
 
@@ -689,7 +689,7 @@ namespace SignLink.UI
         {
             float now = Time.unscaledTime;
             // The same root within 0.5 s reuses the cached stack and only redraws the outline.
-            if (root == hoverFor && now - hoverForAt < 0.5f)
+            if (root == hoverFor && now - hoverForAt < LookEvery)
             {
                 if (hovering && hoverFirst)
                 {
@@ -794,7 +794,7 @@ namespace SignLink.UI
                     barAt = Time.unscaledTime;
                     barCount = Session.Stack.Count;
                     // A pose suffix is added only when tilt or turn exceeds 0.05.
-                    barPose = Mathf.Abs(Session.SignTilt) > LookMoving || Mathf.Abs(Session.SignTurn) > LookMoving ? " · " + SignPose.Describe(Session.SignTilt, Session.SignTurn) : "";
+                    barPose = Mathf.Abs(Session.SignTilt) > 0.05f || Mathf.Abs(Session.SignTurn) > 0.05f ? " · " + SignPose.Describe(Session.SignTilt, Session.SignTurn) : "";
                     barName = Session.Name;
                     string name = barName.Length > 0 ? barName : Lang.T("A sign");
                     barLine = (barCount > 1 ? Lang.F("{0} · {1} · {2} signs", name, SignWords.Distance(Target), barCount) : Lang.F("{0} · {1}", name, SignWords.Distance(Target))) + barPose;
@@ -928,7 +928,7 @@ namespace SignLink.UI
                 parts.Add(SaveCost.Label(save));
             }
             SignPose.Read(first, out float tilt, out float turn);
-            if (Mathf.Abs(tilt) > LookMoving || Mathf.Abs(turn) > LookMoving) parts.Add(SignPose.Describe(tilt, turn));
+            if (Mathf.Abs(tilt) > 0.05f || Mathf.Abs(turn) > 0.05f) parts.Add(SignPose.Describe(tilt, turn));
             return string.Join(" · ", parts.ToArray());
         }
 
@@ -1054,7 +1054,7 @@ namespace SignLink.UI
             }
             using (Widgets.Scroll(ref nearbyScroll, 170f, null))
             {
-                if (nearby.Count == 0) Widgets.Hint(Lang.F("None within {0} m", listMode == 1 ? 100 : 30));
+                if (nearby.Count == 0) Widgets.Hint(Lang.F("None within {0} m", listMode == 1 ? 100 : NearbyRadius));
                 GUILayoutOption[] width = { Widgets.W(Widgets.ContentWidth - 30f) };
                 float visibleBottom = nearbyScroll.y + viewHeight;
                 bool repaint = Event.current.type == EventType.Repaint;

@@ -56,7 +56,7 @@ namespace SignLink.UI
                             Field("World save", SaveCost.Label(s.SaveBytes) ?? "", width: w);
                             // 524288 bytes is 512 KiB; one sign's content above this marks the
                             // sign too big, whatever the total save size.
-                            bool tooBig = s.Largest > 524288;
+                            bool tooBig = s.Largest > SignText.NetworkLimit;
                             // The true argument is passed to SaveCost.Fits unchanged; the message
                             // beside it names 307200 bytes (300 KiB) as the limit being passed.
                             bool tooMuch = !SaveCost.Fits(s.SaveBytes, true);
@@ -70,7 +70,7 @@ namespace SignLink.UI
                             int level = s.Held.Empty || !s.GlyphsKnown ? 0 : SaveCost.Level(seconds);
                             Field("Multiplayer",
                                 (tooBig ? "too big: " + SaveCost.Label(s.Largest) + " on a sign"
-                                 : tooMuch ? "over " + SaveCost.Label(307200L)
+                                 : tooMuch ? "over " + SaveCost.Label(SaveCost.SignLimit)
                                  : "fits") + (s.Held.Empty ? ""
                                  : s.GlyphsKnown ? " · " + seconds.ToString("0.#") + " s to load"
                                  : " · counting ..."),
@@ -245,8 +245,7 @@ namespace SignLink.UI
             byte[] anim = Animation.StoredAnims.Blob(root);
             // Only an animation that can be unpacked is copied; the out values are thrown away,
             // and the stored bytes are kept as they are.
-            string[] dummy; float dummyDelay;
-            if (anim != null && anim.Length > 0 && Animation.StoredAnims.TryUnpack(anim, out dummy, out dummyDelay))
+            if (anim != null && anim.Length > 0 && Animation.StoredAnims.TryUnpack(anim, out _, out _))
             {
                 clip.Anim = anim;                              // the whole piece, as stored
                 clip.Still = Animation.StoredAnims.Still(SignFinder.Zdo(root));
@@ -259,10 +258,8 @@ namespace SignLink.UI
                 clip.Name = SignMarks.Name(root);
                 if (SignFit.Stored(root))
                 {
-                    double c0x, c0y; bool c0Known;
-                    clip.Fit = SignFit.Read(root, out c0x, out c0y, out c0Known);
+                    clip.Fit = SignFit.Read(root, out clip.C0x, out clip.C0y, out clip.C0Known);
                     clip.HasFit = true;
-                    clip.C0x = c0x; clip.C0y = c0y; clip.C0Known = c0Known;
                 }
             }
             return clip;

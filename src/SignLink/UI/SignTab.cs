@@ -4,7 +4,6 @@ using SignLink.Animation;
 using SignLink.Pictures;
 using SignLink.Signs;
 using UnityEngine;
-using Lang = CynoVex.Kit.Lang;
 
 namespace SignLink.UI
 {
@@ -76,11 +75,11 @@ namespace SignLink.UI
                         {
                             // 524288 bytes is 512 KiB on the single largest sign. When this and
                             // the total limit both fail, "too big" is the one shown.
-                            bool tooBig = s.Largest > 524288;
+                            bool tooBig = s.Largest > SignText.NetworkLimit;
                             bool over = !SaveCost.Fits(s.SaveBytes, true);
                             Widgets.Field(Lang.T("Multiplayer"),
                                 tooBig ? Lang.F("too big: {0} on a sign", SaveCost.Label(s.Largest))
-                                    : over ? Lang.F("over {0}", SaveCost.Label(307200L))
+                                    : over ? Lang.F("over {0}", SaveCost.Label(SaveCost.SignLimit))
                                     : Lang.T("fits"),
                                 tooBig || over ? Theme.Warn : Theme.Good, tw, 110f);
                         }

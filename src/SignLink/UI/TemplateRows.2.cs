@@ -174,8 +174,8 @@ namespace SignLink.UI
 
                         // The numbers come back as floats and are truncated to whole cells, within
                         // 1 to 16.
-                        cols = (int)Widgets.Number("tpl.cols", "Columns", cols, 1f, 16f, 1f, "", "0");
-                        rows = (int)Widgets.Number("tpl.rows", "Rows", rows, 1f, 16f, 1f, "", "0");
+                        cols = (int)Widgets.Number("tpl.cols", "Columns", cols, 1f, MaxCells, 1f, "", "0");
+                        rows = (int)Widgets.Number("tpl.rows", "Rows", rows, 1f, MaxCells, 1f, "", "0");
                         cellCm = Widgets.Number("tpl.cell", "Cell", cellCm, 2f, 200f, 1f, "cm", "0");
                         ColourRows(w, "Colour A", a, "tpl.a", true);
                         ColourRows(w, "Colour B", b, "tpl.b", true);

@@ -142,8 +142,8 @@ internal sealed class TemplateRows
                 case 3:
                     { int g = W.Choice(Lang.T("Glyph"), patternGlyph, GlyphData.PatternGlyphs); if (g != patternGlyph) { w.Later(() => patternGlyph = g); } }
                     // The cast to int truncates the slider value, which is kept within 1 to 16.
-                    cols = (int)W.Number("tpl.cols", Lang.T("Columns"), cols, 1, 16, 1f, "", "0");
-                    rows = (int)W.Number("tpl.rows", Lang.T("Rows"), rows, 1, 16, 1f, "", "0");
+                    cols = (int)W.Number("tpl.cols", Lang.T("Columns"), cols, 1, MaxCells, 1f, "", "0");
+                    rows = (int)W.Number("tpl.rows", Lang.T("Rows"), rows, 1, MaxCells, 1f, "", "0");
                     cellCm = W.Number("tpl.cell", Lang.T("Cell"), cellCm, 2f, 200f, 1f, "cm", "0");
                     ColourRows(w, Lang.T("Colour A"), a, "tpl.a");
                     ColourRows(w, Lang.T("Colour B"), b, "tpl.b");

@@ -307,7 +307,7 @@ namespace SignLink.UI
             {
                 try
                 {
-                    int n = ThumbCache.Prune(folder, 100L * 1024 * 1024);
+                    int n = ThumbCache.Prune(folder, ThumbCache.Cap);
                     if (n > 0)
                     {
                         Plugin.Log.LogInfo(string.Format("thumbnail cache: {0} old file(s) removed (over {1} MB)", n, 100L));
@@ -403,7 +403,7 @@ namespace SignLink.UI
                 {
                     throw new System.ArgumentException(
                         string.Format("{0} MP: made when it is picked",
-                            (long)pw * ph / MaxPreviewPixels));
+                            (long)pw * ph / 1_000_000));
                 }
                 PictureImporter.RawTexture raw = MainThread.Run(() => PictureImporter.ReadRaw(bytes), 15000);
                 byte[] big = RawPixels.ToRgba(raw.Bytes, raw.Format, raw.W, raw.H, 0, out int bw, out int bh);

@@ -237,7 +237,7 @@ namespace SignLink.UI.Sources
                 {
                     // Stored sizes are divided by 40 to get metres; for example a 200 by 80 piece
                     // becomes 5 by 2 m.
-                    q.NaturalM = new Vector2((float)(w / 40.0), (float)(h / 40.0));
+                    q.NaturalM = new Vector2((float)(w / Snippets.WuPerM), (float)(h / Snippets.WuPerM));
                 }
                 List<int[]> runs;
                 double scale;
@@ -247,7 +247,7 @@ namespace SignLink.UI.Sources
                     // size of its own.
                     if (q.NaturalM.x <= 0f && scale > 0.0)
                     {
-                        q.NaturalM = new Vector2((float)(q.W * scale / 40.0), (float)(q.H * scale / 40.0));
+                        q.NaturalM = new Vector2((float)(q.W * scale / Snippets.WuPerM), (float)(q.H * scale / Snippets.WuPerM));
                     }
                     q.Rows = runs.ConvertAll(g => Thumb.Rows(g, q.W, q.H));
                     q.Info = p.Name + ": " + q.W + " x " + q.H + " pixels" + describes

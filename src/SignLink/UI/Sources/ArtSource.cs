@@ -6,7 +6,6 @@ using SignLink.Presets;
 using SignLink.Signs;
 using UnityEngine;
 
-using Vector2 = UnityEngine.Vector2;
 
 namespace SignLink.UI.Sources
 {
@@ -85,14 +84,14 @@ namespace SignLink.UI.Sources
                     quick.Largest = Math.Max(quick.Largest, System.Text.Encoding.UTF8.GetByteCount(body));
                 // Worked: a size of 200 by 120 gives 5 by 3 m.
                 if (p.Size(out double w, out double h))
-                    quick.NaturalM = new Vector2((float)(w / 40.0), (float)(h / 40.0));
+                    quick.NaturalM = new Vector2((float)(w / Snippets.WuPerM), (float)(h / Snippets.WuPerM));
 
                 if (TextReadback.ReadFrames(frames, out quick.W, out quick.H, out var pixels, out double realScale, true))
                 {
                     // Only when Size gave nothing. Worked: 80 by 40 pixels at a real scale of 0.5
                     // give 1 by 0.5 m.
                     if (quick.NaturalM.x <= 0f && realScale > 0)
-                        quick.NaturalM = new Vector2((float)(quick.W * realScale / 40.0), (float)(quick.H * realScale / 40.0));
+                        quick.NaturalM = new Vector2((float)(quick.W * realScale / Snippets.WuPerM), (float)(quick.H * realScale / Snippets.WuPerM));
                     quick.Rows = pixels.ConvertAll(g => Thumb.Rows(g, quick.W, quick.H));
                     int frames_n = pixels.Count;
                     // The text is worked out when Info is called, in whatever language is current

@@ -785,9 +785,9 @@ namespace SignLink.UI.Sources
                 stand -= signRead.ShiftU * System.Math.Sin(a);
             }
             // Sign units are 40 to a metre, e.g. 80 is 2 m.
-            o.RightM = (float)(right / 40);
-            o.UpM = (float)(up / 40);
-            o.OutM = (float)(stand / 40);
+            o.RightM = (float)(right / Snippets.WuPerM);
+            o.UpM = (float)(up / Snippets.WuPerM);
+            o.OutM = (float)(stand / Snippets.WuPerM);
         }
 
         private void ReadSign(Session s, float now)
@@ -843,7 +843,7 @@ namespace SignLink.UI.Sources
                 source = new Decoded { File = SignFile, Stamp = signJob.Done,
                     Rgba = got.P.Rgba, W = got.P.W, H = got.P.H, SrcW = got.P.W, SrcH = got.P.H };
                 // The sign's own width in metres: columns x pitch / 40.
-                signNativeM = (float)(got.P.W * got.P.Pitch / 40.0);
+                signNativeM = (float)(got.P.W * got.P.Pitch / Snippets.WuPerM);
                 if (again) return;
                 o.Detail = got.P.W;
                 o.DetailAuto = false;
@@ -977,9 +977,9 @@ namespace SignLink.UI.Sources
         /// </summary>
         private static long MaxTarget(Session s)
         {
-            if (!SignText.Shared() || !s.HasTarget) return 307200L;
-            return System.Math.Min(307200L,
-                System.Math.Max(0L, 614400L - s.AreaOthers));
+            if (!SignText.Shared() || !s.HasTarget) return SaveCost.SignLimit;
+            return System.Math.Min(SaveCost.SignLimit,
+                System.Math.Max(0L, SaveCost.AreaLimit - s.AreaOthers));
         }
 
         private long maxTarget;
@@ -1400,7 +1400,7 @@ namespace SignLink.UI.Sources
                 rowKey[i] = head != null && !bad ? file + "|" + head.Stamp : null;
                 // Files above 4,000,000 pixels show a size badge in place of a thumbnail, e.g.
                 // 6,000 x 4,000 = 24,000,000 shows "24 MP".
-                rowBox[i] = pixels <= 4000000 ? "" : pixels / 1000000 + " MP";
+                rowBox[i] = pixels <= Thumbs.MaxDecodePixels ? "" : pixels / 1000000 + " MP";
                 rowBad[i] = bad;
             }
         }

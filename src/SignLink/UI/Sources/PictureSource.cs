@@ -929,9 +929,9 @@ namespace SignLink.UI.Sources
                 @out -= signRead.ShiftU * Math.Sin(t);
             }
             // The fit is in units of 40 per metre, and the options are in metres.
-            o.RightM = (float)(right / 40);
-            o.UpM = (float)(up / 40);
-            o.OutM = (float)(@out / 40);
+            o.RightM = (float)(right / Snippets.WuPerM);
+            o.UpM = (float)(up / Snippets.WuPerM);
+            o.OutM = (float)(@out / Snippets.WuPerM);
         }
         const string FromSignFile = "<the sign>";
 
@@ -991,7 +991,7 @@ namespace SignLink.UI.Sources
                 };
                 // Native width in metres, with 40 units to the metre. Example: 200 px at pitch 0.4
                 // gives 200 * 0.4 / 40 = 2 m.
-                signNativeM = (float)(got.P.W * got.P.Pitch / 40d);
+                signNativeM = (float)(got.P.W * got.P.Pitch / Snippets.WuPerM);
                 if (keep) return;
 
                 // Once per new read: the quality and width are the sign's own.
@@ -1119,8 +1119,8 @@ namespace SignLink.UI.Sources
         /// </summary>
         static long MaxTarget(Session s) =>
             SignText.Shared() && s.HasTarget
-                ? Math.Min(307_200L, Math.Max(0L, 614_400L - s.AreaOthers))
-                : 307_200L;
+                ? Math.Min(SaveCost.SignLimit, Math.Max(0L, SaveCost.AreaLimit - s.AreaOthers))
+                : SaveCost.SignLimit;
 
         /// <summary>
         /// Steps the resolution towards the target: one step per finished
@@ -1583,7 +1583,7 @@ namespace SignLink.UI.Sources
                 rowKey[i] = h == null || bad ? null : f + "|" + h.Stamp;
                 // Only pictures over 4 MP get a box, in whole megapixels. Example: 6000 x 4000
                 // shows "24 MP".
-                rowBox[i] = pixels > 4_000_000L ? $"{pixels / 1_000_000L} MP" : "";
+                rowBox[i] = pixels > Thumbs.MaxDecodePixels ? $"{pixels / 1_000_000L} MP" : "";
                 rowBad[i] = bad;
             }
         }

@@ -168,8 +168,8 @@ namespace SignLink.UI.Sources
         /// <summary>How many bytes putting this costs in the save.</summary>
         public long Bytes(Session s)
         {
-            long bytes, big; double seconds;
-            Heavy(s, out seconds, out bytes, out big);
+            long bytes;
+            Heavy(s, out _, out bytes, out _);
             return bytes;
         }
 

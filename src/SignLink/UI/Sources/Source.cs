@@ -110,9 +110,9 @@ namespace SignLink.UI.Sources
             string over = Limit(s);
             // With no sign chosen, Limit is always null. The fallback checks against 307200 bytes
             // (300 × 1024) for one sign instead.
-            if (over == null && !s.HasTarget && bytes > 307200L)
+            if (over == null && !s.HasTarget && bytes > SaveCost.SignLimit)
                 over = Lang.F("{0} is over the {1} SignLink stores on one sign",
-                    SaveCost.Label(bytes), SaveCost.Label(307200L));
+                    SaveCost.Label(bytes), SaveCost.Label(SaveCost.SignLimit));
             if (over != null) Row(Lang.T("Multiplayer"), over, Theme.Warn);
             else Row(Lang.T("Multiplayer"), Lang.T("fits the limits"), Theme.Good);
             // A negative or unknown size is left to DownloadSeconds and Level to grade.

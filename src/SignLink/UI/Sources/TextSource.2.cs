@@ -396,7 +396,6 @@ namespace SignLink.UI.Sources
             if (!ReferenceEquals(movableFor, shown))
             {
                 movableFor = shown;
-                string _;
                 // An empty text counts as movable, so the size controls are not locked before
                 // typing.
                 movable = shown.Length == 0 || TextTransform.Supports(new[] { shown }, out _);
