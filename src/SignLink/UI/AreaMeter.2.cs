@@ -16,24 +16,24 @@ internal static class AreaMeter
 
 		var here = s.AreaNow;
 		// A negative newBytes means no new bytes to weigh, so the area counts as it stands now.
-		var others = newBytes >= 0 ? s.AreaOthers + newBytes : here;
-		var total = Math.Max(here, others);
+		var after = newBytes >= 0 ? s.AreaOthers + newBytes : here;
+		var total = Math.Max(here, after);
 		// Over 600 KB warns harder when shared; under it, unshared areas only inform, and shared
 		// ones turn amber past 450 KB.
 		var color = total > 614400L ? (shared ? Meter.Over : Meter.Near)
 			: !shared ? Meter.Info
 			: total > 460800L ? Meter.Near : Meter.Good;
 
-		var use = SaveCost.Label(others) + " / " + SaveCost.Label(614400L) + (shared ? "" : " on a server");
-		var therePitch = others != here ? " · already " + SaveCost.Label(here) : "";
+		var mark = SaveCost.Label(after) + " / " + SaveCost.Label(614400L) + (shared ? "" : " on a server");
+		var already = after != here ? " · already " + SaveCost.Label(here) : "";
 		var signs = $" · {s.AreaCount} SignLink sign{(s.AreaCount == 1 ? "" : "s")}";
 		// Label lines go from longest to shortest, presumably so the bar can use one that fits.
-		Meter.Bar("Area", Math.Min(here, others), total, 614400L, color, new[]
+		Meter.Bar("Area", Math.Min(here, after), total, 614400L, color, new[]
 		{
-			use + $" within {100} m" + therePitch + signs,
-			use + therePitch + signs,
-			use + therePitch,
-			use,
+			mark + $" within {100} m" + already + signs,
+			mark + already + signs,
+			mark + already,
+			mark,
 		});
 		if (!underButton) Widgets.Space(10f);
 	}
@@ -48,11 +48,11 @@ internal static class AreaMeter
 
 		// Shifting by 20 gives whole megabytes, rounded down.
 		var text = $"{used >> 20} / {pool >> 20} MB";
-		var add = used != here ? $" · already {(here) >> 20} MB" : "";
+		var already = used != here ? $" · already {(here) >> 20} MB" : "";
 		Meter.Bar("GIFs", here, used, pool, color, new[]
 		{
-			text + " of moving GIF frames here" + add,
-			text + add,
+			text + " of moving GIF frames here" + already,
+			text + already,
 			text,
 		});
 	}

@@ -84,10 +84,10 @@ internal sealed class BoardDouble
 			piece.transform.SetParent(copy.transform, false);
 			piece.transform.localPosition = tr.InverseTransformPoint(r.transform.position);
 			piece.transform.localRotation = Quaternion.Inverse(tr.rotation) * r.transform.rotation;
-			var f = r.transform.lossyScale;
-			var p = tr.lossyScale;
+			var partScale = r.transform.lossyScale;
+			var signScale = tr.lossyScale;
 			// A near-zero parent scale counts as 1, which avoids dividing by zero.
-			piece.transform.localScale = new Vector3(f.x / Safe(p.x), f.y / Safe(p.y), f.z / Safe(p.z));
+			piece.transform.localScale = new Vector3(partScale.x / Safe(signScale.x), partScale.y / Safe(signScale.y), partScale.z / Safe(signScale.z));
 			piece.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
 			var mr = piece.AddComponent<MeshRenderer>();
 			mr.sharedMaterials = r.sharedMaterials;

@@ -58,8 +58,8 @@ namespace SignLink.UI
             }
 
             // Placed anew every call, so the copy follows the chosen pose.
-            s.PendingPose(sign, s.Chosen.Fit, out Vector3 place, out Quaternion direction);
-            copy.transform.SetPositionAndRotation(place, direction);
+            s.PendingPose(sign, s.Chosen.Fit, out Vector3 place, out Quaternion rotation);
+            copy.transform.SetPositionAndRotation(place, rotation);
         }
 
         public void End()
@@ -122,10 +122,10 @@ namespace SignLink.UI
         private static GameObject MakeCopy(Sign o)
         {
             var holder = new GameObject("SignLinkBoardDouble");
-            Transform s = o.transform;
-            holder.transform.SetPositionAndRotation(s.position, s.rotation);
+            Transform root = o.transform;
+            holder.transform.SetPositionAndRotation(root.position, root.rotation);
             // The holder has no parent, so the sign's world scale is its local scale.
-            holder.transform.localScale = s.lossyScale;
+            holder.transform.localScale = root.lossyScale;
 
             // LOD0 only: the other levels' meshes would draw over it
             LODGroup lodGroup = o.GetComponentInChildren<LODGroup>();
@@ -154,11 +154,11 @@ namespace SignLink.UI
                 go.transform.SetParent(holder.transform, false);
                 // Position and rotation are taken into the sign's space. The scale divides out the
                 // holder's, so part 1 on a sign of 2 gets 0.5 and draws at 1 again.
-                go.transform.localPosition = s.InverseTransformPoint(r.transform.position);
-                go.transform.localRotation = Quaternion.Inverse(s.rotation) * r.transform.rotation;
-                Vector3 them = r.transform.lossyScale;
-                Vector3 us = s.lossyScale;
-                go.transform.localScale = new Vector3(them.x / Safe(us.x), them.y / Safe(us.y), them.z / Safe(us.z));
+                go.transform.localPosition = root.InverseTransformPoint(r.transform.position);
+                go.transform.localRotation = Quaternion.Inverse(root.rotation) * r.transform.rotation;
+                Vector3 partScale = r.transform.lossyScale;
+                Vector3 signScale = root.lossyScale;
+                go.transform.localScale = new Vector3(partScale.x / Safe(signScale.x), partScale.y / Safe(signScale.y), partScale.z / Safe(signScale.z));
                 go.AddComponent<MeshFilter>().sharedMesh = mf.sharedMesh;
                 var mr = go.AddComponent<MeshRenderer>();
                 mr.sharedMaterials = r.sharedMaterials;

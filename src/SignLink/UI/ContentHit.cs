@@ -52,12 +52,12 @@ internal static class ContentHit
                 // is missed.
                 continue;
             }
-            if (!Meets(t.transform, origin, direction, distance, out float z, out Vector3 q))
+            if (!Meets(t.transform, origin, direction, distance, out float z, out Vector3 point))
                 continue;
             // The text's bounds rule out most crossings before anything is measured.
             Bounds bounds = t.bounds;
             // Zero extents are not taken as proof of a miss; such text goes on to be measured.
-            if (bounds.extents.x > 0f && (Mathf.Abs(q.x - bounds.center.x) > bounds.extents.x || Mathf.Abs(q.y - bounds.center.y) > bounds.extents.y))
+            if (bounds.extents.x > 0f && (Mathf.Abs(point.x - bounds.center.x) > bounds.extents.x || Mathf.Abs(point.y - bounds.center.y) > bounds.extents.y))
                 continue;
             if (!kept.TryGetValue(s, out Kept k))
                 kept[s] = k = new Kept();
@@ -70,7 +70,7 @@ internal static class ContentHit
                 k.Measured = Ink.Rect(t, out k.Lo, out k.Hi);
             }
             // The cheap rectangle test runs before Ink.Covers.
-            if (k.Measured && q.x >= k.Lo.x && q.x <= k.Hi.x && q.y >= k.Lo.y && q.y <= k.Hi.y && Ink.Covers(t, q))
+            if (k.Measured && point.x >= k.Lo.x && point.x <= k.Hi.x && point.y >= k.Lo.y && point.y <= k.Hi.y && Ink.Covers(t, point))
             {
                 best = s;
                 distance = z;

@@ -347,7 +347,7 @@ internal sealed class ContentPreview
         posedAt = at;
         posedFacing = facing;
         posedPending = pending;
-        s.PendingPose(target, fit, out Vector3 place, out Quaternion turn);
+        s.PendingPose(target, fit, out Vector3 place, out Quaternion rotation);
         Transform canvas = target.m_textWidget.GetComponentInParent<Canvas>().transform;
         // The canvas's place and turn relative to the sign, applied again at the pending pose.
         Vector3 offset = tr.InverseTransformPoint(canvas.position);
@@ -358,7 +358,7 @@ internal sealed class ContentPreview
         for (int i = 0; i < copies.Count; i++)
         {
             Transform copy = copies[i].transform;
-            copy.SetPositionAndRotation(place + turn * (offset + Vector3.forward * (step * i)), turn * local);
+            copy.SetPositionAndRotation(place + rotation * (offset + Vector3.forward * (step * i)), rotation * local);
             // root is never moved or scaled, so local scale equals world scale.
             copy.localScale = canvas.lossyScale;
         }

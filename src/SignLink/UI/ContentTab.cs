@@ -407,7 +407,7 @@ internal sealed class ContentTab : Tab
     // and problem.
     private static Verb heldVerb;
     private static bool heldHas;
-    private static bool heldFor;
+    private static bool heldRead;
     private static bool heldSrcBusy, heldBusy;
     private static string heldProblem, heldPose, heldReason;
 
@@ -429,7 +429,7 @@ internal sealed class ContentTab : Tab
         var s = w.Session;
 
         // The first call ever reads too, so passes before any Layout do not see empty values.
-        if (Event.current.type == EventType.Layout || !heldFor)
+        if (Event.current.type == EventType.Layout || !heldRead)
         {
             heldVerb = s.Verb;
             heldHas = s.HasTarget;
@@ -440,7 +440,7 @@ internal sealed class ContentTab : Tab
             heldReason = s.Reason;
             heldSrcBusy = src.Busy;
             heldBusy = w.Busy || SourcesBusy;
-            heldFor = true;
+            heldRead = true;
         }
 
         var v = heldVerb;
@@ -498,8 +498,8 @@ internal sealed class ContentTab : Tab
                 running ? Lang.T("Working ...") : VerbLabel(s, v), 36))
             {
                 // A heavy change asks first.
-                if (src.Heavy(s, out var n, out var width))
-                    confirm.Arm(w, placing, src.What(s), n, width, src.Lighter(s), false);
+                if (src.Heavy(s, out var saveBytes, out var largest))
+                    confirm.Arm(w, placing, src.What(s), saveBytes, largest, src.Lighter(s), false);
                 else
                 {
                     w.CloseAfterPut();
@@ -631,8 +631,8 @@ internal sealed class ContentTab : Tab
         }
 
         // The picks captured now, before the refit runs.
-        var ownFit = s.Chosen.Fit;
-        var ownLight = s.Chosen.Light;
+        var chosenFit = s.Chosen.Fit;
+        var chosenLight = s.Chosen.Light;
 
         // The recipe the refitted sign is marked with.
         var refitTo = v == Verb.Refit ? s.Chosen.Recipe.Copy() : s.Held.Recipe.Kind != SignRecipe.Kinds.None
@@ -646,17 +646,17 @@ internal sealed class ContentTab : Tab
 
         w.Act(() =>
         {
-            var refits = SignFit.Refit(host, ownFit, ownLight, out var realized);
+            var refits = SignFit.Refit(host, chosenFit, chosenLight, out var realized);
 
             if (refitTo != null && refits.Count > 0)
             {
                 // A picture stores light as a glow flag and art stores the mode. GlowMode.None
                 // keeps the recipe's own.
-                if (refitTo.Kind == SignRecipe.Kinds.Picture && ownLight != GlowMode.None)
-                    refitTo.Glow = ownLight == GlowMode.Glowing;
+                if (refitTo.Kind == SignRecipe.Kinds.Picture && chosenLight != GlowMode.None)
+                    refitTo.Glow = chosenLight == GlowMode.Glowing;
 
-                if (refitTo.Kind == SignRecipe.Kinds.Art && ownLight != GlowMode.None)
-                    refitTo.Light = ownLight;
+                if (refitTo.Kind == SignRecipe.Kinds.Art && chosenLight != GlowMode.None)
+                    refitTo.Light = chosenLight;
 
                 // Only the first refitted sign gets the mark.
                 SignMarks.SetSource(refits[0], refitTo.ToString());
@@ -666,7 +666,7 @@ internal sealed class ContentTab : Tab
 
             if (refits.Count > 0) w.Select(refits[0], true);
 
-            var described = realized.Describe(ownLight);
+            var described = realized.Describe(chosenLight);
 
             // A tipped sign set upright says so.
             if (wasTipped && Math.Abs(realized.Tilt) < 0.05)

@@ -41,16 +41,16 @@ namespace SignLink.UI
             {
                 // Rotates the face offset (along, normal) by Tilt into Up and Out. For example,
                 // Tilt 90 with AlongM 1 and normal 0 gives Up 0 and Out -40.
-                var r = Tilt * Math.PI / 180;
-                var c = Math.Cos(r);
-                var s = Math.Sin(r);
+                var radians = Tilt * Math.PI / 180;
+                var cos = Math.Cos(radians);
+                var sin = Math.Sin(radians);
                 var along = AlongM * 40.0;
                 return new Fit
                 {
                     Scale = SizePct / 100.0,
                     Right = RightM * 40.0,
-                    Up = along * c + normalWu * s,
-                    Out = -along * s + normalWu * c,
+                    Up = along * cos + normalWu * sin,
+                    Out = -along * sin + normalWu * cos,
                     Turn = Turn,
                     Tilt = Tilt,
                     Edge = Edge

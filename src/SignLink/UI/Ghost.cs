@@ -140,13 +140,13 @@ namespace SignLink.UI
             bool external = picked && !src.Movable(s);
             if (external) f = f.PoseOnly();
             Vector2 size;
-            double natW = 0, natH = 0;
+            double inkC0x = 0, inkC0y = 0;
             bool natural = false;
             // With nothing picked, the size comes from the ink the sign already shows. If that
             // fails it comes from the session's natural size, and a zero vector counts as not
             // sized.
             bool sized = picked ? src.Size(s, out size) :
-                (natural = HeldInk(s, first, out size, out natW, out natH)) || (size = s.NaturalM) != Vector2.zero;
+                (natural = HeldInk(s, first, out size, out inkC0x, out inkC0y)) || (size = s.NaturalM) != Vector2.zero;
             // The size has to stay unknown for more than two seconds before this is noted. The
             // note is written again only when the source, the pick or the kind changes, or when
             // another note has been written since.
@@ -164,8 +164,8 @@ namespace SignLink.UI
             }
             // The size is in metres and becomes 40 units a metre here. For example, 1.5 m at scale
             // 2 gives 120 units, and 120 × 0.025 gives back 3 m for the quads.
-            double kk = !external && (!picked || src.Resizable) ? (picked ? src.ShownScale(s) : f.Scale) : 1d;
-            double w1 = size.x * 40f * kk, h1 = size.y * 40f * kk;
+            double scale = !external && (!picked || src.Resizable) ? (picked ? src.ShownScale(s) : f.Scale) : 1d;
+            double wWu = size.x * 40f * scale, hWu = size.y * 40f * scale;
             // A held picture drawn on a screen over the sign takes the screen's margin on each side.
             if (!picked && s.Held.Recipe.Kind == SignRecipe.Kinds.Picture && s.Held.Recipe.Pitch > 0f)
             {
@@ -174,8 +174,8 @@ namespace SignLink.UI
                 List<Sign> over = s.Stack.Count > 0 ? s.Stack : new List<Sign> { first };
                 if (Plugin.Screens.ScreenOver(over) != null)
                 {
-                    w1 += 2f * s.Held.Recipe.Pitch * kk;
-                    h1 += 2f * s.Held.Recipe.Pitch * kk;
+                    wWu += 2f * s.Held.Recipe.Pitch * scale;
+                    hWu += 2f * s.Held.Recipe.Pitch * scale;
                 }
             }
             double c0x = 0, c0y = 0;
@@ -186,32 +186,32 @@ namespace SignLink.UI
                 // it.
                 if (!src.Middle(s, f, external, out c0x, out c0y)) f.Centre(0, 0, out c0x, out c0y);
             }
-            else if (natural && !s.Held.Movable) { c0x = natW; c0y = natH; }
+            else if (natural && !s.Held.Movable) { c0x = inkC0x; c0y = inkC0y; }
             else if (natural)
             {
                 // Movable ink is carried from the held fit to the chosen one by the scale and
                 // offsets between them.
-                Fit.Between(s.Held.Fit, f, c1x, c1y, out double cm, out double dx, out double dy);
-                c0x = cm * natW + dx;
-                c0y = cm * natH + dy;
+                Fit.Between(s.Held.Fit, f, c1x, c1y, out double k, out double dx, out double dy);
+                c0x = k * inkC0x + dx;
+                c0y = k * inkC0y + dy;
             }
             else f.Centre(c1x, c1y, out c0x, out c0y);
             bool ok = sized && PluginConfig.HighlightContent.Value;
             bool lit = Plugin.Preview != null && Plugin.Preview.LitPicture;
-            Inputs pose = new Inputs
+            Inputs inputs = new Inputs
             {
                 Scale = f.Scale, Right = f.Right, Up = f.Up, Out = f.Out, Tilt = f.Tilt, Turn = f.Turn, Edge = f.Edge,
-                Wwu = w1, Hwu = h1, C0x = c0x, C0y = c0y, Position = first.transform.position, Rotation = first.transform.rotation,
+                Wwu = wWu, Hwu = hWu, C0x = c0x, C0y = c0y, Position = first.transform.position, Rotation = first.transform.rotation,
                 Pending = SignMove.Pending(first), Sized = sized, Content = ok, Lit = lit
             };
             // A sign with no ZDO compares as ZDOID.None with HasTarget false, so it never matches
             // a sign that has one.
-            pose.Target = Uid(first, out pose.HasTarget);
-            pose.Host = Uid(host, out pose.HasHost);
+            inputs.Target = Uid(first, out inputs.HasTarget);
+            inputs.Host = Uid(host, out inputs.HasHost);
             // This compares the Inputs struct field by field, so an unchanged frame returns
             // without building the key string. The key below is only built, and compared, when a
             // field differs.
-            if (shownKey != null && root && (object)sign == first && pose.Same(shownInputs))
+            if (shownKey != null && root && (object)sign == first && inputs.Same(shownInputs))
             {
                 if (!root.activeSelf) root.SetActive(true);
                 Hold(unheld);
@@ -221,11 +221,11 @@ namespace SignLink.UI
             // The parts are split by '|' and named by KeyParts, in the same order, when the key is
             // logged as a difference.
             string key = SignFinder.Id(first) + "|" + SignFinder.Id(host) + "|" +
-                f.Scale + "|" + f.Right + "|" + f.Up + "|" + f.Out + "|" + f.Tilt + "|" + f.Turn + "|" + f.Edge + "|" + w1 + "|" + h1 + "|" + c0x + "|" + c0y + "|";
+                f.Scale + "|" + f.Right + "|" + f.Up + "|" + f.Out + "|" + f.Tilt + "|" + f.Turn + "|" + f.Edge + "|" + wWu + "|" + hWu + "|" + c0x + "|" + c0y + "|";
             key += first.transform.position + "|" + first.transform.rotation + "|" + SignMove.Pending(first) + "|" + sized + "|" + ok + "|" + lit;
             // The inputs are stored before the key check. A frame whose fields differ but whose
             // key reads the same still takes the cheap path from then on.
-            shownInputs = pose;
+            shownInputs = inputs;
             if (key == shownKey && root && (object)sign == first)
             {
                 if (!root.activeSelf) root.SetActive(true);
@@ -235,7 +235,7 @@ namespace SignLink.UI
             }
             // This is worked out before Ensure, so the pose is known even when the root is
             // rebuilt.
-            bool standing = s.PendingPose(first, f, out Vector3 at, out Quaternion turn);
+            bool standing = s.PendingPose(first, f, out Vector3 at, out Quaternion rotation);
             if (!Ensure(first, host))
             {
                 Note("hidden: the sign's text has no canvas");
@@ -248,7 +248,7 @@ namespace SignLink.UI
             shownKey = key;
             boardFor = null;
             RectTransform rt = (RectTransform)root.transform;
-            rt.SetPositionAndRotation(at, turn);
+            rt.SetPositionAndRotation(at, rotation);
             Vector3 parentScale = rt.parent.lossyScale;
             // The parent's world scale is undone here, so the quads under the root are sized in
             // metres whatever the canvas is scaled by.
@@ -274,8 +274,8 @@ namespace SignLink.UI
             Vector3 right = toSign.MultiplyVector(Vector3.right).normalized;
             Vector3 up = toSign.MultiplyVector(Vector3.up).normalized;
             // 0.025 is 1/40 and turns units back into metres. 120 units become 3 m.
-            float w = (float)(w1 * 0.025);
-            float h = (float)(h1 * 0.025);
+            float w = (float)(wWu * 0.025);
+            float h = (float)(hWu * 0.025);
             Vector3 lift = Vector3.forward * ahead;
             plane = centre + lift;
             // A UI fill is drawn for a single sign only. Quads are drawn for any stack.
@@ -762,15 +762,15 @@ namespace SignLink.UI
             }
             Transform screen = Plugin.Screens.ScreenOver(stack);
             ZDO zdo = SignFinder.Zdo(target);
-            Inputs pose = new Inputs
+            Inputs inputs = new Inputs
             {
                 Stack = true, Count = stack.Count, Position = target.transform.position, Rotation = target.transform.rotation,
                 HasRevision = zdo != null, Revision = zdo != null ? zdo.DataRevision : 0u,
                 Content = PluginConfig.HighlightContent.Value, Screen = screen != null
             };
-            pose.Target = Uid(target, out pose.HasTarget);
-            pose.Host = Uid(host, out pose.HasHost);
-            if (shownKey != null && root && (object)sign == target && pose.Same(shownInputs))
+            inputs.Target = Uid(target, out inputs.HasTarget);
+            inputs.Host = Uid(host, out inputs.HasHost);
+            if (shownKey != null && root && (object)sign == target && inputs.Same(shownInputs))
             {
                 if (!root.activeSelf) root.SetActive(true);
                 Side();
@@ -778,7 +778,7 @@ namespace SignLink.UI
             }
             string key = string.Format("stack|{0}|{1}|{2}|{3}|{4}|", SignFinder.Id(target), SignFinder.Id(host), stack.Count, target.transform.position, target.transform.rotation) +
                 string.Format("{0}|{1}|{2}", SignFinder.Zdo(target)?.DataRevision, PluginConfig.HighlightContent.Value, screen != null);
-            shownInputs = pose;
+            shownInputs = inputs;
             if (key == shownKey && root && (object)sign == target)
             {
                 if (!root.activeSelf) root.SetActive(true);
@@ -879,10 +879,10 @@ namespace SignLink.UI
         }
 
         // The size and the centre of what the held signs show, measured off their ink and kept until the sign changes.
-        private bool HeldInk(Session s, Sign target, out Vector2 m, out double px, out double py)
+        private bool HeldInk(Session s, Sign target, out Vector2 sizeM, out double c0x, out double c0y)
         {
-            m = Vector2.zero;
-            px = py = 0d;
+            sizeM = Vector2.zero;
+            c0x = c0y = 0d;
             List<Sign> stack = s.Stack.Count > 0 ? s.Stack : new List<Sign> { target };
             ZDO zdo = SignFinder.Zdo(target);
             uint revision = zdo != null ? zdo.DataRevision : 0u;
@@ -942,9 +942,9 @@ namespace SignLink.UI
                 inkHas = true;
             }
             if (!inkHas) return false;
-            m = inkM;
-            px = inkX;
-            py = inkY;
+            sizeM = inkM;
+            c0x = inkX;
+            c0y = inkY;
             return true;
         }
 

@@ -28,7 +28,7 @@ internal static class Hatch
 		double scale = System.Math.Max(1, 2 * cross / period / MostStripes);
 		period *= scale;
 		// A width over the pitch is capped at the pitch, so neighbouring bands never overlap.
-		double space = System.Math.Min(width * scale, pitch * scale) * System.Math.Sqrt(2);
+		double bandWidth = System.Math.Min(width * scale, pitch * scale) * System.Math.Sqrt(2);
 		var all = new List<double[]> {
 			new[] { -w / 2, -h / 2 }, new[] { w / 2, -h / 2 }, new[] { w / 2, h / 2 }, new[] { -w / 2, h / 2 },
 		};
@@ -36,15 +36,15 @@ internal static class Hatch
 		// whatever the rectangle's size.
 		for (double t = System.Math.Floor(-cross / period) * period; t < cross; t += period)
 		{
-			// Keeps the part of the rectangle with t ≤ x+y ≤ t+space.
-			var gone = Clip(Clip(all, t, above: true), t + space, above: false);
-			if (gone.Count < 3)
+			// Keeps the part of the rectangle with t ≤ x+y ≤ t+bandWidth.
+			var band = Clip(Clip(all, t, above: true), t + bandWidth, above: false);
+			if (band.Count < 3)
 				continue;
-			var corners = new double[gone.Count * 2];
-			for (int i = 0; i < gone.Count; i++)
+			var corners = new double[band.Count * 2];
+			for (int i = 0; i < band.Count; i++)
 			{
-				corners[2 * i] = gone[i][0] / w;
-				corners[2 * i + 1] = gone[i][1] / h;
+				corners[2 * i] = band[i][0] / w;
+				corners[2 * i + 1] = band[i][1] / h;
 			}
 			// Drops slivers left where a band only grazes a corner. The corners keep the
 			// rectangle's turning order, so the area is positive.

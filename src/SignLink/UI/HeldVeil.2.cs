@@ -20,19 +20,19 @@ internal sealed class HeldVeil
 			return;
 		// A non-empty stack is veiled whole; otherwise only the target. Null means nothing should
 		// be veiled.
-		var now = s.HasTarget && (previewing || Change.HidesHeld(s.Held, s.Chosen)) ? s.Stack.Count > 0 ? s.Stack : new List<Sign> { s.Target } : null;
+		var veil = s.HasTarget && (previewing || Change.HidesHeld(s.Held, s.Chosen)) ? s.Stack.Count > 0 ? s.Stack : new List<Sign> { s.Target } : null;
 		// Same signs in the same order: the canvases are hidden again in case something turned
 		// them back on.
-		if (veiled != null && now != null && Same(veiled, now))
+		if (veiled != null && veil != null && Same(veiled, veil))
 		{
 			Off();
 			return;
 		}
 		End();
-		if (now == null)
+		if (veil == null)
 			return;
 		// A copy, so that later changes to the stack show up as a difference.
-		veiled = new List<Sign>(now);
+		veiled = new List<Sign>(veil);
 		foreach (var sign in veiled)
 			canvases.Add(CanvasOf(sign));
 		Off();

@@ -50,10 +50,10 @@ internal static class Ink
 			if (c.character == Block)
 			{
 				// A block's ink is measured from its quad's size rather than from the padding.
-				Snippets.BlockInkOfQuad(x.magnitude, y.magnitude, out var ox, out var oy);
+				Snippets.BlockInkOfQuad(x.magnitude, y.magnitude, out var inkW, out var inkH);
 				// Clamped so the inset neither goes negative nor crosses the middle.
-				mx = x.normalized * Mathf.Clamp((x.magnitude - (float)ox) / 2, 0, x.magnitude / 2);
-				my = y.normalized * Mathf.Clamp((y.magnitude - (float)oy) / 2, 0, y.magnitude / 2);
+				mx = x.normalized * Mathf.Clamp((x.magnitude - (float)inkW) / 2, 0, x.magnitude / 2);
+				my = y.normalized * Mathf.Clamp((y.magnitude - (float)inkH) / 2, 0, y.magnitude / 2);
 			}
 			Add(bl + mx + my, ref min, ref max);
 			Add(br - mx + my, ref min, ref max);

@@ -87,9 +87,9 @@ namespace SignLink.UI
             // 10 with ink 6 is inset 2 from each end, clamped to between 0 and half the side.
             if (c.character == Block)
             {
-                Snippets.BlockInkOfQuad(rx.magnitude, ry.magnitude, out double sigX, out double sigY);
-                tx = rx.normalized * Mathf.Clamp((rx.magnitude - (float)sigX) / 2f, 0f, rx.magnitude / 2);
-                ty = ry.normalized * Mathf.Clamp((ry.magnitude - (float)sigY) / 2f, 0f, ry.magnitude / 2);
+                Snippets.BlockInkOfQuad(rx.magnitude, ry.magnitude, out double inkW, out double inkH);
+                tx = rx.normalized * Mathf.Clamp((rx.magnitude - (float)inkW) / 2f, 0f, rx.magnitude / 2);
+                ty = ry.normalized * Mathf.Clamp((ry.magnitude - (float)inkH) / 2f, 0f, ry.magnitude / 2);
             }
             // Insets run along the quad's own edges, so a sheared quad stays a parallelogram.
             bl = vBL + tx + ty;

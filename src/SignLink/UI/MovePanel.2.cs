@@ -113,9 +113,9 @@ namespace SignLink.UI
         // sign the moves are measured on.
         UpdateMoved(s.Stack.Count > 0 ? s.Stack[0] : of);
       }
-      Sign firstChild = hasTarget ? s.First : null;
-      pendingNow = hasTarget && SignMove.HasPending(firstChild);
-      unheldNow = pendingNow ? SignMove.Unheld(firstChild) : null;
+      Sign first = hasTarget ? s.First : null;
+      pendingNow = hasTarget && SignMove.HasPending(first);
+      unheldNow = pendingNow ? SignMove.Unheld(first) : null;
       // Same comparison the editor's Pending uses: a turn that lands back
       // where the sign is leaves no problem, nothing to check nor to apply.
       posePending = hasTarget && !Change.SamePose(s.Held.Fit, s.Chosen.Fit);
@@ -124,7 +124,7 @@ namespace SignLink.UI
         ? SignPose.Describe((float)s.Chosen.Fit.Tilt, (float)s.Chosen.Fit.Turn) : "";
       // The undo is kept only while the first sign is the very object the reset made or saw; any
       // other object, even a remade copy, drops it.
-      if (beforeReset != null && !ReferenceEquals(beforeReset.Root, firstChild))
+      if (beforeReset != null && !ReferenceEquals(beforeReset.Root, first))
         // The sign changed (another edit, a new target): the undo was for
         // the sign it first saw, not this one.
         beforeReset = null;
@@ -219,7 +219,7 @@ namespace SignLink.UI
       bool reset, applied, stepBack;
       // The apply lands the free edit's steps too (SignMove.Write below).
       bool unapplied = pendingNow || (hasTarget && posePending);
-      string now = (moved || posed || pendingNow) ? movedText : "";
+      string done = (moved || posed || pendingNow) ? movedText : "";
       Widgets.Space(4);
       using (Widgets.Vertical(Theme.Section))
       {
@@ -228,8 +228,8 @@ namespace SignLink.UI
           GUILayout.Label("Changes", Theme.Label, Widgets.W(Widgets.LabelW));
           GUILayout.Label(!hasTarget ? ""
             : (!moved && !posed && !unapplied) ? "none"
-            : now + (hasTarget && posePending
-              ? (now.Length > 0 ? " → " : "") + poseText : "")
+            : done + (hasTarget && posePending
+              ? (done.Length > 0 ? " → " : "") + poseText : "")
               + (unapplied ? " · only you see it" : ""),
             unapplied ? Theme.Notice : Theme.Label, Widgets.W(Widgets.RestW));
         }
@@ -421,7 +421,7 @@ namespace SignLink.UI
       // Applied steps (moved or turned beyond what is still open) need the
       // signs made again.
       Vector3 appliedOff = SignMove.Moved(root) - SignMove.Pending(root);
-      bool red = appliedOff.sqrMagnitude > 1e-8f
+      bool hasApplied = appliedOff.sqrMagnitude > 1e-8f
         || Mathf.Abs(Mathf.DeltaAngle(
           SignMove.PendingTurn(root), SignMove.Turned(root))) > 0.05f;
       SignPose.Read(root, out float tilt0, out float rotated0, out bool edge0);
@@ -441,7 +441,7 @@ namespace SignLink.UI
       };
       // With nothing applied and no pose, a revert is enough and nothing is remade. The undo then
       // only carries the pending steps, since Remade stays false.
-      if (!red && !tipped)
+      if (!hasApplied && !tipped)
       {
         // Nothing applied to move off: the only steps are open.
         SignMove.Revert();
@@ -543,9 +543,9 @@ namespace SignLink.UI
           // A stack whose first sign is destroyed or has no Zdo is dropped and scanned again from
           // the current target.
           if (stack != null && (!stack[0] || SignFinder.Zdo(stack[0]) == null)) stack = null;
-          Sign now = target && SignFinder.Zdo(target) != null ? target : window.Session.Target;
-          if (!now) return;
-          Sign root = stack != null ? stack[0] : SignFinder.Root(now);
+          Sign sign = target && SignFinder.Zdo(target) != null ? target : window.Session.Target;
+          if (!sign) return;
+          Sign root = stack != null ? stack[0] : SignFinder.Root(sign);
           // The scrubber gives an absolute angle and the sign takes a relative turn. For example,
           // at 30° moving to -20° gives a step of -50°.
           float step = Mathf.DeltaAngle(SignMove.Turned(root), to);
@@ -573,9 +573,9 @@ namespace SignLink.UI
         try
         {
           if (stack != null && (!stack[0] || SignFinder.Zdo(stack[0]) == null)) stack = null;
-          Sign now = target && SignFinder.Zdo(target) != null ? target : window.Session.Target;
-          if (!now) return;
-          Sign root = stack != null ? stack[0] : SignFinder.Root(now);
+          Sign sign = target && SignFinder.Zdo(target) != null ? target : window.Session.Target;
+          if (!sign) return;
+          Sign root = stack != null ? stack[0] : SignFinder.Root(sign);
           // Directions in the root sign's own frame.
           SignPose.Frame(root, out Vector3 right, out Vector3 forward);
           // Down and up use world vertical; left, right and depth use the root's own frame, so
@@ -584,7 +584,7 @@ namespace SignLink.UI
             : dir == 2 ? Vector3.down : dir == 3 ? Vector3.up
             : dir == 4 ? forward : -forward;
           if (stack != null) SignMove.Nudge(stack, dir3 * step, null);
-          else SignMove.Nudge(now, dir3 * step);
+          else SignMove.Nudge(sign, dir3 * step);
           UpdateMoved(root);
           // The moved flag is read after UpdateMoved, so the message tells whether this step
           // brought the sign back to where it was built.
@@ -658,9 +658,9 @@ namespace SignLink.UI
       // The same limits as the reset decide when the sign counts as moved: over 1e-8 squared
       // metres, or over 0.05° of turn.
       moved = off.sqrMagnitude > 1e-8f || Mathf.Abs(turned) > 0.05f;
-      float tilt = 0, edge = 0;
-      if (root) SignPose.Read(root, out tilt, out edge);
-      posed = Mathf.Abs(tilt) >= 0.05f || Mathf.Abs(edge) >= 0.05f;
+      float tilt = 0, turn = 0;
+      if (root) SignPose.Read(root, out tilt, out turn);
+      posed = Mathf.Abs(tilt) >= 0.05f || Mathf.Abs(turn) >= 0.05f;
       if (!moved && !posed) { movedText = "where it was built"; return; }
       var parts = new List<string>();
       if (off.sqrMagnitude > 1e-8f)
@@ -675,9 +675,9 @@ namespace SignLink.UI
           turned > 0 ? "clockwise" : "anticlockwise"));
       string tip = Fit.TiltWords(tilt);
       if (tip.Length > 0) parts.Add(tip);
-      if (Mathf.Abs(edge) >= 0.05f)
-        parts.Add(string.Format("rotated {0:0.#}° {1}", Mathf.Abs(edge),
-          edge > 0 ? "clockwise" : "anticlockwise"));
+      if (Mathf.Abs(turn) >= 0.05f)
+        parts.Add(string.Format("rotated {0:0.#}° {1}", Mathf.Abs(turn),
+          turn > 0 ? "clockwise" : "anticlockwise"));
       movedText = parts.Count > 0 ? string.Join(", ", parts.ToArray()) : "where it was built";
     }
 

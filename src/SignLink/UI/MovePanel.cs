@@ -98,14 +98,14 @@ namespace SignLink.UI
                 // The session stack's base is preferred over the target.
                 UpdateMoved(s.Stack.Count > 0 ? s.Stack[0] : t);
             }
-            var root = has ? s.First : null;
-            pendingNow = has && SignMove.HasPending(root);
-            unheldNow = pendingNow ? SignMove.Unheld(root) : null;
+            var first = has ? s.First : null;
+            pendingNow = has && SignMove.HasPending(first);
+            unheldNow = pendingNow ? SignMove.Unheld(first) : null;
             posePending = has && !Change.SamePose(s.Held.Fit, s.Chosen.Fit);
             poseWhy = posePending ? ContentTab.PoseProblem(s) : null;
             poseText = posePending ? SignPose.Describe((float)s.Chosen.Fit.Tilt, (float)s.Chosen.Fit.Turn) : "";
             // A reset made on another sign offers no Undo here.
-            if (beforeReset != null && (object)beforeReset.Root != root) beforeReset = null;
+            if (beforeReset != null && (object)beforeReset.Root != first) beforeReset = null;
         }
 
         // The turn slider: the sign's turn, shown clockwise.
@@ -179,9 +179,9 @@ namespace SignLink.UI
             bool has = s.HasTarget && can;
             var t = has ? s.Target : null;
             bool g = GUI.enabled;
-            bool work = pendingNow || (has && posePending);   // there's a change to apply
+            bool unapplied = pendingNow || (has && posePending);   // there's a change to apply
             string stepsText = moved || posed || pendingNow ? movedText : "";
-            bool reset, keep, back;
+            bool reset, apply, undo;
 
             Widgets.Space(4);
             using (Widgets.Vertical(Theme.Section))
@@ -189,7 +189,7 @@ namespace SignLink.UI
                 using (Widgets.Horizontal())
                 {
                     GUILayout.Label(Lang.T("Changes"), Theme.Label, Widgets.W(Widgets.LabelW));
-                    GUILayout.Label(!has ? "" : !moved && !posed && !work ? Lang.T("none") : ChangesLine(stepsText, work), work ? Theme.Notice : Theme.Label, Widgets.W(Widgets.RestW));
+                    GUILayout.Label(!has ? "" : !moved && !posed && !unapplied ? Lang.T("none") : ChangesLine(stepsText, unapplied), unapplied ? Theme.Notice : Theme.Label, Widgets.W(Widgets.RestW));
                 }
                 float unit = Widgets.ContentWidth - 30;
                 float buttonWidth = unit * 0.62f;
@@ -197,12 +197,12 @@ namespace SignLink.UI
                 using (Widgets.Horizontal())
                 {
                     // Apply is disabled while a part lacks support or the pose has a problem.
-                    GUI.enabled = g && has && work && unheldNow == null && poseWhy == null;
-                    keep = Widgets.NextButton(Lang.T("Apply sign coord changes"), 26, buttonWidth);
+                    GUI.enabled = g && has && unapplied && unheldNow == null && poseWhy == null;
+                    apply = Widgets.NextButton(Lang.T("Apply sign coord changes"), 26, buttonWidth);
                     // Undo serves either a waiting change or the last reset.
-                    GUI.enabled = g && (work || beforeReset != null);
+                    GUI.enabled = g && (unapplied || beforeReset != null);
                     Widgets.Space(6);
-                    back = Widgets.Button(Lang.T("Undo steps"), Theme.ButtonLess, Widgets.W(undoWidth), Widgets.H(26));
+                    undo = Widgets.Button(Lang.T("Undo steps"), Theme.ButtonLess, Widgets.W(undoWidth), Widgets.H(26));
                 }
                 // The Reset choice: where it was built, as it was built.
                 Widgets.Space(4);
@@ -219,28 +219,28 @@ namespace SignLink.UI
                     GUILayout.Label(poseWhy, Theme.Warn);
             }
             GUI.enabled = g;
-            if (reset | keep | back) window.KeepOpen();
+            if (reset | apply | undo) window.KeepOpen();
             if (reset) window.Act(() => Reset(s, t));
             // The pose target and recipe are taken now, before the deferred Act runs.
             var poseTo = s.Held.Fit.Laid(s.Chosen.Fit.Tilt, s.Chosen.Fit.Edge);
             poseTo.Turn = s.Chosen.Fit.Turn;
             var heldRecipe = s.Held.Recipe;
-            if (keep && has && posePending) window.Act(() =>
+            if (apply && has && posePending) window.Act(() =>
             {
                 beforeReset = null;   // an applied pose leaves the last reset nothing to undo
                 var before = s.Chosen.Fit;
                 // If the chosen fit differs from poseTo, the applied pose is merged into it with
                 // WithPose instead of replacing it.
-                bool back_ = !before.Same(poseTo);
+                bool merge = !before.Same(poseTo);
                 var re = SignFit.Refit(t, poseTo, GlowMode.AsMade, out Fit applied);
                 // The recipe mark is carried onto the remade sign only when the held recipe has a
                 // kind.
                 if (re.Count > 0 && heldRecipe.Kind != RecipeKind.None) SignMarks.SetSource(re[0], heldRecipe.ToString());
-                s.Chosen.Fit = back_ ? before.WithPose(applied) : applied;
+                s.Chosen.Fit = merge ? before.WithPose(applied) : applied;
                 if (re.Count > 0) { window.Select(re[0]); UpdateMoved(re[0]); }
                 return Lang.F("applied: every player sees it {0} now.", SignPose.Describe((float)applied.Tilt, (float)applied.Turn));
             });
-            else if (keep) window.Act(() =>
+            else if (apply) window.Act(() =>
             {
                 beforeReset = null;   // applied steps leave the last reset nothing to undo
                 var root = SignFinder.Root(t);
@@ -262,7 +262,7 @@ namespace SignLink.UI
             });
             // With a change waiting, Undo drops that change. Only with nothing waiting does it
             // undo the last reset.
-            var onReset = back && !work ? beforeReset : null;
+            var onReset = undo && !unapplied ? beforeReset : null;
             if (onReset != null)
             {
                 // The record is cleared before the deferred Act, so a second click can't run the
@@ -270,7 +270,7 @@ namespace SignLink.UI
                 beforeReset = null;
                 window.Act(() => UndoReset(s, onReset, onReset.Root, 0));
             }
-            else if (back) window.Act(() =>
+            else if (undo) window.Act(() =>
             {
                 var root = SignFinder.Root(t);
                 SignMove.Revert();   // forget the steps not applied
@@ -317,22 +317,22 @@ namespace SignLink.UI
                     var stk = SignFinder.Stack(root);
                     if (b.Applied.sqrMagnitude > 1e-8) SignMove.Nudge(stk, b.Applied, root);
                     if (Mathf.Abs(b.AppliedTurn) > 0.05f) SignMove.Turn(stk, b.AppliedTurn, root);
-                    var ring = SignPose.Remake(root);
-                    if (ring.Count == 0) return Lang.T("the sign is gone.");
-                    window.Select(ring[0]);
+                    var made = SignPose.Remake(root);
+                    if (made.Count == 0) return Lang.T("the sign is gone.");
+                    window.Select(made[0]);
                     if (b.Pending.sqrMagnitude > 1e-8 || Mathf.Abs(b.PendingTurn) > 0.0001f)
                     {
-                        var rt = ring[0];
+                        var rt = made[0];
                         window.Act(() => UndoReset(s, b, rt, 2));
                         return Lang.T("undoing the reset ...");
                     }
-                    UpdateMoved(ring[0]);
+                    UpdateMoved(made[0]);
                     return Lang.T("the reset is undone: the sign stands where and as it stood before, for everyone.");
                 }
             }
             // Unapplied steps come back without a remake, so only this player sees them again.
-            bool opt = b.Pending.sqrMagnitude > 1e-8 || Mathf.Abs(b.PendingTurn) > 0.0001f;
-            if (opt)
+            bool stepsBack = b.Pending.sqrMagnitude > 1e-8 || Mathf.Abs(b.PendingTurn) > 0.0001f;
+            if (stepsBack)
             {
                 var stk = SignFinder.Stack(root);
                 if (b.Pending.sqrMagnitude > 1e-8) SignMove.Nudge(stk, b.Pending, root);
@@ -340,7 +340,7 @@ namespace SignLink.UI
             }
             UpdateMoved(root);
             if (!b.Remade) return Lang.T("the reset is undone: the steps not applied are back (only you see them).");
-            return opt
+            return stepsBack
                 ? Lang.T("the reset is undone: the sign stands where and as it stood before; the steps not applied are back (only you see them).")
                 : Lang.T("the reset is undone: the sign stands where and as it stood before.");
         }
@@ -351,16 +351,16 @@ namespace SignLink.UI
             var root = SignFinder.Root(target);
             var stack = SignFinder.Stack(root);
             // The applied offset is the total offset minus the unapplied part.
-            var moved0 = SignMove.Moved(root) - SignMove.Pending(root);
+            var appliedOff = SignMove.Moved(root) - SignMove.Pending(root);
             // Applied turn is the total turn minus the pending turn, wrapped. For example, a total
-            // of 30° with 10° pending is 20° applied, so the sign counts as nudged.
-            bool nudged = moved0.sqrMagnitude > 1e-8f || Mathf.Abs(Mathf.DeltaAngle(SignMove.PendingTurn(root), SignMove.Turned(root))) > 0.05f;
+            // of 30° with 10° pending is 20° applied, so the sign counts as hasApplied.
+            bool hasApplied = appliedOff.sqrMagnitude > 1e-8f || Mathf.Abs(Mathf.DeltaAngle(SignMove.PendingTurn(root), SignMove.Turned(root))) > 0.05f;
             SignPose.Read(root, out var tilt, out var rot, out var edge);
             bool tipped = Mathf.Abs(tilt) >= 0.05f || Mathf.Abs(rot) >= 0.05f;
             var back = new BeforeReset { Root = root, Tipped = tipped, Edge = edge, Tilt = tilt, Rotated = rot, Chosen = s.Chosen.Fit, Applied = SignMove.Moved(root) - SignMove.Pending(root), Pending = SignMove.Pending(root), AppliedTurn = Mathf.DeltaAngle(SignMove.PendingTurn(root), SignMove.Turned(root)), PendingTurn = SignMove.PendingTurn(root) };
             // When nothing was applied and nothing is tipped, dropping the unapplied steps is the
             // whole reset.
-            if (!nudged && !tipped)
+            if (!hasApplied && !tipped)
             {
                 SignMove.Revert();   // only steps not applied: dropping them is the reset
                 UpdateMoved(root);
@@ -368,27 +368,27 @@ namespace SignLink.UI
                 return Lang.T("the sign is back where it was built (Undo brings the steps back).");
             }
             // The steps walked back, undone again if the reset can't complete.
-            var moved0_ = SignMove.Moved(root);
+            var moved0 = SignMove.Moved(root);
             float turned0 = SignMove.Turned(root);
-            bool nudged_ = false, turned_ = false;
+            bool nudged = false, turnedBack = false;
             void Undo()
             {
                 try
                 {
                     // Undo reverses in the opposite order to the walk-back: the turn first, then
                     // the nudge. Only the steps that actually ran are undone.
-                    if (turned_) SignMove.Turn(stack, turned0, root);
-                    if (nudged_) SignMove.Nudge(root, moved0_);
+                    if (turnedBack) SignMove.Turn(stack, turned0, root);
+                    if (nudged) SignMove.Nudge(root, moved0);
                 }
                 catch (InvalidOperationException) { SignMove.Revert(); }
                 UpdateMoved(root);
             }
             try
             {
-                SignMove.Nudge(root, -moved0_);
-                nudged_ = true;
+                SignMove.Nudge(root, -moved0);
+                nudged = true;
                 SignMove.Turn(stack, -turned0, root);
-                turned_ = true;
+                turnedBack = true;
             }
             catch (InvalidOperationException)
             {
@@ -491,9 +491,9 @@ namespace SignLink.UI
                     // Direction 4 steps along `away` and direction 5 against it. UpdateMoved names
                     // a positive component along `away` with MoveWords[4], so the buttons and the
                     // text agree.
-                    var step_ = dir == 0 ? -sideways : dir == 1 ? sideways : dir == 2 ? Vector3.down : dir == 3 ? Vector3.up : dir == 4 ? away : -away;
-                    if (stack != null) SignMove.Nudge(stack, step_ * step, null);
-                    else SignMove.Nudge(t, step_ * step);
+                    var dir3 = dir == 0 ? -sideways : dir == 1 ? sideways : dir == 2 ? Vector3.down : dir == 3 ? Vector3.up : dir == 4 ? away : -away;
+                    if (stack != null) SignMove.Nudge(stack, dir3 * step, null);
+                    else SignMove.Nudge(t, dir3 * step);
                     UpdateMoved(root);
                     string way = Lang.F(MoveWords[dir], Length(step));
                     window.Say((moved ? Lang.F("moved the sign {0} ({1} from where it was built).", way, movedText) : Lang.F("moved the sign {0} (back where it was built).", way)) + NoSupport(root));
@@ -573,8 +573,8 @@ namespace SignLink.UI
             var parts = new List<string>();
             if (ofs.sqrMagnitude > 1e-8f)
             {
-                SignPose.Frame(root, out var along, out var away);
-                Part(parts, Vector3.Dot(ofs, along), MoveWords[1], MoveWords[0]);   // to either side
+                SignPose.Frame(root, out var right, out var away);
+                Part(parts, Vector3.Dot(ofs, right), MoveWords[1], MoveWords[0]);   // to either side
                 Part(parts, ofs.y, MoveWords[3], MoveWords[2]);                     // up or down
                 Part(parts, Vector3.Dot(ofs, away), MoveWords[4], MoveWords[5]);    // far or to you
             }
