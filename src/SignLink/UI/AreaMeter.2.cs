@@ -20,15 +20,15 @@ internal static class AreaMeter
 		var total = Math.Max(here, after);
 		// Over 600 KB warns harder when shared; under it, unshared areas only inform, and shared
 		// ones turn amber past 450 KB.
-		var color = total > 614400L ? (shared ? Meter.Over : Meter.Near)
+		var color = total > SaveCost.AreaLimit ? (shared ? Meter.Over : Meter.Near)
 			: !shared ? Meter.Info
 			: total > 460800L ? Meter.Near : Meter.Good;
 
-		var mark = SaveCost.Label(after) + " / " + SaveCost.Label(614400L) + (shared ? "" : " on a server");
+		var mark = SaveCost.Label(after) + " / " + SaveCost.Label(SaveCost.AreaLimit) + (shared ? "" : " on a server");
 		var already = after != here ? " · already " + SaveCost.Label(here) : "";
 		var signs = $" · {s.AreaCount} SignLink sign{(s.AreaCount == 1 ? "" : "s")}";
 		// Label lines go from longest to shortest, presumably so the bar can use one that fits.
-		Meter.Bar("Area", Math.Min(here, after), total, 614400L, color, new[]
+		Meter.Bar("Area", Math.Min(here, after), total, SaveCost.AreaLimit, color, new[]
 		{
 			mark + $" within {100} m" + already + signs,
 			mark + already + signs,

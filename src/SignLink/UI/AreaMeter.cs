@@ -30,16 +30,16 @@ namespace SignLink.UI
             long after = newBytes >= 0 ? s.AreaOthers + newBytes : now;
             long drawn = System.Math.Max(now, after);
             // 614400 is 600 × 1024 bytes. The bar turns Near past 460800, three quarters of that.
-            var color = drawn > 614400L
+            var color = drawn > SaveCost.AreaLimit
                 ? CynoVex.Kit.Meter.Over
                 : drawn > 460800L ? CynoVex.Kit.Meter.Near : CynoVex.Kit.Meter.Good;
-            string mark = SaveCost.Label(after) + " / " + SaveCost.Label(614400L);
+            string mark = SaveCost.Label(after) + " / " + SaveCost.Label(SaveCost.AreaLimit);
             string already = after != now ? " · " + Lang.F("already {0}", SaveCost.Label(now)) : "";
             string count = " · " + (s.AreaCount == 1 ? Lang.T("1 SignLink sign") : Lang.F("{0} SignLink signs", s.AreaCount));
 
             // Filled to the smaller of now and after, and drawn up to the larger, so the
             // difference shows either way.
-            CynoVex.Kit.Meter.Bar(Lang.T("Area"), System.Math.Min(now, after), drawn, 614400L, color, new[]
+            CynoVex.Kit.Meter.Bar(Lang.T("Area"), System.Math.Min(now, after), drawn, SaveCost.AreaLimit, color, new[]
             {
                 Lang.F("{0} within {1} m", mark, 100) + already + count,
                 mark + already + count,

@@ -1,6 +1,5 @@
 using SignLink.Pictures;
 using SignLink.Signs;
-using GlowMode = SignLink.Pictures.GlowMode;
 
 namespace SignLink.UI
 {
@@ -8,7 +7,7 @@ namespace SignLink.UI
     internal sealed class Held
     {
         public bool Empty = true;        // carries no content
-        public SignRecipe Recipe = SignLink.Signs.SignRecipe.None;  // the content this works on
+        public SignRecipe Recipe = SignRecipe.None;  // the content this works on
         public Fit Fit = Fit.AsMade;     // size and pose this works on
         public string Text = "";         // as asked this time
         public string Made = "";         // its exact text (same Text asked again is not a change)
@@ -21,7 +20,7 @@ namespace SignLink.UI
     // the player's choice before its Change click
     internal sealed class Choice
     {
-        public SignRecipe Recipe = SignLink.Signs.SignRecipe.None;
+        public SignRecipe Recipe = SignRecipe.None;
         public Fit Fit = Fit.AsMade;
         public GlowMode Light;
         public string Text = "";

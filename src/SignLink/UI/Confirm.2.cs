@@ -48,7 +48,7 @@ internal sealed class Confirm
 				: $"{load:0.#} s to build for each arriving player", Theme.Label);
 			if (save >= 0) GUILayout.Label("World save: +" + SaveCost.Label(save), Theme.Label);
 			// Over 512 KB a sign is flagged for servers; past 400 KB only a caution.
-			if (largest > 524288L)
+			if (largest > SignLink.Signs.SignText.NetworkLimit)
 				GUILayout.Label("One sign: " + SaveCost.Label(largest) + ", over 512 KB: no server", Theme.Warn);
 			else if (largest > 400 * 1024) GUILayout.Label("One sign: " + SaveCost.Label(largest) + ", near 512 KB", Theme.Label);
 			using (Widgets.Horizontal())

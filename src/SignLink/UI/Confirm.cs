@@ -67,7 +67,7 @@ internal sealed class Confirm
                 GUILayout.Label(Lang.F("Content size: {0}", SaveCost.Label(save)), Theme.Label);
             }
             // 524288 bytes is 512 KB; over it the line is a warning.
-            if (largest > 524288L)
+            if (largest > SignLink.Signs.SignText.NetworkLimit)
                 GUILayout.Label(Lang.F("One sign: {0}, over 512 KB: no server", SaveCost.Label(largest)), Theme.Warn);
             else if (largest > 409600d)
                 GUILayout.Label(Lang.F("One sign: {0}, near 512 KB", SaveCost.Label(largest)), Theme.Label);

@@ -460,7 +460,7 @@ namespace SignLink.UI
             // Each copy is pushed a little further along its forward axis. For example, with three
             // copies and no tilt the offsets are 0, 0.0005 and 0.001. A tilt over 0.05 uses the
             // smaller 0.0003 step.
-            float step = Math.Abs(fit.Tilt) > 0.05 ? 0.0003f : 0.0005f;
+            float step = Math.Abs(fit.Tilt) > 0.05 ? 0.0003f : SignBuilder.DefaultStep;
             for (int i = 0; i < copies.Count; i++)
             {
                 Transform copy = copies[i].transform;
@@ -537,7 +537,7 @@ namespace SignLink.UI
             }
             // Animates only if glyphs × 1.35e-05 × fps ≤ 0.1. For example, 3000 glyphs at 2 fps
             // gives 0.081 and plays; at 3 fps it gives 0.1215 and stays on frame 0.
-            bool cheap = glyphs * 1.35e-05 * c.Fps <= 0.1;
+            bool cheap = glyphs * SaveCost.GlyphSeconds * c.Fps <= 0.1;
             // Uses network time when there is one, so the frame index follows ZNet time rather
             // than local now.
             double time = ZNet.instance ? ZNet.instance.GetTimeSeconds() : now;
@@ -745,11 +745,11 @@ namespace SignLink.UI
                 double radians = Tilt * Math.PI / 180d;
                 double cos = Math.Cos(radians);
                 double sin = Math.Sin(radians);
-                double along = AlongM * 40d;
+                double along = AlongM * Snippets.WuPerM;
                 return new Fit
                 {
                     Scale = SizePct / 100d,
-                    Right = RightM * 40d,
+                    Right = RightM * Snippets.WuPerM,
                     Up = along * cos + normalWu * sin,
                     Out = -along * sin + normalWu * cos,
                     Turn = Turn,
@@ -760,7 +760,7 @@ namespace SignLink.UI
             set
             {
                 SizePct = (float)(value.Scale * 100d);
-                RightM = (float)(value.Right / 40d);
+                RightM = (float)(value.Right / Snippets.WuPerM);
                 // Turn is passed through Fit.Angle before it is stored.
                 Turn = (float)Fit.Angle(value.Turn);
                 Tilt = (float)value.Tilt;
@@ -769,7 +769,7 @@ namespace SignLink.UI
                 // Along and normal come back in the sign's own frame, which undoes the rotation in
                 // the getter.
                 value.OnSign(out right, out along, out normal);
-                AlongM = (float)(along / 40d);
+                AlongM = (float)(along / Snippets.WuPerM);
                 normalWu = normal;
             }
         }

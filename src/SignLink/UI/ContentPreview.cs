@@ -354,7 +354,7 @@ internal sealed class ContentPreview
         Quaternion local = Quaternion.Inverse(tr.rotation) * canvas.rotation;
         // Copy i sits step * i further forward: the third copy is 0.001 out, or 0.0006 when tilt
         // is over 0.05.
-        float step = System.Math.Abs(fit.Tilt) > 0.05 ? 0.0003f : 0.0005f;
+        float step = System.Math.Abs(fit.Tilt) > 0.05 ? 0.0003f : SignBuilder.DefaultStep;
         for (int i = 0; i < copies.Count; i++)
         {
             Transform copy = copies[i].transform;
@@ -413,7 +413,7 @@ internal sealed class ContentPreview
             return;
         // Plays while glyphs * fps stays under about 7407: 3000 glyphs at 2 fps gives 0.081 and
         // plays, 4000 at 2 fps gives 0.108 and stays on frame 0.
-        bool cheap = glyphs * 1.35e-05 * c.Fps <= 0.1;
+        bool cheap = glyphs * SaveCost.GlyphSeconds * c.Fps <= 0.1;
         // ZNet time when there is one, else the time passed in.
         double time = ZNet.instance ? ZNet.instance.GetTimeSeconds() : now;
         bool paused = target && Plugin.Stored != null && Plugin.Stored.Paused(target);

@@ -44,11 +44,11 @@ namespace SignLink.UI
                 var radians = Tilt * Math.PI / 180;
                 var cos = Math.Cos(radians);
                 var sin = Math.Sin(radians);
-                var along = AlongM * 40.0;
+                var along = AlongM * Snippets.WuPerM;
                 return new Fit
                 {
                     Scale = SizePct / 100.0,
-                    Right = RightM * 40.0,
+                    Right = RightM * Snippets.WuPerM,
                     Up = along * cos + normalWu * sin,
                     Out = -along * sin + normalWu * cos,
                     Turn = Turn,
@@ -59,14 +59,14 @@ namespace SignLink.UI
             set
             {
                 SizePct = (float)(value.Scale * 100);
-                RightM = (float)(value.Right / 40.0);
+                RightM = (float)(value.Right / Snippets.WuPerM);
                 Turn = (float)Fit.Angle(value.Turn);
                 Tilt = (float)value.Tilt;
                 Edge = value.Edge;
                 // Recovers the along and normal offsets from the fit so the getter can rebuild it.
                 // normalWu stays in world units, not meters.
                 value.OnSign(out _, out var along, out var normal);
-                AlongM = (float)(along / 40.0);
+                AlongM = (float)(along / Snippets.WuPerM);
                 normalWu = normal;
             }
         }

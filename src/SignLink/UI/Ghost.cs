@@ -152,7 +152,7 @@ namespace SignLink.UI
             // another note has been written since.
             if (sized) unsizedSince = -1f;
             else if (unsizedSince < 0f) unsizedSince = Time.unscaledTime;
-            else if (Time.unscaledTime - unsizedSince > 2f && (!ReferenceEquals(noted, unsizedLine) || !(unsizedTitle == src.Title) || unsizedPicked != picked || unsizedKind != s.Chosen.Recipe.Kind))
+            else if (Time.unscaledTime - unsizedSince > 2f && (!ReferenceEquals(noted, unsizedLine) || unsizedTitle != src.Title || unsizedPicked != picked || unsizedKind != s.Chosen.Recipe.Kind))
             {
                 unsizedTitle = src.Title;
                 unsizedPicked = picked;
@@ -544,7 +544,7 @@ namespace SignLink.UI
         private void PlaceFill(Vector3 centre, Vector3 yAxis, float w, float h, bool on, bool single)
         {
             // A fill whose alpha is at or under 0.001, or whose size is zero, is not shown.
-            bool show = on && fillColor.a > OnText && w > 0f && h > 0f;
+            bool show = on && fillColor.a > 0.001f && w > 0f && h > 0f;
             if (show && fill.Quad)
             {
                 // The seen fill always uses alpha 0.125, whatever the fill colour's own alpha.

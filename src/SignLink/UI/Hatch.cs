@@ -21,13 +21,13 @@ namespace SignLink.UI
             double half = (w + h) / 2.0; // x + y in [-half, half]
             // Stripes run along x + y = d, and a perpendicular spacing of pitch moves d by pitch *
             // sqrt 2.
-            double step = pitch * Math.Sqrt(2), line = width;
+            double step = pitch * Math.Sqrt(2);
             // Widens the spacing so about MostStripes stripes at most cover the rectangle. For
             // example, w + h = 1000 and pitch = 1 give 1000 / 1.414 / 400 ≈ 1.77.
             double by = Math.Max(1, 2 * half / step / MostStripes); // keep the stripe count sane
             step *= by;
             // Capped at pitch so neighbouring stripes never overlap.
-            double band = Math.Min(line * by, pitch * by) * Math.Sqrt(2);
+            double band = Math.Min(width * by, pitch * by) * Math.Sqrt(2);
             List<double[]> rect = new List<double[]> { new[] { -w / 2, -h / 2 }, new[] { w / 2, -h / 2 }, new[] { w / 2, h / 2 }, new[] { -w / 2, h / 2 } };
             // Starts on a whole multiple of step, so the stripe pattern stays anchored to the
             // centre whatever the size.

@@ -70,9 +70,8 @@ internal sealed class Job<T>
 	{
 		busy = true;
 		int me = Interlocked.Increment(ref run);
-		var mine = key;
 		// Stale once a newer run has begun or another key is wanted.
-		bool Stale() => Volatile.Read(ref run) != me || Volatile.Read(ref wanted) != mine;
+		bool Stale() => Volatile.Read(ref run) != me || Volatile.Read(ref wanted) != key;
 		System.Threading.ThreadPool.QueueUserWorkItem(_ =>
 		{
 			T result = default;
@@ -87,12 +86,12 @@ internal sealed class Job<T>
 				busy = false;
 				// The job is over but its key is no longer wanted. It is not marked done, so it
 				// runs again if wanted later.
-				if (mine != wanted)
+				if (key != wanted)
 					return;
 				// Being stopped is no job's answer, and does not mark the key as done the way an error does.
 				if (error is OperationCanceledException)
 					return;
-				done = mine;
+				done = key;
 				if (error != null) { fail?.Invoke(error); return; }
 				deliver(result);
 			});

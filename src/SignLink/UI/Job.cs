@@ -60,10 +60,9 @@ namespace SignLink.UI
             busy = true;
             // Each start takes a fresh run number, and any later Start or Abandon supersedes it.
             int me = Interlocked.Increment(ref run);
-            string mine = key;
             // Lets the work see that it was superseded or that its key changed, so it can stop
             // early.
-            Func<bool> stale = () => Volatile.Read(ref run) != me || Volatile.Read(ref wanted) != mine;
+            Func<bool> stale = () => Volatile.Read(ref run) != me || Volatile.Read(ref wanted) != key;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 T result = default(T);
@@ -79,12 +78,12 @@ namespace SignLink.UI
                     busy = false;
                     // busy is cleared so a new key can start, but a result for an old key is
                     // neither marked done nor delivered.
-                    if (mine != wanted) return;
+                    if (key != wanted) return;
                     // Cancelled and timed-out runs are not marked done, so the same key is tried
                     // again once it is due.
                     if (error is OperationCanceledException) return;
                     if (error is TimeoutException) return;
-                    done = mine;
+                    done = key;
                     if (error != null) { if (fail != null) fail(error); return; }
                     deliver(result);
                 });

@@ -180,7 +180,7 @@ namespace SignLink.UI
         // the same controls.
         if (pick != moveStep) window.Later(() => moveStep = pick);
         Widgets.Space(4);
-        using (var row = Widgets.Horizontal())
+        using (Widgets.Horizontal())
         {
           // Away sits above Towards you: the depth pair reads together.
           GUILayout.FlexibleSpace();

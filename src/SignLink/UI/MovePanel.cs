@@ -304,8 +304,7 @@ namespace SignLink.UI
                 if (src.Length > 0) SignMarks.SetSource(re[0], src);
                 window.Select(re[0]);
                 root = re[0];
-                var rt = root;
-                window.Act(() => UndoReset(s, b, rt, 1));
+                window.Act(() => UndoReset(s, b, root, 1));
                 return Lang.T("undoing the reset ...");
             }
             // Applied steps are re-made so every player sees them. When there were none, this
