@@ -352,7 +352,7 @@ namespace SignLink.UI
             // The applied offset is the total offset minus the unapplied part.
             var appliedOff = SignMove.Moved(root) - SignMove.Pending(root);
             // Applied turn is the total turn minus the pending turn, wrapped. For example, a total
-            // of 30° with 10° pending is 20° applied, so the sign counts as hasApplied.
+            // of 30° with 10° pending is 20° applied, so the sign has applied steps.
             bool hasApplied = appliedOff.sqrMagnitude > 1e-8f || Mathf.Abs(Mathf.DeltaAngle(SignMove.PendingTurn(root), SignMove.Turned(root))) > 0.05f;
             SignPose.Read(root, out var tilt, out var rot, out var edge);
             bool tipped = Mathf.Abs(tilt) >= 0.05f || Mathf.Abs(rot) >= 0.05f;
