@@ -235,10 +235,11 @@ public class ContentTests
         Assert.StartsWith("text", SignLink.Signs.SignMarks.Source(world.Signs[1]));
     }
 
-    // Text with templates: the too-long check weighs the pattern's Colour B opacity, which its description
-    // leaves out (16 x 16 chessboard, about 16.9 k characters, 17.2 k at 50 %, with 17.05 k left).
+    // Text with templates: the too-long check weighs the pattern's glyph and Colour B opacity, which its
+    // description leaves out (16 x 16 chessboard, about 16.9 k characters, 17.4 k with ■, 17.2 k at 50 %, with
+    // 17.05 k left).
     [Fact]
-    public void PatternTooLongWeighsColourBOpacity()
+    public void PatternTooLongWeighsGlyphAndColourBOpacity()
     {
         using var world = new HostWorld();
         Open(world, "Text");
@@ -248,6 +249,10 @@ public class ContentTests
         world.Frames(3);
         Assert.True(GuiDriver.Type(Wait(world, c => c.Kind == GuiDriver.Kind.Area, "the text"), new string('x', 32950)));
         world.Frames(3);
+        Wait(world, c => c.Text == "Insert", "Insert");
+        Press(world, "■");
+        Wait(world, c => c.Text.StartsWith("Too long"), "the too-long line for ■");
+        Press(world, "█");
         Wait(world, c => c.Text == "Insert", "Insert");
         Assert.True(GuiDriver.Slide(sliders[^1], 50));
         world.Frames(3);
